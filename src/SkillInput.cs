@@ -1,4 +1,5 @@
 using System;
+using RagnarokJobs.Integration;
 using RagnarokJobs.Items;
 using RagnarokJobs.SkillSystem;
 using RagnarokJobs.Ui;

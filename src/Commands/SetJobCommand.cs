@@ -23,8 +23,8 @@ public class SetJobCommand : ConsoleCommand
         // For a first job, SetAdvanced is given IsSecondJob of that job before the change; second
         // jobs skip this call.
         if (JobInfo.IsFirstJob(job)) JobData.SetAdvanced(p, job, JobInfo.IsSecondJob(job));
-        // free: true is passed to JobChange.Change.
-        JobChange.Change(p, job, free: true);
+        // anyMissing: true is passed to JobChange.Change.
+        JobChange.Change(p, job, anyMissing: true);
         // The level shown is read back after the change.
         Console.instance.Print($"Job set to {job} (Job Lv {JobData.GetJobLevel(p, job)})");
     }

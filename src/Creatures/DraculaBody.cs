@@ -11,8 +11,8 @@ public class DraculaBody : RoBulkBody
     /// its bones.
     /// </summary>
     protected override string Key => "Dracula";
-    protected override System.Collections.Generic.Dictionary<string, (float width, bool clampX)> Bulk => Build;
-    protected override (string file, string bone, float x, float y, float z, float rx, float ry, (float r, float g, float b, float rx, float ry) goldPiece)[] Parts => AllParts;
+    protected override System.Collections.Generic.Dictionary<string, (float factor, bool side)> Bulk => Build;
+    protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => AllParts;
 
     /// <summary>
     /// The head is appended after the ruff, jabot and claws, so it is the last part.

@@ -108,7 +108,7 @@ public class MoonlightBody : RoBulkBody
     /// <summary>
     /// Bones that are narrowed sideways, optionally toward another bone, by the given factor.
     /// </summary>
-    protected override Dictionary<string, (string To, float By)> Side => Sides;
+    protected override Dictionary<string, (string child, float spread)> Side => Sides;
 
     /// <summary>
     /// The shared part list with the hair piece added for this body.
@@ -142,7 +142,7 @@ public class MoonlightBody : RoBulkBody
         ["LeftShoulder"] = ("Spine2", 0.80F), ["RightShoulder"] = ("Spine2", 0.80F)
     };
 
-    protected override (string model, string bone, float sx, float sy, float off, float tuft, float laceHeight, (float body, float across, float north, float pocket, float @long) reach)[] Parts => AllParts;
+    protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => AllParts;
 }
 
 public class MoonlightVisual : RoMobVisual

@@ -12,14 +12,14 @@ namespace RagnarokJobs.Creatures
         public override void Signal(string name)
         {
             if (name == "ro_summon")
-                Play("attack2");
+                Play("attack2", 1f);
         }
 
         const float BlowSound = 0.42f;
         protected override void Pose(float dt)
         {
             if (Crossed(AttackT, dt, BlowSound))
-                Play("attack");
+                Play("attack", 0.9f);
 
             // A step sound plays every 3.2 units walked. Standing still resets the count to 1.6,
             // so the first step plays half a stride in, e.g. after 0.4 s at speed 4.

@@ -69,5 +69,5 @@ public class MummyBody : RoMummyBody
 
     public static readonly string[] Models = AllParts.Select(p => p.model).ToArray();
 
-    protected override (string model, string bone, float sx, float sy, float off, float tuft, float laceHeight, (float body, float across, float north, float pocket, float @long) reach)[] Parts => AllParts;
+    protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => AllParts;
 }

@@ -24,8 +24,8 @@ public class RandgrisBody : RoBulkBody
 
     protected override string Key => "Randgris";
 
-    protected override Dictionary<string, (float Weight, bool Armor)> Bulk => None;
-    protected override (string Prefab, string Bone, float X, float Y, float Z, float Rx, float Rz, (float, float, float, float, float))[] Parts
+    protected override Dictionary<string, (float factor, bool side)> Bulk => None;
+    protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts
         => RandgrisPartsData.Parts;
 
     /// <summary>
@@ -110,8 +110,8 @@ public class RandgrisBody : RoBulkBody
         }
     }
 
-    private readonly List<(Transform Bone, Quaternion Rest, float Angle)> _legs = new();
-    private readonly List<(Transform Piece, Quaternion Rest, float Axis)> _wings = new();
+    private readonly List<(Transform Bone, Quaternion RestRotation, float Angle)> _legs = new();
+    private readonly List<(Transform Piece, Quaternion RestRotation, float Axis)> _wings = new();
     private Transform _visual;
     private bool _ragdoll;
     private Vector3 _lastPos;

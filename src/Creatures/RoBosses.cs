@@ -20,7 +20,7 @@ namespace RagnarokJobs.Creatures
     // The armour pieces: model, bone, position, forward and up in the body
     // frame, and scale.
     protected abstract (string model, string bone, float x, float y, float z,
-      float fx, float fy, float fz, float ux, float uy, float uz, float s)[] Parts { get; }
+      float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts { get; }
 
     // Bone -> (bone whose segment is measured, spread) for a sideways spread
     // along the body's right axis; none by default.
@@ -84,8 +84,8 @@ namespace RagnarokJobs.Creatures
     // piece already present is skipped.
     internal static List<GameObject> PlacePieces(Transform[] bones, Matrix4x4[] bind,
       Dictionary<string, int> index, Matrix4x4 fromBody,
-      (string model, string bone, float x, float y, float z, float fx, float fy, float fz,
-      float ux, float uy, float uz, float s)[] parts, string piece)
+      (string model, string bone, float x, float y, float z, float fx, float fy, (float fz,
+      float ux, float uy, float uz, float s) tail)[] parts, string piece)
     {
       List<GameObject> placed = new List<GameObject>();
       foreach (var p in parts)
@@ -97,8 +97,8 @@ namespace RagnarokJobs.Creatures
         var (mesh, materials) = RoMobs.Model(p.model);
         if (!mesh) continue;
         Matrix4x4 frame = Matrix4x4.TRS(new Vector3(p.x, p.y, p.z),
-          Quaternion.LookRotation(new Vector3(p.fx, p.fy, p.fz), new Vector3(p.ux, p.uy, p.uz)),
-          Vector3.one * p.s);
+          Quaternion.LookRotation(new Vector3(p.fx, p.fy, p.tail.fz), new Vector3(p.tail.ux, p.tail.uy, p.tail.uz)),
+          Vector3.one * p.tail.s);
         // Body frame to mesh space through fromBody, then into the bone's local space through its
         // bind pose.
         Matrix4x4 world = bind[b] * fromBody * frame;
@@ -273,7 +273,7 @@ namespace RagnarokJobs.Creatures
     /// </summary>
     protected override Dictionary<string, (float factor, bool side)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z,
-      float fx, float fy, float fz, float ux, float uy, float uz, float s)[] Parts => EddgaPartsData.Parts;
+      float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => EddgaPartsData.Parts;
 
     // Every model the armour pieces use, once each.
     public static readonly string[] Models = EddgaPartsData.Parts.Select(p => p.Item1).Distinct().ToArray();
@@ -298,7 +298,7 @@ namespace RagnarokJobs.Creatures
 
     protected override Dictionary<string, (float factor, bool side)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z,
-      float fx, float fy, float fz, float ux, float uy, float uz, float s)[] Parts => OrcLordPartsData.Parts;
+      float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => OrcLordPartsData.Parts;
 
     // Every model the armour pieces use, once each.
     public static readonly string[] Models = OrcLordPartsData.Parts.Select(p => p.Item1).Distinct().ToArray();

@@ -22,8 +22,8 @@ namespace RagnarokJobs.Creatures {
     public bool Passive;               /// attacks only when attacked
     public string AttackName;          /// the Swing slot's animation (the vanilla animator's)
     public HitData.DamageTypes Damage; /// the attack's damage when it has no move catalogue
-    public ValueTuple<string, string, HitData.DamageTypes>[] Attacks; /// the move catalogue
-    public ValueTuple<string, float, int, int>[] Drops; /// prefab, chance, stack min, stack max
+    public (string effect, string item, HitData.DamageTypes damage)[] Attacks; /// the move catalogue
+    public (string name, float chance, int min, int max)[] Drops; /// prefab, chance, stack min, stack max
     public bool KeepTemplateDrops;     /// false (default) also clears the template's own drops
     public string DropsFrom;           /// name of a vanilla prefab whose drop list is copied
     public float AttackForce = 15f, AttackInterval = 1f;

@@ -174,7 +174,7 @@ public class RoMobSkillBrain : MonoBehaviour
     this._castEnd = Time.time + skill.Cast;
     this._castHealth = this.Character.GetHealth();
     if (this.Ai) this.Ai.StopMoving(); // stand and cast, as in the game
-    _ = FxBuilder.Spawn(RoMobSkillFx.Cast, transform.position + Vector3.up * 0.05f, default);
+    FxBuilder.Spawn(RoMobSkillFx.Cast, transform.position + Vector3.up * 0.05f, default);
   }
 
   private void Fire(RoMobSkill skill, Character target)

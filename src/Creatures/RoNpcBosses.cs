@@ -1,5 +1,4 @@
 using HarmonyLib;
-using RagnarokJobs.Skills;
 using RagnarokJobs.SkillSystem;
 using UnityEngine;
 

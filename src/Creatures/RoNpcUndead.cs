@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Reflection.Emit;
 using HarmonyLib;
-using RagnarokJobs.Skills;
 using RagnarokJobs.SkillSystem;
 using UnityEngine;
 

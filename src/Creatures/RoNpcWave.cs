@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using RagnarokJobs.Skills;
 using RagnarokJobs.SkillSystem;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using RagnarokJobs.MapSelector;
 using UnityEngine;
 
 namespace RagnarokJobs.Creatures

@@ -2,7 +2,6 @@ using System.Linq;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using RagnarokJobs.Core;
 using UnityEngine;
 
 namespace RagnarokJobs.Dev

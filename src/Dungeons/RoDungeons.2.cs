@@ -402,6 +402,29 @@ namespace RagnarokJobs.Dungeons
       return level;
     }
 
+    private static void Trees(Transform level, Vector4[] trees)
+    {
+      if (trees == null)
+        return;
+
+      foreach (Vector4 tree in trees)
+      {
+        // The same position hash as Bushes picks the kind, turn and size.
+        int hash = Mathf.Abs(Mathf.RoundToInt(tree.x * 59f + tree.z * 23f));
+        (string Name, float Size) kind = TreeKinds[hash % TreeKinds.Length];
+        GameObject look = TreeLook(kind.Name);
+        if (!look)
+          continue;
+
+        GameObject go = Object.Instantiate(look, level, false);
+        go.name = kind.Name;
+        go.SetActive(true);
+        go.transform.localPosition = new Vector3(tree.x, tree.y - 0.1f, tree.z);
+        go.transform.localRotation = Quaternion.Euler(0f, hash % 360, 0f);
+        go.transform.localScale = Vector3.one * kind.Size * tree.w * (0.85f + hash % 5 * 0.06f);
+      }
+    }
+
     private static void Bushes(Transform level, Vector4[] bushes)
     {
       if (bushes == null)

@@ -84,11 +84,11 @@ namespace RagnarokJobs.Items
                 }
             });
 
-            var s = ring.ItemDrop.m_itemData.m_shared;
-            Neutralise(s);
+            var ringShared = ring.ItemDrop.m_itemData.m_shared;
+            Neutralise(ringShared);
             // The effect applies only while the ring is equipped, and that is what Worn-based
             // checks rely on.
-            s.m_equipStatusEffect = effect;
+            ringShared.m_equipStatusEffect = effect;
 
             JobWeapons.SetIcon(ring);
             EddgaItems.ShowModel(ring.ItemPrefab, Ring);

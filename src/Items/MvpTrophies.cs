@@ -98,7 +98,7 @@ public static class MvpTrophies
 
     /// <summary>Cuts the head off the boss's skinned meshes, adds the parts and the hat that ride on the head bone, and mounts the result on the trophy.
     /// Whatever goes wrong leaves the vanilla trophy.</summary>
-    private static void Head(string trophy, RoMobDef def, string headBone, (string asset, string bone, float x, float y, float z, float dx, float dy, float dz, float rx, float ry, float rz, float scale)[] parts, string hat = null)
+    private static void Head(string trophy, RoMobDef def, string headBone, (string asset, string bone, float x, float y, float z, float dx, float dy, (float dz, float rx, float ry, float rz, float scale) tail)[] parts, string hat = null)
     {
         var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab(trophy);
         var unit = def.Built;
@@ -156,7 +156,7 @@ public static class MvpTrophies
                     {
                         // A part is placed by position, forward and up vectors and a uniform
                         // scale, all relative to the head frame.
-                        var rig = Matrix4x4.TRS(new Vector3(p.x, p.y, p.z), Quaternion.LookRotation(new Vector3(p.dx, p.dy, p.dz), new Vector3(p.rx, p.ry, p.rz)), Vector3.one * p.scale);
+                        var rig = Matrix4x4.TRS(new Vector3(p.x, p.y, p.z), Quaternion.LookRotation(new Vector3(p.dx, p.dy, p.tail.dz), new Vector3(p.tail.rx, p.tail.ry, p.tail.rz)), Vector3.one * p.tail.scale);
                         pieces.Add((pMesh, toBody * rig, pMats));
                     }
                 }

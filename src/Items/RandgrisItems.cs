@@ -121,11 +121,11 @@ public static class RandgrisItems {
         };
         // Brooch keeps the trinket model (attachment overrides are neutralised below).
         var item = new CustomItem(Brooch, TrinketTemplate, config);
-        var shared = item.ItemDrop.m_itemData.m_shared;
+        var broochShared = item.ItemDrop.m_itemData.m_shared;
         // Runs before the equip effect is set, so whatever Neutralise clears cannot wipe the
         // brooch's own effect.
-        IfritItems.Neutralise(shared);
-        shared.m_equipStatusEffect = mark;
+        IfritItems.Neutralise(broochShared);
+        broochShared.m_equipStatusEffect = mark;
         JobWeapons.SetIcon(item);
         EddgaItems.ShowModel(item.ItemPrefab, Brooch);
         // The trinket donor may lack an attach_skin child, hence the null check.

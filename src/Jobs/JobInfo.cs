@@ -16,7 +16,7 @@ public static class JobInfo
     public const int AdvanceLevel = 40;
 
     /// 0 for the Novice, 1 for the first jobs, 2 for the advanced jobs.
-    public static int Tier(Job job)
+    public static int Tier(this Job job)
     {
         // Any job not listed, and not Novice, counts as a first job.
         return job switch
@@ -27,19 +27,19 @@ public static class JobInfo
         };
     }
 
-    public static bool IsFirstJob(Job job)
+    public static bool IsFirstJob(this Job job)
     {
         // True for every job but the Novice, so advanced jobs count as first jobs as well.
         return job != Job.Novice;
     }
 
-    public static bool IsSecondJob(Job job)
+    public static bool IsSecondJob(this Job job)
     {
         return Tier(job) == 2;
     }
 
     /// The family of a job: the first job an advanced job comes from, or the job itself.
-    public static Job FirstJobOf(Job job)
+    public static Job FirstJobOf(this Job job)
     {
         return job switch
         {
@@ -54,7 +54,7 @@ public static class JobInfo
     }
 
     /// The advanced job of a first job; Novice for any other.
-    public static Job SecondJobOf(Job job)
+    public static Job SecondJobOf(this Job job)
     {
         return job switch
         {
@@ -84,7 +84,7 @@ public static class JobInfo
         return FirstJobOf(job) == firstJob;
     }
 
-    public static int MaxLevel(Job job)
+    public static int MaxLevel(this Job job)
     {
         return job == Job.Novice ? NoviceMaxLevel : IsSecondJob(job) ? SecondJobMaxLevel : FirstJobMaxLevel;
     }
@@ -92,7 +92,7 @@ public static class JobInfo
     /// The cap currently applied to the job level. First jobs start at 30, reach 40 after the
     /// Elder and 50 after Bonemass; advanced jobs start at 30, reach 40 after Yagluth and 50
     /// after the Queen.
-    public static int CurrentCap(Job job)
+    public static int CurrentCap(this Job job)
     {
         // The Novice cap never depends on bosses.
         if (!IsFirstJob(job)) return NoviceMaxLevel;

@@ -6,7 +6,6 @@ using RagnarokJobs.Jobs;
 using RagnarokJobs.SkillSystem;
 using UnityEngine;
 using Jotunn.Managers;
-using Skills = global::Skills;
 
 namespace RagnarokJobs.Patches
 {

@@ -114,7 +114,7 @@ public static class BoltVisuals
         flash.transform.localPosition = Vector3.up;
         // The light waits Fall seconds, matching the flash sprite, then lasts 0.15 s.
         flash.AddComponent<DelayedFlash>().Setup(Fall,
-            new Color(0.6f, 0.7f, 1f), intensity: 8f, range: 2.5f, seconds: 0.15f);
+            new Color(0.6f, 0.7f, 1f), intensity: 8f, range: 2.5f, duration: 0.15f);
 
         FxBuilder.Register(go);
         return go;

@@ -193,7 +193,7 @@ public static class BuffMacro
     public static void Update(Player p)
     {
         if (_running == 0) return;
-        if (p == null || p.IsDead() || Fallen.IsFallen(p) || JobData.GetJob(p) == Job.None)
+        if (p == null || p.IsDead() || Fallen.IsFallen(p) || JobData.GetJob(p) == Job.Novice)
         {
             Stop(p);
             return;

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using ItemType = ItemDrop.ItemData.ItemType;
 using RagnarokJobs.Items;
-using static ItemAppraisal;
-using static FxBuilder;
+using static RagnarokJobs.SkillSystem.ItemAppraisal;
+using static RagnarokJobs.SkillSystem.FxBuilder;
 
 namespace RagnarokJobs.SkillSystem;
 

@@ -71,7 +71,7 @@ public static class KnightVisuals
 
     private static GameObject BuildPierce(string name)
     {
-        GameObject go = FxBuilder.Create(name);
+        GameObject go = FxBuilder.Create(name, 1.5f);
         go.AddComponent<RoSound>().Path = SpearHitSound;
         Pop(go, "GlowCore", 0.30f, 1.4f, 0.4f, 1.3f, new Color(1f, 0.95f, 0.80f), 1);
         Pop(go, "StarFlash", 0.25f, 2.0f, 0.3f, 1.1f, new Color(1f, 0.90f, 0.60f), 1);
@@ -83,7 +83,7 @@ public static class KnightVisuals
 
     private static GameObject BuildSpearStab(string name)
     {
-        GameObject go = FxBuilder.Create(name);
+        GameObject go = FxBuilder.Create(name, 1.5f);
         go.AddComponent<RoSound>().Path = SpearHitSound;
         // Three star flashes set back along the thrust, each smaller and slightly later than the last.
         for (int i = 0; i < 3; i++)
@@ -109,7 +109,7 @@ public static class KnightVisuals
 
     private static GameObject BuildBoomerang(string name)
     {
-        GameObject go = FxBuilder.Create(name);
+        GameObject go = FxBuilder.Create(name, 1.5f);
         go.AddComponent<RoSound>().Path = BoomerangSound;
         // Spinning shockwave, orb, sparks and a lens flash.
         Pop(go, "GlowShock", 0.30f, 2.2f, 0.5f, 1.5f, new Color(0.8f, 0.85f, 1f), 1, spin: 3f);

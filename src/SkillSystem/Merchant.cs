@@ -100,7 +100,7 @@ public static class Merchant
         // Hit-stop when the attack lands.
         SkillHit hit = new() { SkillId = "mammonite",
             OnHit = () => { c.Player.FreezeFrame(0.1f); return true; } };
-        bool ok = SkillAttacks.WeaponSkill(c, hostile: false, hit, a =>
+        bool ok = SkillAttacks.WeaponSkill(c, preferSecondary: false, hit, a =>
         {
             a.m_damageMultiplier = MammoniteMultiplier(c.Level);
             a.m_multiHit = false;

@@ -327,7 +327,7 @@ namespace RagnarokJobs.SkillSystem
             var go = FxBuilder.Create(name, 2f);
             float radius = 3.5f;
             // the blue column of light that drops from the sky into the circle
-            AcolyteVisuals.Column(go, "Streak", new Color(0.75f, 0.88f, 1f, 0.95f), 0.25f, 120, 0.5f, radius * 0.8f, -12f, 1.4f, emitDelay: 9f);
+            AcolyteVisuals.Column(go, "Streak", new Color(0.75f, 0.88f, 1f, 0.95f), 0.25f, 120, 0.5f, radius * 0.8f, -12f, 1.4f, height: 9f);
             AcolyteVisuals.Burst(go, "Flare", 0.15f, 0.4f, new Color(0.85f, 0.95f, 1f, 0.85f), 1, 0f, radius * 2.6f, 0f, 0.5f, 0f, 1.3f);
             AcolyteVisuals.Burst(go, "Star", 0.15f, 0.8f, HolyWhite, 40, 5f, 0.25f, radius * 0.7f, 0.3f, 0.4f, 1f);
             AcolyteVisuals.GroundRing(go, "Ring", new Color(0.7f, 0.85f, 1f, 0.8f), radius * 1.2f, 0.5f, 0.15f, 0.2f);

@@ -75,7 +75,7 @@ namespace RagnarokJobs.SkillSystem
                 for (var i = 0; i < pixels.Length; i++)
                 {
                     var p = pixels[i];
-                    var light = Math.Max(p.r, Math.Max(p.g, p.b));
+                    int light = Math.Max(p.r, Math.Max(p.g, p.b));
                     // Example: full-bright opaque 255 gives 1; brightness 20 or below gives 0.
                     var luminance = Mathf.Clamp01((light * p.a / 255f - BlackLevel) / (255f - BlackLevel));
                     // Pixel index i maps to column i % w and row i / w.

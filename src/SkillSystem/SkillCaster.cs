@@ -1,21 +1,5 @@
 using System.Collections.Generic;
-using RagnarokJobs.Alchemy;
-using RagnarokJobs.SKE;
-using RagnarokJobs.Sages;
-using RagnarokJobs.Blacksmith;
-using RagnarokJobs.Hunter;
-using RagnarokJobs.Gunslinger;
-using RagnarokJobs.Thief;
-using RagnarokJobs.Priest;
-using RagnarokJobs.Creator;
-using RagnarokJobs.Bard;
-using RagnarokJobs.Dancer;
-using RagnarokJobs.Status;
-using RagnarokJobs.Crusader;
-using RagnarokJobs.Merchant;
-using RagnarokJobs.Wizard;
 using RagnarokJobs.Items;
-using RagnarokJobs.VFX;
 using UnityEngine;
 
 namespace RagnarokJobs.SkillSystem
@@ -128,7 +112,7 @@ namespace RagnarokJobs.SkillSystem
                 float acd = def.AfterCastDelay(level) * cut;
                 // Only weapon skills get the shorter delay from attack speed: +25% speed turns 1 s
                 // into 0.8 s.
-                if (def.Weapon != WeaponClass.None) { acd /= 1f + Passives.AttackSpeed(p, p.GetCurrentWeapon(), true); }
+                if (def.Weapon != WeaponReq.None) { acd /= 1f + Passives.AttackSpeed(p, p.GetCurrentWeapon(), true); }
                 // A zero delay leaves a running delay from an earlier cast untouched.
                 if (acd > 0f) { _acdStart = now; _acdUntil = now + acd; }
                 float cd = def.Cooldown(level) * cut;

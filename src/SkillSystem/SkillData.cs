@@ -254,15 +254,15 @@ public static class SkillData
         Job first = JobInfo.FirstJobOf(JobData.GetJob(player));
         // A player still on the first job line has no trees to reset, so both trees and bonus
         // balances are left untouched.
-        if (first == Job.Beginner)
+        if (first == Job.Novice)
         {
             return;
         }
         foreach (Job job in new[] { first, JobInfo.SecondJobOf(first) })
         {
-            // The second job of a first job can come back as Beginner, which has no tree of its
+            // The second job of a first job can come back as Novice, which has no tree of its
             // own to reset.
-            if (job == Job.Beginner)
+            if (job == Job.Novice)
             {
                 continue;
             }

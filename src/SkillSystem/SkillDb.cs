@@ -1064,8 +1064,8 @@ public static class SkillDb
             EitrCost = lv => 5f,
             AfterCastDelay = lv => 0.5f,
             Execute = c => NapalmBeat.Staff != null
-                ? SkillAttacks.Spell(c, NapalmBeat.Staff, Spirit(SkillAttacks.Matk(c.Player) * (0.7f + 0.08f * c.Level)))
-                : SkillAttacks.Spell(c, "StaffOrbofAhri", Spirit(SkillAttacks.Matk(c.Player) * (0.7f + 0.08f * c.Level)))
+                ? SkillAttacks.Spell(c, NapalmBeat.Staff, Spirit(SkillAttacks.Matk(c.Player) * (0.7f + 0.08f * c.Level)), 1, 0f)
+                : SkillAttacks.Spell(c, "StaffOrbofAhri", Spirit(SkillAttacks.Matk(c.Player) * (0.7f + 0.08f * c.Level)), 1, 0f)
         });
 
         // Soul Strike (RO: up to 5 Ghost hits, 30% MATK each).
@@ -1156,7 +1156,7 @@ public static class SkillDb
             Describe = lv => $"Exploding fireball: {60 + 8 * lv}% MATK splash, Fire.",
             EitrCost = lv => 12.5f, AfterCastDelay = lv => 1.5f,
             Execute = c => SkillAttacks.Spell(c, "StaffFireball",
-                Fire(SkillAttacks.Matk(c.Player) * (0.6f + 0.08f * c.Level)))
+                Fire(SkillAttacks.Matk(c.Player) * (0.6f + 0.08f * c.Level)), 1, 0f)
         });
         Add(new SkillDef
         {

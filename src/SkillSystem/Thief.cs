@@ -53,7 +53,7 @@ namespace RagnarokJobs.SkillSystem
             bool started = left != null
                 ? Assassin.StartDualAttack(p, false, true)
                 : SkillAttacks.StartAttack(p, weapon.m_shared.m_attack, weapon,
-                    new SkillHit { SkillId = "double_attack", PlainHit = true, AnimSpeed = DoubleAttackSpeed });
+                    new SkillHit { SkillId = "double_attack", PlainHit = true, AnimSpeed = DoubleAttackSpeed }, null);
             if (started)
                 DamageText.instance.ShowText(DamageText.TextType.Bonus, p.GetTopPoint() + Vector3.up * 0.3f,
                     "Double Attack");

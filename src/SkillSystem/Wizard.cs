@@ -6,11 +6,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
-using RagnarokJobs.Audio;
-using RagnarokJobs.Blueprints;
-using RagnarokJobs.Effects;
-using RagnarokJobs.Gameplay;
-using RagnarokJobs.Visuals;
 using UnityEngine;
 
 namespace RagnarokJobs.SkillSystem
@@ -207,7 +202,7 @@ namespace RagnarokJobs.SkillSystem
             // start another chain of bolts.
             hit.m_statusEffectHash = SkillDamage.Marker;
             hit.m_pushForce = target.IsBoss() ? 0f : 8f; // RO: force 8
-            Effects.FxBuilder.Spawn(WizardVisuals.JupitelHit, target.GetCenterPoint());
+            FxBuilder.Spawn(WizardVisuals.JupitelHit, target.GetCenterPoint());
             // The follow-ups run on the local player's coroutine host, so they stop if that player
             // object goes away. The landing hit itself counts as one bolt, which is why bolt - 1
             // copies follow it.
@@ -228,7 +223,7 @@ namespace RagnarokJobs.SkillSystem
                 if (target == null || target.IsDead()) yield break;
                 // Every other bolt gets a visible strike (RO shows several, not all).
                 if (i % 2 == 1)
-                    Effects.FxBuilder.Spawn(WizardVisuals.JupitelHit, target.GetCenterPoint());
+                    FxBuilder.Spawn(WizardVisuals.JupitelHit, target.GetCenterPoint());
                 // Each bolt gets its own clone, so damage processing on one bolt cannot change the
                 // hit data of the next.
                 target.Damage(hit.Clone());
@@ -348,7 +343,7 @@ namespace RagnarokJobs.SkillSystem
                 // Checks run before every spike, so a target that dies or a caster that leaves
                 // stops the rest.
                 if (target == null || target.IsDead() || p == null) yield break;
-                Effects.FxBuilder.Spawn(WizardVisuals.EarthSpike, target.transform.position);
+                FxBuilder.Spawn(WizardVisuals.EarthSpike, target.transform.position);
                 SkillAttacks.SendHit(p, target, damage, Skills.SkillType.ElementalMagic, SkillDamage.EarthMarker);
                 yield return new WaitForSeconds(0.18f);
             }
@@ -383,7 +378,7 @@ namespace RagnarokJobs.SkillSystem
 
         private static IEnumerator DropBolt(Player p, Character target, GameObject fx, HitData.DamageTypes damage)
         {
-            Effects.FxBuilder.Spawn(fx, target.transform.position);
+            FxBuilder.Spawn(fx, target.transform.position);
             yield return new WaitForSeconds(0.2f);
             // The target is checked again after the delay, because it may have died while the
             // effect played.
@@ -401,7 +396,7 @@ namespace RagnarokJobs.SkillSystem
             var target = AimedTarget(c);
             if (!target || !CastMotion(c)) return false;
             RoClientAudio.Play(RoClientAudio.Get("data\\wav\\effect\\magician_storncurse_a.wav"), target.GetCenterPoint());
-            Effects.FxBuilder.Spawn(WizardVisuals.StoneCurse, target.transform.position);
+            FxBuilder.Spawn(WizardVisuals.StoneCurse, target.transform.position);
             // RO rolls per cast on the success chance.
             var roll = UnityEngine.Random.value;
             // A failed roll still reports the cast as done, so the motion has played and the cast
@@ -511,7 +506,7 @@ namespace RagnarokJobs.SkillSystem
         {
             if (!NeedStaff(c) || !CastMotion(c)) return false;
             var p = c.Player;
-            Effects.FxBuilder.Spawn(WizardVisuals.FrostNova, p.transform.position);
+            FxBuilder.Spawn(WizardVisuals.FrostNova, p.transform.position);
             var damage = Water(Matk(c) * FrostNovaMatk(c.Level));
             foreach (var enemy in EnemiesNear(p, p.transform.position, FrostNovaRadius))
             {
@@ -536,7 +531,7 @@ namespace RagnarokJobs.SkillSystem
             var p = c.Player;
             // Sight is ended before the damage goes out, once the cast motion has started.
             Sight.End(p);
-            Effects.FxBuilder.Spawn(WizardVisuals.SightRasher, p.transform.position);
+            FxBuilder.Spawn(WizardVisuals.SightRasher, p.transform.position);
             var damage = Fire(Matk(c) * SightRasherMatk(c.Level));
             foreach (var enemy in EnemiesNear(p, p.transform.position, SightRasherRadius))
                 HitWithPush(p, enemy, damage, SkillDamage.Marker, p.transform.position, 40f);
@@ -591,7 +586,7 @@ namespace RagnarokJobs.SkillSystem
             // The trailing newline is trimmed for when the last line written was the weakness line
             // or the header.
             c.Player.Message(MessageHud.MessageType.Center, info.TrimEnd('\n'));
-            Effects.FxBuilder.Spawn(WizardVisuals.Sense, target.GetCenterPoint());
+            FxBuilder.Spawn(WizardVisuals.Sense, target.GetCenterPoint());
             return true;
         }
 

@@ -232,10 +232,10 @@ public static class WizardVisuals {
         var ball = new Color(MeteorFall, 0.8f, 1f);
         FxBuilder.Sprite(go, "Thunder", 0, 24, Vector2.one * 1.4f,
             Color.white, new[] { (0f, 0.4f), (0.3f, 1.1f), (1f, 1.3f) },
-            new[] { (0f, 0.95f), (MeteorFall, 0.8f), (1f, 0f) });
+            new[] { (0f, 0.95f), (MeteorFall, 0.8f), (1f, 0f) }, 0f);
         // flare halo: ShockWave (=shockwave_a) expanding, blue-white
         FxBuilder.Sprite(go, "Wave", 2, 20, Vector2.one * 1.8f, ball,
-            new[] { (0f, 0.3f), (1f, 1.4f) }, new[] { (0f, 0.7f), (1f, 0f) });
+            new[] { (0f, 0.3f), (1f, 1.4f) }, new[] { (0f, 0.7f), (1f, 0f) }, 0f);
         Spray(go, "GlowSparks", 0f, 0.35f, new Color(0.75f, 0.9f, 1f, 0.9f),
             10, 5f, 0.18f, 0.3f, 0f, 0f);
         Flash(go, ball, 0f, 5f, 1.5f, 0.3f);
@@ -1051,10 +1051,10 @@ public static class WizardVisuals {
         Sound(go, "ef_sight.wav", MeteorFall);
         FxBuilder.Sprite(go, "StarSense", 0, 40, Vector2.one * 1.2f,
             new Color(0.75f, 0.65f, 1f), new[] { (0f, 0.4f), (0.3f, 1f), (1f, 1.2f) },
-            new[] { (0f, 1f), (1f, 0f) });
+            new[] { (0f, 1f), (1f, 0f) }, 0f);
         FxBuilder.Sprite(go, "RingSense", 0, 30, Vector2.one * 1.6f,
             new Color(0.7f, MeteorFall, 1f), new[] { (0f, 0.3f), (1f, 1.3f) },
-            new[] { (0f, 0.8f), (1f, 0f) });
+            new[] { (0f, 0.8f), (1f, 0f) }, 0f);
         FxBuilder.Register(go);
         return go;
     }

@@ -178,9 +178,9 @@ namespace RagnarokJobs.Ui
 
             _switchHeader = UiFactory.Place(UiFactory.Rect("SwitchHeader", panel), new Vector2(0f, 1f), new Vector2(28f, -226f), new Vector2(664f, 28f));
             _switchText = UiFactory.Text(_switchHeader, "Text", 18f, TextAlignmentOptions.MidlineLeft, UiFactory.TextColor, true);
-            // Each 1st job is followed by its 2nd job, and Job.None is dropped for a 1st job that
+            // Each 1st job is followed by its 2nd job, and Job.Novice is dropped for a 1st job that
             // has no 2nd job. That order becomes the order of the grid.
-            foreach (var job in Jobs.SelectMany(f => new[] { f, JobInfo.SecondJobOf(f) }).Where(j => j != Job.None))
+            foreach (var job in Jobs.SelectMany(f => new[] { f, JobInfo.SecondJobOf(f) }).Where(j => j != Job.Novice))
             {
                 // Every switch row starts at the same spot; RefreshSwitches gives the visible ones
                 // their real grid positions.
@@ -304,7 +304,7 @@ namespace RagnarokJobs.Ui
             {
                 RefreshAdvance(player, current, next);
                 RefreshSwitches(player, current);
-                _status.SetText(current == Job.None
+                _status.SetText(current == Job.Novice
                     ? "The Valkyrie judges those who already walk a path. Take a job at Freya's Job Altar first."
                     : JobInfo.Tier(current) == 1
                         ? $"{current}, prove yourself and the Valkyrie raises you to {JobInfo.SecondJobName(current)}. "
@@ -316,7 +316,7 @@ namespace RagnarokJobs.Ui
                 return;
             }
 
-            _status.SetText(current == Job.None
+            _status.SetText(current == Job.Novice
                 ? $"You are a Novice, Job Lv {JobData.GetJobLevel(player, Job.Novice)}/10. Choose your path: the job's weapon is your reward."
                 : JobInfo.IsSecondJob(current)
                     ? $"You are a {current}. Freya only changes 1st jobs: return to {JobInfo.FirstJobOf(current)} below (free), "
@@ -343,7 +343,7 @@ namespace RagnarokJobs.Ui
                 // A blocker message replaces the weapon note. The job level is left out for a
                 // Novice.
                 note.SetText(blocked ?? ((due != null ? "Receive: " + due : "Weapon already given")
-                    + (current == Job.None ? "" : $"  (Job Lv {JobData.GetJobLevel(player, row)})")));
+                    + (current == Job.Novice ? "" : $"  (Job Lv {JobData.GetJobLevel(player, row)})")));
             }
 
             // At the altar, the advance row only appears for a 2nd job, as the free return to its

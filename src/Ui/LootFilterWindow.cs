@@ -143,11 +143,11 @@ namespace RagnarokJobs.Ui
 
             var panel = UiFactory.Place(UiFactory.Rect("Panel", _canvasRoot.transform),
                 new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(Width, Height));
-            UiFactory.Image(panel, UiFactory.PanelColor, partKind: ThemePart.WindowBackground);
+            UiFactory.Image(panel, UiFactory.PanelColor, part: ThemePart.WindowBackground);
 
             var title = UiFactory.Text(UiFactory.Place(UiFactory.Rect("Title", panel),
                 new Vector2(0.5f, 1f), new Vector2(0f, -20f), new Vector2(400f, 34f)),
-                "Text", 24f, TextAlignmentOptions.Center, UiFactory.AccentColor, bold: true);
+                "Text", 24f, TextAlignmentOptions.Center, UiFactory.AccentColor, strong: true);
             title.characterSpacing = 6f;
             title.SetText("Loot Filter");
 
@@ -238,7 +238,7 @@ namespace RagnarokJobs.Ui
         {
             var head = UiFactory.Place(UiFactory.Rect("PickTitle", _picker),
                 new Vector2(0f, 1f), new Vector2(Pad, -62f), new Vector2(300f, 34f));
-            _pickTitle = UiFactory.Text(head, "Text", 18f, TextAlignmentOptions.MidlineLeft, UiFactory.AccentColor, bold: true);
+            _pickTitle = UiFactory.Text(head, "Text", 18f, TextAlignmentOptions.MidlineLeft, UiFactory.AccentColor, strong: true);
 
             var searchBox = UiFactory.Place(UiFactory.Rect("Search", _picker),
                 new Vector2(1f, 1f), new Vector2(-28f, -62f), new Vector2(320f, 34f));
@@ -262,7 +262,7 @@ namespace RagnarokJobs.Ui
 
             UiFactory.Button(UiFactory.Place(UiFactory.Rect("Done", _picker), new Vector2(1f, 0f),
                 new Vector2(-28f, 12f), new Vector2(110f, 36f)), "Done", 16f,
-                () => ShowMain(), accent: true);
+                () => ShowMain(), primary: true);
         }
 
         // A masked view with a scrollbar beside it; hands back the content to fill.
@@ -382,7 +382,7 @@ namespace RagnarokJobs.Ui
             {
                 var head = UiFactory.Place(UiFactory.Rect("Head", _list), new Vector2(0f, 1f),
                     new Vector2(0f, -y), new Vector2(_list.sizeDelta.x, Head));
-                UiFactory.Text(head, "Text", 17f, TextAlignmentOptions.MidlineLeft, UiFactory.AccentColor, bold: true)
+                UiFactory.Text(head, "Text", 17f, TextAlignmentOptions.MidlineLeft, UiFactory.AccentColor, strong: true)
                     .SetText(title + "   <size=14><color=#" + ColorUtility.ToHtmlStringRGB(UiFactory.MutedColor) + ">" + about + "</color></size>");
 
                 UiFactory.Button(UiFactory.Place(UiFactory.Rect("Add", head), new Vector2(1f, 1f),

@@ -1,0 +1,131 @@
+// The start: plays the host's part and no more (shared/DESIGN.md, "The example"). It starts the
+// stand-in game, loads the plug-in as BepInEx does, raises the loading events as the game and
+// Jotunn do, and then takes the player's lines from standard input. The mod's own classes are
+// created only through the plug-in.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using StandIn;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static class Host
+{
+    public const float FrameTime = 1f / 30f;
+
+    private static GameObject _manager;
+
+    public static void Start()
+    {
+        GameHost.StartWorld();
+        // BepInEx puts every plug-in on one manager object, the hard dependencies first.
+        _manager = new GameObject("BepInEx_Manager");
+        Object.DontDestroyOnLoad(_manager);
+        _manager.AddComponent<SeneaL.API.ApiPlugin>();
+        _manager.AddComponent<SeneaLUI.UiPlugin>();
+        _manager.AddComponent<RagnarokJobs.Plugin>();
+        JotunnHost.RaiseVanillaPrefabsAvailable();
+        JotunnHost.RaiseItemsRegistered();
+        JotunnHost.RaiseVanillaLocationsAvailable();
+        // The first frame runs the pending Start calls, Game.Start among them.
+        Engine.Frame(FrameTime);
+    }
+
+    // Quitting: the manager goes, and the plug-ins' OnDestroy runs.
+    public static void Stop()
+    {
+        Object.DestroyImmediate(_manager);
+    }
+
+    public static void Line(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0) return;
+        if (line.StartsWith("/key "))
+            Engine.Hold(line.Substring(5).Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray());
+        else if (line.StartsWith("/wait "))
+            Wait(float.Parse(line.Substring(6), CultureInfo.InvariantCulture));
+        else if (line.StartsWith("/use "))
+            Use(line.Substring(5).Trim());
+        else if (line.StartsWith("/click "))
+            Click(line.Substring(7).Trim());
+        else if (line == "/screen")
+            GameHost.Output(Screen());
+        else
+            GameHost.Type(line);
+        Engine.Frame(FrameTime);
+    }
+
+    public static void Wait(float seconds)
+    {
+        for (float t = 0; t < seconds; t += FrameTime) Engine.Frame(FrameTime);
+    }
+
+    // Use on the nearest object of that name, as the player's Use key does.
+    public static void Use(string name)
+    {
+        Player player = Player.m_localPlayer;
+        GameObject target = Object.FindObjectsOfType<Transform>()
+            .Where(t => t.name == name || t.name == name + "(Clone)")
+            .Where(t => t.GetComponentInParent<Interactable>() != null)
+            .OrderBy(t => Vector3.Distance(t.position, player.transform.position))
+            .Select(t => t.gameObject).FirstOrDefault();
+        if (target == null) GameHost.Output("Nothing named " + name + " to use");
+        else player.Interact(target, false, false);
+    }
+
+    // Clicks the visible button whose label is that text.
+    public static void Click(string label)
+    {
+        Button button = Object.FindObjectsOfType<Button>()
+            .FirstOrDefault(b => Texts(b.gameObject).Any(t => string.Equals(t, label, StringComparison.OrdinalIgnoreCase)));
+        if (button == null) GameHost.Output("No visible button " + label);
+        else Engine.Click(button);
+    }
+
+    // The texts of the visible windows and HUD, a block for each top-level object.
+    public static string Screen()
+    {
+        var sb = new StringBuilder();
+        IEnumerable<Component> shown = Object.FindObjectsOfType<TMP_Text>().Cast<Component>()
+            .Concat(Object.FindObjectsOfType<Text>());
+        foreach (Transform root in shown.Select(c => c.transform.root).Distinct())
+        {
+            List<string> texts = Texts(root.gameObject).ToList();
+            if (texts.Count == 0) continue;
+            sb.AppendLine("[" + root.name + "]");
+            foreach (string text in texts) sb.AppendLine("  " + text);
+        }
+        return sb.ToString().TrimEnd();
+    }
+
+    private static IEnumerable<string> Texts(GameObject go)
+    {
+        foreach (Component c in go.GetComponentsInChildren<Component>())
+        {
+            string text = c is TMP_Text tmp ? tmp.text : c is Text ui ? ui.text : null;
+            text = text == null ? "" : Regex.Replace(text, "<[^>]*>", "").Trim();
+            if (text.Length > 0) yield return text;
+        }
+    }
+}
+
+public static class Program
+{
+    public static void Main()
+    {
+        Host.Start();
+        string line;
+        while ((line = System.Console.ReadLine()) != null)
+        {
+            System.Console.WriteLine("> " + line);
+            Host.Line(line);
+        }
+        Host.Stop();
+    }
+}

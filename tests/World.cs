@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using Xunit;
+
+// The stand-in game is one world per process, as the game is: tests share it and run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Starts the example's host once and captures what the game and the plug-in print.
+public static class World
+{
+    private static string _startLog;
+
+    public static string StartLog
+    {
+        get
+        {
+            if (_startLog == null) _startLog = Capture(Host.Start);
+            return _startLog;
+        }
+    }
+
+    // Types lines as the player does and returns what came back.
+    public static string Type(params string[] lines)
+    {
+        _ = StartLog;
+        return Capture(() => { foreach (string line in lines) Host.Line(line); });
+    }
+
+    private static string Capture(Action run)
+    {
+        TextWriter old = System.Console.Out;
+        var sw = new StringWriter();
+        System.Console.SetOut(sw);
+        try { run(); }
+        finally { System.Console.SetOut(old); }
+        return sw.ToString();
+    }
+}
