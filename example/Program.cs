@@ -92,15 +92,16 @@ public static class Host
     public static string Screen()
     {
         var sb = new StringBuilder();
-        IEnumerable<Component> shown = Object.FindObjectsOfType<TMP_Text>().Cast<Component>()
-            .Concat(Object.FindObjectsOfType<Text>());
-        foreach (Transform root in shown.Select(c => c.transform.root).Distinct())
+        foreach (Transform root in Object.FindObjectsOfType<TMP_Text>().Select(c => c.transform.root).Distinct())
         {
             List<string> texts = Texts(root.gameObject).ToList();
             if (texts.Count == 0) continue;
             sb.AppendLine("[" + root.name + "]");
             foreach (string text in texts) sb.AppendLine("  " + text);
         }
+        // What the SeneaL UI shows of the mod: its settings, tabs, gauges, HUD elements and slots.
+        sb.AppendLine("[SeneaL]");
+        foreach (string line in SeneaLHost.Lines()) sb.AppendLine("  " + line);
         return sb.ToString().TrimEnd();
     }
 
@@ -108,7 +109,7 @@ public static class Host
     {
         foreach (Component c in go.GetComponentsInChildren<Component>())
         {
-            string text = c is TMP_Text tmp ? tmp.text : c is Text ui ? ui.text : null;
+            string text = c is TMP_Text tmp ? tmp.text : null;
             text = text == null ? "" : Regex.Replace(text, "<[^>]*>", "").Trim();
             if (text.Length > 0) yield return text;
         }

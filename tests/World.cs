@@ -26,6 +26,14 @@ public static class World
         return Capture(() => { foreach (string line in lines) Host.Line(line); });
     }
 
+    // Types lines with dev commands on, as a tester turns them on once.
+    public static string Dev(params string[] lines)
+    {
+        _ = StartLog;
+        if (!Terminal.m_cheat) Type("devcommands");
+        return Type(lines);
+    }
+
     private static string Capture(Action run)
     {
         TextWriter old = System.Console.Out;

@@ -29,8 +29,7 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)

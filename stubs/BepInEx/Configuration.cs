@@ -70,21 +70,6 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues)
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
-
-        public T[] AcceptableValues { get; }
-
-        public override object Clamp(object value) => value is T t && AcceptableValues.Any(v => v.Equals(t)) ? value : AcceptableValues[0];
-
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
-    }
-
     public sealed class SettingChangedEventArgs : EventArgs
     {
         public SettingChangedEventArgs(ConfigEntryBase changedSetting)
@@ -203,7 +188,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
             if (_entries.TryGetValue(configDefinition, out var existing)) return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
             _entries[configDefinition] = entry;
@@ -294,10 +278,6 @@ namespace BepInEx.Configuration
 
     internal static class TomlTypeConverter
     {
-        public static bool CanConvert(Type type) =>
-            type == typeof(string) || type == typeof(bool) || type == typeof(int) || type == typeof(float)
-            || type == typeof(double) || type == typeof(KeyboardShortcut) || type.IsEnum;
-
         public static string ConvertToString(object value, Type type)
         {
             if (type == typeof(string)) return Escape((string)value ?? "");
@@ -352,7 +332,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => _allKeys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifierKeyTest();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifierKeyTest();
 
         private bool ModifierKeyTest()
         {
@@ -361,6 +340,8 @@ namespace BepInEx.Configuration
         }
 
         public string Serialize() => MainKey == KeyCode.None ? "None" : string.Join(" + ", _allKeys);
+
+        public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", _allKeys);
 
         public static KeyboardShortcut Deserialize(string str)
         {

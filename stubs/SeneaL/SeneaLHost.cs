@@ -35,18 +35,5 @@ namespace StandIn
                 yield return $"Slot {d.Title}: {(item != null ? item.m_shared.m_name : "empty")}";
             }
         }
-
-        public static bool ClickTab(string title)
-        {
-            foreach (CharacterTab t in CharacterTabs.All.ToArray())
-            {
-                if (t.Title?.Invoke() == title)
-                {
-                    t.OnClick?.Invoke();
-                    return true;
-                }
-            }
-            return false;
-        }
     }
 }

@@ -14,11 +14,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic { }
 
-    public class Text : MaskableGraphic
-    {
-        public string text { get; set; } = "";
-    }
-
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Filled = 3 }
