@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using StandIn;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -79,13 +80,26 @@ public static class Host
         else player.Interact(target, false, false);
     }
 
-    // Clicks the visible button whose label is that text.
+    // Clicks the visible button (or other clickable) whose own label is that text.
     public static void Click(string label)
     {
-        Button button = Object.FindObjectsOfType<Button>()
-            .FirstOrDefault(b => Texts(b.gameObject).Any(t => string.Equals(t, label, StringComparison.OrdinalIgnoreCase)));
-        if (button == null) GameHost.Output("No visible button " + label);
-        else Engine.Click(button);
+        Component target = Object.FindObjectsOfType<TMP_Text>()
+            .Where(t => string.Equals(Plain(t.text), label, StringComparison.OrdinalIgnoreCase))
+            .Select(t => Clickable(t.transform)).FirstOrDefault(c => c != null);
+        if (target is Button button) Engine.Click(button);
+        else if (target is IPointerClickHandler handler) handler.OnPointerClick(new PointerEventData());
+        else GameHost.Output("No visible button " + label);
+    }
+
+    // The nearest button or click handler at or above a label.
+    private static Component Clickable(Transform t)
+    {
+        for (; t != null; t = t.parent)
+        {
+            Component c = t.GetComponents<Component>().FirstOrDefault(x => x is Button || x is IPointerClickHandler);
+            if (c != null) return c;
+        }
+        return null;
     }
 
     // The texts of the visible windows and HUD, a block for each top-level object.
@@ -105,15 +119,10 @@ public static class Host
         return sb.ToString().TrimEnd();
     }
 
+    private static string Plain(string text) => text == null ? "" : Regex.Replace(text, "<[^>]*>", "").Trim();
+
     private static IEnumerable<string> Texts(GameObject go)
-    {
-        foreach (Component c in go.GetComponentsInChildren<Component>())
-        {
-            string text = c is TMP_Text tmp ? tmp.text : null;
-            text = text == null ? "" : Regex.Replace(text, "<[^>]*>", "").Trim();
-            if (text.Length > 0) yield return text;
-        }
-    }
+        => go.GetComponentsInChildren<TMP_Text>().Select(t => Plain(t.text)).Where(t => t.Length > 0);
 }
 
 public static class Program

@@ -269,7 +269,7 @@ namespace RagnarokJobs.Dev
             string line = $"Dummy hit {damage:0.#}  {breakdown}  " +
                           $"DPS {dps:0.#} ({hits} hits / {seconds:0.0}s)";
             // Stats are still written above; only the chat message and log are skipped.
-            if (_dps) return; // tracker dummies stay quiet; the DummyBoard panel reports
+            if (_dps || TrainingDummy.IsDpsDummy(GetComponent<Character>())) return; // tracker dummies stay quiet; the DummyBoard panel reports
             if (killed)
                 line = $"Dummy KILLED in {seconds:0.0}s ({hits} hits, {total:0} damage, " +
                        $"DPS {dps:0.#})";

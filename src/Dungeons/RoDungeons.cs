@@ -220,10 +220,10 @@ public class RoDungeonState : MonoBehaviour
 		}
 		ZDO zdo = _proxy.GetZDO();
 		int day = EnvMan.instance.GetDay();
-		// -1 marks a proxy that has never been stamped; the first check only records today and
+		// No stamp marks a proxy that has never been stamped; the first check only records today and
 		// starts the clock.
-		int last = zdo.GetInt(FillDayKey, -1);
-		if (last < 0)
+		int last = zdo.GetInt(FillDayKey, int.MinValue);
+		if (last == int.MinValue)
 		{
 			zdo.Set(FillDayKey, day);
 			return;

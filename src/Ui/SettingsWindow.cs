@@ -174,10 +174,10 @@ namespace RagnarokJobs.Ui
                 "Close", 18f, Close, true);
             var reset = UiFactory.Button(UiFactory.Place(UiFactory.Rect("ResetAll", panel), new Vector2(0.5f, 0f), new Vector2(0f, 14f), new Vector2(220f, RowHeight)),
                 "Reset all to defaults", 16f, ResetAll, false);
-            _resetText = reset.GetComponentInChildren<TextMeshProUGUI>();
+            _resetText = reset.GetComponentInChildren<TextMeshProUGUI>(true);
             var recommended = UiFactory.Button(UiFactory.Place(UiFactory.Rect("Recommended", panel), new Vector2(0.5f, 0f), new Vector2(-240f, 14f), new Vector2(220f, RowHeight)),
                 RecommendedLabel, 16f, ApplyRecommended, false);
-            _recommendedText = recommended.GetComponentInChildren<TextMeshProUGUI>();
+            _recommendedText = recommended.GetComponentInChildren<TextMeshProUGUI>(true);
 
             var hint = recommended.gameObject.AddComponent<EventTrigger>();
             var hover = new EventTrigger.Entry { eventID = EventTriggerType.PointerEnter };
@@ -297,7 +297,7 @@ namespace RagnarokJobs.Ui
                     Describe(entry);
                     RefreshAll();
                 }, false);
-            var text = toggle.GetComponentInChildren<TextMeshProUGUI>();
+            var text = toggle.GetComponentInChildren<TextMeshProUGUI>(true);
             _refresh.Add(() =>
             {
                 var on = (bool)entry.BoxedValue;
@@ -362,7 +362,7 @@ namespace RagnarokJobs.Ui
                     Describe(entry);
                     RefreshAll();
                 }, false);
-            var text = bind.GetComponentInChildren<TextMeshProUGUI>();
+            var text = bind.GetComponentInChildren<TextMeshProUGUI>(true);
             _refresh.Add(() =>
             {
                 // Identity, not value: only the entry being bound is capturing.

@@ -168,7 +168,7 @@ public static class UiFactory
 		if (label != null) Text(rt, "Label", fontSize, TextAlignmentOptions.Center, TextColor, true);
 		// Any existing TMP child is found, so a null label on a button that already has text sets
 		// that text to null.
-		TextMeshProUGUI? tmp = rt.GetComponentInChildren<TextMeshProUGUI>();
+		TextMeshProUGUI? tmp = rt.GetComponentInChildren<TextMeshProUGUI>(true);
 		if (tmp == null) return btn;
 		tmp.SetText(label);
 		return btn;

@@ -245,6 +245,7 @@ namespace UnityEngine
                 s_fixedAcc -= step;
                 Time.inFixed = true;
                 Each("FixedUpdate");
+                Triggers();
                 Time.inFixed = false;
             }
             Each("LateUpdate");
@@ -258,6 +259,33 @@ namespace UnityEngine
             }
             foreach (Object o in s_pendingDestroy.ToArray()) Destroy(o, true);
             s_pendingDestroy.Clear();
+        }
+
+        private static HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
+
+        // Trigger messages (no simulation): a trigger and a collider with a Rigidbody touch when the trigger's
+        // point nearest the other's centre lies within the other.
+        private static void Triggers()
+        {
+            List<Collider> all = Object.FindAll<Collider>(false).Where(c => c.Live).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (Collider t in all.Where(c => c.isTrigger))
+                foreach (Collider o in all.Where(c => !c.isTrigger && c.attachedRigidbody && c.gameObject != t.gameObject))
+                {
+                    Vector3 p = t.ClosestPoint(o.bounds.center);
+                    if ((o.ClosestPoint(p) - p).sqrMagnitude < 1E-6f) now.Add((t, o));
+                }
+            foreach (var pair in now.Except(s_touching)) Touch(pair, "OnTriggerEnter");
+            foreach (var pair in s_touching.Except(now)) Touch(pair, "OnTriggerExit");
+            s_touching = now;
+        }
+
+        private static void Touch((Collider t, Collider o) pair, string message)
+        {
+            foreach ((Collider self, Collider other) in new[] { pair, (pair.o, pair.t) })
+                if (Object.Alive(self) && Object.Alive(other))
+                    foreach (MonoBehaviour mb in self.gameObject.m_components.OfType<MonoBehaviour>().ToArray())
+                        if (mb.isActiveAndEnabled) Call(mb, message, other);
         }
 
         private static void RunInvokes(MonoBehaviour mb)

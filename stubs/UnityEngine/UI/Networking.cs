@@ -68,13 +68,19 @@ namespace UnityEngine.Networking
     {
         public bool streamAudio { get; set; }
 
-        // The bytes are kept, not decoded: the clip's length is taken as that of a 128 kbit/s stereo
-        // MP3 at 44.1 kHz.
+        private static readonly int[] Mpeg1Kbps = { 128, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320, 128 };
+        private static readonly int[] Mpeg2Kbps = { 128, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160, 128 };
+
+        // The bytes are kept, not decoded: the clip's length is the size over the bit rate of the first
+        // MP3 (Layer III) frame header (128 kbit/s without one), as 44.1 kHz stereo.
         public static AudioClip GetContent(UnityWebRequest www)
         {
             byte[] bytes = www.downloadHandler.data;
             if (bytes == null) return null;
-            int frames = (int)Math.Max(1L, bytes.LongLength * 44100L / 16000L);
+            int kbps = 128;
+            if (bytes.Length > 2 && bytes[0] == 0xFF && (bytes[1] & 0xE6) == 0xE2)
+                kbps = ((bytes[1] & 0x18) == 0x18 ? Mpeg1Kbps : Mpeg2Kbps)[bytes[2] >> 4];
+            int frames = (int)Math.Max(1L, bytes.LongLength * 8L * 44100L / (kbps * 1000L));
             return AudioClip.Create(www.downloadHandler.name, frames, 2, 44100, true);
         }
     }

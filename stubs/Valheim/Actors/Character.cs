@@ -24,7 +24,7 @@ public class Character : MonoBehaviour
     }
 
     private static readonly List<Character> s_characters = new List<Character>();
-    public static int s_characterLayerMask;
+    public static int s_characterLayerMask = LayerMask.GetMask("character", "character_net", "character_ghost", "character_noenv");
     public static readonly int s_dead = "dead".GetStableHashCode();
     private static readonly int s_levelKey = "level".GetStableHashCode();
     private static readonly int s_maxHealthKey = "max_health".GetStableHashCode();
@@ -426,7 +426,6 @@ public class Character : MonoBehaviour
             m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
         }
         m_lastHit = hit;
-        CheckDeath();
     }
 
     private void CheckDeath()

@@ -293,10 +293,9 @@ public class Attack
         m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hitData);
     }
 
-    private List<Character> FindTargets(float range, float angle)
+    private List<Character> FindTargets(Vector3 origin, float range, float angle)
     {
         var targets = new List<Character>();
-        Vector3 origin = m_character.transform.position;
         foreach (Character c in Character.GetAllCharacters())
         {
             if (!c || c == m_character || c.IsDead() || (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, c)))
@@ -304,6 +303,10 @@ public class Attack
                 continue;
             }
             Vector3 delta = c.transform.position - origin;
+            if (Mathf.Abs(delta.y) > range + c.GetHeight())
+            {
+                continue;
+            }
             delta.y = 0f;
             if (delta.magnitude - c.GetRadius() > range || (delta.sqrMagnitude > 0.0001f && Vector3.Angle(m_character.transform.forward, delta) > angle / 2f))
             {
@@ -350,7 +353,7 @@ public class Attack
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoMeleeAttack()
     {
-        HitTargets(FindTargets(m_attackRange, m_attackAngle));
+        HitTargets(FindTargets(m_character.transform.position, m_attackRange, m_attackAngle));
         if (m_weapon.m_shared.m_useDurability && m_character.IsPlayer())
         {
             m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
@@ -360,7 +363,9 @@ public class Attack
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoAreaAttack()
     {
-        HitTargets(FindTargets(m_attackRange, 360f));
+        // As the game does: a sphere of m_attackRayWidth, m_attackRange ahead and m_attackOffset to the right.
+        Transform t = m_character.transform;
+        HitTargets(FindTargets(t.position + t.forward * m_attackRange + t.right * m_attackOffset, m_attackRayWidth, 360f));
         if (m_weapon.m_shared.m_useDurability && m_character.IsPlayer())
         {
             m_weapon.m_durability -= m_weapon.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
@@ -468,6 +473,15 @@ public class Attack
     {
         if (m_character is Player player)
         {
+            // As the game does: the shot flies from its origin to what the crosshair is on.
+            Transform cam = player == Player.m_localPlayer && GameCamera.instance ? GameCamera.instance.transform : null;
+            foreach (RaycastHit hit in cam ? Physics.RaycastAll(cam.position, cam.forward, 100f) : new RaycastHit[0])
+            {
+                if (!hit.collider.isTrigger && hit.collider.GetComponentInParent<Player>() != player && (hit.point - origin).sqrMagnitude > 0.01f)
+                {
+                    return (hit.point - origin).normalized;
+                }
+            }
             return player.GetLookDir();
         }
         Character target = m_character.GetBaseAI() is MonsterAI ai ? ai.m_targetCreature : null;
@@ -536,7 +550,7 @@ public class Projectile : MonoBehaviour
         }
         if (m_respawnItemOnHit)
         {
-            m_spawnItem = ammo;
+            m_spawnItem = item;
         }
         if (velocity.sqrMagnitude > 0f)
         {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Interactable
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
@@ -354,6 +354,10 @@ public class ItemDrop : MonoBehaviour
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
         Save();
     }
+
+    public bool Interact(Humanoid character, bool repeat, bool alt) => !repeat && character is Player player && player.Pickup(gameObject);
+
+    public bool UseItem(Humanoid user, ItemData item) => false;
 
     public bool IsPiece() => GetComponent<Piece>() != null;
     public bool InTar() => false;

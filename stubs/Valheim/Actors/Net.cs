@@ -188,9 +188,9 @@ public class ZDOMan
 
     public void DestroyZDO(ZDO zdo)
     {
-        if (zdo != null)
+        if (zdo != null && m_objectsByID.Remove(zdo.m_uid) && zdo.m_view)
         {
-            m_objectsByID.Remove(zdo.m_uid);
+            UnityEngine.Object.Destroy(zdo.m_view.gameObject);
         }
     }
 

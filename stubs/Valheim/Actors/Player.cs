@@ -99,11 +99,41 @@ public class Player : Humanoid
             GameObject unarmed = ObjectDB.instance.GetItemPrefab("PlayerUnarmed");
             m_unarmedWeapon = unarmed ? unarmed.GetComponent<ItemDrop>() : null;
         }
+        m_inventory.m_onChanged += OnInventoryChanged;
         if (m_nview && m_nview.GetZDO() != null)
         {
             UpdateFood(0f, true);
             SetHealth(GetMaxHealth());
         }
+    }
+
+    // As the game does: what enters the inventory becomes a known material, and a recipe or piece is known once
+    // every material it needs is.
+    private void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            m_knownMaterial.Add(item.m_shared.m_name);
+        if (!ObjectDB.instance)
+            return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe && recipe.m_item && Known(recipe.m_resources))
+                m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+        foreach (GameObject prefab in ObjectDB.instance.m_items)
+        {
+            PieceTable table = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces : null;
+            if (table)
+                foreach (GameObject go in table.m_pieces)
+                    if (go && go.GetComponent<Piece>() is Piece piece && Known(piece.m_resources))
+                        m_knownRecipes.Add(piece.m_name);
+        }
+    }
+
+    private bool Known(Piece.Requirement[] resources)
+    {
+        foreach (Piece.Requirement req in resources ?? new Piece.Requirement[0])
+            if (req != null && req.m_resItem && !m_knownMaterial.Contains(req.m_resItem.m_itemData.m_shared.m_name))
+                return false;
+        return true;
     }
 
     public override void OnDestroy()

@@ -111,9 +111,9 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetCameraPosition(float dt, out Vector3 pos, out Quaternion rot)
     {
-        Transform player = Player.m_localPlayer.transform;
-        rot = player.rotation;
-        pos = player.position + Vector3.up * 1.8f - player.forward * m_distance;
+        Player player = Player.m_localPlayer;
+        rot = Quaternion.LookRotation(player.GetLookDir());
+        pos = player.transform.position + Vector3.up * 1.8f - player.GetLookDir() * m_distance;
     }
 }
 

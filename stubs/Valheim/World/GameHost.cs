@@ -86,9 +86,11 @@ namespace StandIn
                 case "animal":
                 case "character":
                     Add<ZNetView>(go);
+                    go.layer = LayerMask.NameToLayer("character");
                     AddComponents(go, "ZSyncAnimation,CapsuleCollider,Rigidbody");
                     Child(go.transform, "Visual:Animator,CharacterAnimEvent");
                     Child(go.transform, "EyePos");
+                    go.transform.Find("EyePos").localPosition = Vector3.up * 1.8f;
                     Character c = kind == "player" ? go.AddComponent<Player>() : kind == "creature" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
                     c.m_name = kind == "player" ? name : "$enemy_" + lower;
                     Localization.instance.AddWord("enemy_" + lower, name);
@@ -174,7 +176,13 @@ namespace StandIn
         private static void AddComponents(GameObject go, string types)
         {
             foreach (string type in types.Split(','))
-                go.AddComponent(typeof(VanillaContent).Assembly.GetType(type) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + type));
+            {
+                Component added = go.AddComponent(typeof(VanillaContent).Assembly.GetType(type) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + type));
+                if (added is Renderer r)
+                    r.sharedMaterial = new Material(Shader.Find("Standard")) { name = go.name };
+                else if (added is MeshFilter f)
+                    f.sharedMesh = new Mesh { name = go.name };
+            }
         }
 
         private static void Child(Transform parent, string path)
@@ -218,18 +226,31 @@ namespace StandIn
             {
                 object obj = target;
                 FieldInfo field = null;
+                var outer = new Stack<KeyValuePair<object, FieldInfo>>();
                 for (int i = 0; i < parts.Length && obj != null; i++)
                 {
                     field = obj.GetType().GetField(parts[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     if (field == null || i == parts.Length - 1)
                         break;
                     object inner = field.GetValue(obj) ?? Activator.CreateInstance(field.FieldType);
-                    field.SetValue(obj, inner);
+                    outer.Push(new KeyValuePair<object, FieldInfo>(obj, field));
                     obj = inner;
+                }
+                PropertyInfo property = field == null && parts.Length == 1 ? obj.GetType().GetProperty(path) : null;
+                if (property != null)
+                {
+                    property.SetValue(obj, Convert(property.PropertyType, value));
+                    return;
                 }
                 if (field == null)
                     continue;
                 field.SetValue(obj, Convert(field.FieldType, value));
+                // Boxed structs (damage types) are copies: write each level back into its owner.
+                foreach (KeyValuePair<object, FieldInfo> level in outer)
+                {
+                    level.Value.SetValue(level.Key, obj);
+                    obj = level.Key;
+                }
                 return;
             }
             throw new InvalidDataException("vanilla-prefabs.txt: " + owner + " has no field " + path);
@@ -243,6 +264,20 @@ namespace StandIn
                 return Prefabs[value];
             if (typeof(Component).IsAssignableFrom(type))
                 return Prefabs[value].GetComponent(type);
+            if (type.IsArray)
+            {
+                string[] parts = value.Split(',');
+                Array array = Array.CreateInstance(type.GetElementType(), parts.Length);
+                for (int i = 0; i < parts.Length; i++)
+                    array.SetValue(Convert(type.GetElementType(), parts[i]), i);
+                return array;
+            }
+            if (type.GetField("m_prefab")?.FieldType == typeof(GameObject))
+            {
+                object entry = Activator.CreateInstance(type);
+                type.GetField("m_prefab").SetValue(entry, Prefabs[value]);
+                return entry;
+            }
             return System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
@@ -332,6 +367,7 @@ namespace StandIn
             Make<TextInput>("TextInput", gui);
             Make<Minimap>("Minimap", gui);
             Make<DamageText>("DamageText", gui);
+            Make<StoreGui>("Store", gui);
             Make<Hud>("Hud", h =>
             {
                 h.transform.SetParent(gui, false);
@@ -350,11 +386,31 @@ namespace StandIn
             Make<InventoryGui>("InventoryGui", g =>
             {
                 g.transform.SetParent(gui, false);
+                g.m_inventoryRoot = (RectTransform)new GameObject("root", typeof(RectTransform)).transform;
+                g.m_inventoryRoot.SetParent(g.transform, false);
+                g.m_inventoryRoot.gameObject.SetActive(false);
                 g.m_container = (RectTransform)new GameObject("Container", typeof(RectTransform)).transform;
-                g.m_container.SetParent(g.transform, false);
-                g.m_playerGrid = Make<InventoryGrid>("PlayerGrid", g.transform);
+                g.m_container.SetParent(g.m_inventoryRoot, false);
+                g.m_playerGrid = Make<InventoryGrid>("PlayerGrid", g.m_inventoryRoot);
                 g.m_containerGrid = Make<InventoryGrid>("ContainerGrid", g.m_container);
+                foreach (InventoryGrid grid in new[] { g.m_playerGrid, g.m_containerGrid })
+                {
+                    grid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
+                    grid.m_gridRoot.SetParent(grid.transform, false);
+                }
+                var repair = new GameObject("RepairButton", typeof(RectTransform));
+                repair.transform.SetParent(g.m_inventoryRoot, false);
+                g.m_repairButton = repair.AddComponent<UnityEngine.UI.Button>();
+                repair.AddComponent<UITooltip>().m_topic = "$inventory_repairbutton";
+                g.m_repairButtonGlow = new GameObject("Glow", typeof(RectTransform));
+                g.m_repairButtonGlow.transform.SetParent(g.m_repairButton.transform, false);
             });
+
+            // The land's terrain collider: the world is flat at its ground height out to the ocean.
+            BoxCollider ground = Make<BoxCollider>("Terrain", Main.transform);
+            ground.gameObject.layer = LayerMask.NameToLayer("terrain");
+            ground.size = new Vector3(20000f, 2f, 20000f);
+            ground.center = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero) - 1f, 0f);
 
             Vector3 spawn = new Vector3(0f, 0f, 0f);
             spawn.y = ZoneSystem.instance.GetGroundHeight(spawn);

@@ -73,6 +73,7 @@ public class InventoryGrid : MonoBehaviour
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
+    public RectTransform m_inventoryRoot;
     public RectTransform m_container;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
@@ -94,6 +95,7 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        m_inventoryRoot.gameObject.SetActive(true);
         m_currentContainer = container;
         if (container)
             container.SetInUse(true);
@@ -102,6 +104,7 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
+        m_inventoryRoot.gameObject.SetActive(false);
         if (m_currentContainer)
             m_currentContainer.SetInUse(false);
         m_currentContainer = null;

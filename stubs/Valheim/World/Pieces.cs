@@ -586,6 +586,7 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     {
         if (hold)
             return false;
+        StoreGui.instance.Show(this);
         Say(m_randomStartTrade, "Talk");
         return true;
     }

@@ -18,7 +18,7 @@ public enum GlobalKeys
     NoCorpseRun,
     KeepInventory,
     KeepItems,
-    defeated_bonemass,
+    defeated_bonemass = 38,
     defeated_gdking,
     defeated_goblinking,
     defeated_dragon,
@@ -116,9 +116,21 @@ public class ZoneSystem : MonoBehaviour
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool isPlacedBefore)
     {
         location.m_prefab.Load();
-        GameObject go = Instantiate(location.m_prefab.Asset, pos, rot);
+        GameObject asset = location.m_prefab.Asset;
+        List<GameObject> views = asset.GetComponentsInChildren<ZNetView>(true).Select(v => v.gameObject)
+            .Where(v => v != asset && v.activeSelf).ToList();
+        asset.transform.SetPositionAndRotation(pos, rot);
+        foreach (GameObject view in views)
+        {
+            if (mode != SpawnMode.Client)
+                Instantiate(view, view.transform.position, view.transform.rotation);
+            view.SetActive(false);
+        }
+        GameObject proxy = Instantiate(ZNetScene.instance.GetPrefab("LocationProxy"), pos, rot);
+        proxy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_location, location.Hash);
+        GameObject go = Instantiate(asset, pos, rot, proxy.transform);
         go.name = location.m_prefabName;
-        spawnedGhostObjects?.Add(go);
+        views.ForEach(v => v.SetActive(true));
         return go;
     }
 

@@ -1,0 +1,323 @@
+using System.IO;
+using System.Linq;
+using RagnarokJobs.Ui;
+using StandIn;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// Item and QoL commands and windows: gear commands, heal/repair/empty, the Adventurer's Pack, loot filter,
+// build materials, auto-cook, repair all, settings, stack sizes, trinkets, crafting, music and the dumps.
+public class ItemTests
+{
+    private static Player Me => Player.m_localPlayer;
+
+    private static ItemDrop.ItemData Worn(string prefab) =>
+        Me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped && i.m_dropPrefab && i.m_dropPrefab.name == prefab);
+
+    private static bool Has(string prefab) =>
+        Me.GetInventory().GetAllItems().Any(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab);
+
+    // A fresh start: alive at the spawn point with no creature about, empty-handed, with the job asked for.
+    private static void Fresh(string job)
+    {
+        _ = World.StartLog;
+        Me.m_isDead = false;
+        Me.SetHealth(Me.GetMaxHealth());
+        Me.transform.position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
+        World.Dev("ro_empty all", "ro_setjob " + job, "ro_empty all", "ro_heal", "/wait 0.5");
+    }
+
+    // Builds a vanilla piece (or drops an item) 3 m ahead, as the hammer would.
+    private static GameObject Place(string prefab)
+    {
+        Transform t = Me.transform;
+        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), t.position + t.forward * 3f, Quaternion.identity);
+        go.GetComponent<Piece>()?.SetCreator(Me.GetPlayerID());
+        return go;
+    }
+
+    [Fact]
+    public void ArmorCommandGivesAndWearsTheSetClampedToItsQuality()
+    {
+        Fresh("swordman");
+        string said = World.Dev("ro_armor_meadow");
+        Assert.Contains("Leather set (meadow)", said);
+        Assert.Equal(3, Worn("ArmorLeatherChest").m_quality);
+        Assert.NotNull(Worn("CapeDeerHide"));
+        World.Dev("ro_armor_ash 9");
+        Assert.Equal(4, Worn("HelmetFlametal").m_quality);
+        World.Dev("ro_armor_plains 0");
+        Assert.Equal(1, Worn("ArmorPaddedCuirass").m_quality);
+    }
+
+    [Fact]
+    public void WeaponCommandWieldsTheJobsBiomeWeapon()
+    {
+        Fresh("novice");
+        Assert.Contains("Novices have no job weapons", World.Dev("ro_weapon_black"));
+        Fresh("mage");
+        Assert.Contains("Mage has no meadow weapon", World.Dev("ro_weapon_meadow"));
+        Fresh("archer");
+        Assert.Contains("BowFineWood q2", World.Dev("ro_weapon_black 2"));
+        Assert.NotNull(Worn("BowFineWood"));
+        Assert.Equal(100, Me.GetInventory().CountItems("$item_arrowbronze"));
+    }
+
+    [Fact]
+    public void WeaponsCommandGivesEveryWeaponOfTheJob()
+    {
+        Fresh("thief");
+        string said = World.Dev("ro_weapons");
+        Assert.Contains("Thief weapons, weakest first", said);
+        Assert.True(Has("KnifeSilver") && Has("KnifeSkollAndHati"));
+        Assert.False(Has("SwordIron"));
+    }
+
+    [Fact]
+    public void FullsetGivesArmourAndWeaponOrTheUsage()
+    {
+        Fresh("swordman");
+        Assert.Contains("Usage: ro_fullset", World.Dev("ro_fullset"));
+        Assert.Contains("Usage: ro_fullset", World.Dev("ro_fullset lava"));
+        World.Dev("ro_fullset mountain");
+        Assert.NotNull(Worn("ArmorWolfChest"));
+        Assert.NotNull(Worn("SwordSilver"));
+    }
+
+    [Fact]
+    public void FeastDropsFeastsAndClearDropsTakesThemAway()
+    {
+        Fresh("novice");
+        World.Dev("ro_clear_drops 0");
+        Assert.Contains("Dropped FeastAshlands", World.Dev("ro_feast"));
+        Assert.Equal(3, Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Feast")));
+        Assert.Contains("Removed 3 dropped item(s) within 50 m", World.Dev("ro_clear_drops"));
+        Assert.DoesNotContain(Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("Feast"));
+    }
+
+    [Fact]
+    public void EmptyKeepsWornItemsUnlessAll()
+    {
+        Fresh("swordman");
+        World.Dev("ro_armor_meadow");
+        Me.GetInventory().AddItem("Wood", 20, 1, 0, 0L, "");
+        Assert.Contains("Removed 1 stacks from your inventory (worn items kept)", World.Dev("ro_empty"));
+        Assert.NotNull(Worn("ArmorLeatherChest"));
+        Assert.Contains("Open a chest first", World.Dev("ro_empty chest"));
+        World.Dev("ro_empty all");
+        Assert.Empty(Me.GetInventory().GetAllItems());
+    }
+
+    [Fact]
+    public void RepairAndHealFillDurabilityAndHealth()
+    {
+        Fresh("swordman");
+        World.Dev("ro_armor_meadow");
+        Worn("ArmorLeatherChest").m_durability = 5f;
+        Assert.Contains("Repaired 1 item(s)", World.Dev("ro_repair"));
+        Assert.Equal(Worn("ArmorLeatherChest").GetMaxDurability(), Worn("ArmorLeatherChest").m_durability);
+        Assert.Contains("Nothing needs repairing", World.Dev("ro_repair"));
+        Me.SetHealth(3f);
+        Me.UseStamina(Me.GetStamina());
+        Assert.Contains("Healed", World.Dev("ro_heal"));
+        Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+        Assert.Equal(Me.GetMaxStamina(), Me.GetStamina());
+    }
+
+    [Fact]
+    public void MaxStatCommandsSetAndRestoreTheCap()
+    {
+        Fresh("novice");
+        World.Dev("ro_max_stamina off", "ro_max_eitr off");
+        float normal = Me.GetMaxStamina();
+        Assert.Contains("Max stamina set to 321", World.Dev("ro_max_stamina 321"));
+        Assert.Equal(321f, Me.GetMaxStamina());
+        Assert.Contains("Max eitr set to 77", World.Dev("ro_max_eitr 77"));
+        Assert.Equal(77f, Me.GetMaxEitr());
+        Assert.Contains("Usage: ro_max_eitr", World.Dev("ro_max_eitr -5"));
+        Assert.Contains("Usage: ro_max_stamina", World.Dev("ro_max_stamina lots"));
+        Assert.Contains("Max stamina back to normal", World.Dev("ro_max_stamina off", "ro_max_eitr 0"));
+        Assert.Equal(normal, Me.GetMaxStamina());
+    }
+
+    [Fact]
+    public void AdventurersPackOpensAContainerOfItsLevel()
+    {
+        Fresh("merchant");
+        string cast = World.Dev("ro_learn adventurers_pack 3", "/wait 1", "ro_cast adventurers_pack");
+        Assert.True(InventoryGui.IsVisible(), cast);
+        string said = World.Dev("ro_packdebug");
+        Assert.Contains("inv Adventurer's Pack  0/120 4x3", said);
+        Assert.Contains("grid 4x3 elements 12", said);
+        World.Type("/key Escape");
+        Assert.False(InventoryGui.IsVisible());
+        Assert.Contains("container none", World.Dev("ro_packdebug"));
+    }
+
+    [Fact]
+    public void RepairAllAtTheForgeRepairsEveryWornItemItCan()
+    {
+        Fresh("swordman");
+        World.Dev("ro_armor_meadow");
+        GameObject forge = Place("forge");
+        try
+        {
+            World.Type("/use forge", "/wait 3.5");
+            Assert.True(InventoryGui.IsVisible());
+            var all = Object.FindObjectsOfType<UIInputHandler>().Single(h => h.name == "RO_RepairAll");
+            Worn("ArmorLeatherChest").m_durability = 1f;
+            Worn("HelmetLeather").m_durability = 2f;
+            Worn("CapeDeerHide").m_durability = 3f;
+            all.m_onLeftClick(all);
+            Assert.Equal(Worn("HelmetLeather").GetMaxDurability(), Worn("HelmetLeather").m_durability);
+            Assert.Equal(Worn("ArmorLeatherChest").GetMaxDurability(), Worn("ArmorLeatherChest").m_durability);
+            Assert.Equal(3f, Worn("CapeDeerHide").m_durability);
+        }
+        finally
+        {
+            World.Type("/key Escape");
+            Object.Destroy(forge);
+        }
+    }
+
+    [Fact]
+    public void BuildMaterialsWindowTakesAKnownPiecesMaterialsFromAChest()
+    {
+        Fresh("novice");
+        foreach (string m in new[] { "Stone", "HardAntler", "Resin" })
+            Me.GetInventory().AddItem(m, 1, 1, 0, 0L, "");
+        Me.GetInventory().RemoveAll();
+        GameObject chest = Place("piece_chest_wood");
+        try
+        {
+            Inventory stock = chest.GetComponent<Container>().GetInventory();
+            stock.AddItem("Stone", 30, 1, 0, 0L, "");
+            stock.AddItem("HardAntler", 1, 1, 0, 0L, "");
+            stock.AddItem("Resin", 5, 1, 0, 0L, "");
+            World.Type("/key LeftAlt+B");
+            Assert.True(BuildMaterialsWindow.IsOpen);
+            Button cell = Object.FindObjectsOfType<Button>().Single(b => b.name == "Piece");
+            Engine.Click(cell);
+            string screen = World.Type("/screen");
+            Assert.Contains("Job Altar", screen);
+            Assert.Contains("carrying 0 · chests 30", screen);
+            World.Type("/click Take");
+            Assert.Equal(20, Me.GetInventory().CountItems("$item_stone"));
+            Assert.Equal(10, stock.CountItems("$item_stone"));
+            Assert.Equal(5, Me.GetInventory().CountItems("$item_resin"));
+        }
+        finally
+        {
+            World.Type("/key LeftAlt+B");
+            Object.Destroy(chest);
+        }
+        Assert.False(BuildMaterialsWindow.IsOpen);
+    }
+
+    [Fact]
+    public void LootFilterWindowTurnsTheFilterOffAndOn()
+    {
+        World.Type("/key LeftAlt+L");
+        Assert.Contains("Filter: On", World.Type("/screen"));
+        World.Type("/click Filter: On");
+        Assert.Contains("Filter: Off", World.Type("/screen"));
+        World.Type("/click Filter: Off", "/key LeftAlt+L");
+        Assert.DoesNotContain("Filter: On", World.Type("/screen"));
+    }
+
+    [Fact]
+    public void RareDropGetsAMapMarkUntilPickedUp()
+    {
+        Fresh("novice");
+        RagnarokJobs.Items.LootFilter.Set("Crystal", RagnarokJobs.Items.LootFilter.Group.VeryRare);
+        GameObject drop = Place("Crystal");
+        try
+        {
+            World.Type("/wait 1.5");
+            Minimap.PinData pin = Minimap.instance.m_pins.FirstOrDefault(p => p.m_icon && Vector3.Distance(p.m_pos, drop.transform.position) < 0.5f);
+            Assert.NotNull(pin);
+            Object.Destroy(drop);
+            World.Type("/wait 1.5");
+            Assert.DoesNotContain(pin, Minimap.instance.m_pins);
+        }
+        finally
+        {
+            RagnarokJobs.Items.LootFilter.Set("Crystal", RagnarokJobs.Items.LootFilter.Group.Normal);
+        }
+    }
+
+    [Fact]
+    public void MenuGetsTheModsButtonAndRecommendedSettingsScaleStacks()
+    {
+        _ = World.StartLog;
+        var files = new[] { RagnarokJobs.ModConfig.File, BepInEx.Bootstrap.Chainloader.PluginInfos["seneaL.valheim.ui"].Instance.Config };
+        var saved = files.SelectMany(f => f.Select(kv => (kv.Value, kv.Value.GetSerializedValue()))).ToList();
+        GameHost.StartMenu();
+        try
+        {
+            World.Type("/wait 0.1");
+            Assert.Equal("Ragnarok RPG", FejdStartup.instance.m_menuButtons[1].GetComponentInChildren<TMPro.TMP_Text>().text);
+            RagnarokJobs.ModConfig.ApplyRecommended.Value = true;
+            Assert.False(RagnarokJobs.ModConfig.ApplyRecommended.Value);
+            Assert.Equal(5, RagnarokJobs.ModConfig.StackSizeMultiplier.Value);
+            Assert.Equal(250, ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
+        }
+        finally
+        {
+            Object.Destroy(FejdStartup.instance.gameObject);
+            foreach (var (entry, value) in saved)
+                entry.SetSerializedValue(value);
+        }
+        Assert.Equal(50, ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
+    }
+
+    [Fact]
+    public void ShiftUseOnACookingStationOpensAutoCookOnlyWhenOn()
+    {
+        Fresh("novice");
+        GameObject station = Place("piece_cookingstation");
+        try
+        {
+            RagnarokJobs.ModConfig.AutoStoreProduce.Value = true;
+            RagnarokJobs.ModConfig.AutoCookFromChests.Value = true;
+            World.Type("/key LeftShift", "/use piece_cookingstation");
+            Assert.True(AutoCookWindow.IsOpen);
+            Assert.Contains("No raw food it can cook in chests", World.Type("/screen"));
+            World.Type("/click Cancel");
+            Assert.False(AutoCookWindow.IsOpen);
+            RagnarokJobs.ModConfig.AutoCookFromChests.Value = false;
+            World.Type("/key LeftShift", "/use piece_cookingstation");
+            Assert.False(AutoCookWindow.IsOpen);
+        }
+        finally
+        {
+            RagnarokJobs.ModConfig.AutoStoreProduce.Value = false;
+            RagnarokJobs.ModConfig.AutoCookFromChests.Value = false;
+            Object.Destroy(station);
+        }
+    }
+
+    [Fact]
+    public void MusicPlaysTheBiomeTrackWithoutRestartingEveryFrame()
+    {
+        Fresh("novice");
+        string log = World.Type("/wait 8");
+        int starts = log.Split('\n').Count(l => l.Contains("Music: meadow_silent.mp3 (Meadows)"));
+        Assert.InRange(starts, 1, 5);
+    }
+
+    [Fact]
+    public void DumpCommandsWriteTheirFiles()
+    {
+        string dir = BepInEx.Paths.BepInExRootPath;
+        Assert.Contains("Wrote prefabs matching 'Troll'", World.Type("ro_dumpprefabs Troll"));
+        Assert.Contains("Troll", File.ReadAllText(Path.Combine(dir, "RagnarokJobs_prefabs.txt")));
+        World.Type("ro_dumpattacks");
+        Assert.Contains("SwordIron\tprimary", File.ReadAllText(Path.Combine(dir, "RagnarokJobs_attacks.tsv")));
+        World.Type("ro_dumpcreatures");
+        Assert.Contains("\nTroll\t", File.ReadAllText(Path.Combine(dir, "RagnarokJobs_creatures.tsv")));
+        Assert.Contains("Wrote the body of Troll", World.Type("ro_dumpbody Troll"));
+        Assert.True(File.Exists(Path.Combine(dir, "RagnarokJobs_body.txt")));
+    }
+}
