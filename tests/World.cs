@@ -14,7 +14,12 @@ public static class World
     {
         get
         {
-            if (_startLog == null) _startLog = Capture(Host.Start);
+            if (_startLog == null)
+            {
+                // A fresh BepInEx folder, so no config or list left by an earlier run is read.
+                Environment.SetEnvironmentVariable("BEPINEX_ROOT", Path.Combine(Path.GetTempPath(), "RagnarokJobs.Tests", Guid.NewGuid().ToString("N")));
+                _startLog = Capture(Host.Start);
+            }
             return _startLog;
         }
     }

@@ -84,7 +84,7 @@ namespace TMPro
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        public bool isFocused { get; private set; }
+        public bool isFocused { get; }
 
         public string text
         {
@@ -93,21 +93,6 @@ namespace TMPro
         }
 
         public void SetTextWithoutNotify(string input) => SetText(input, false);
-
-        // Focus as a click on the field gives it; the host types by setting text in between.
-        public void ActivateInputField()
-        {
-            if (isFocused) return;
-            isFocused = true;
-            onSelect.Invoke(m_Text);
-        }
-
-        public void DeactivateInputField()
-        {
-            if (!isFocused) return;
-            isFocused = false;
-            onEndEdit.Invoke(m_Text);
-        }
 
         private void SetText(string value, bool notify)
         {
