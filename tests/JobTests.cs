@@ -15,9 +15,7 @@ public class JobTests
     // open, no boss beaten, job bonuses on.
     private static string Fresh(params string[] lines)
     {
-        _ = World.StartLog;
-        RagnarokJobs.Windows.CloseAll();
-        if (Menu.IsVisible()) World.Type("/key Escape");
+        World.Calm();
         foreach (string key in P.m_customData.Keys.Where(k => k.EndsWith("_WeaponsIssued")).ToList()) P.m_customData.Remove(key);
         return World.Dev(new[] { "ro_resetall confirm", "ro_empty", "ro_defeat all undo", "ro_job_bonus on" }.Concat(lines).ToArray());
     }

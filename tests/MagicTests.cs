@@ -28,6 +28,7 @@ public class MagicTests : System.IDisposable
     // dummy 3 m ahead with nothing else about (the world's own spawns would push the player).
     private static Character Ready(string job)
     {
+        World.Calm();
         if (JobData.GetJob(P).ToString().ToLowerInvariant() != job) World.Dev("ro_testjob " + job);
         if (SkillCaster.DevNoCooldown) World.Dev("ro_nocd");
         foreach (Character c in Character.GetAllCharacters().ToList())

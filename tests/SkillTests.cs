@@ -18,7 +18,8 @@ public class SkillTests
         // Costs and delays are part of what is tested: ro_nocd (a toggle) goes off.
         if (RagnarokJobs.SkillSystem.SkillCaster.DevNoCooldown)
             World.Dev("ro_nocd");
-        World.Dev("/key Escape", "ro_dummy clear", "ro_empty all", "ro_testjob " + job, "ro_max_stamina 1000", "ro_weapon_" + biome);
+        World.Calm();
+        World.Dev("ro_dummy clear", "ro_empty all", "ro_testjob " + job, "ro_max_stamina 1000", "ro_weapon_" + biome);
         foreach (Character c in Character.GetAllCharacters().ToList())
             if (c != Me && !TrainingDummy.IsDummy(c))
                 ZNetScene.instance.Destroy(c.gameObject);

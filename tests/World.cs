@@ -39,6 +39,15 @@ public static class World
         return Type(lines);
     }
 
+    // Closes what an earlier test left open: the mod's windows, the inventory and the game menu.
+    public static void Calm()
+    {
+        _ = StartLog;
+        RagnarokJobs.Windows.CloseAll();
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        if (Menu.IsVisible()) Type("/wait 0.1", "/key Escape");
+    }
+
     private static string Capture(Action run)
     {
         TextWriter old = System.Console.Out;

@@ -1,4 +1,5 @@
-// Host-only view of what the SeneaL API stand-in holds, for the example's /screen (settings, tabs, gauges, HUD elements, slots).
+// Host-only view of what the SeneaL API stand-in holds, for the example's /screen (settings, tabs, gauges, HUD elements, slots),
+// and the player's hand on its slots.
 using System.Collections.Generic;
 using SeneaL.API;
 
@@ -34,6 +35,21 @@ namespace StandIn
                 ItemDrop.ItemData item = player != null ? d.Source?.Invoke(player) : null;
                 yield return $"Slot {d.Title}: {(item != null ? item.m_shared.m_name : "empty")}";
             }
+        }
+
+        // The player drops an item on a slot (found by its title), as the SeneaL UI does.
+        public static bool Put(string title, ItemDrop.ItemData item)
+        {
+            SlotDef d = CustomSlots.All.Find(s => s.Title == title);
+            return d != null && d.Accepts(item) && d.Put(Player.m_localPlayer, item);
+        }
+
+        // The player drags the slot's item out.
+        public static bool Take(string title)
+        {
+            SlotDef d = CustomSlots.All.Find(s => s.Title == title);
+            ItemDrop.ItemData item = d?.Source(Player.m_localPlayer);
+            return item != null && d.Take(Player.m_localPlayer, item);
         }
     }
 }

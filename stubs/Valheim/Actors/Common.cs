@@ -146,6 +146,21 @@ public class PlayerProfile
     public Vector3 GetHomePoint() => m_homePoint;
     public bool HaveCustomSpawnPoint() => m_customSpawnPoint.HasValue;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint ?? Vector3.zero;
+
+    private byte[] m_playerData;
+
+    public void SavePlayerData(Player player)
+    {
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData = pkg.GetArray();
+    }
+
+    public void LoadPlayerData(Player player)
+    {
+        if (m_playerData != null)
+            player.Load(new ZPackage(m_playerData));
+    }
 }
 
 public class PlayerController : MonoBehaviour

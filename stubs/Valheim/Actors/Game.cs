@@ -1,5 +1,5 @@
 // Stand-in for Valheim's Game: world settings (world level, durability and stamina rates), the player
-// profile and its stats, and the kill RPC; nothing is drawn.
+// profile and its stats, the kill RPC and the respawn after a death; nothing is drawn.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -22,10 +22,9 @@ public class Game : MonoBehaviour
         }
     }
 
+    // The world is loaded and the plug-ins with it: the player spawns.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start()
-    {
-    }
+    public void Start() => _RequestRespawn();
 
     private void OnDestroy()
     {
@@ -37,6 +36,34 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
+    public void RequestRespawn(float delay, bool afterDeath = false) => Invoke(nameof(_RequestRespawn), delay);
+
+    // A dead player's data goes to the profile, and a new player rises at the bed (or the home point) with it.
+    private void _RequestRespawn()
+    {
+        Player dead = Player.m_localPlayer;
+        if (dead && !dead.IsDead())
+        {
+            return;
+        }
+        if (dead)
+        {
+            m_playerProfile.SavePlayerData(dead);
+            ZNetScene.instance.Destroy(dead.gameObject);
+        }
+        Vector3 point = m_playerProfile.HaveCustomSpawnPoint() ? m_playerProfile.GetCustomSpawnPoint() : m_playerProfile.GetHomePoint();
+        point.y = ZoneSystem.instance.GetGroundHeight(point);
+        SpawnPlayer(point);
+    }
+
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        GameObject go = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity);
+        go.name = "Player";
+        Player.m_localPlayer = go.GetComponent<Player>();
+        m_playerProfile.LoadPlayerData(Player.m_localPlayer);
+        return Player.m_localPlayer;
+    }
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
     {

@@ -175,6 +175,11 @@ public class Player : Humanoid
 
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
     {
+        CraftingStation station = recipe.m_craftingStation;
+        if (!discover && station && (!m_currentStation || m_currentStation.m_name != station.m_name || m_currentStation.GetLevel() < recipe.GetRequiredStationLevel(qualityLevel)))
+        {
+            return false;
+        }
         if (m_noPlacementCost)
         {
             return true;
@@ -858,6 +863,7 @@ public class Player : Humanoid
         CreateTombStone();
         m_foods.Clear();
         m_seman.RemoveAllStatusEffects(true);
+        Game.instance?.RequestRespawn(10f, true);
         Message(MessageHud.MessageType.Center, "$msg_youdied");
     }
 
@@ -871,6 +877,13 @@ public class Player : Humanoid
             pkg.Write(kv.Value);
         }
         m_inventory.Save(pkg);
+        foreach (HashSet<string> known in new[] { m_knownRecipes, m_knownMaterial })
+        {
+            pkg.Write(known.Count);
+            foreach (string name in known)
+                pkg.Write(name);
+        }
+        m_skills.Save(pkg);
     }
 
     public void Load(ZPackage pkg)
@@ -883,6 +896,10 @@ public class Player : Humanoid
             m_customData[key] = pkg.ReadString();
         }
         m_inventory.Load(pkg);
+        foreach (HashSet<string> known in new[] { m_knownRecipes, m_knownMaterial })
+            for (int n = pkg.ReadInt(); n > 0; n--)
+                known.Add(pkg.ReadString());
+        m_skills.Load(pkg);
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
         {
             if (item.m_equipped)

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Skills: per-type levels 0..100 that rise with use; factors are level / 100.
+// Stand-in for Valheim's Skills: per-type levels 0..100 that rise with use, saved with the player; factors are level / 100.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -95,6 +95,27 @@ public class Skills : MonoBehaviour
     {
         GetRandomSkillRange(out float min, out float max, skillType);
         return Mathf.Lerp(min, max, Random.value);
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_skillData.Count);
+        foreach (Skill skill in m_skillData.Values)
+        {
+            pkg.Write((int)skill.m_type);
+            pkg.Write(skill.m_level);
+            pkg.Write(skill.m_accumulator);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            Skill skill = GetSkill((SkillType)pkg.ReadInt());
+            skill.m_level = pkg.ReadSingle();
+            skill.m_accumulator = pkg.ReadSingle();
+        }
     }
 
     public void RaiseSkill(SkillType skillType, float factor = 1f)

@@ -1,5 +1,6 @@
-// Stand-in for the running game: loads the vanilla placeholders from vanilla-prefabs.txt, starts a world with one local
-// Player, and types lines into the console (the host API the example calls).
+// Stand-in for the running game: loads the vanilla placeholders from vanilla-prefabs.txt, starts a world (its Game
+// spawns the one local Player on the first frame, after the plug-ins load), and types lines into the console (the host
+// API the example calls).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -159,6 +160,12 @@ namespace StandIn
                     Spawns.Add(new SpawnSystem.SpawnData { m_name = name, m_prefab = go, m_biome = (Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), word.Substring(6)) });
                 else if (word.StartsWith("drops="))
                     Links.Add(() => go.GetComponent<CharacterDrop>().m_drops.AddRange(word.Substring(6).Split(',').Select(d => new CharacterDrop.Drop { m_prefab = Prefabs[d] })));
+                else if (word.StartsWith("cooks="))
+                    Links.Add(() => go.GetComponent<CookingStation>().m_conversion.AddRange(word.Substring(6).Split(',').Select(c => new CookingStation.ItemConversion
+                    {
+                        m_from = Prefabs[c.Split(':')[0]].GetComponent<ItemDrop>(),
+                        m_to = Prefabs[c.Split(':')[1]].GetComponent<ItemDrop>()
+                    })));
                 else if (word.StartsWith("table="))
                     Table(go, word.Substring(6));
                 else if (eq > 0)
@@ -325,6 +332,16 @@ namespace StandIn
             });
         }
 
+        private static UnityEngine.UI.Button LabelledButton(string label, Transform parent, UnityEngine.Events.UnityAction onClick)
+        {
+            var go = new GameObject(label, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            Make<TextMeshProUGUI>("Text", go.transform).text = label;
+            var button = go.AddComponent<UnityEngine.UI.Button>();
+            button.onClick.AddListener(onClick);
+            return button;
+        }
+
         public static void StartWorld()
         {
             if (FejdStartup.instance)
@@ -404,6 +421,12 @@ namespace StandIn
                 repair.AddComponent<UITooltip>().m_topic = "$inventory_repairbutton";
                 g.m_repairButtonGlow = new GameObject("Glow", typeof(RectTransform));
                 g.m_repairButtonGlow.transform.SetParent(g.m_repairButton.transform, false);
+                g.m_recipeListRoot = (RectTransform)new GameObject("RecipeList", typeof(RectTransform)).transform;
+                g.m_recipeListRoot.SetParent(g.m_inventoryRoot, false);
+                g.m_tabCraft = LabelledButton("Crafting", g.m_inventoryRoot, g.OnTabCraftPressed);
+                g.m_tabCraft.interactable = false;
+                g.m_tabUpgrade = LabelledButton("Upgrading", g.m_inventoryRoot, g.OnTabUpgradePressed);
+                g.m_craftButton = LabelledButton("Craft", g.m_inventoryRoot, g.OnCraftPressed);
             });
 
             // The land's terrain collider: the world is flat at its ground height out to the ocean.
@@ -411,12 +434,6 @@ namespace StandIn
             ground.gameObject.layer = LayerMask.NameToLayer("terrain");
             ground.size = new Vector3(20000f, 2f, 20000f);
             ground.center = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero) - 1f, 0f);
-
-            Vector3 spawn = new Vector3(0f, 0f, 0f);
-            spawn.y = ZoneSystem.instance.GetGroundHeight(spawn);
-            GameObject player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity);
-            player.name = "Player";
-            Player.m_localPlayer = player.GetComponent<Player>();
         }
 
         public static void Type(string line)

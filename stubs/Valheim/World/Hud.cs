@@ -78,7 +78,7 @@ public class Menu : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (m_root && ZInput.GetKeyDown(KeyCode.Escape, false))
+        if (m_root && ZInput.GetKeyDown(KeyCode.Escape, false) && (m_root.gameObject.activeSelf || !InventoryGui.IsVisible()))
             m_root.gameObject.SetActive(!m_root.gameObject.activeSelf);
     }
 }

@@ -1,6 +1,8 @@
-// Stand-in for Valheim's inventory window (InventoryGui, InventoryGrid, InventoryElement, UITooltip): keeps what is open, dragged and selected; draws nothing.
+// Stand-in for Valheim's inventory window (InventoryGui, InventoryGrid, InventoryElement, UITooltip): keeps what is open, dragged and selected,
+// lists the recipes of the station in use and crafts or upgrades; draws nothing.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -87,6 +89,13 @@ public class InventoryGui : MonoBehaviour
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
     public bool m_visible;
+    public RectTransform m_recipeListRoot;
+    public Button m_craftButton;
+    public Button m_tabCraft;
+    public Button m_tabUpgrade;
+    private readonly List<KeyValuePair<Recipe, ItemDrop.ItemData>> m_availableRecipes = new List<KeyValuePair<Recipe, ItemDrop.ItemData>>();
+    private readonly List<GameObject> m_recipeList = new List<GameObject>();
+    private int m_selectedRecipe = -1;
 
     private void Awake() => instance = this;
 
@@ -99,6 +108,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         if (container)
             container.SetInUse(true);
+        UpdateCraftingPanel();
     }
 
     public void Hide()
@@ -126,6 +136,7 @@ public class InventoryGui : MonoBehaviour
         if (m_containerGrid && m_currentContainer)
             m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
         UpdateRepair();
+        UpdateRecipe(Player.m_localPlayer);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -175,16 +186,108 @@ public class InventoryGui : MonoBehaviour
         return recipe != null && recipe.m_craftingStation && recipe.m_craftingStation.m_name == station.m_name;
     }
 
+    public bool InUpgradeTab() => m_tabUpgrade && !m_tabUpgrade.interactable;
+
+    public void OnTabCraftPressed() => SetTab(false);
+
+    public void OnTabUpgradePressed() => SetTab(true);
+
+    private void SetTab(bool upgrade)
+    {
+        m_tabCraft.interactable = upgrade;
+        m_tabUpgrade.interactable = !upgrade;
+        m_selectedRecipe = -1;
+        UpdateCraftingPanel();
+    }
+
+    // Known recipes of the station in use (craft tab), or the carried items they can raise a quality (upgrade tab).
     public void UpdateCraftingPanel(bool focusView1 = false)
     {
+        foreach (GameObject element in m_recipeList)
+            Destroy(element);
+        m_recipeList.Clear();
+        m_availableRecipes.Clear();
+        Player player = Player.m_localPlayer;
+        if (!player || !m_recipeListRoot || !ObjectDB.instance)
+            return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (!recipe || !recipe.m_enabled || !recipe.m_item || !player.IsRecipeKnown(recipe.m_item.m_itemData.m_shared.m_name) && !player.NoCostCheat())
+                continue;
+            if (recipe.m_craftingStation ? !station || station.m_name != recipe.m_craftingStation.m_name : station && !station.m_showBasicRecipies)
+                continue;
+            if (!InUpgradeTab())
+                AddRecipeToList(recipe, null);
+            else
+                foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                    if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+                        AddRecipeToList(recipe, item);
+        }
+        if (m_selectedRecipe >= m_availableRecipes.Count)
+            m_selectedRecipe = -1;
+        m_craftButton.GetComponentInChildren<TMP_Text>().text = InUpgradeTab() ? "Upgrade" : "Craft";
+        UpdateRecipe(player);
+    }
+
+    private void UpdateRecipe(Player player)
+    {
+        if (m_craftButton)
+            m_craftButton.interactable = m_selectedRecipe >= 0 && player.HaveRequirements(m_availableRecipes[m_selectedRecipe].Key, false, Quality(m_availableRecipes[m_selectedRecipe].Value));
+    }
+
+    private static int Quality(ItemDrop.ItemData upgrade) => upgrade != null ? upgrade.m_quality + 1 : 1;
+
+    private void AddRecipeToList(Recipe recipe, ItemDrop.ItemData item)
+    {
+        int index = m_availableRecipes.Count;
+        m_availableRecipes.Add(new KeyValuePair<Recipe, ItemDrop.ItemData>(recipe, item));
+        var element = new GameObject("RecipeElement", typeof(RectTransform));
+        element.transform.SetParent(m_recipeListRoot, false);
+        var name = new GameObject("name", typeof(RectTransform));
+        name.transform.SetParent(element.transform, false);
+        name.AddComponent<TextMeshProUGUI>().text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name) + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
+        element.AddComponent<Button>().onClick.AddListener(() => OnSelectedRecipe(index));
+        m_recipeList.Add(element);
+    }
+
+    private void OnSelectedRecipe(int index)
+    {
+        m_selectedRecipe = index;
+        UpdateCraftingPanel();
+    }
+
+    public void OnCraftPressed()
+    {
+        if (m_selectedRecipe < 0 || !Player.m_localPlayer)
+            return;
+        m_craftRecipe = m_availableRecipes[m_selectedRecipe].Key;
+        m_craftUpgradeItem = m_availableRecipes[m_selectedRecipe].Value;
+        DoCrafting(Player.m_localPlayer);
+        m_craftRecipe = null;
+        m_craftUpgradeItem = null;
+        UpdateCraftingPanel();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
-        if (m_craftRecipe == null || !player.HaveRequirements(m_craftRecipe, false, 1))
+        int quality = Quality(m_craftUpgradeItem);
+        if (m_craftRecipe == null || quality > m_craftRecipe.m_item.m_itemData.m_shared.m_maxQuality || !player.HaveRequirements(m_craftRecipe, false, quality))
             return;
-        player.ConsumeResources(m_craftRecipe.m_resources, 1);
-        player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName());
+        if (m_craftUpgradeItem != null)
+        {
+            if (!player.GetInventory().ContainsItem(m_craftUpgradeItem))
+                return;
+            player.UnequipItem(m_craftUpgradeItem);
+            player.GetInventory().RemoveItem(m_craftUpgradeItem);
+        }
+        ItemDrop.ItemData made = player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, quality, 0, player.GetPlayerID(), player.GetPlayerName());
+        if (made == null)
+            return;
+        if (m_craftUpgradeItem != null)
+            made.m_customData = new Dictionary<string, string>(m_craftUpgradeItem.m_customData);
+        if (!player.NoCostCheat())
+            player.ConsumeResources(m_craftRecipe.m_resources, quality);
     }
 }

@@ -374,7 +374,7 @@ public class Smelter : MonoBehaviour
     }
 }
 
-public class Fermenter : MonoBehaviour
+public class Fermenter : MonoBehaviour, Interactable
 {
     public enum Status
     {
@@ -424,6 +424,42 @@ public class Fermenter : MonoBehaviour
 
     public ItemConversion GetItemConversion(string itemName) =>
         m_conversion.Find(c => c.m_from && c.m_from.gameObject.name == itemName);
+
+    // Use: an empty barrel takes the first item it can ferment, a ready one is tapped.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold)
+            return false;
+        if (GetStatus() == Status.Ready)
+        {
+            Tap();
+            return true;
+        }
+        ItemDrop.ItemData item = user.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && GetItemConversion(i.m_dropPrefab.name) != null);
+        if (GetStatus() == Status.Empty && item == null)
+            (user as Player)?.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+        return item != null && UseItem(user, item);
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (GetStatus() != Status.Empty || !item.m_dropPrefab || GetItemConversion(item.m_dropPrefab.name) == null)
+            return false;
+        user.GetInventory().RemoveItem(item, 1);
+        m_nview.GetZDO().Set(ZDOVars.s_content, item.m_dropPrefab.name);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, (long)ZNet.instance.GetTimeSeconds());
+        return true;
+    }
+
+    private void Tap()
+    {
+        ItemConversion conversion = GetItemConversion(GetContent());
+        m_nview.GetZDO().Set(ZDOVars.s_content, "");
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L);
+        m_tapEffects.Create(transform.position, transform.rotation);
+        for (int i = 0; conversion != null && i < conversion.m_producedItems; i++)
+            Instantiate(conversion.m_to.gameObject, m_outputPoint.position + Vector3.up * 0.5f, Quaternion.identity);
+    }
 }
 
 public class Beehive : MonoBehaviour
