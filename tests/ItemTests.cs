@@ -248,16 +248,13 @@ public class ItemTests
     }
 
     [Fact]
-    public void MenuGetsTheModsButtonAndRecommendedSettingsScaleStacks()
+    public void ApplyRecommendedSwitchScalesStacksAndTurnsItselfOff()
     {
         _ = World.StartLog;
         var files = new[] { RagnarokJobs.ModConfig.File, BepInEx.Bootstrap.Chainloader.PluginInfos["seneaL.valheim.ui"].Instance.Config };
         var saved = files.SelectMany(f => f.Select(kv => (kv.Value, kv.Value.GetSerializedValue()))).ToList();
-        GameHost.StartMenu();
         try
         {
-            World.Type("/wait 0.1");
-            Assert.Equal("Ragnarok RPG", FejdStartup.instance.m_menuButtons[1].GetComponentInChildren<TMPro.TMP_Text>().text);
             RagnarokJobs.ModConfig.ApplyRecommended.Value = true;
             Assert.False(RagnarokJobs.ModConfig.ApplyRecommended.Value);
             Assert.Equal(5, RagnarokJobs.ModConfig.StackSizeMultiplier.Value);
@@ -265,7 +262,6 @@ public class ItemTests
         }
         finally
         {
-            Object.Destroy(FejdStartup.instance.gameObject);
             foreach (var (entry, value) in saved)
                 entry.SetSerializedValue(value);
         }

@@ -230,10 +230,8 @@ public class SettingsTests
     // point, no window open and nothing in the bag but its gear.
     private static void Job(string job, params string[] lines)
     {
-        _ = World.StartLog;
-        RagnarokJobs.Windows.CloseAll();
+        World.Calm();
         Me.m_isDead = false;
-        if (Menu.IsVisible()) World.Type("/wait 0.1", "/key Escape");
         Me.transform.position = Ground(-500f, -500f);
         foreach (Character c in Character.GetAllCharacters().Where(c => c != Me).ToList()) ZNetScene.instance.Destroy(c.gameObject);
         World.Dev(new[] { "ro_empty all", "ro_testjob " + job, "ro_job_bonus off", "ro_clear_buffs" }.Concat(lines).ToArray());
@@ -248,10 +246,14 @@ public class SettingsTests
         Me.transform.position = Ground(0f, 0f);
     }
 
-    // The status window opened from its tab, read, and closed.
+    // The status window opened, read, and closed.
     private static string Status()
     {
-        string screen = World.Type("/click Status", "/wait 0.6", "/screen");
+        RagnarokJobs.Ui.StatusWindow.Open();
+        World.Type("/wait 0.1");
+        // The window opens on the page it showed last; its Status tab brings that page to the front.
+        Engine.Click(UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.name == "TabStatus"));
+        string screen = World.Type("/wait 0.6", "/screen");
         RagnarokJobs.Windows.CloseAll();
         return screen;
     }
@@ -285,6 +287,7 @@ public class SettingsTests
         try
         {
             var healed = new Dictionary<int, float>();
+            var max = new Dictionary<int, float>();
             foreach (int lv in new[] { 10, 0 })
             {
                 Job("swordman", "ro_learn inc_hp_recovery " + lv);
@@ -292,9 +295,10 @@ public class SettingsTests
                 Me.m_foodRegenTimer = 9.5f;
                 World.Type("/wait 0.7");
                 healed[lv] = Me.GetHealth() - 10f;
+                max[lv] = Me.GetMaxHealth();
             }
             // Lv 10: 5 + 2% of max health, with no food eaten.
-            Assert.Equal(5f + 0.02f * Me.GetMaxHealth(), healed[10], 1);
+            Assert.Equal(5f + 0.02f * max[10], healed[10], 1);
             Assert.Equal(0f, healed[0]);
         }
         finally

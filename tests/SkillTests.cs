@@ -43,8 +43,9 @@ public class SkillTests
         Assert.Contains("Bash!", said);
         Assert.Contains("Bash did not fire", said);
         Assert.Equal(1, Hits(dummy));
-        // The iron sword's swing is 55 slash at most; Bash Lv 10 is 300% of it.
-        Assert.True(Dealt(dummy) > 55f * 1.5f, "Bash dealt " + Dealt(dummy));
+        // The iron sword's swing is 55 slash times the game's skill roll (0.25-0.55 unskilled),
+        // so a plain swing deals 30 at most; Bash Lv 10 is 300% of it, 41 at least.
+        Assert.True(Dealt(dummy) > 55f * 0.6f, "Bash dealt " + Dealt(dummy));
         Assert.True(Me.GetStamina() < stamina - 20f);
     }
 
