@@ -282,4 +282,16 @@ public class CreatureTests
         Assert.Equal(4, popup.GetComponentsInChildren<UnityEngine.UI.Image>(true).Length);
         Reset();
     }
+
+    [Fact]
+    public void GarmWearsItsIceCoatOnTheBonesItsTableNames()
+    {
+        Reset("RO_Garm");
+        World.Dev("ro_dummy_spawn RO_Garm", "/wait 0.5");
+        Character garm = Character.GetAllCharacters().First(c => Utils.GetPrefabName(c.gameObject) == "RO_Garm");
+        // One combined coat under each bone of the shard table: Head, Tail and Tail1.
+        Assert.Equal(new[] { "Head", "Tail", "Tail1" },
+            garm.GetComponentsInChildren<Transform>(true).Where(t => t.name == "RO_GarmCoat").Select(t => t.parent.name).OrderBy(n => n, System.StringComparer.Ordinal));
+        Reset("RO_Garm");
+    }
 }
