@@ -21,20 +21,29 @@ public static class Host
 
     private static GameObject _manager;
 
+    // The game starts at its main menu, and BepInEx loads the plug-ins there.
     public static void Start()
     {
-        GameHost.StartWorld();
+        GameHost.StartMenu(StartGame);
         // BepInEx puts every plug-in on one manager object, the hard dependencies first.
         _manager = new GameObject("BepInEx_Manager");
         Object.DontDestroyOnLoad(_manager);
         _manager.AddComponent<SeneaL.API.ApiPlugin>();
         _manager.AddComponent<SeneaLUI.UiPlugin>();
         _manager.AddComponent<RagnarokJobs.Plugin>();
+        // Jotunn hands on the vanilla prefabs once the menu has them.
         JotunnHost.RaiseVanillaPrefabsAvailable();
+        // The first frame runs the pending Start calls, FejdStartup.Start among them.
+        Engine.Frame(FrameTime);
+    }
+
+    // "Start game": the world loads, Jotunn registers the mod's items and locations into it, and the next
+    // frame's Start calls load and generate the world (ZNet, ZoneSystem) and spawn the player (Game).
+    private static void StartGame()
+    {
+        GameHost.StartWorld();
         JotunnHost.RaiseItemsRegistered();
         JotunnHost.RaiseVanillaLocationsAvailable();
-        // The first frame runs the pending Start calls, Game.Start among them.
-        Engine.Frame(FrameTime);
     }
 
     // Quitting: the manager goes, and the plug-ins' OnDestroy runs.

@@ -164,7 +164,7 @@ public class DungeonTests : System.IDisposable
         Assert.Contains("Leave the dungeon first", World.Dev("ro_dungeon_clear"));
         World.Dev("ro_dungeon_out", "/wait 1");
         Assert.Contains("ro_dungeon_clear [metres|all]", World.Dev("ro_dungeon_clear far"));
-        World.Dev("ro_dungeon_topup");
+        // The world's load placed them: "Start game" generated its locations and the mod topped them up.
         Assert.Contains("Every dungeon has its gates already", World.Dev("ro_dungeon_topup"));
         string map = World.Dev("ro_dungeon_map");
         Assert.Matches("\\d+ dungeon gates pinned", map);

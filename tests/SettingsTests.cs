@@ -88,6 +88,7 @@ public class SettingsTests
         {
             Assert.Equal("Off", Click("ShowKeyHints", "Control/Toggle"));
             Assert.False(ModConfig.ShowKeyHints.Value);
+            Assert.Contains("ShowKeyHints = false", System.IO.File.ReadAllText(ModConfig.File.ConfigFilePath));
             Assert.Equal("5", Click("Stacks", "Control/More"));
             foreach (int _ in Enumerable.Range(0, 4)) Click("Stacks", "Control/More");
             Assert.Equal(8, ModConfig.SkillStacks.Value);

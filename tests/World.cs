@@ -18,7 +18,7 @@ public static class World
             {
                 // A fresh BepInEx folder, so no config or list left by an earlier run is read.
                 Environment.SetEnvironmentVariable("BEPINEX_ROOT", Path.Combine(Path.GetTempPath(), "RagnarokJobs.Tests", Guid.NewGuid().ToString("N")));
-                _startLog = Capture(Host.Start);
+                _startLog = Capture(() => { Host.Start(); Host.Line("/click Start game"); });
             }
             return _startLog;
         }

@@ -248,8 +248,10 @@ public class ZNet : MonoBehaviour
         {
             new ZRoutedRpc();
         }
-        ServerLoadWorld();
     }
+
+    // The scene's objects are awake: the server loads its world.
+    private void Start() => ServerLoadWorld();
 
     private void Update()
     {

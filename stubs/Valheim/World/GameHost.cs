@@ -312,8 +312,9 @@ namespace StandIn
             return c;
         }
 
-        // The main menu as the game shows it before a world loads: a menu list with the "Mods" button first.
-        public static void StartMenu()
+        // The main menu as the game shows it before a world loads: a menu list with the "Mods" button first;
+        // "Start game" calls startGame.
+        public static void StartMenu(UnityEngine.Events.UnityAction startGame = null)
         {
             VanillaContent.Load();
             Make<FejdStartup>("_FejdStartup", f =>
@@ -327,9 +328,22 @@ namespace StandIn
                     var text = new GameObject("Text", typeof(RectTransform));
                     text.transform.SetParent(go.transform, false);
                     text.AddComponent<TextMeshProUGUI>().text = label;
-                    return go.AddComponent<UnityEngine.UI.Button>();
+                    var button = go.AddComponent<UnityEngine.UI.Button>();
+                    if (label == "Start game" && startGame != null)
+                        button.onClick.AddListener(startGame);
+                    return button;
                 }).ToArray();
+                // The menu's own copy of the object database (FejdStartup.SetupObjectDB), unless a world holds one.
+                if (!ObjectDB.instance)
+                    FillObjectDB(f.gameObject.AddComponent<ObjectDB>());
             });
+        }
+
+        private static void FillObjectDB(ObjectDB db)
+        {
+            db.m_items.AddRange(VanillaContent.Items);
+            db.m_recipes.AddRange(VanillaContent.Recipes);
+            db.m_StatusEffects.AddRange(VanillaContent.StatusEffects);
         }
 
         private static UnityEngine.UI.Button LabelledButton(string label, Transform parent, UnityEngine.Events.UnityAction onClick)
@@ -355,12 +369,7 @@ namespace StandIn
                 s.m_prefabs.AddRange(VanillaContent.NetPrefabs);
                 s.m_nonNetViewPrefabs.AddRange(VanillaContent.OtherPrefabs);
             });
-            Make<ObjectDB>("_ObjectDB", db =>
-            {
-                db.m_items.AddRange(VanillaContent.Items);
-                db.m_recipes.AddRange(VanillaContent.Recipes);
-                db.m_StatusEffects.AddRange(VanillaContent.StatusEffects);
-            });
+            Make<ObjectDB>("_ObjectDB", FillObjectDB);
             Make<ZoneSystem>("_ZoneSystem", z => z.m_locations.AddRange(VanillaContent.Locations));
             Make<ClutterSystem>("_ClutterSystem", c => c.m_clutter.AddRange(VanillaContent.Clutter));
             Make<EnvMan>("_EnvMan", e => e.m_environments.AddRange(VanillaContent.Environments));

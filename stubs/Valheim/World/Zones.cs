@@ -70,6 +70,9 @@ public class ZoneSystem : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // Every world here is new: its locations are generated once it has loaded.
+    private void Start() => GenerateLocations();
+
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 
@@ -134,15 +137,19 @@ public class ZoneSystem : MonoBehaviour
         return go;
     }
 
+    // Each enabled location goes m_quantity times into free zones of its biome, drawn from the world's seed.
     public void GenerateLocations()
     {
+        var rng = new System.Random(WorldGenerator.instance.GetSeed());
         foreach (ZoneLocation location in m_locations.Where(l => l.m_enable))
-            for (int i = 0; i < location.m_quantity; i++)
+            for (int placed = 0, tries = 0; placed < location.m_quantity && tries < 10000; tries++)
             {
-                var pos = new Vector3((i + 1) * 300f, 0f, (location.Hash & 7) * 300f);
+                var pos = new Vector3((float)rng.NextDouble() * 20000f - 10000f, 0f, (float)rng.NextDouble() * 20000f - 10000f);
+                if (m_locationInstances.ContainsKey(GetZone(pos)) || location.m_biome != 0 && (WorldGenerator.instance.GetBiome(pos) & location.m_biome) == 0)
+                    continue;
                 pos.y = GetGroundHeight(pos);
-                if (!m_locationInstances.ContainsKey(GetZone(pos)))
-                    RegisterLocation(location, pos, false);
+                RegisterLocation(location, pos, false);
+                placed++;
             }
         GenerateLocationsCompleted?.Invoke();
     }
