@@ -48,7 +48,7 @@ public static class Host
         line = line.Trim();
         if (line.Length == 0) return;
         if (line.StartsWith("/key "))
-            Engine.Hold(line.Substring(5).Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray());
+            Key(line.Substring(5).Split('+').Select(k => k.Trim()).ToArray());
         else if (line.StartsWith("/wait "))
             Wait(float.Parse(line.Substring(6), CultureInfo.InvariantCulture));
         else if (line.StartsWith("/use "))
@@ -60,6 +60,14 @@ public static class Host
         else
             GameHost.Type(line);
         Engine.Frame(FrameTime);
+    }
+
+    // Holds the named keys (pad buttons too) for one frame; a name that is no key is answered instead.
+    public static void Key(string[] names)
+    {
+        string unknown = names.FirstOrDefault(n => !Enum.TryParse(n, true, out KeyCode key) || !Enum.IsDefined(key));
+        if (unknown != null) GameHost.Output("Unknown key " + unknown);
+        else Engine.Hold(names.Select(n => Enum.Parse<KeyCode>(n, true)).ToArray());
     }
 
     public static void Wait(float seconds)

@@ -226,6 +226,22 @@ public class ItemTests
         Assert.DoesNotContain("Filter: On", World.Type("/screen"));
     }
 
+    // The pad (JoystickButton13 D-pad down, 0 A, 1 B): focus moves down from the first switch to the boss-drops
+    // switch, one of three named alike, and stays there for a second A.
+    [Fact]
+    public void LootFilterPadMovesToASwitchAndATogglesIt()
+    {
+        World.Calm();
+        World.Type("/key LeftAlt+L", "/wait 0.1", "/key JoystickButton13", "/key JoystickButton0");
+        string screen = World.Type("/screen");
+        Assert.Contains("Boss drops: As listed", screen);
+        Assert.Contains("Filter: On", screen);
+        World.Type("/key JoystickButton0");
+        Assert.Contains("Boss drops: Always", World.Type("/screen"));
+        World.Type("/key JoystickButton1", "/wait 0.5", "/key LeftShift");
+        Assert.False(LootFilterWindow.IsOpen);
+    }
+
     [Fact]
     public void RareDropGetsAMapMarkUntilPickedUp()
     {

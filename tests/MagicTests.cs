@@ -209,6 +209,22 @@ public class MagicTests : System.IDisposable
         Assert.Contains("Player: Blessing!", World.Type("/key LeftAlt+Alpha3"));
     }
 
+    // The pad: LT + D-pad down pages to slots 5-8, LT + B casts the third of them (JoystickButton10 LT, 13 D-pad down, 1 B).
+    [Fact]
+    public void PadTriggerWithAFaceButtonCastsThatSlotOfThePage()
+    {
+        Ready("priest");
+        SkillDb.TryGet("blessing", out SkillDef blessing);
+        SkillDef old = SkillBar.Get(P, 1, 6);
+        SkillBar.Set(P, 1, 6, blessing);
+        SkillBar.SetStack(1);
+        for (int i = 0; i < 8 && (SkillBar.ShownStack, SkillBar.PadHalf) != (1, 1); i++) World.Type("/key JoystickButton10+JoystickButton13");
+        Assert.Contains("Player: Blessing!", World.Type("/key JoystickButton10+JoystickButton1"));
+        Assert.True(Has(P, "blessing"));
+        World.Type("/key JoystickButton10+JoystickButton12", "/key LeftShift");
+        SkillBar.Set(P, 1, 6, old);
+    }
+
     [Fact]
     public void LockOnKeepsSpellsOnTheTargetWhileLookingAway()
     {

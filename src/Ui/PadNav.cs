@@ -271,12 +271,27 @@ public sealed class PadNav
 
     private string Path(Transform t)
     {
-        string path = t.name;
+        string path = Name(t);
         // Stops at the root, so paths are relative to it and match across rebuilds.
         for (var p = t.parent; p != null && p != _root; p = p.parent) {
-            path = p.name + "/" + path;
+            path = Name(p) + "/" + path;
         }
         return path;
+    }
+
+    /// <summary>
+    /// The name, with its place among earlier siblings of that name (Switch, Switch#1, ...), so twin
+    /// controls don't share a path and focus doesn't snap back to the first of them.
+    /// </summary>
+    private static string Name(Transform t)
+    {
+        int twins = 0;
+        for (int i = 0; i < t.GetSiblingIndex(); i++) {
+            if (t.parent.GetChild(i).name == t.name) {
+                twins++;
+            }
+        }
+        return twins == 0 ? t.name : t.name + "#" + twins;
     }
 
     private Vector2 Centre(RectTransform rt)

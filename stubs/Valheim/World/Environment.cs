@@ -180,14 +180,31 @@ public static class ZInput
         { "Jump", KeyCode.Space }, { "Use", KeyCode.E }, { "Inventory", KeyCode.Tab },
         { "Hotbar1", KeyCode.Alpha1 }, { "Hotbar2", KeyCode.Alpha2 }, { "Hotbar3", KeyCode.Alpha3 },
         { "Hotbar4", KeyCode.Alpha4 }, { "Hotbar5", KeyCode.Alpha5 }, { "Hotbar6", KeyCode.Alpha6 },
-        { "Hotbar7", KeyCode.Alpha7 }, { "Hotbar8", KeyCode.Alpha8 }
+        { "Hotbar7", KeyCode.Alpha7 }, { "Hotbar8", KeyCode.Alpha8 },
+        // The pad in the default layout. The stand-in has no axes: the triggers, D-pad and left stick directions are buttons 10-19.
+        { "JoyButtonA", KeyCode.JoystickButton0 }, { "JoyJump", KeyCode.JoystickButton0 },
+        { "JoyButtonB", KeyCode.JoystickButton1 }, { "JoyDodge", KeyCode.JoystickButton1 },
+        { "JoyButtonX", KeyCode.JoystickButton2 }, { "JoyUse", KeyCode.JoystickButton2 },
+        { "JoyButtonY", KeyCode.JoystickButton3 }, { "JoyInventory", KeyCode.JoystickButton3 },
+        { "JoyLBumper", KeyCode.JoystickButton4 }, { "JoyRBumper", KeyCode.JoystickButton5 }, { "JoySecondaryAttack", KeyCode.JoystickButton5 },
+        { "JoySit", KeyCode.JoystickButton6 }, { "JoyRadial", KeyCode.JoystickButton7 },
+        { "JoyLStick", KeyCode.JoystickButton8 }, { "JoyRStick", KeyCode.JoystickButton9 }, { "JoyHide", KeyCode.JoystickButton9 },
+        { "JoyLTrigger", KeyCode.JoystickButton10 }, { "JoyRTrigger", KeyCode.JoystickButton11 }, { "JoyAttack", KeyCode.JoystickButton11 },
+        { "JoyDPadUp", KeyCode.JoystickButton12 }, { "JoyGP", KeyCode.JoystickButton12 }, { "JoyCamZoomIn", KeyCode.JoystickButton12 },
+        { "JoyDPadDown", KeyCode.JoystickButton13 }, { "JoyHotbarUse", KeyCode.JoystickButton13 }, { "JoyCamZoomOut", KeyCode.JoystickButton13 },
+        { "JoyDPadLeft", KeyCode.JoystickButton14 }, { "JoyDPadRight", KeyCode.JoystickButton15 },
+        { "JoyLStickUp", KeyCode.JoystickButton16 }, { "JoyLStickDown", KeyCode.JoystickButton17 },
+        { "JoyLStickLeft", KeyCode.JoystickButton18 }, { "JoyLStickRight", KeyCode.JoystickButton19 }
     };
+    private static readonly KeyCode[] m_allKeys = (KeyCode[])System.Enum.GetValues(typeof(KeyCode));
 
     private static readonly Dictionary<string, float> m_lastPressed = new Dictionary<string, float>();
     private static readonly Dictionary<string, int> m_reset = new Dictionary<string, int>();
     private static int m_updatedFrame = -1;
     public static InputLayout InputLayout = InputLayout.Default;
-    public static bool GamepadActive => false;
+    private static bool m_gamepadActive;
+    // True while the last key or button that went down was the pad's.
+    public static bool GamepadActive { get { Refresh(); return m_gamepadActive; } }
 
     public static bool IsGamepadActive() => GamepadActive;
 
@@ -199,11 +216,15 @@ public static class ZInput
         foreach (KeyValuePair<string, KeyCode> kv in m_buttons)
             if (Input.GetKeyDown(kv.Value))
                 m_lastPressed[kv.Key] = Time.time;
+        foreach (KeyCode key in m_allKeys)
+            if (Input.GetKeyDown(key))
+                m_gamepadActive = key >= KeyCode.JoystickButton0;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool TryGetButtonState(string name, int state)
     {
+        Refresh();
         if (!m_buttons.TryGetValue(name, out KeyCode key))
             return false;
         if (m_reset.TryGetValue(name, out int frame) && frame == Time.frameCount)
@@ -227,9 +248,9 @@ public static class ZInput
 
     public static float GetJoyRightStickX() => 0f;
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
+    public static bool GetKey(KeyCode key, bool logWarning = true) { Refresh(); return Input.GetKey(key); }
 
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) { Refresh(); return Input.GetKeyDown(key); }
 }
 
 public static class PlatformPrefs
