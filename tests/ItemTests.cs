@@ -248,6 +248,31 @@ public class ItemTests
     }
 
     [Fact]
+    public void AutoPickupLeavesWhatTheLootFilterIgnores()
+    {
+        Fresh("novice");
+        // A single spawn lands 2 m ahead of the chest, right at the 2 m reach: face straight ahead from the origin.
+        Me.transform.rotation = Quaternion.identity;
+        World.Dev("spawn Stone 1 1 p", "/key LeftAlt+L", "/click Add");
+        // The picker's cells are icons: the Stone cell is the one showing Stone's icon.
+        Sprite icon = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.GetIcon();
+        Engine.Click(Object.FindObjectsOfType<Button>().Single(b => b.name == "Item" && b.transform.Find("Icon").GetComponent<Image>().sprite == icon));
+        try
+        {
+            World.Type("/key LeftAlt+L", "spawn Stone", "spawn Wood", "/wait 1");
+            Assert.Equal(1, Me.GetInventory().CountItems("$item_stone"));
+            Assert.Equal(1, Me.GetInventory().CountItems("$item_wood"));
+            Assert.Contains(ItemDrop.s_instances, d => d && d.name == "Stone(Clone)");
+        }
+        finally
+        {
+            RagnarokJobs.Items.LootFilter.Set("Stone", RagnarokJobs.Items.LootFilter.Group.Normal);
+            foreach (ItemDrop d in ItemDrop.s_instances.Where(d => d && d.name == "Stone(Clone)").ToList())
+                Object.Destroy(d.gameObject);
+        }
+    }
+
+    [Fact]
     public void ApplyRecommendedSwitchScalesStacksAndTurnsItselfOff()
     {
         _ = World.StartLog;

@@ -46,6 +46,7 @@ public class Player : Humanoid
     public float m_maxInteractDistance = 3f;
     public GameObject m_tombstone;
     public int m_autoPickupMask;
+    public float m_autoPickupRange = 2f;
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public List<Food> m_foods = new List<Food>();
@@ -298,6 +299,7 @@ public class Player : Humanoid
             }
             PlayerAttackInput(dt);
             UpdatePlacement(takeInput, dt);
+            AutoPickup(dt);
         }
         UpdateTeleport(dt);
     }
@@ -728,6 +730,44 @@ public class Player : Humanoid
         }
     }
 
+    // As the game does: a drop on the pickup mask within range, with auto-pickup on and room for it, flies to the
+    // player's chest at 15 m/s and is picked up once within 0.3 m.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AutoPickup(float dt)
+    {
+        if (IsTeleporting())
+        {
+            return;
+        }
+        Vector3 center = transform.position + Vector3.up;
+        foreach (Collider collider in Physics.OverlapSphere(center, m_autoPickupRange, m_autoPickupMask))
+        {
+            ItemDrop drop = collider.attachedRigidbody ? collider.attachedRigidbody.GetComponent<ItemDrop>() : null;
+            if (!drop || !drop.m_autoPickup || !drop.m_nview || !drop.m_nview.IsValid() || drop.InTar())
+            {
+                continue;
+            }
+            if (!drop.CanPickup())
+            {
+                drop.RequestOwn();
+                continue;
+            }
+            drop.Load();
+            float distance = Vector3.Distance(drop.transform.position, center);
+            if (!m_inventory.CanAddItem(drop.m_itemData) || drop.m_itemData.GetWeight() + m_inventory.GetTotalWeight() > GetMaxCarryWeight()
+                || distance > m_autoPickupRange)
+            {
+                continue;
+            }
+            if (distance < 0.3f)
+            {
+                Pickup(drop.gameObject);
+                continue;
+            }
+            drop.transform.position += (center - drop.transform.position).normalized * 15f * dt;
+        }
+    }
+
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
         ItemDrop drop = go ? go.GetComponent<ItemDrop>() : null;
@@ -745,6 +785,7 @@ public class Player : Humanoid
         {
             return false;
         }
+        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, item.m_stack, item.GetIcon());
         if (ZNetScene.instance)
         {
             ZNetScene.instance.Destroy(go);

@@ -107,6 +107,8 @@ namespace StandIn
                     break;
                 case "item":
                     Add<ZNetView>(go);
+                    go.layer = LayerMask.NameToLayer("item");
+                    AddComponents(go, "BoxCollider,Rigidbody");
                     ItemDrop drop = go.AddComponent<ItemDrop>();
                     drop.m_itemData.m_dropPrefab = go;
                     drop.m_itemData.m_shared.m_name = "$item_" + lower;

@@ -100,6 +100,31 @@ public abstract class Terminal : MonoBehaviour
             args.Context.AddString("WARNING: using any dev commands is not recommended and is done at your own risk.");
             args.Context.updateCommandList();
         });
+        // As the game does: 2 m ahead at chest height, a pile scattered within 0.5 m; "p" picks each up at once.
+        new ConsoleCommand("spawn", "[amount] [level] [p] - spawn something (p: pick it up)", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length <= 1 || !ZNetScene.instance || !player)
+                return;
+            int amount = args.Length > 2 && int.TryParse(args[2], out int n) ? n : 1;
+            int level = args.Length > 3 && int.TryParse(args[3], out int l) ? l : 1;
+            GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);
+            player.Message(MessageHud.MessageType.TopLeft, (prefab ? "Spawning object " : "Missing object ") + args[1]);
+            for (int i = 0; prefab && i < amount; i++)
+            {
+                Vector3 scatter = amount == 1 ? Vector3.zero : UnityEngine.Random.insideUnitSphere * 0.5f;
+                GameObject go = Instantiate(prefab, player.transform.position + player.transform.forward * 2f + Vector3.up + scatter, Quaternion.identity);
+                if (level > 1)
+                    go.GetComponent<Character>()?.SetLevel(level);
+                if (level > 1 && go.GetComponent<ItemDrop>() is ItemDrop drop)
+                {
+                    drop.m_itemData.m_quality = Mathf.Min(level, 4);
+                    drop.Save();
+                }
+                if (args.Args.Contains("p"))
+                    player.Pickup(go, false, false);
+            }
+        }, isCheat: true);
     }
 
     public bool IsCheatsEnabled() => m_cheat;
