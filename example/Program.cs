@@ -55,6 +55,8 @@ public static class Host
             Use(line.Substring(5).Trim());
         else if (line.StartsWith("/click "))
             Click(line.Substring(7).Trim());
+        else if (line.StartsWith("/type "))
+            Type(line.Substring(6));
         else if (line == "/screen")
             GameHost.Output(Screen());
         else
@@ -86,9 +88,20 @@ public static class Host
         Component target = Object.FindObjectsOfType<TMP_Text>()
             .Where(t => string.Equals(Plain(t.text), label, StringComparison.OrdinalIgnoreCase))
             .Select(t => Clickable(t.transform)).FirstOrDefault(c => c != null);
+        Engine.Select(target);
         if (target is Button button) Engine.Click(button);
         else if (target is IPointerClickHandler handler) handler.OnPointerClick(new PointerEventData());
         else GameHost.Output("No visible button " + label);
+    }
+
+    // Types the text into the selected field as the keyboard does, a key a frame.
+    public static void Type(string text)
+    {
+        foreach (char c in text)
+        {
+            Engine.Type(c);
+            Engine.Frame(FrameTime);
+        }
     }
 
     // The nearest button or click handler at or above a label.
@@ -122,7 +135,7 @@ public static class Host
     private static string Plain(string text) => text == null ? "" : Regex.Replace(text, "<[^>]*>", "").Trim();
 
     private static IEnumerable<string> Texts(GameObject go)
-        => go.GetComponentsInChildren<TMP_Text>().Select(t => Plain(t.text)).Where(t => t.Length > 0);
+        => go.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled).Select(t => Plain(t.text)).Where(t => t.Length > 0);
 }
 
 public static class Program

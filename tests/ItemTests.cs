@@ -226,6 +226,67 @@ public class ItemTests
         Assert.DoesNotContain("Filter: On", World.Type("/screen"));
     }
 
+    // The item cells of the loot filter's picker, each read by the name its hover shows.
+    private static string[] Picked() => Object.FindObjectsOfType<LootFilterHover>().Where(h => h.name == "Item").Select(h =>
+    {
+        h.OnPointerEnter(null);
+        return LootFilterWindow.Panel.Find("Hint/Text").GetComponent<TMPro.TMP_Text>().text;
+    }).ToArray();
+
+    [Fact]
+    public void LootFilterSearchTypedLeavesOnlyTheMatchingItems()
+    {
+        Fresh("novice");
+        foreach (string m in new[] { "FeastMeadows", "Wood" })
+            Me.GetInventory().AddItem(m, 1, 1, 0, 0L, "");
+        Me.GetInventory().RemoveAll();
+        try
+        {
+            World.Type("/key LeftAlt+L", "/click Add");
+            Assert.Contains("Wood", Picked());
+            World.Type("/click Search items...", "/type feast");
+            Assert.Contains("FeastMeadows", Picked());
+            Assert.All(Picked(), n => Assert.Contains("feast", n, System.StringComparison.OrdinalIgnoreCase));
+            World.Type("/key Backspace", "/type x");
+            Assert.Empty(Picked());
+        }
+        finally
+        {
+            World.Type("/click Done", "/key LeftAlt+L");
+        }
+        Assert.False(LootFilterWindow.IsOpen);
+    }
+
+    // Whether a fresh drop of that item gets a map mark.
+    private static bool Marked(string prefab)
+    {
+        GameObject drop = Place(prefab);
+        World.Type("/wait 1.5");
+        bool marked = Minimap.instance.m_pins.Any(p => p.m_icon && Vector3.Distance(p.m_pos, drop.transform.position) < 0.5f);
+        Object.Destroy(drop);
+        World.Type("/wait 1.5");
+        return marked;
+    }
+
+    [Fact]
+    public void RareBelowPercentTypedDecidesWhichDropsAreMarked()
+    {
+        Fresh("novice");
+        try
+        {
+            // Wolf meat drops 5 % of the time, coal 50 %.
+            World.Type("/key LeftAlt+L", "/click off", "/type 5", "/key Return", "/key LeftAlt+L");
+            Assert.True(Marked("WolfMeat"));
+            Assert.False(Marked("Coal"));
+            World.Type("/key LeftAlt+L", "/click 5", "/type 0", "/key LeftAlt+L");
+            Assert.True(Marked("Coal"));
+        }
+        finally
+        {
+            RagnarokJobs.Items.LootFilter.RareBelow = 0f;
+        }
+    }
+
     [Fact]
     public void RareDropGetsAMapMarkUntilPickedUp()
     {

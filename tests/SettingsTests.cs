@@ -59,6 +59,17 @@ public class SettingsTests
         Row(key).Find("Control").GetComponentsInChildren<TMP_Text>().Select(t => t.text).FirstOrDefault(t => t.Length > 0 && t != "<" && t != ">");
 
     [Fact]
+    public void TextTypedIntoASettingIsSavedToTheConfigFile()
+    {
+        InSettings(() =>
+        {
+            World.Type("/click (not set)", "/type D:/RO 2", "/key Return");
+            Assert.Equal("D:/RO 2", ModConfig.RoClientFolder.Value);
+            Assert.Contains("RoClientFolder = D:/RO 2", System.IO.File.ReadAllText(ModConfig.File.ConfigFilePath));
+        });
+    }
+
+    [Fact]
     public void MenuButtonOpensTheSettingsListingEveryEntryAndCloseShutsIt()
     {
         InSettings(() =>

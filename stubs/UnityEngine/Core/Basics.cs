@@ -32,14 +32,28 @@ namespace UnityEngine
         private static HashSet<KeyCode> s_pending = new HashSet<KeyCode>();
         private static HashSet<KeyCode> s_now = new HashSet<KeyCode>();
         private static HashSet<KeyCode> s_prev = new HashSet<KeyCode>();
+        private static string s_pendingText = "";
 
         internal static void Hold(KeyCode[] keys) => s_pending.UnionWith(keys);
+
+        // A character typed: its key (where the stand-in's KeyCode has it) is held for the next frame, as is the text.
+        internal static void Type(char c)
+        {
+            s_pendingText += c;
+            var key = (KeyCode)char.ToLowerInvariant(c);
+            if (Enum.IsDefined(typeof(KeyCode), key)) s_pending.Add(key);
+        }
+
+        // The characters typed this frame (Unity's Input.inputString).
+        internal static string inputString { get; private set; } = "";
 
         internal static void NextFrame()
         {
             s_prev = s_now;
             s_now = s_pending;
             s_pending = new HashSet<KeyCode>();
+            inputString = s_pendingText;
+            s_pendingText = "";
         }
 
         public static bool GetKey(KeyCode key) => s_now.Contains(key);

@@ -405,5 +405,9 @@ namespace StandIn
         public static void Frame(float deltaTime) => Loop.Frame(deltaTime);
         public static void Hold(params KeyCode[] keys) => Input.Hold(keys);
         public static void Click(UnityEngine.UI.Button b) => b.Press();
+        // What the pointer's press selects: a button or field, or nothing (the selected field is then left).
+        public static void Select(Component target) => UnityEngine.UI.Selectable.Select(target as UnityEngine.UI.Selectable);
+        // A character typed on the keyboard, taken on the next frame.
+        public static void Type(char c) => Input.Type(c);
     }
 }

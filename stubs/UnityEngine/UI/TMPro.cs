@@ -1,8 +1,9 @@
-// Stand-in for TextMesh Pro (TMPro): texts keep their strings and settings; input fields keep their text
-// and raise their events; sizes are estimated from the characters, nothing is drawn.
+// Stand-in for TextMesh Pro (TMPro): texts keep their strings and settings; input fields keep their text,
+// take the keyboard when clicked and raise their events; sizes are estimated from the characters, nothing is drawn.
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -66,7 +67,7 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TMP_InputField : Selectable
+    public class TMP_InputField : Selectable, IPointerClickHandler
     {
         public enum ContentType { Standard, DecimalNumber }
 
@@ -84,7 +85,7 @@ namespace TMPro
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        public bool isFocused { get; }
+        public bool isFocused { get; private set; }
 
         public string text
         {
@@ -93,6 +94,35 @@ namespace TMPro
         }
 
         public void SetTextWithoutNotify(string input) => SetText(input, false);
+
+        // A click (the pointer has selected the field) gives it the keyboard.
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable() || isFocused) return;
+            isFocused = true;
+            onSelect.Invoke(m_Text);
+        }
+
+        // The edit ends on Return, when something else is selected and when the field goes.
+        internal override void OnDeselect()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            onEndEdit.Invoke(m_Text);
+        }
+
+        private void OnDisable() => OnDeselect();
+
+        // Backspace takes the last character out, then the characters typed this frame go in one at a time
+        // (a number field takes digits, point and minus only); Return ends the edit.
+        private void LateUpdate()
+        {
+            if (!isFocused) return;
+            if (Input.GetKeyDown(KeyCode.Backspace) && m_Text.Length > 0) text = m_Text.Substring(0, m_Text.Length - 1);
+            foreach (char c in Input.inputString)
+                if (contentType == ContentType.Standard || char.IsDigit(c) || c == '.' || c == '-') text = m_Text + c;
+            if (Input.GetKeyDown(KeyCode.Return)) OnDeselect();
+        }
 
         private void SetText(string value, bool notify)
         {

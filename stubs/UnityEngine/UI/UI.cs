@@ -53,6 +53,18 @@ namespace UnityEngine.UI
             colorMultiplier = 1f
         };
 
+        // The selected one (the EventSystem's selection in Unity): selecting another, or nothing, leaves it.
+        private static Selectable s_selected;
+
+        internal static void Select(Selectable next)
+        {
+            Selectable left = s_selected;
+            s_selected = next;
+            if (left && left != next) left.OnDeselect();
+        }
+
+        internal virtual void OnDeselect() { }
+
         // Like Unity: off when a parent CanvasGroup forbids interaction.
         public bool IsInteractable()
         {
