@@ -55,6 +55,8 @@ public static class Host
             Use(line.Substring(5).Trim());
         else if (line.StartsWith("/click "))
             Click(line.Substring(7).Trim());
+        else if (line.StartsWith("/drag "))
+            Drag(line.Substring(6).Trim());
         else if (line == "/screen")
             GameHost.Output(Screen());
         else
@@ -80,12 +82,13 @@ public static class Host
         else player.Interact(target, false, false);
     }
 
-    // Clicks the visible button (or other clickable) whose own label is that text.
+    // Clicks the visible button (or other clickable) whose own label is that text, or else the icon cell or slot
+    // that shows that name while the pointer is on it.
     public static void Click(string label)
     {
         Component target = Object.FindObjectsOfType<TMP_Text>()
-            .Where(t => string.Equals(Plain(t.text), label, StringComparison.OrdinalIgnoreCase))
-            .Select(t => Clickable(t.transform)).FirstOrDefault(c => c != null);
+            .Where(t => Reads(t, label))
+            .Select(t => Clickable(t.transform)).FirstOrDefault(c => c != null && Shown(c)) ?? Hovered(label);
         if (target is Button button) Engine.Click(button);
         else if (target is IPointerClickHandler handler) handler.OnPointerClick(new PointerEventData());
         else GameHost.Output("No visible button " + label);
@@ -100,6 +103,65 @@ public static class Host
             if (c != null) return c;
         }
         return null;
+    }
+
+    // A label as the player reads it: its line breaks read as spaces.
+    private static bool Reads(TMP_Text t, string label)
+        => string.Equals(Regex.Replace(Plain(t.text), @"\s*\n\s*", " "), label, StringComparison.OrdinalIgnoreCase);
+
+    // Only what is shown takes a click: nothing under a group that lets the pointer through.
+    private static bool Shown(Component c) => c.GetComponentsInParent<CanvasGroup>().All(g => g.blocksRaycasts);
+
+    // The first shown clickable whose window comes to read that name while the pointer is on it.
+    private static Component Hovered(string label)
+    {
+        foreach (MonoBehaviour hover in Object.FindObjectsOfType<MonoBehaviour>().Where(h => h is IPointerEnterHandler))
+        {
+            Component target = Clickable(hover.transform);
+            if (target == null || !Shown(target)) continue;
+            Dictionary<TMP_Text, string> before = hover.transform.root.GetComponentsInChildren<TMP_Text>().ToDictionary(t => t, t => t.text);
+            ((IPointerEnterHandler)hover).OnPointerEnter(new PointerEventData());
+            bool named = hover.transform.root.GetComponentsInChildren<TMP_Text>()
+                .Any(t => Reads(t, label) && (!before.TryGetValue(t, out string was) || was != t.text));
+            (hover as IPointerExitHandler)?.OnPointerExit(new PointerEventData());
+            if (named) return target;
+        }
+        return null;
+    }
+
+    // Drags an item with the inventory open: into the open chest or back into the inventory (onto the first stack
+    // of it with room, else the first empty cell), onto a SeneaL slot by its label, or off the slot holding it.
+    public static void Drag(string line)
+    {
+        Match m = Regex.Match(line, @"^(.+?)(?: (\d+))? to (.+)$", RegexOptions.IgnoreCase);
+        InventoryGui gui = InventoryGui.instance;
+        Inventory mine = Player.m_localPlayer.GetInventory(), chest = gui.m_currentContainer ? gui.m_currentContainer.GetInventory() : null;
+        string name = m.Groups[1].Value, target = m.Groups[3].Value.ToLowerInvariant();
+        int amount = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
+        bool done = m.Success && InventoryGui.IsVisible() && (target == "inventory" ? Move(chest, name, amount, gui.m_playerGrid) || SeneaLHost.TakeNamed(name)
+            : target == "chest" ? chest != null && Move(mine, name, amount, gui.m_containerGrid)
+            : mine.GetAllItems().FirstOrDefault(i => Named(i, name)) is ItemDrop.ItemData item && SeneaLHost.Put(m.Groups[3].Value, item));
+        if (!done) GameHost.Output("Could not drag " + line);
+    }
+
+    private static bool Named(ItemDrop.ItemData item, string name)
+        => item != null && string.Equals(Localization.instance.Localize(item.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase);
+
+    // Picks the item up from one inventory and drops it on a cell of the other's grid.
+    private static bool Move(Inventory from, string name, int amount, InventoryGrid grid)
+    {
+        ItemDrop.ItemData item = from?.GetAllItems().FirstOrDefault(i => Named(i, name));
+        Inventory to = grid.GetInventory();
+        if (item == null || to == null) return false;
+        amount = amount > 0 ? Math.Min(amount, item.m_stack) : item.m_stack;
+        Vector2i pos = Enumerable.Range(0, to.GetWidth() * to.GetHeight()).Select(i => new Vector2i(i % to.GetWidth(), i / to.GetWidth()))
+            .OrderBy(p => to.GetItemAt(p.x, p.y) is ItemDrop.ItemData at ? at.m_shared.m_name == item.m_shared.m_name && at.m_stack + amount <= at.m_shared.m_maxStackSize ? 0 : 2 : 1).First();
+        InventoryGui gui = InventoryGui.instance;
+        gui.SetupDragItem(item, from, amount);
+        gui.OnSelectedItem(grid, to.GetItemAt(pos.x, pos.y), pos, InventoryGrid.Modifier.Select);
+        bool moved = gui.m_dragItem == null;
+        if (!moved) gui.SetupDragItem(null, null, 0);
+        return moved;
     }
 
     // The texts of the visible windows and HUD, a block for each top-level object.

@@ -203,13 +203,11 @@ public class CraftTests
             Me.UseItem(Me.GetInventory(), necklace, true);
             float armour = Me.GetBodyArmor();
             Assert.False(SeneaLHost.Put("Trinket 2", twin));
-            Assert.True(SeneaLHost.Put("Trinket 2", ring));
-            Assert.Contains("Slot Trinket 2: Magician Ring", World.Type("/wait 0.2", "/screen"));
+            Assert.Contains("Slot Trinket 2: Magician Ring", World.Type("/key Tab", "/drag Magician Ring to Trinket 2", "/wait 0.2", "/screen"));
             Assert.Same(necklace, Me.m_trinketItem);
             Assert.Equal(armour + DarkLordItems.Armour, Me.GetBodyArmor());
             Assert.True(Me.GetSEMan().HaveStatusEffect(DarkLordItems.EffectName.GetStableHashCode()));
-            Assert.True(SeneaLHost.Take("Trinket 2"));
-            Assert.Contains("Slot Trinket 2: empty", World.Type("/wait 0.2", "/screen"));
+            Assert.Contains("Slot Trinket 2: empty", World.Type("/drag Magician Ring to inventory", "/key Tab", "/wait 0.2", "/screen"));
             Assert.False(ring.m_equipped);
             Assert.Equal(armour, Me.GetBodyArmor());
             Me.UseItem(Me.GetInventory(), ring, true);

@@ -165,11 +165,10 @@ public class ItemTests
         {
             World.Type("/use forge", "/wait 3.5");
             Assert.True(InventoryGui.IsVisible());
-            var all = Object.FindObjectsOfType<UIInputHandler>().Single(h => h.name == "RO_RepairAll");
             Worn("ArmorLeatherChest").m_durability = 1f;
             Worn("HelmetLeather").m_durability = 2f;
             Worn("CapeDeerHide").m_durability = 3f;
-            all.m_onLeftClick(all);
+            Assert.Contains("Repaired 2 items", World.Type("/click Repair all"));
             Assert.Equal(Worn("HelmetLeather").GetMaxDurability(), Worn("HelmetLeather").m_durability);
             Assert.Equal(Worn("ArmorLeatherChest").GetMaxDurability(), Worn("ArmorLeatherChest").m_durability);
             Assert.Equal(3f, Worn("CapeDeerHide").m_durability);
@@ -185,21 +184,18 @@ public class ItemTests
     public void BuildMaterialsWindowTakesAKnownPiecesMaterialsFromAChest()
     {
         Fresh("novice");
-        foreach (string m in new[] { "Stone", "HardAntler", "Resin" })
-            Me.GetInventory().AddItem(m, 1, 1, 0, 0L, "");
-        Me.GetInventory().RemoveAll();
+        Me.GetInventory().AddItem("Stone", 30, 1, 0, 0L, "");
+        Me.GetInventory().AddItem("HardAntler", 1, 1, 0, 0L, "");
+        Me.GetInventory().AddItem("Resin", 5, 1, 0, 0L, "");
         GameObject chest = Place("piece_chest_wood");
         try
         {
             Inventory stock = chest.GetComponent<Container>().GetInventory();
-            stock.AddItem("Stone", 30, 1, 0, 0L, "");
-            stock.AddItem("HardAntler", 1, 1, 0, 0L, "");
-            stock.AddItem("Resin", 5, 1, 0, 0L, "");
+            World.Type("/use piece_chest_wood", "/drag Stone to chest", "/drag HardAntler to chest", "/drag Resin 5 to chest", "/key Escape");
+            Assert.Equal(30, stock.CountItems("$item_stone"));
             World.Type("/key LeftAlt+B");
             Assert.True(BuildMaterialsWindow.IsOpen);
-            Button cell = Object.FindObjectsOfType<Button>().Single(b => b.name == "Piece");
-            Engine.Click(cell);
-            string screen = World.Type("/screen");
+            string screen = World.Type("/click Job Altar", "/screen");
             Assert.Contains("Job Altar", screen);
             Assert.Contains("carrying 0 · chests 30", screen);
             World.Type("/click Take");

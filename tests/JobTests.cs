@@ -253,13 +253,14 @@ public class JobTests
     public void SeneaLTabsOpenTheJobAndStatusWindows()
     {
         Fresh("ro_setjob thief");
-        string log = World.Type("/click Job", "/wait 0.2", "/screen");
+        string log = World.Type("/key Tab", "/wait 0.1", "/click Job", "/wait 0.2", "/screen");
         Assert.Contains("Tab Job (open)", log);
         Assert.Contains("Thief   Job Lv 1 / 30", log);
         log = World.Type("/click Status", "/wait 0.2", "/screen");
         Assert.Contains("Tab Status (open)", log);
         Assert.Contains("JobThief Lv 1", log);
         Assert.DoesNotContain("Tab Job (open)", log);
+        World.Calm();
     }
 
     [Fact]

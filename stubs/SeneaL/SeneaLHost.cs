@@ -51,5 +51,13 @@ namespace StandIn
             ItemDrop.ItemData item = d?.Source(Player.m_localPlayer);
             return item != null && d.Take(Player.m_localPlayer, item);
         }
+
+        // The player drags the item of that name off the slot holding it.
+        public static bool TakeNamed(string name)
+        {
+            SlotDef d = CustomSlots.All.Find(s => s.Source?.Invoke(Player.m_localPlayer) is ItemDrop.ItemData i
+                && string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, System.StringComparison.OrdinalIgnoreCase));
+            return d != null && Take(d.Title);
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the SeneaL UI mod's plug-in: its config, its damage text restyle and the inventory view it puts under the game's InventoryGui.
+// Stand-in for the SeneaL UI mod's plug-in: its config, its damage text restyle and the inventory view it puts in the game's inventory panel (shown only while that is open).
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -53,7 +53,7 @@ namespace SeneaLUI
             if (gui && !InventoryView.Instance)
             {
                 var go = new GameObject("SeneaL_Inventory", typeof(RectTransform));
-                go.transform.SetParent(gui.transform, false);
+                go.transform.SetParent(gui.m_inventoryRoot ? gui.m_inventoryRoot : gui.transform, false);
                 InventoryView.Instance = go.AddComponent<InventoryView>();
             }
             PadNav.Tick();

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public class MessageHud : MonoBehaviour
@@ -130,13 +131,25 @@ public class UIGamePad : MonoBehaviour
     public GameObject m_hint;
 }
 
-public class UIInputHandler : MonoBehaviour
+public class UIInputHandler : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
 {
     public Action<UIInputHandler> m_onLeftClick;
     public Action<UIInputHandler> m_onLeftDown;
     public Action<UIInputHandler> m_onRightClick;
     public Action<UIInputHandler> m_onPointerEnter;
     public Action<UIInputHandler> m_onPointerExit;
+
+    public void OnPointerClick(PointerEventData eventData)
+    {
+        if (eventData.button == PointerEventData.InputButton.Left)
+            m_onLeftClick?.Invoke(this);
+        else
+            m_onRightClick?.Invoke(this);
+    }
+
+    public void OnPointerEnter(PointerEventData eventData) => m_onPointerEnter?.Invoke(this);
+
+    public void OnPointerExit(PointerEventData eventData) => m_onPointerExit?.Invoke(this);
 }
 
 public class Localization

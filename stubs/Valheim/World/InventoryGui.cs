@@ -124,9 +124,17 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (!m_visible || !Player.m_localPlayer)
+        if (!Player.m_localPlayer)
             return;
-        if (ZInput.GetKeyDown(KeyCode.Escape, false))
+        // The Inventory key (Tab) opens the inventory, and closes it again as Esc does.
+        bool key = ZInput.GetButtonDown("Inventory") && !Console.IsVisible() && !TextInput.IsVisible() && !Menu.IsVisible();
+        if (!m_visible)
+        {
+            if (key)
+                Show(null);
+            return;
+        }
+        if (ZInput.GetKeyDown(KeyCode.Escape, false) || key)
         {
             Hide();
             return;
