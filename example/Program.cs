@@ -113,10 +113,32 @@ public static class Host
             sb.AppendLine("[" + root.name + "]");
             foreach (string text in texts) sb.AppendLine("  " + text);
         }
+        // The damage popups on screen, then the map's pins: each pin's name (or its icon) and where it is.
+        List<string> damage = DamageNumbers().ToList();
+        if (damage.Count > 0) sb.AppendLine("[Damage]");
+        foreach (string number in damage) sb.AppendLine("  " + number);
+        sb.AppendLine("[Map]");
+        foreach (Minimap.PinData pin in Minimap.instance ? Minimap.instance.m_pins : new List<Minimap.PinData>())
+            if (Minimap.instance.m_visibleIconTypes[(int)pin.m_type])
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "  {0}: {1:0}, {2:0}",
+                    string.IsNullOrEmpty(pin.m_name) && pin.m_icon ? pin.m_icon.name : pin.m_name, pin.m_pos.x, pin.m_pos.z));
         // What the SeneaL UI shows of the mod: its settings, tabs, gauges, HUD elements and slots.
         sb.AppendLine("[SeneaL]");
         foreach (string line in SeneaLHost.Lines()) sb.AppendLine("  " + line);
         return sb.ToString().TrimEnd();
+    }
+
+    // Each visible RO damage popup: the number its fill sprites spell, read from the cell of the digit sheet
+    // each one shows (16 px cells in the mod's glyph order, the fill row above the outlines), and whether
+    // the crit burst is behind it.
+    private static IEnumerable<string> DamageNumbers()
+    {
+        var order = (string)typeof(RagnarokJobs.Ui.RoDamageNumbers)
+            .GetField("Order", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        return Object.FindObjectsOfType<CanvasGroup>().Where(g => g.name == "RO_Damage" && g.GetComponentInParent<Canvas>().enabled)
+            .Select(g => g.GetComponentsInChildren<Image>().Select(i => i.sprite).ToList())
+            .Select(s => string.Concat(s.Where(x => x.texture.name == "RO_damage_digits" && x.rect.y > 0).Select(x => order[(int)(x.rect.x / 16)]))
+                + (s.Any(x => x.texture.name == "RO_damage_crit") ? " crit" : ""));
     }
 
     private static string Plain(string text) => text == null ? "" : Regex.Replace(text, "<[^>]*>", "").Trim();
