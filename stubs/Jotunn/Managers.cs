@@ -279,12 +279,21 @@ namespace Jotunn.Managers
 
     public class GUIManager
     {
+        private static bool _patched;
+
         public static bool InputBlocked { get; private set; }
 
+        // While input is blocked, the player takes none: keys typed into a window don't also move or use.
         public static void BlockInput(bool state)
         {
             InputBlocked = state;
+            if (_patched) return;
+            _patched = true;
+            new HarmonyLib.Harmony(Main.ModGuid).Patch(HarmonyLib.AccessTools.Method(typeof(Player), nameof(Player.TakeInput)),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(GUIManager), nameof(NoInput)));
         }
+
+        private static void NoInput(ref bool __result) => __result &= !InputBlocked;
     }
 
     internal static class Manager
