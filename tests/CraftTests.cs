@@ -122,7 +122,7 @@ public class CraftTests
             Assert.False(InventoryGui.IsVisible());
             fire.transform.position = cauldron.transform.position;
             fire.AddComponent<Fireplace>();
-            World.Type("/wait 0.2", "/use piece_cauldron", "/click Mead Base: Warding", "/click Craft");
+            World.Type("/wait 1", "/use piece_cauldron", "/click Mead Base: Warding", "/click Craft");
             Assert.Equal(1, Count(RoMeads.WardingBase));
             Assert.Equal(0, Count("Honey"));
         }
@@ -360,4 +360,77 @@ public class CraftTests
             Object.Destroy(chest);
         }
     }
+
+    // A station with a fire under it and a chest behind the player: the chest filled, auto-cook turned on for one
+    // food in the station's window (its switch), then the check; the pieces go again.
+    private static void AutoCook(string piece, string food, System.Action<Inventory> fill, System.Action<GameObject, Inventory> check)
+    {
+        Fresh("novice");
+        GameObject station = Place(piece), fire = Place("fire_pit"), chest = Place("piece_chest_wood", -2f);
+        Inventory stock = chest.GetComponent<Container>().GetInventory();
+        try
+        {
+            RagnarokJobs.ModConfig.AutoStoreProduce.Value = true;
+            RagnarokJobs.ModConfig.AutoCookFromChests.Value = true;
+            fill(stock);
+            World.Dev("/wait 1", "/key LeftShift", "/use " + piece);
+            Engine.Click(Object.FindObjectsOfType<TMPro.TMP_Text>().First(t => t.text == food)
+                .transform.parent.parent.Find("Switch").GetComponent<UnityEngine.UI.Button>());
+            World.Type("/click Cancel");
+            check(station, stock);
+        }
+        finally
+        {
+            RagnarokJobs.ModConfig.AutoStoreProduce.Value = false;
+            RagnarokJobs.ModConfig.AutoCookFromChests.Value = false;
+            foreach (GameObject go in new[] { station, fire, chest }) Object.Destroy(go);
+        }
+    }
+
+    [Fact]
+    public void AutoCookFillsTheStationFromAChestAndStoresTheCookedMeat() =>
+        AutoCook("piece_cookingstation", "RawMeat", stock => stock.AddItem("RawMeat", 2, 1, 0, 0L, ""), (station, stock) =>
+        {
+            World.Type("/wait 1");
+            Assert.Equal(0, stock.CountItems("$item_rawmeat"));
+            station.GetComponent<CookingStation>().GetSlot(0, out string cooking, out _, out _, out _);
+            Assert.Equal("RawMeat", cooking);
+            World.Type("/wait 11");
+            Assert.Equal(2, stock.CountItems("$item_cookedmeat"));
+            Assert.Equal(0, station.GetComponent<CookingStation>().GetFreeSlot());
+        });
+
+    [Fact]
+    public void AutoCauldronBrewsFromAChestOnlyUnderARoof() =>
+        AutoCook("piece_cauldron", "Mead Base: Warding", stock =>
+        {
+            foreach (var (item, n) in new[] { ("Honey", 10), ("Thistle", 5), ("BoneFragments", 5), ("GreydwarfEye", 5) })
+            {
+                Give(item, n);
+                stock.AddItem(item, n, 1, 0, 0L, "");
+            }
+            World.Dev("ro_empty all");
+        }, (cauldron, stock) =>
+        {
+            World.Type("/wait 11");
+            Assert.Equal(0, stock.CountItems("Mead Base: Warding"));
+            // A roof and four walls 0.5 m off the cauldron: plain colliders where the player would build.
+            GameObject[] hut = new[] { Vector3.up * 1.2f, -Vector3.right, Vector3.right, Vector3.forward, -Vector3.forward }.Select(side =>
+            {
+                var part = new GameObject("hut");
+                part.transform.position = cauldron.transform.position + side * 2.5f;
+                part.AddComponent<BoxCollider>().size = Vector3.one * 4f;
+                return part;
+            }).ToArray();
+            try
+            {
+                World.Type("/wait 11");
+                Assert.Equal(1, stock.CountItems("Mead Base: Warding"));
+                Assert.Equal(0, stock.CountItems("$item_honey"));
+            }
+            finally
+            {
+                foreach (GameObject part in hut) Object.Destroy(part);
+            }
+        });
 }

@@ -196,4 +196,14 @@ public class DungeonTests : System.IDisposable
         string went = Step(gate.transform.position, 3f);
         Assert.True(Vector3.Distance(Me.transform.position, memo) < 2f, went + Me.transform.position + memo);
     }
+    [Fact]
+    public void SlainMonstersStayDeadUntilARefill()
+    {
+        bool Alive() => Character.GetAllCharacters().Any(c => c != Me && !c.IsDead() && c.transform.position.y > 5000f);
+        Enter("payon");
+        World.Type("/wait 5");
+        Assert.False(Alive());
+        World.Dev("ro_dungeon_out", "/wait 1", "ro_dungeon_refill", "/wait 11", "/use Gateway", "/wait 3");
+        Assert.True(Alive());
+    }
 }

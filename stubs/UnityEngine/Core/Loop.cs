@@ -257,7 +257,8 @@ namespace UnityEngine
                     s_pendingDestroy.Add(td.obj);
                 }
             }
-            foreach (Object o in s_pendingDestroy.ToArray()) Destroy(o, true);
+            // Destroys asked for in an OnDestroy run in the same pass, as Unity does.
+            for (int i = 0; i < s_pendingDestroy.Count; i++) Destroy(s_pendingDestroy[i], true);
             s_pendingDestroy.Clear();
         }
 

@@ -111,7 +111,16 @@ public class BaseAI : MonoBehaviour
     public bool CanSenseTarget(Character target, bool passiveAggresive) => CanHearTarget(target) || CanSeeTarget(target);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanHearTarget(Character target) => target && Vector3.Distance(target.transform.position, transform.position) <= m_hearRange;
+    public bool CanHearTarget(Character target)
+    {
+        // The game hears a target within its hearing range only as far as the target's noise carries.
+        if (!target || target is Player p && (p.InGhostMode() || p.InDebugFlyMode()))
+        {
+            return false;
+        }
+        float distance = Vector3.Distance(target.transform.position, transform.position);
+        return distance <= m_hearRange && distance < target.GetNoiseRange();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanSeeTarget(Character target) => target && Vector3.Distance(target.GetCenterPoint(), transform.position) <= m_viewRange;
@@ -330,6 +339,16 @@ public class MonsterAI : BaseAI
         else
         {
             m_timeSinceSensedTargetCreature += dt;
+        }
+        // The game gives up a target it has not sensed for 30 s, or (unless hunting a player) not hit for 60 s.
+        if (m_timeSinceSensedTargetCreature > 30f || !(HuntPlayer() && m_targetCreature.IsPlayer()) && m_timeSinceAttacking > 60f)
+        {
+            SetAlerted(false);
+            m_targetCreature = null;
+            m_targetStatic = null;
+            m_timeSinceAttacking = 0f;
+            m_updateTargetTimer = 5f;
+            SetTargetInfo(ZDOID.None);
         }
         return true;
     }

@@ -69,6 +69,7 @@ public class Character : MonoBehaviour
     private float m_staggerDamage;
     private float m_staggerTimer;
     private bool m_died;
+    private float m_noiseRange;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
@@ -107,6 +108,7 @@ public class Character : MonoBehaviour
 
     private void FixedUpdate()
     {
+        m_noiseRange = Mathf.Max(0f, m_noiseRange - Time.fixedDeltaTime * 4f);
         if (m_nview && m_nview.IsValid())
         {
             CustomFixedUpdate(Time.fixedDeltaTime);
@@ -155,6 +157,10 @@ public class Character : MonoBehaviour
     public bool IsBoss() => m_boss;
     public virtual bool IsPlayer() => false;
     public virtual bool IsDead() => m_died;
+
+    // How far the character is heard: the game's footsteps and blows raise it (only blows here) and it fades.
+    public void AddNoise(float range) => m_noiseRange = Mathf.Max(m_noiseRange, range);
+    public float GetNoiseRange() => m_noiseRange;
     public virtual bool IsTeleporting() => false;
     public virtual bool InCutscene() => false;
     public virtual bool IsDebugFlying() => false;

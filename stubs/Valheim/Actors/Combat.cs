@@ -346,6 +346,7 @@ public class Attack
         }
         if (targets.Count > 0)
         {
+            m_character.AddNoise(m_attackHitNoise);
             m_character.RaiseSkill(m_weapon.m_shared.m_skillType);
         }
     }

@@ -79,7 +79,8 @@ public class ZDO
     private Vector3 m_position;
     private int m_prefab;
     private long m_owner;
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    // The game keeps each value type apart: an int and a string under one name are two values.
+    private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
     private ZDOExtraData.ConnectionType m_connectionType;
     private ZDOID m_connection;
 
@@ -111,7 +112,8 @@ public class ZDO
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => type == m_connectionType ? m_connection : ZDOID.None;
 
-    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
+    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue((typeof(T), hash), out object v) && v is T t ? t : defaultValue;
+    private void Put<T>(int hash, T value) => m_values[(typeof(T), hash)] = value;
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -120,16 +122,16 @@ public class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => m_values[name.GetStableHashCode()] = value;
+    public void Set(string name, ZDOID value) => Put(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, int value, bool okForNotOwner = false) => m_values[hash] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, bool value) => m_values[hash] = value;
-    public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value;
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(int hash, Quaternion value) => m_values[hash] = value;
-    public void Set(int hash, byte[] value) => m_values[hash] = value;
+    public void Set(int hash, int value, bool okForNotOwner = false) => Put(hash, value);
+    public void Set(int hash, float value) => Put(hash, value);
+    public void Set(int hash, bool value) => Put(hash, value);
+    public void Set(int hash, long value) => Put(hash, value);
+    public void Set(int hash, string value) => Put(hash, value);
+    public void Set(int hash, Vector3 value) => Put(hash, value);
+    public void Set(int hash, Quaternion value) => Put(hash, value);
+    public void Set(int hash, byte[] value) => Put(hash, value);
 
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);

@@ -167,7 +167,8 @@ public class CreatureSpawner : MonoBehaviour
             return;
         ZDO zdo = m_nview.GetZDO();
         ZDOID spawned = zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned);
-        if (!spawned.IsNone() && ZNetScene.instance.FindInstance(spawned))
+        // With no respawn time the spawner is one-shot: once it has spawned, it never spawns again.
+        if (!spawned.IsNone() && (m_respawnTimeMinuts <= 0f || ZNetScene.instance.FindInstance(spawned)))
             return;
         double now = ZNet.instance.GetTimeSeconds();
         if (!spawned.IsNone() && now - zdo.GetLong("alive_time") < m_respawnTimeMinuts * 60f)

@@ -269,6 +269,8 @@ namespace StandIn
                 return Enum.Parse(type, value);
             if (type == typeof(GameObject))
                 return Prefabs[value];
+            if (type == typeof(Transform) && value.Contains("/"))
+                return Prefabs[value.Remove(value.IndexOf('/'))].transform.Find(value.Substring(value.IndexOf('/') + 1));
             if (typeof(Component).IsAssignableFrom(type))
                 return Prefabs[value].GetComponent(type);
             if (type.IsArray)

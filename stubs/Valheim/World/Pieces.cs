@@ -1,6 +1,7 @@
 // Stand-in for Valheim's pieces and stations (Piece, PieceTable, CraftingStation, CookingStation, Smelter, Fermenter, Beehive, SapCollector, Container, Trader, Pickable, Teleport, OfferingBowl, TombStone, Hoverable/Interactable): keep their values and state, draw nothing.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -84,12 +85,19 @@ public class PieceTable : MonoBehaviour
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
 }
 
+// Rays from just above the point, along the ground and up the sky (30 m): the share that meets a piece, rock or
+// the ground is the cover; something straight overhead is a roof.
 public static class Cover
 {
+    private static readonly int s_mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+    private static readonly Vector3[] s_rays = (from pitch in new[] { 0f, 30f, 60f } from yaw in Enumerable.Range(0, 8)
+        select Quaternion.Euler(-pitch, yaw * 45f, 0f) * Vector3.forward).ToArray();
+
     public static void GetCoverForPoint(Vector3 startPos, out float coverPercentage, out bool underRoof, float offset = 0.5f)
     {
-        coverPercentage = 0f;
-        underRoof = false;
+        startPos += Vector3.up * offset;
+        coverPercentage = s_rays.Count(ray => Physics.Raycast(startPos, ray, 30f, s_mask)) / (float)s_rays.Length;
+        underRoof = Physics.SphereCast(startPos, 0.1f, Vector3.up, out _, 100f, s_mask);
     }
 }
 
@@ -122,7 +130,8 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     private void OnDestroy() => m_allStations.Remove(this);
 
-    private void Update() => CheckFire();
+    // The game checks the fire once a second, not every frame.
+    private void Start() => InvokeRepeating(nameof(CheckFire), 1f, 1f);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckFire() => m_haveFire = !m_craftRequireFire || Fireplace.IsBurning(transform.position, 2f);
