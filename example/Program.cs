@@ -51,6 +51,8 @@ public static class Host
             Engine.Hold(line.Substring(5).Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray());
         else if (line.StartsWith("/wait "))
             Wait(float.Parse(line.Substring(6), CultureInfo.InvariantCulture));
+        else if (line.StartsWith("/walk "))
+            Walk(line.Substring(6).Trim());
         else if (line.StartsWith("/use "))
             Use(line.Substring(5).Trim());
         else if (line.StartsWith("/click "))
@@ -78,6 +80,37 @@ public static class Host
             .Select(t => t.gameObject).FirstOrDefault();
         if (target == null) GameHost.Output("Nothing named " + name + " to use");
         else player.Interact(target, false, false);
+    }
+
+    // How close /walk NAME comes: an arm's length, near enough to use it, hit it or step onto it.
+    public const float Reach = 1f;
+
+    // Walks as the player does, the forward key held through the frames: N metres ahead, or turned to the nearest
+    // object of that name until within reach of it. He stops where a warp or death takes him, or after a second
+    // of coming no nearer (held fast or pushed back).
+    public static void Walk(string what)
+    {
+        Player player = Player.m_localPlayer;
+        Vector3 start = player.transform.position;
+        bool ahead = float.TryParse(what, NumberStyles.Float, CultureInfo.InvariantCulture, out float metres);
+        Transform target = ahead ? null : Object.FindObjectsOfType<Transform>()
+            .Where(t => (t.name == what || t.name == what + "(Clone)") && t != player.transform)
+            .OrderBy(t => Vector3.Distance(t.position, start)).FirstOrDefault();
+        if (!ahead && target == null)
+        {
+            GameHost.Output("Nothing named " + what + " to walk to");
+            return;
+        }
+        float Left() => ahead ? metres - Vector3.Distance(start, player.transform.position) : Vector3.Distance(target.position, player.transform.position);
+        float best = Left();
+        for (int stuck = 0; best > (ahead ? 0f : Reach) && stuck < 30 && !player.IsTeleporting() && !player.IsDead();)
+        {
+            if (target) player.SetLookDir(Vector3.Scale(target.position - player.transform.position, new Vector3(1f, 0f, 1f)));
+            Engine.Hold(KeyCode.W);
+            Engine.Frame(FrameTime);
+            stuck = Left() < best ? 0 : stuck + 1;
+            best = Mathf.Min(best, Left());
+        }
     }
 
     // Clicks the visible button (or other clickable) whose own label is that text.

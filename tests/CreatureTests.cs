@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -46,7 +48,7 @@ public class CreatureTests
             Me.GetInventory().RemoveItem(lure);
         }
         Me.transform.position = Home;
-        Me.transform.rotation = Quaternion.identity;
+        Me.SetLookDir(Vector3.forward);
         Me.SetHealth(Me.GetMaxHealth());
     }
 
@@ -103,6 +105,24 @@ public class CreatureTests
         string screen = World.Type("/screen");
         Assert.Contains("Total Dmg: 5.00", screen);
         Assert.Contains("Last Hit: 5.00", screen);
+        Reset();
+    }
+
+    // The DPS dummy stands 3 m ahead: a sword swing and Bash reach it once the player has walked up to it.
+    [Fact]
+    public void SwingAndBashHitTheDummyAfterWalkingUpToIt()
+    {
+        Reset();
+        World.Dev("ro_empty all", "ro_setjob swordman", "ro_learn bash 1", "ro_weapon_swamp", "ro_dps_dummy", "ro_heal");
+        // The newest board is the last one on screen.
+        float Total(string screen) => float.Parse(Regex.Matches(screen, "Total Dmg: ([0-9.]+)").Last().Groups[1].Value, CultureInfo.InvariantCulture);
+        Assert.Equal(0f, Total(World.Type("/key Mouse0", "/wait 1", "/screen")));
+        string swung = World.Type("/walk 1.5", "/key Mouse0", "/wait 1", "/screen");
+        Assert.True(Total(swung) > 0f, swung);
+        string bashed = World.Dev("ro_heal", "ro_cast bash", "/wait 1", "/screen");
+        Assert.Contains("Player: Bash!", bashed);
+        Assert.True(Total(bashed) > Total(swung), bashed);
+        World.Dev("ro_empty all");
         Reset();
     }
 

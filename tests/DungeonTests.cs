@@ -95,6 +95,14 @@ public class DungeonTests : System.IDisposable
     }
 
     [Fact]
+    public void WalkingOntoTheWarpTakesThePlayerDown()
+    {
+        Enter("payon");
+        Assert.Contains("Payon Cave, level 2", World.Type("/walk WarpDown"));
+        Assert.InRange(Me.transform.position.y - Named("Level2").position.y, 0f, 40f);
+    }
+
+    [Fact]
     public void MobsDropCoinsAndAndvariTrades()
     {
         Me.GetInventory().RemoveAll();

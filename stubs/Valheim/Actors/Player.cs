@@ -1,5 +1,6 @@
 // Stand-in for Valheim's Player: foods set max health/stamina/eitr, stamina and eitr regenerate, input read
-// through ZInput drives SetControls and attacks, teleports finish after a short wait; nothing is drawn.
+// through ZInput drives SetControls and attacks (the forward key walks him where he looks), teleports finish
+// after a short wait; nothing is drawn.
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -277,7 +278,7 @@ public class Player : Humanoid
             UpdateHover();
             if (takeInput)
             {
-                SetControls(Vector3.zero, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"),
+                SetControls(ZInput.GetButton("Forward") ? Vector3.forward : Vector3.zero, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"),
                     ZInput.GetButton("SecondaryAttack"), ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"),
                     false, false, false, false);
                 if (ZInput.GetButtonDown("Use") && m_hovering)
@@ -312,6 +313,7 @@ public class Player : Humanoid
         UpdateFood(dt, false);
         UpdateStats(dt);
         UpdateEnvStatusEffects(dt);
+        transform.position += m_currentVel * dt;
         if (transform.position.y > m_maxAirAltitude || IsOnGround())
         {
             m_maxAirAltitude = transform.position.y;
@@ -349,7 +351,15 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold,
         bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
-        m_currentVel = movedir * m_runSpeed;
+        // As the game does: the move keys take him where he looks, his body turned that way, at his jog speed as status
+        // effects change it.
+        float speed = m_speed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, movedir);
+        m_currentVel = m_lookYaw * movedir * speed;
+        if (movedir != Vector3.zero)
+        {
+            transform.rotation = m_lookYaw;
+        }
         m_blocking = blockHold;
         m_attackHold = attackHold;
         if (crouch)
@@ -819,6 +829,7 @@ public class Player : Humanoid
         }
         transform.position = m_teleportTargetPos;
         transform.rotation = m_teleportTargetRot;
+        SetLookDir(m_teleportTargetRot * Vector3.forward);
         m_maxAirAltitude = m_teleportTargetPos.y;
         m_teleporting = false;
         ResetCloth();

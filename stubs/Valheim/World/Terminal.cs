@@ -1,6 +1,7 @@
 // Stand-in for Valheim's console (Terminal, Console, Chat): commands register here and typed lines run through them.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -100,6 +101,16 @@ public abstract class Terminal : MonoBehaviour
             args.Context.AddString("WARNING: using any dev commands is not recommended and is done at your own risk.");
             args.Context.updateCommandList();
         });
+        // As the game's cheat does: a distant teleport to x, z at the player's height.
+        new ConsoleCommand("goto", "[x,z] - teleport", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length < 3 || !player || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
+                args.Context.AddString("Syntax /goto x y");
+            else
+                player.TeleportTo(new Vector3(x, player.transform.position.y, z), player.transform.rotation, true);
+        }, true);
     }
 
     public bool IsCheatsEnabled() => m_cheat;
