@@ -75,12 +75,12 @@ public class ScreenTests
         World.Calm();
         LootFilter.Set("Crystal", LootFilter.Group.VeryRare);
         Transform t = Me.transform;
-        GameObject drop = Object.Instantiate(ZNetScene.instance.GetPrefab("Crystal"), t.position + t.forward * 1.5f, Quaternion.identity);
+        GameObject drop = Object.Instantiate(ZNetScene.instance.GetPrefab("Crystal"), t.position + t.forward * 5f, Quaternion.identity);
         string pin = string.Format(CultureInfo.InvariantCulture, "RO_loot_very_rare: {0:0}, {1:0}", drop.transform.position.x, drop.transform.position.z);
         try
         {
             Assert.Contains(pin, World.Type("/wait 1.5", "/screen"));
-            World.Type("/use Crystal");
+            World.Type("/walk Crystal");
             Assert.DoesNotContain(pin, World.Type("/wait 1.5", "/screen"));
         }
         finally
