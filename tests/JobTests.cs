@@ -247,6 +247,7 @@ public class JobTests
         log = World.Type("/click Jobs", "/wait 0.2", "/screen");
         Assert.Contains("Lv 20 / 50  cap 30", log);
         Assert.Contains("Points 0 spent · 19 free · advance at Lv 40", log);
+        World.Calm();
     }
 
     [Fact]
@@ -273,5 +274,6 @@ public class JobTests
         string log = World.Type("/key LeftAlt+A", "/wait 0.2", "/screen");
         Assert.Contains("Mastered jobs (Job Lv 50) keep these in every job.", log);
         Assert.Contains("with Knight", log);
+        World.Calm();
     }
 }

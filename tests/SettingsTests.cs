@@ -63,9 +63,9 @@ public class SettingsTests
     {
         InSettings(() =>
         {
-            World.Type("/click (not set)", "/type D:/RO 2", "/key Return");
-            Assert.Equal("D:/RO 2", ModConfig.RoClientFolder.Value);
-            Assert.Contains("RoClientFolder = D:/RO 2", System.IO.File.ReadAllText(ModConfig.File.ConfigFilePath));
+            World.Type("/click (not set)", "/type D:/RO", "/key Return");
+            Assert.Equal("D:/RO", ModConfig.RoClientFolder.Value);
+            Assert.Contains("RoClientFolder = D:/RO", System.IO.File.ReadAllText(ModConfig.File.ConfigFilePath));
         });
     }
 

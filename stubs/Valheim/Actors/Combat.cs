@@ -474,9 +474,11 @@ public class Attack
     {
         if (m_character is Player player)
         {
-            // As the game does: the shot flies from its origin to what the crosshair is on.
+            // As the game does: the shot flies from its origin to what the crosshair is on (its attack mask: no drops).
             Transform cam = player == Player.m_localPlayer && GameCamera.instance ? GameCamera.instance.transform : null;
-            foreach (RaycastHit hit in cam ? Physics.RaycastAll(cam.position, cam.forward, 100f) : new RaycastHit[0])
+            int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "character",
+                "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle");
+            foreach (RaycastHit hit in cam ? Physics.RaycastAll(cam.position, cam.forward, 100f, mask) : new RaycastHit[0])
             {
                 if (!hit.collider.isTrigger && hit.collider.GetComponentInParent<Player>() != player && (hit.point - origin).sqrMagnitude > 0.01f)
                 {
