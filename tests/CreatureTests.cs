@@ -38,6 +38,7 @@ public class CreatureTests
     // Every test starts at home, alive, with no dummies, MVPs or leftover creatures of its own kinds around.
     private static void Reset(params string[] gone)
     {
+        World.Calm();
         World.Dev("ro_dummy clear");
         foreach (Character c in Character.GetAllCharacters().ToList())
             if (c && gone.Contains(Utils.GetPrefabName(c.gameObject)))
