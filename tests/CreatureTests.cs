@@ -270,7 +270,8 @@ public class CreatureTests
         }
         Assert.Contains("Wolf is too wild for this lure", said);
         Assert.False(wolf.IsTamed());
-        Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), i => Utils.GetPrefabName(i.gameObject) == "RO_LureMeadows");
+        // The lure comes back: it lies where it hit, or the player has picked it up again.
+        Assert.Equal(5, Count("RO_LureMeadows") + Object.FindObjectsOfType<ItemDrop>().Count(i => Utils.GetPrefabName(i.gameObject) == "RO_LureMeadows"));
         World.Dev("ro_dummy clear");
 
         // An Ashlands lure takes on a boar four times in five.
