@@ -93,14 +93,18 @@ public static class Host
     // Use on the nearest object of that name, as the player's Use key does.
     public static void Use(string name)
     {
-        Player player = Player.m_localPlayer;
-        GameObject target = Object.FindObjectsOfType<Transform>()
-            .Where(t => t.name == name || t.name == name + "(Clone)")
-            .Where(t => t.GetComponentInParent<Interactable>() != null)
-            .OrderBy(t => Vector3.Distance(t.position, player.transform.position))
-            .Select(t => t.gameObject).FirstOrDefault();
+        Transform target = Nearest(name, t => t.GetComponentInParent<Interactable>() != null);
         if (target == null) GameHost.Output("Nothing named " + name + " to use");
-        else player.Interact(target, false, false);
+        else Player.m_localPlayer.Interact(target.gameObject, false, false);
+    }
+
+    // The nearest object of that name (a placed copy too) that the filter takes.
+    private static Transform Nearest(string name, Func<Transform, bool> filter)
+    {
+        Vector3 at = Player.m_localPlayer.transform.position;
+        return Object.FindObjectsOfType<Transform>()
+            .Where(t => (t.name == name || t.name == name + "(Clone)") && filter(t))
+            .OrderBy(t => Vector3.Distance(t.position, at)).FirstOrDefault();
     }
 
     // How close /walk NAME comes: an arm's length, near enough to use it, hit it or step onto it.
@@ -114,9 +118,7 @@ public static class Host
         Player player = Player.m_localPlayer;
         Vector3 start = player.transform.position;
         bool ahead = float.TryParse(what, NumberStyles.Float, CultureInfo.InvariantCulture, out float metres);
-        Transform target = ahead ? null : Object.FindObjectsOfType<Transform>()
-            .Where(t => (t.name == what || t.name == what + "(Clone)") && t != player.transform)
-            .OrderBy(t => Vector3.Distance(t.position, start)).FirstOrDefault();
+        Transform target = ahead ? null : Nearest(what, t => t != player.transform);
         if (!ahead && target == null)
         {
             GameHost.Output("Nothing named " + what + " to walk to");
