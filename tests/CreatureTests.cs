@@ -48,6 +48,8 @@ public class CreatureTests
             Me.UnequipItem(lure, false);
             Me.GetInventory().RemoveItem(lure);
         }
+        foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject).StartsWith("RO_Lure")))
+            ZNetScene.instance.Destroy(drop.gameObject);
         Me.transform.position = Home;
         Me.SetLookDir(Vector3.forward);
         Me.SetHealth(Me.GetMaxHealth());
@@ -270,6 +272,9 @@ public class CreatureTests
         }
         Assert.Contains("Wolf is too wild for this lure", said);
         Assert.False(wolf.IsTamed());
+        // A wide throw may still be in the air: it is counted once it has come down.
+        for (int i = 0; i < 50 && Object.FindObjectsOfType<Projectile>().Any(p => Utils.GetPrefabName(p.gameObject) == "RO_LureMeadows_projectile"); i++)
+            World.Type("/wait 0.1");
         // The lure comes back: it lies where it hit, or the player has picked it up again.
         Assert.Equal(5, Count("RO_LureMeadows") + Object.FindObjectsOfType<ItemDrop>().Count(i => Utils.GetPrefabName(i.gameObject) == "RO_LureMeadows"));
         World.Dev("ro_dummy clear");
@@ -288,6 +293,26 @@ public class CreatureTests
         Assert.True(boar.IsTamed());
         Assert.True(Count("RO_LureAshlands") < before + 6);
         Reset("Boar", "Wolf");
+    }
+
+    [Fact]
+    public void ALureThrownAtEmptyGroundComesBackOnTheGroundAhead()
+    {
+        Reset("Boar", "Wolf");
+        World.Dev("ro_lures meadows 1");
+        Me.UseItem(null, Me.GetInventory().GetAllItems().First(x => x.m_dropPrefab.name == "RO_LureMeadows"), false);
+        Me.AddStamina(Me.GetMaxStamina());
+        World.Type("/key Mouse0");
+        ItemDrop landed = null;
+        for (int i = 0; i < 15 && !landed; i++)
+        {
+            World.Type("/wait 0.1");
+            landed = Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(d => Utils.GetPrefabName(d.gameObject) == "RO_LureMeadows");
+        }
+        Assert.NotNull(landed);
+        Assert.InRange(landed.transform.position.y, Home.y, Home.y + 0.3f);
+        Assert.InRange(landed.transform.position.z, 1f, 8f);
+        Assert.Contains("msg_added", World.Type("/walk RO_LureMeadows", "/wait 0.5"));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's Attack, Projectile and Aoe: an attack triggers after a fixed wind-up (scaled by the
 // animator speed), melee hits the characters in its arc, projectiles fly straight and hit characters near their
-// path, areas hit what is inside their radius. No physics or animation is simulated.
+// path or the first solid collider on it, areas hit what is inside their radius. No physics or animation is
+// simulated.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -522,6 +523,8 @@ public class Projectile : MonoBehaviour
     public ZNetView m_nview;
     public bool m_didHit;
     public HitData m_originalHitData;
+    private static readonly int s_rayMaskSolids = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain",
+        "vehicle");
 
     private void Awake()
     {
@@ -579,14 +582,23 @@ public class Projectile : MonoBehaviour
             {
                 transform.rotation = Quaternion.LookRotation(m_vel);
             }
-            Character target = FindTarget(from, to);
+            // As the game does: the first solid (terrain, piece, rock) on the step stops it, unless a character is nearer.
+            bool solid = Physics.SphereCast(from, m_rayRadius, to - from, out RaycastHit hit, (to - from).magnitude, s_rayMaskSolids,
+                QueryTriggerInteraction.Ignore);
+            Character target = FindTarget(from, solid ? hit.point : to);
             if (target)
             {
                 OnHit(target.GetCollider(), target.GetCenterPoint(), false, -m_vel.normalized);
             }
+            else if (solid)
+            {
+                transform.position = hit.point;
+                OnHit(hit.collider, hit.point, false, hit.normal);
+            }
         }
+        bool flying = m_ttl > 0f;
         m_ttl -= dt;
-        if (m_ttl <= 0f && this)
+        if (flying && m_ttl <= 0f)
         {
             if (m_spawnOnTtl && !m_didHit)
             {

@@ -89,6 +89,7 @@ namespace StandIn
                     Add<ZNetView>(go);
                     go.layer = LayerMask.NameToLayer("character");
                     AddComponents(go, "ZSyncAnimation,CapsuleCollider,Rigidbody");
+                    go.GetComponent<CapsuleCollider>().center = Vector3.up;   // as the game's: the body stands on the root
                     Child(go.transform, "Visual:Animator,CharacterAnimEvent");
                     Child(go.transform, "EyePos");
                     go.transform.Find("EyePos").localPosition = Vector3.up * 1.8f;
