@@ -388,7 +388,13 @@ public class Humanoid : Character
         {
             UpdateEquipmentStatusEffects();
         }
+        // As the game does: a tool with build pieces in the right hand puts its holder in place mode.
+        SetPlaceMode(m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null);
         SetupAnimationState();
+    }
+
+    public virtual void SetPlaceMode(PieceTable buildPieces)
+    {
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

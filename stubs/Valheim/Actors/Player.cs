@@ -45,6 +45,7 @@ public class Player : Humanoid
     public float m_eiterRegen = 5f;
     public float m_eitrRegenDelay = 1f;
     public float m_maxInteractDistance = 3f;
+    public float m_maxPlaceDistance = 5f;
     public GameObject m_tombstone;
     public int m_autoPickupMask;
     public float m_autoPickupRange = 2f;
@@ -82,6 +83,8 @@ public class Player : Humanoid
     private bool m_crouchToggled;
     private Transform m_attachPoint;
     private bool m_noPlacementCost;
+    private PieceTable m_buildPieces;
+    private GameObject m_placementGhost;
     private CraftingStation m_currentStation;
     private bool m_ghostMode;
     private bool m_debugFly;
@@ -128,6 +131,7 @@ public class Player : Humanoid
                     if (go && go.GetComponent<Piece>() is Piece piece && Known(piece.m_resources))
                         m_knownRecipes.Add(piece.m_name);
         }
+        UpdateAvailablePiecesList();
     }
 
     private bool Known(Piece.Requirement[] resources)
@@ -171,7 +175,52 @@ public class Player : Humanoid
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
-    public bool InPlaceMode() => false;
+    public bool InPlaceMode() => m_buildPieces != null;
+    public PieceTable GetBuildPieces() => m_buildPieces;
+    public Piece GetSelectedPiece() => m_buildPieces ? m_buildPieces.GetSelectedPiece() : null;
+    public GameObject GetPlacementGhost() => m_placementGhost;
+
+    public override void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        UpdateAvailablePiecesList();
+        if (!m_buildPieces && m_placementGhost)
+        {
+            Destroy(m_placementGhost.transform.parent.gameObject);
+        }
+    }
+
+    public void SetSelectedPiece(Piece piece)
+    {
+        if (m_buildPieces)
+        {
+            m_buildPieces.SetSelected(piece);
+        }
+    }
+
+    public void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces)
+        {
+            m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, m_noPlacementCost);
+        }
+    }
+
+    // As the game does: a piece that needs a station needs one in build range of the player, and its resources in his
+    // inventory unless the no-cost cheat is on.
+    public bool HaveRequirements(Piece piece, out string missing)
+    {
+        missing = null;
+        if (piece.m_craftingStation && !CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position))
+        {
+            missing = "$msg_missingstation";
+        }
+        else if (!m_noPlacementCost && System.Array.Exists(piece.m_resources, req => req.m_resItem && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount))
+        {
+            missing = "$msg_missingrequirement";
+        }
+        return missing == null;
+    }
     public GameObject GetHoverObject() => m_hovering;
     public Heightmap.Biome GetCurrentBiome() => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(transform.position) : Heightmap.Biome.Meadows;
 
@@ -367,6 +416,11 @@ public class Player : Humanoid
         if (crouch)
         {
             SetCrouch(!m_crouchToggled);
+        }
+        // In place mode the attack input places (UpdatePlacement) instead of swinging.
+        if (InPlaceMode())
+        {
+            attack = secondaryAttack = false;
         }
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         bool bow = weapon != null && weapon.m_shared.m_attack.m_bowDraw;
@@ -729,6 +783,78 @@ public class Player : Humanoid
         {
             UnequipItem(GetRightItem());
         }
+        if (!InPlaceMode())
+        {
+            return;
+        }
+        UpdatePlacementGhost();
+        Piece piece = GetSelectedPiece();
+        if (!takeInput || !piece || !m_placementGhost || Hud.IsPieceSelectionVisible() || !ZInput.GetButtonDown("Attack"))
+        {
+            return;
+        }
+        if (!HaveRequirements(piece, out string missing))
+        {
+            Message(MessageHud.MessageType.Center, missing);
+        }
+        else if (PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation))
+        {
+            if (!m_noPlacementCost)
+            {
+                ConsumeResources(piece.m_resources, 0);
+            }
+            ItemDrop.ItemData tool = GetRightItem();
+            if (tool != null && tool.m_shared.m_useDurability)
+            {
+                tool.m_durability -= tool.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
+            }
+        }
+    }
+
+    // The ghost is a copy of the selected piece under an inactive root, so none of its parts wake. As the game does it
+    // stands where the look ray meets a piece or the ground within the place distance; looking over them, on the ground
+    // under the ray's end. It faces the player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdatePlacementGhost()
+    {
+        Piece piece = GetSelectedPiece();
+        if (m_placementGhost && (!piece || Utils.GetPrefabName(m_placementGhost) != piece.gameObject.name))
+        {
+            Destroy(m_placementGhost.transform.parent.gameObject);
+            m_placementGhost = null;
+        }
+        if (!piece)
+        {
+            return;
+        }
+        if (!m_placementGhost)
+        {
+            var root = new GameObject("_PlacementGhost");
+            root.SetActive(false);
+            m_placementGhost = Instantiate(piece.gameObject, root.transform);
+        }
+        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+        Vector3 eye = GetEyePoint();
+        Vector3 end = eye + m_lookDir * m_maxPlaceDistance;
+        Vector3 point = Physics.Raycast(eye, m_lookDir, out RaycastHit hit, m_maxPlaceDistance, mask) ? hit.point
+            : Physics.Raycast(end, Vector3.down, out hit, 1000f, mask) ? hit.point : new Vector3(end.x, ZoneSystem.instance.GetGroundHeight(end), end.z);
+        Vector3 toPlayer = Vector3.ProjectOnPlane(transform.position - point, Vector3.up);
+        m_placementGhost.transform.position = point;
+        m_placementGhost.transform.rotation = toPlayer != Vector3.zero ? Quaternion.LookRotation(toPlayer) : Quaternion.identity;
+    }
+
+    // As the game does: the piece is made as a networked object, the player its creator, and its place effect runs.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot)
+    {
+        GameObject placed = Instantiate(piece.gameObject, pos, rot);
+        Piece made = placed.GetComponent<Piece>();
+        if (made)
+        {
+            made.SetCreator(GetPlayerID());
+        }
+        piece.m_placeEffect.Create(pos, rot, placed.transform);
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -179,6 +179,8 @@ public static class ZInput
         { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 },
         { "Jump", KeyCode.Space }, { "Use", KeyCode.E }, { "Inventory", KeyCode.Tab },
         { "Forward", KeyCode.W },
+        // As in the game, the right mouse button opens the build menu with a hammer in hand.
+        { "BuildMenu", KeyCode.Mouse1 },
         { "Hotbar1", KeyCode.Alpha1 }, { "Hotbar2", KeyCode.Alpha2 }, { "Hotbar3", KeyCode.Alpha3 },
         { "Hotbar4", KeyCode.Alpha4 }, { "Hotbar5", KeyCode.Alpha5 }, { "Hotbar6", KeyCode.Alpha6 },
         { "Hotbar7", KeyCode.Alpha7 }, { "Hotbar8", KeyCode.Alpha8 },

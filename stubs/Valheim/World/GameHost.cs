@@ -170,6 +170,18 @@ namespace StandIn
                     })));
                 else if (word.StartsWith("table="))
                     Table(go, word.Substring(6));
+                else if (word.StartsWith("cost="))
+                    Links.Add(() => go.GetComponent<Piece>().m_resources = word.Substring(5).Split(',').Select(c => new Piece.Requirement
+                    {
+                        m_resItem = Prefabs[c.Split(':')[0]].GetComponent<ItemDrop>(),
+                        m_amount = int.Parse(c.Split(':')[1])
+                    }).ToArray());
+                else if (word.StartsWith("name="))
+                {
+                    string[] named = word.Substring(5).Split(':');
+                    go.GetComponent<Piece>().m_name = named[0];
+                    Localization.instance.AddWord(named[0].TrimStart('$'), named[1].Replace('_', ' '));
+                }
                 else if (eq > 0)
                     Links.Add(() =>
                     {
@@ -404,6 +416,17 @@ namespace StandIn
                 h.m_rootObject = new GameObject("hudroot", typeof(RectTransform));
                 h.m_rootObject.transform.SetParent(h.transform, false);
                 h.m_hoverName = Make<TextMeshProUGUI>("HoverName", h.m_rootObject.transform);
+                h.m_buildHud = new GameObject("BuildHud", typeof(RectTransform));
+                h.m_buildHud.transform.SetParent(h.m_rootObject.transform, false);
+                h.m_buildSelection = Make<TextMeshProUGUI>("SelectedPiece", h.m_buildHud.transform);
+                h.m_pieceDescription = Make<TextMeshProUGUI>("Requirements", h.m_buildHud.transform);
+                h.m_buildHud.SetActive(false);
+                h.m_pieceSelectionWindow = new GameObject("PieceSelection", typeof(RectTransform));
+                h.m_pieceSelectionWindow.transform.SetParent(h.m_rootObject.transform, false);
+                h.m_pieceListRoot = (RectTransform)new GameObject("PieceList", typeof(RectTransform)).transform;
+                h.m_pieceListRoot.SetParent(h.m_pieceSelectionWindow.transform, false);
+                h.m_pieceHoverName = Make<TextMeshProUGUI>("PieceName", h.m_pieceSelectionWindow.transform);
+                h.m_pieceSelectionWindow.SetActive(false);
                 Make<HotkeyBar>("HotKeyBar", h.m_rootObject.transform);
             });
             Make<Menu>("Menu", m =>

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's HUD and menus (MessageHud, Hud, Menu, TextInput, FejdStartup, HotkeyBar, DamageText, Minimap, Localization, UI input): keeps values, prints messages, draws nothing.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -40,10 +41,18 @@ public class Hud : MonoBehaviour
     public bool m_userHidden;
     public bool m_radialOpen;
     public float m_staminaFlashTimer;
+    public GameObject m_buildHud;
+    public TextMeshProUGUI m_buildSelection;
+    public TextMeshProUGUI m_pieceDescription;
+    public GameObject m_pieceSelectionWindow;
+    public RectTransform m_pieceListRoot;
+    public TextMeshProUGUI m_pieceHoverName;
 
     private void Awake() => instance = this;
 
     public static bool InRadial() => instance && instance.m_radialOpen;
+
+    public static bool IsPieceSelectionVisible() => instance && instance.m_pieceSelectionWindow && instance.m_pieceSelectionWindow.activeSelf;
 
     public static bool IsUserHidden() => instance && instance.m_userHidden;
 
@@ -54,6 +63,68 @@ public class Hud : MonoBehaviour
         m_staminaFlashTimer = Mathf.Max(0f, m_staminaFlashTimer - Time.deltaTime);
         if (Player.m_localPlayer)
             UpdateCrosshair(Player.m_localPlayer, 0f);
+    }
+
+    // After the player's frame, so the build HUD shows what he has just placed or spent.
+    private void LateUpdate()
+    {
+        if (Player.m_localPlayer)
+            UpdateBuild(Player.m_localPlayer, false);
+    }
+
+    // As the game does: in place mode the build HUD shows the selected piece and what it needs (have/need), and the
+    // build-menu button opens the piece selection, an icon cell a piece the player knows, its name shown on hover.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateBuild(Player player, bool forceUpdateAllBuildStatuses)
+    {
+        if (!m_buildHud)
+            return;
+        m_buildHud.SetActive(player.InPlaceMode());
+        if (!player.InPlaceMode())
+        {
+            m_pieceSelectionWindow.SetActive(false);
+            return;
+        }
+        if (ZInput.GetButtonDown("BuildMenu"))
+            TogglePieceSelection();
+        Piece piece = player.GetSelectedPiece();
+        m_buildSelection.text = piece ? Localization.instance.Localize(piece.m_name) : "";
+        var needs = new List<string>();
+        foreach (Piece.Requirement req in piece ? piece.m_resources : new Piece.Requirement[0])
+            if (req.m_resItem)
+                needs.Add(Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name) + " "
+                    + player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) + "/" + req.m_amount);
+        if (piece && piece.m_craftingStation)
+            needs.Add(Localization.instance.Localize(piece.m_craftingStation.m_name));
+        m_pieceDescription.text = string.Join(", ", needs);
+    }
+
+    public void TogglePieceSelection()
+    {
+        m_pieceSelectionWindow.SetActive(!m_pieceSelectionWindow.activeSelf);
+        if (!m_pieceSelectionWindow.activeSelf)
+            return;
+        foreach (Transform cell in m_pieceListRoot.Cast<Transform>().ToList())
+            Destroy(cell.gameObject);
+        m_pieceHoverName.text = "";
+        Player player = Player.m_localPlayer;
+        player.UpdateAvailablePiecesList();
+        foreach (Piece piece in player.GetBuildPieces().m_availablePieces)
+        {
+            var cell = new GameObject("PieceIcon", typeof(RectTransform));
+            cell.transform.SetParent(m_pieceListRoot, false);
+            cell.AddComponent<UnityEngine.UI.Image>().sprite = piece.m_icon;
+            UIInputHandler handler = cell.AddComponent<UIInputHandler>();
+            handler.m_onLeftClick = _ => OnLeftClickPiece(piece);
+            handler.m_onPointerEnter = _ => m_pieceHoverName.text = Localization.instance.Localize(piece.m_name);
+            handler.m_onPointerExit = _ => m_pieceHoverName.text = "";
+        }
+    }
+
+    private void OnLeftClickPiece(Piece piece)
+    {
+        Player.m_localPlayer.SetSelectedPiece(piece);
+        m_pieceSelectionWindow.SetActive(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -58,6 +58,7 @@ public class Piece : MonoBehaviour
     public int m_comfort;
     public long m_creator;
     public ZNetView m_nview;
+    public EffectList m_placeEffect = new EffectList();
 
     private void Awake()
     {
@@ -83,6 +84,50 @@ public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
+    public List<Piece> m_availablePieces = new List<Piece>();
+    public int m_selectedPiece;
+
+    // As the game does: the enabled pieces whose recipe the player knows (all of them with the no-cost cheat).
+    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
+    {
+        m_availablePieces.Clear();
+        foreach (GameObject go in m_pieces)
+            if (go && go.GetComponent<Piece>() is Piece piece && piece.m_enabled && (noPlacementCost || knownRecipies.Contains(piece.m_name)))
+                m_availablePieces.Add(piece);
+        m_selectedPiece = Mathf.Clamp(m_selectedPiece, 0, Mathf.Max(0, m_availablePieces.Count - 1));
+    }
+
+    public Piece GetSelectedPiece() => m_selectedPiece < m_availablePieces.Count ? m_availablePieces[m_selectedPiece] : null;
+
+    public void SetSelected(Piece piece) => m_selectedPiece = Mathf.Max(0, m_availablePieces.IndexOf(piece));
+}
+
+// As the game does: an extension (chopping block, tanning rack) attaches to the nearest station of its kind within its
+// reach, one of each extension a station, and raises that station's level while it stands.
+public class StationExtension : MonoBehaviour
+{
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+    private CraftingStation m_attachedStation;
+
+    private void Start()
+    {
+        if (!m_craftingStation || !GetComponent<ZNetView>() || !GetComponent<ZNetView>().IsValid())
+            return;
+        string kind = Utils.GetPrefabName(gameObject);
+        m_attachedStation = CraftingStation.m_allStations
+            .Where(s => s && s.m_name == m_craftingStation.m_name && Vector3.Distance(s.transform.position, transform.position) < m_maxStationDistance)
+            .Where(s => !s.m_attachedExtensions.Exists(e => e && Utils.GetPrefabName(e) == kind))
+            .OrderBy(s => Vector3.Distance(s.transform.position, transform.position)).FirstOrDefault();
+        if (m_attachedStation)
+            m_attachedStation.m_attachedExtensions.Add(gameObject);
+    }
+
+    private void OnDestroy()
+    {
+        if (m_attachedStation)
+            m_attachedStation.m_attachedExtensions.Remove(gameObject);
+    }
 }
 
 // Rays from just above the point, along the ground and up the sky (30 m): the share that meets a piece, rock or
