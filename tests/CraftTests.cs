@@ -106,6 +106,66 @@ public class CraftTests
         }
     }
 
+    // Builds with the hammer as the player does: equipped, the build menu opened with the right button, the piece clicked
+    // in it, then placed with the left button; runs the body and takes the hammer and what was placed away again.
+    private static void Building(System.Action<System.Func<string, string>> body)
+    {
+        Fresh("novice");
+        ItemDrop.ItemData hammer = Give("Hammer");
+        var before = Piece.s_allPieces.ToList();
+        try
+        {
+            World.Type("/key Alpha1");
+            Assert.True(Me.InPlaceMode());
+            body(piece => World.Type("/key Mouse1", "/click " + piece, "/key Mouse0"));
+        }
+        finally
+        {
+            Me.UnequipItem(hammer);
+            foreach (Piece placed in Piece.s_allPieces.Except(before).ToList()) Object.Destroy(placed.gameObject);
+        }
+    }
+
+    [Fact]
+    public void HammerPlacesAPieceForThePlayerWithItsCostOnlyNearAWorkbench() => Building(build =>
+    {
+        Give("Wood", 25);
+        Assert.Contains("msg_missingstation", build("Chest"));
+        Assert.DoesNotContain(Piece.s_allPieces, p => p.name == "piece_chest_wood(Clone)");
+        build("Workbench");
+        Piece bench = Piece.s_allPieces.Single(p => p.name == "piece_workbench(Clone)");
+        Assert.Equal(Me.GetPlayerID(), bench.GetCreator());
+        Assert.True(bench.IsPlacedByPlayer());
+        Assert.Equal(15, Count("Wood"));
+        World.Type("/walk 2");
+        build("Chest");
+        Assert.Equal(5, Count("Wood"));
+        Assert.Contains("msg_missingrequirement", build("Chest"));
+        Assert.Single(Piece.s_allPieces, p => p.name == "piece_chest_wood(Clone)");
+    });
+
+    [Fact]
+    public void TwoExtensionsBesideTheWorkbenchRaiseItToLevelThreeForTheRaincoat() => Building(build =>
+    {
+        Give("Wood", 30);
+        Give("Flint", 30);
+        Give("LeatherScraps", 18);
+        Give("DeerHide", 4);
+        Give("Resin", 12);
+        Give("Dandelion", 6);
+        build("Workbench");
+        CraftingStation bench = Piece.s_allPieces.Single(p => p.name == "piece_workbench(Clone)").GetComponent<CraftingStation>();
+        Assert.Equal(1, bench.GetLevel());
+        World.Type("/walk 1");
+        build("Chopping block");
+        World.Type("/walk 1");
+        build("Tanning rack");
+        World.Type("/wait 0.1");
+        Assert.Equal(3, bench.GetLevel());
+        World.Type("/use piece_workbench", "/click Raincoat", "/click Craft", "/key Escape");
+        Assert.Equal(1, Count(Raincoat.Prefab));
+    });
+
     [Fact]
     public void CauldronBrewsAMeadBaseOnlyOverAFire()
     {

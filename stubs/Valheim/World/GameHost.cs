@@ -283,6 +283,11 @@ namespace StandIn
                 return Enum.Parse(type, value);
             if (type == typeof(GameObject))
                 return Prefabs[value];
+            if (type == typeof(Vector3))
+            {
+                float[] xyz = value.Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                return new Vector3(xyz[0], xyz[1], xyz[2]);
+            }
             if (type == typeof(Transform) && value.Contains("/"))
                 return Prefabs[value.Remove(value.IndexOf('/'))].transform.Find(value.Substring(value.IndexOf('/') + 1));
             if (typeof(Component).IsAssignableFrom(type))
