@@ -178,7 +178,6 @@ public class Player : Humanoid
     public bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildPieces() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces ? m_buildPieces.GetSelectedPiece() : null;
-    public GameObject GetPlacementGhost() => m_placementGhost;
 
     public override void SetPlaceMode(PieceTable buildPieces)
     {
@@ -187,6 +186,7 @@ public class Player : Humanoid
         if (!m_buildPieces && m_placementGhost)
         {
             Destroy(m_placementGhost.transform.parent.gameObject);
+            m_placementGhost = null;
         }
     }
 

@@ -90,11 +90,12 @@ public class PieceTable : MonoBehaviour
     // As the game does: the enabled pieces whose recipe the player knows (all of them with the no-cost cheat).
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
     {
+        Piece selected = GetSelectedPiece();
         m_availablePieces.Clear();
         foreach (GameObject go in m_pieces)
             if (go && go.GetComponent<Piece>() is Piece piece && piece.m_enabled && (noPlacementCost || knownRecipies.Contains(piece.m_name)))
                 m_availablePieces.Add(piece);
-        m_selectedPiece = Mathf.Clamp(m_selectedPiece, 0, Mathf.Max(0, m_availablePieces.Count - 1));
+        SetSelected(selected);
     }
 
     public Piece GetSelectedPiece() => m_selectedPiece < m_availablePieces.Count ? m_availablePieces[m_selectedPiece] : null;
