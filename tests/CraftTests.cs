@@ -115,7 +115,7 @@ public class CraftTests
         var before = Piece.s_allPieces.ToList();
         try
         {
-            World.Type("/key Alpha1");
+            Me.UseItem(null, hammer, false);
             Assert.True(Me.InPlaceMode());
             body(piece => World.Type("/key Mouse1", "/click " + piece, "/key Mouse0"));
         }
