@@ -6,8 +6,8 @@ using StandIn;
 using UnityEngine;
 using Xunit;
 
-// Crafting the mod's items at stations, the fermenter, the second trinket slot, falling and dying, memo marks
-// and the auto-cook window's foods.
+// Crafting the mod's items at stations, the fermenter, the second trinket slot, falling and dying, memo marks,
+// the auto-cook window's foods and the smelter's bars.
 public class CraftTests
 {
     private static Player Me => Player.m_localPlayer;
@@ -397,6 +397,59 @@ public class CraftTests
             Assert.Equal(2, stock.CountItems("$item_cookedmeat"));
             Assert.Equal(0, station.GetComponent<CookingStation>().GetFreeSlot());
         });
+
+    // The player feeds the smelter through its switches, an ore and a coal at a time; each ore takes 30 s.
+    private static void Feed(int ores)
+    {
+        Give("CopperOre", ores);
+        Give("Coal", ores);
+        for (int i = 0; i < ores; i++) World.Type("/use add_ore", "/use add_wood");
+    }
+
+    [Fact]
+    public void SmelterPutsItsBarsIntoTheChestOfThePlayerInRange()
+    {
+        Fresh("novice");
+        GameObject smelter = Place("smelter"), chest = Place("piece_chest_wood", -2f);
+        Inventory stock = chest.GetComponent<Container>().GetInventory();
+        try
+        {
+            RagnarokJobs.ModConfig.AutoStoreProduce.Value = true;
+            Feed(2);
+            for (int i = 0; i < 30 && stock.CountItems("$item_copper") < 2; i++) World.Type("/wait 5");
+            Assert.Equal(2, stock.CountItems("$item_copper"));
+            Assert.Equal(0, Count("Copper") + Count("CopperOre") + Count("Coal"));
+            Assert.DoesNotContain(Object.FindObjectsOfType<ItemDrop>(), d => d.name == "Copper(Clone)");
+        }
+        finally
+        {
+            RagnarokJobs.ModConfig.AutoStoreProduce.Value = false;
+            Object.Destroy(smelter);
+            Object.Destroy(chest);
+        }
+    }
+
+    [Fact]
+    public void TemperingSmithFeedingTheSmelterMayGetAnExtraBar()
+    {
+        Fresh("blacksmith");
+        World.Dev("ro_learn iron_tempering 5", "/wait 1.1");
+        GameObject smelter = Place("smelter");
+        ZDO zdo = smelter.GetComponent<ZNetView>().GetZDO();
+        try
+        {
+            Feed(1);
+            Assert.Equal(5, zdo.GetInt(Blacksmith.KeySmelterTempering));
+            // The roll forced: a level of 20 is a sure chance.
+            zdo.Set(Blacksmith.KeySmelterTempering, 20);
+            for (int i = 0; i < 30 && Count("Copper") < 2; i++) World.Type("/wait 2");
+            Assert.Equal(2, Count("Copper"));
+        }
+        finally
+        {
+            Object.Destroy(smelter);
+        }
+    }
 
     [Fact]
     public void AutoCauldronBrewsFromAChestOnlyUnderARoof() =>

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 
 // Item and QoL commands and windows: gear commands, heal/repair/empty, the Adventurer's Pack, loot filter,
-// build materials, auto-cook, repair all, settings, stack sizes, trinkets, crafting, music and the dumps.
+// build materials, auto-cook, repair all, settings, stack sizes, trinkets, the raincoat, crafting, music and the dumps.
 public class ItemTests
 {
     private static Player Me => Player.m_localPlayer;
@@ -389,6 +389,27 @@ public class ItemTests
             RagnarokJobs.ModConfig.AutoStoreProduce.Value = false;
             RagnarokJobs.ModConfig.AutoCookFromChests.Value = false;
             Object.Destroy(station);
+        }
+    }
+
+    [Fact]
+    public void RaincoatDriesTheWearerInTheRainAndKeepsHimDry()
+    {
+        Fresh("novice");
+        string screen = World.Dev("env Rain");
+        try
+        {
+            for (int i = 0; i < 10 && !screen.Contains("Wet"); i++) screen = World.Type("/wait 0.5", "/screen");
+            Assert.Contains("Wet", screen);
+            Me.EquipItem(Me.GetInventory().AddItem(RagnarokJobs.Items.Raincoat.Prefab, 1, 1, 0, 0L, ""));
+            for (int i = 0; i < 10 && screen.Contains("Wet"); i++) screen = World.Type("/wait 0.5", "/screen");
+            Assert.DoesNotContain("Wet", World.Type("/wait 3", "/screen"));
+            Assert.False(Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet));
+        }
+        finally
+        {
+            World.Dev("env", "ro_empty all");
+            Me.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet);
         }
     }
 

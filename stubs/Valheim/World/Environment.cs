@@ -28,6 +28,8 @@ public class EnvMan : MonoBehaviour
     public List<EnvSetup> m_environments = new List<EnvSetup>();
     public List<string> m_interiorBuildingOverrideEnvironments = new List<string>();
     public EnvSetup m_currentEnv;
+    // The environment the env cheat forces; "" for the place's weather.
+    public string m_debugEnv = "";
     private GameObject[] m_currentPSystems;
 
     private void Awake() => instance = this;
@@ -45,14 +47,14 @@ public class EnvMan : MonoBehaviour
 
     private void Update()
     {
-        if (m_currentEnv == null)
-            m_currentEnv = m_environments.Count > 0 ? m_environments[0] : null;
-        if (m_currentEnv == null)
+        // The place's weather is the first environment: the stand-in has no biome weather.
+        EnvSetup env = GetEnv(m_debugEnv) ?? (m_environments.Count > 0 ? m_environments[0] : null);
+        if (env == null)
             return;
         float fraction = (float)(GetTime() % m_dayLengthSec / m_dayLengthSec);
         m_smoothDayFraction = fraction;
         float day = fraction > 0.25f && fraction < 0.75f ? 1f : 0f;
-        SetEnv(m_currentEnv, day, 1f - day, 0f, 0f, Time.deltaTime);
+        SetEnv(env, day, 1f - day, 0f, 0f, Time.deltaTime);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

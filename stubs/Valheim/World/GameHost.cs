@@ -68,12 +68,17 @@ namespace StandIn
                 SE_Stats se = ScriptableObject.CreateInstance<SE_Stats>();
                 se.name = name;
                 se.m_name = "$se_" + lower;
+                se.m_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+                Localization.instance.AddWord("se_" + lower, name);
                 StatusEffects.Add(se);
                 return;
             }
             if (kind == "env")
             {
-                Environments.Add(new EnvSetup { m_name = name });
+                var env = new EnvSetup { m_name = name };
+                Environments.Add(env);
+                foreach (string word in words)
+                    Set(new object[] { env }, word.Remove(word.IndexOf('=')), word.Substring(word.IndexOf('=') + 1), name);
                 return;
             }
             var go = new GameObject(name);
@@ -168,6 +173,17 @@ namespace StandIn
                         m_from = Prefabs[c.Split(':')[0]].GetComponent<ItemDrop>(),
                         m_to = Prefabs[c.Split(':')[1]].GetComponent<ItemDrop>()
                     })));
+                else if (word.StartsWith("smelts="))
+                    Links.Add(() => go.GetComponent<Smelter>().m_conversion.AddRange(word.Substring(7).Split(',').Select(c => new Smelter.ItemConversion
+                    {
+                        m_from = Prefabs[c.Split(':')[0]].GetComponent<ItemDrop>(),
+                        m_to = Prefabs[c.Split(':')[1]].GetComponent<ItemDrop>()
+                    })));
+                else if (word.StartsWith("at="))
+                {
+                    float[] xyz = word.Substring(word.IndexOf(':') + 1).Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    go.transform.Find(word.Substring(3, word.IndexOf(':') - 3)).localPosition = new Vector3(xyz[0], xyz[1], xyz[2]);
+                }
                 else if (word.StartsWith("table="))
                     Table(go, word.Substring(6));
                 else if (eq > 0)
@@ -271,8 +287,8 @@ namespace StandIn
                 return Enum.Parse(type, value);
             if (type == typeof(GameObject))
                 return Prefabs[value];
-            if (type == typeof(Transform) && value.Contains("/"))
-                return Prefabs[value.Remove(value.IndexOf('/'))].transform.Find(value.Substring(value.IndexOf('/') + 1));
+            if (typeof(Component).IsAssignableFrom(type) && value.Contains("/"))
+                return Prefabs[value.Remove(value.IndexOf('/'))].transform.Find(value.Substring(value.IndexOf('/') + 1)).GetComponent(type);
             if (typeof(Component).IsAssignableFrom(type))
                 return Prefabs[value].GetComponent(type);
             if (type.IsArray)
@@ -404,6 +420,8 @@ namespace StandIn
                 h.m_rootObject = new GameObject("hudroot", typeof(RectTransform));
                 h.m_rootObject.transform.SetParent(h.transform, false);
                 h.m_hoverName = Make<TextMeshProUGUI>("HoverName", h.m_rootObject.transform);
+                h.m_statusEffectListRoot = (RectTransform)new GameObject("StatusEffects", typeof(RectTransform)).transform;
+                h.m_statusEffectListRoot.SetParent(h.m_rootObject.transform, false);
                 Make<HotkeyBar>("HotKeyBar", h.m_rootObject.transform);
             });
             Make<Menu>("Menu", m =>

@@ -37,6 +37,8 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public GameObject m_rootObject;
     public TextMeshProUGUI m_hoverName;
+    public RectTransform m_statusEffectListRoot;
+    public List<TextMeshProUGUI> m_statusEffects = new List<TextMeshProUGUI>();
     public bool m_userHidden;
     public bool m_radialOpen;
     public float m_staminaFlashTimer;
@@ -54,6 +56,21 @@ public class Hud : MonoBehaviour
         m_staminaFlashTimer = Mathf.Max(0f, m_staminaFlashTimer - Time.deltaTime);
         if (Player.m_localPlayer)
             UpdateCrosshair(Player.m_localPlayer, 0f);
+        if (Player.m_localPlayer && m_statusEffectListRoot)
+            UpdateStatusEffects(Player.m_localPlayer.GetSEMan().GetStatusEffects().FindAll(se => se.m_icon));
+    }
+
+    // As the game does: an element a status effect that has an icon, showing its name.
+    public void UpdateStatusEffects(List<StatusEffect> statusEffects)
+    {
+        while (m_statusEffects.Count < statusEffects.Count)
+        {
+            var element = new GameObject("StatusEffect", typeof(RectTransform));
+            element.transform.SetParent(m_statusEffectListRoot, false);
+            m_statusEffects.Add(element.AddComponent<TextMeshProUGUI>());
+        }
+        for (int i = 0; i < m_statusEffects.Count; i++)
+            m_statusEffects[i].text = i < statusEffects.Count ? Localization.instance.Localize(statusEffects[i].m_name) : "";
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -309,10 +309,24 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-public class Switch : MonoBehaviour
+public class Switch : MonoBehaviour, Hoverable, Interactable
 {
+    public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
+
+    public delegate string TooltipCallback();
+
+    public Callback m_onUse;
+    public TooltipCallback m_onHover;
     public string m_hoverText = "";
     public string m_name = "";
+
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
+
+    public string GetHoverText() => m_onHover != null ? m_onHover() : Localization.instance.Localize(m_hoverText);
+
+    public string GetHoverName() => m_name;
 }
 
 public class Smelter : MonoBehaviour
@@ -325,10 +339,17 @@ public class Smelter : MonoBehaviour
     }
 
     public string m_name = "";
+    public string m_addOreTooltip = "$piece_smelter_additem";
+    public Switch m_addWoodSwitch;
+    public Switch m_addOreSwitch;
+    public ItemDrop m_fuelItem;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Transform m_outputPoint;
     public EffectList m_produceEffects = new EffectList();
     public int m_maxOre = 10;
+    public int m_maxFuel = 10;
+    public int m_fuelPerProduct = 4;
+    public float m_secPerProduct = 10f;
     public ZNetView m_nview;
 
     private void Awake()
@@ -337,7 +358,62 @@ public class Smelter : MonoBehaviour
         if (!m_outputPoint)
             m_outputPoint = transform;
         if (m_nview && m_nview.GetZDO() != null)
+        {
             m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
+            m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+        }
+        if (m_addOreSwitch)
+        {
+            m_addOreSwitch.m_onUse = OnAddOre;
+            m_addOreSwitch.m_onHover = OnHoverAddOre;
+        }
+        if (m_addWoodSwitch)
+        {
+            m_addWoodSwitch.m_onUse = OnAddFuel;
+            m_addWoodSwitch.m_onHover = OnHoverAddFuel;
+        }
+        InvokeRepeating(nameof(UpdateSmelter), 1f, 1f);
+    }
+
+    public float GetFuel() => m_nview.GetZDO().GetFloat("fuel");
+
+    // As the game does: with no item in hand, the first ore the player carries goes in, one at a time.
+    private bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        item = item ?? m_conversion.Select(c => user.GetInventory().GetItem(c.m_from.m_itemData.m_shared.m_name)).FirstOrDefault(i => i != null);
+        string refusal = item == null ? "$msg_noprocessableitems" : GetItemConversion(item.m_dropPrefab.name) == null ? "$msg_wontwork"
+            : GetQueueSize() >= m_maxOre ? "$msg_itsfull" : null;
+        (user as Player)?.Message(MessageHud.MessageType.Center, refusal ?? "$msg_added " + item.m_shared.m_name);
+        if (refusal != null)
+            return false;
+        user.GetInventory().RemoveItem(item, 1);
+        m_nview.InvokeRPC("RPC_AddOre", item.m_dropPrefab.name);
+        return true;
+    }
+
+    private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
+        string refusal = item != null && item.m_shared.m_name != fuel ? "$msg_wrongitem" : GetFuel() > m_maxFuel - 1 ? "$msg_itsfull"
+            : !user.GetInventory().HaveItem(fuel) ? "$msg_donthaveany " + fuel : null;
+        (user as Player)?.Message(MessageHud.MessageType.Center, refusal ?? "$msg_added " + fuel);
+        if (refusal != null)
+            return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    private string OnHoverAddOre() =>
+        Localization.instance.Localize($"{m_name} ({GetQueueSize()}/{m_maxOre})\n[<color=yellow><b>$KEY_Use</b></color>] {m_addOreTooltip}");
+
+    private string OnHoverAddFuel() => Localization.instance.Localize($"{m_name} ({m_fuelItem.m_itemData.m_shared.m_name} {Mathf.CeilToInt(GetFuel())}/{m_maxFuel})" +
+        $"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add {m_fuelItem.m_itemData.m_shared.m_name}");
+
+    public void RPC_AddFuel(long sender)
+    {
+        if (m_nview.IsOwner())
+            m_nview.GetZDO().Set("fuel", Mathf.Clamp(GetFuel() + 1f, 0f, m_maxFuel));
     }
 
     public ItemConversion GetItemConversion(string itemName) =>
@@ -356,11 +432,19 @@ public class Smelter : MonoBehaviour
         zdo.Set("queued", n + 1);
     }
 
-    private void Update()
+    // Once a second, as the game does: with fuel in and ore queued, a second of work burns fuel (m_fuelPerProduct
+    // over m_secPerProduct), and each m_secPerProduct seconds the first ore is processed.
+    private void UpdateSmelter()
     {
-        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || GetQueueSize() == 0)
+        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || GetQueueSize() == 0 || m_maxFuel > 0 && GetFuel() <= 0f)
             return;
         ZDO zdo = m_nview.GetZDO();
+        float fuel = GetFuel() - m_fuelPerProduct / m_secPerProduct;
+        zdo.Set("fuel", fuel < 0.0001f ? 0f : fuel);
+        float bake = zdo.GetFloat("bakeTimer") + 1f;
+        zdo.Set("bakeTimer", bake >= m_secPerProduct ? 0f : bake);
+        if (bake < m_secPerProduct)
+            return;
         string ore = zdo.GetString("item0");
         int n = zdo.GetInt("queued");
         for (int i = 1; i < n; i++)

@@ -136,6 +136,14 @@ public abstract class Terminal : MonoBehaviour
             else
                 player.TeleportTo(new Vector3(x, player.transform.position.y, z), player.transform.rotation, true);
         }, true);
+        // As the game's cheat does: forces the named environment; alone, the place's weather comes back.
+        new ConsoleCommand("env", "[env] - override environment", args =>
+        {
+            if (!EnvMan.instance)
+                return;
+            EnvMan.instance.m_debugEnv = args.Length > 1 ? string.Join(" ", args.Args.Skip(1)) : "";
+            args.Context.AddString(args.Length > 1 ? "Setting debug environment: " + EnvMan.instance.m_debugEnv : "Disabling debug environment");
+        }, isCheat: true);
     }
 
     public bool IsCheatsEnabled() => m_cheat;
