@@ -240,6 +240,10 @@ public static class Host
             sb.AppendLine("[" + root.name + "]");
             foreach (string text in texts) sb.AppendLine("  " + text);
         }
+        // How far the camera stands behind the player, and his stamina bar.
+        if (GameCamera.instance) sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "[Camera] distance {0:0.0} m", GameCamera.instance.m_distance));
+        if (Player.m_localPlayer)
+            sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "[Stamina] {0:0}/{1:0}", Player.m_localPlayer.GetStamina(), Player.m_localPlayer.GetMaxStamina()));
         // The damage popups on screen, then the map's pins: each pin's name (or its icon) and where it is.
         List<string> damage = DamageNumbers().ToList();
         if (damage.Count > 0) sb.AppendLine("[Damage]");

@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// What /screen shows besides the windows' texts: the RO damage numbers and the map's pins.
+// What /screen shows besides the windows' texts: the RO damage numbers, the stamina bar and the map's pins.
 public class ScreenTests
 {
     private static Player Me => Player.m_localPlayer;
@@ -55,6 +55,20 @@ public class ScreenTests
             Me.GetInventory().RemoveItem(staff);
             World.Dev("ro_dummy clear", "ro_max_eitr off");
         }
+    }
+
+    // The mod's pad dodge, LT + RB (JoystickButton10, 5), while blocking (Mouse1): the stamina bar drops by the dodge's cost.
+    [Fact]
+    public void PadDodgeWhileBlockingSpendsTheDodgesStamina()
+    {
+        World.Calm();
+        for (int i = 0; i < 40 && Me.GetStamina() < Me.GetMaxStamina(); i++) World.Type("/wait 0.5");
+        float max = Me.GetMaxStamina();
+        Assert.Contains(string.Format(CultureInfo.InvariantCulture, "[Stamina] {0:0}/{0:0}", max), World.Type("/screen"));
+        World.Type("/key Mouse1+JoystickButton10+JoystickButton5");
+        Assert.True(Me.InDodge());
+        Assert.Contains(string.Format(CultureInfo.InvariantCulture, "[Stamina] {0:0}/{1:0}", max - Me.m_dodgeStaminaUsage, max), World.Type("/screen"));
+        World.Type("/key LeftShift");
     }
 
     [Fact]

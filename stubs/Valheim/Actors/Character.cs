@@ -41,6 +41,7 @@ public class Character : MonoBehaviour
     public float m_speed = 10f;
     public float m_walkSpeed = 5f;
     public float m_runSpeed = 10f;
+    public float m_jumpStaminaUsage = 10f;
     public float m_health = 10f;
     public float m_staggerDamageFactor;
     public HitData.DamageModifiers m_damageModifiers;
@@ -164,6 +165,7 @@ public class Character : MonoBehaviour
     public virtual bool IsTeleporting() => false;
     public virtual bool InCutscene() => false;
     public virtual bool IsDebugFlying() => false;
+    public virtual bool IsDodgeInvincible() => false;
     public virtual bool InAttack() => false;
     public virtual bool IsStaggering() => m_staggerTimer > 0f;
     public bool IsKnockedBack() => m_pushForce != Vector3.zero;
@@ -322,6 +324,10 @@ public class Character : MonoBehaviour
             return;
         }
         if (hit.HaveAttacker() && attacker == null)
+        {
+            return;
+        }
+        if (hit.m_dodgeable && IsDodgeInvincible())
         {
             return;
         }

@@ -42,6 +42,7 @@ public class Player : Humanoid
     public float m_staminaRegen = 5f;
     public float m_staminaRegenTimeMultiplier = 1f;
     public float m_staminaRegenDelay = 1f;
+    public float m_dodgeStaminaUsage = 15f;
     public float m_eiterRegen = 5f;
     public float m_eitrRegenDelay = 1f;
     public float m_maxInteractDistance = 3f;
@@ -79,6 +80,7 @@ public class Player : Humanoid
     private float m_foodUpdateTimer;
     private bool m_attackHold;
     private bool m_blocking;
+    private float m_dodgeTimer;
     private bool m_crouchToggled;
     private Transform m_attachPoint;
     private bool m_noPlacementCost;
@@ -163,6 +165,8 @@ public class Player : Humanoid
     public bool IsSitting() => IsAttached() && m_emoteState == "sit";
     public bool IsAttached() => m_attachPoint;
     public override bool IsBlocking() => m_blocking;
+    public override bool InDodge() => m_dodgeTimer > 0f;
+    public override bool IsDodgeInvincible() => m_dodgeTimer > 0.2f;
     public override Skills GetSkills() => m_skills;
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
     public override float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
@@ -314,6 +318,7 @@ public class Player : Humanoid
         }
         UpdateFood(dt, false);
         UpdateStats(dt);
+        m_dodgeTimer -= dt;
         UpdateEnvStatusEffects(dt);
         transform.position += m_currentVel * dt;
         if (transform.position.y > m_maxAirAltitude || IsOnGround())
@@ -368,6 +373,15 @@ public class Player : Humanoid
         {
             SetCrouch(!m_crouchToggled);
         }
+        // As the game does: jump while blocking dodges, else he jumps.
+        if (jump && m_blocking || dodge)
+        {
+            Dodge();
+        }
+        else if (jump)
+        {
+            Jump();
+        }
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         bool bow = weapon != null && weapon.m_shared.m_attack.m_bowDraw;
         if (attack && !bow)
@@ -378,6 +392,32 @@ public class Player : Humanoid
         {
             StartAttack(null, true);
         }
+    }
+
+    // A jump from the ground spends the jump's stamina, as equipment and status effects change it, if he has that much.
+    // Nothing rises: physics is not simulated.
+    public void Jump()
+    {
+        float usage = m_jumpStaminaUsage + m_jumpStaminaUsage * m_equipmentModifierValues[3];
+        m_seman.ModifyJumpStaminaUsage(usage, ref usage);
+        if (!IsOnGround() || !CanMove() || IsEncumbered() || InDodge() || !HaveStamina(usage))
+        {
+            return;
+        }
+        UseStamina(usage);
+    }
+
+    // A dodge roll spends the dodge's stamina and keeps him out of reach of dodgeable hits for the roll's first half
+    // second (the game's animation ends that; a timer here, the roll itself is not moved).
+    public void Dodge()
+    {
+        float usage = m_dodgeStaminaUsage + m_dodgeStaminaUsage * m_equipmentModifierValues[6];
+        if (!IsOnGround() || InAttack() || InDodge() || IsEncumbered() || IsStaggering() || !HaveStamina(usage))
+        {
+            return;
+        }
+        UseStamina(usage);
+        m_dodgeTimer = 0.7f;
     }
 
     private void PlayerAttackInput(float dt)
