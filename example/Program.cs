@@ -77,12 +77,18 @@ public static class Host
         Engine.Frame(FrameTime);
     }
 
-    // Holds the named keys (pad buttons too) for one frame; a name that is no key is answered instead.
+    // Holds the named keys (pad buttons too) for one frame, each line its own press: keys still held from the line
+    // before are let go for a frame first. A name that is no key is answered instead.
     public static void Key(string[] names)
     {
         string unknown = names.FirstOrDefault(n => !Enum.TryParse(n, true, out KeyCode key) || !Enum.IsDefined(key));
         if (unknown != null) GameHost.Output("Unknown key " + unknown);
-        else Engine.Hold(names.Select(n => Enum.Parse<KeyCode>(n, true)).ToArray());
+        else
+        {
+            KeyCode[] keys = names.Select(n => Enum.Parse<KeyCode>(n, true)).ToArray();
+            if (keys.Any(Input.GetKey)) Engine.Frame(FrameTime);
+            Engine.Hold(keys);
+        }
     }
 
     public static void Wait(float seconds)
@@ -90,12 +96,22 @@ public static class Host
         for (float t = 0; t < seconds; t += FrameTime) Engine.Frame(FrameTime);
     }
 
-    // Use on the nearest object of that name, as the player's Use key does.
+    // Use on the nearest object of that name, as the player's Use key does: he turns his crosshair onto it, and it
+    // takes the press only within his interact distance of his eye (to its nearest collider, else to where it is).
     public static void Use(string name)
     {
+        Player player = Player.m_localPlayer;
         Transform target = Nearest(name, t => t.GetComponentInParent<Interactable>() != null);
+        Vector3 eye = player.GetEyePoint();
         if (target == null) GameHost.Output("Nothing named " + name + " to use");
-        else Player.m_localPlayer.Interact(target.gameObject, false, false);
+        else if (target.GetComponentsInChildren<Collider>().Select(c => Vector3.Distance(c.ClosestPoint(eye), eye))
+            .DefaultIfEmpty(Vector3.Distance(target.position, eye)).Min() >= player.m_maxInteractDistance)
+            GameHost.Output("Nothing named " + name + " in reach");
+        else
+        {
+            player.SetLookDir(Vector3.Scale(target.position - player.transform.position, new Vector3(1f, 0f, 1f)));
+            player.Interact(target.gameObject, false, false);
+        }
     }
 
     // The nearest object of that name (a placed copy too) that the filter takes.
@@ -136,13 +152,13 @@ public static class Host
         }
     }
 
-    // Clicks the visible button (or other clickable) whose own label is that text, or else the icon cell or slot
-    // that shows that name while the pointer is on it.
+    // Clicks the visible button (or other clickable) whose own label is that text, or else, for "LABEL in ROW", the
+    // LABEL that shares the nearest enclosing row or group with a text beginning with ROW, or else the icon cell or
+    // slot that shows that name while the pointer is on it.
     public static void Click(string label)
     {
-        Component target = Object.FindObjectsOfType<TMP_Text>()
-            .Where(t => Reads(t, label))
-            .Select(t => Clickable(t.transform)).FirstOrDefault(c => c != null && Shown(c)) ?? Hovered(label);
+        Match row = Regex.Match(label, @"^(.+?) in (.+)$", RegexOptions.IgnoreCase);
+        Component target = Labelled(label).FirstOrDefault() ?? (row.Success ? InRow(row.Groups[1].Value, row.Groups[2].Value) : null) ?? Hovered(label);
         Engine.Select(target);
         if (target is Button button) Engine.Click(button);
         else if (target is IPointerClickHandler handler) handler.OnPointerClick(new PointerEventData());
@@ -158,6 +174,31 @@ public static class Host
             Engine.Frame(FrameTime);
         }
     }
+
+    // The shown clickables a player reads as that label: by their text, or by the object's name where it shows no text.
+    private static IEnumerable<Component> Labelled(string label)
+        => Object.FindObjectsOfType<TMP_Text>().Where(t => Reads(t, label)).Select(t => Clickable(t.transform))
+            .Concat(Object.FindObjectsOfType<MonoBehaviour>().Where(c => ImageOnly(c) && string.Equals(c.name, label, StringComparison.OrdinalIgnoreCase)))
+            .Where(c => c != null && Shown(c));
+
+    // The LABEL whose enclosing row or group (the fewest steps up) also holds a text beginning with ROW.
+    private static Component InRow(string label, string row)
+    {
+        int Steps(Component c)
+        {
+            int steps = 0;
+            for (Transform t = c.transform.parent; t != null; t = t.parent, steps++)
+                if (t.GetComponentsInChildren<TMP_Text>().Any(x => !x.transform.IsChildOf(c.transform) && Plain(x.text).StartsWith(row, StringComparison.OrdinalIgnoreCase)))
+                    return steps;
+            return int.MaxValue;
+        }
+        return Labelled(label).Where(c => Steps(c) < int.MaxValue).OrderBy(Steps).FirstOrDefault();
+    }
+
+    // A button with no text and no name shown on hover: only an image, read by its object's name.
+    private static bool ImageOnly(Component c)
+        => (c is Button || c is IPointerClickHandler) && c.GetComponent<Image>() != null && c.GetComponentsInChildren<TMP_Text>(true).Length == 0
+            && !c.GetComponentsInChildren<MonoBehaviour>(true).Any(h => h is IPointerEnterHandler);
 
     // The nearest button or click handler at or above a label.
     private static Component Clickable(Transform t)
@@ -244,6 +285,9 @@ public static class Host
         List<string> damage = DamageNumbers().ToList();
         if (damage.Count > 0) sb.AppendLine("[Damage]");
         foreach (string number in damage) sb.AppendLine("  " + number);
+        // The item on the pointer while it is dragged, and how many.
+        if (InventoryGui.instance && InventoryGui.instance.m_dragItem is ItemDrop.ItemData held)
+            sb.AppendLine("[Drag] " + Localization.instance.Localize(held.m_shared.m_name) + " x" + InventoryGui.instance.m_dragAmount);
         sb.AppendLine("[Map]");
         foreach (Minimap.PinData pin in Minimap.instance ? Minimap.instance.m_pins : new List<Minimap.PinData>())
             if (Minimap.instance.m_visibleIconTypes[(int)pin.m_type])
@@ -270,8 +314,10 @@ public static class Host
 
     private static string Plain(string text) => text == null ? "" : Regex.Replace(text, "<[^>]*>", "").Trim();
 
+    // In the window's order: its texts, and each image-only button as [its name].
     private static IEnumerable<string> Texts(GameObject go)
-        => go.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled).Select(t => Plain(t.text)).Where(t => t.Length > 0);
+        => go.GetComponentsInChildren<Component>().Select(c => c is TMP_Text t ? (t.enabled ? Plain(t.text) : "") : ImageOnly(c) ? "[" + c.name + "]" : "")
+            .Where(t => t.Length > 0);
 }
 
 public static class Program

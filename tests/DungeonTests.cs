@@ -25,7 +25,7 @@ public class DungeonTests : System.IDisposable
     {
         World.Dev("ro_dungeon_out", "/wait 1", "ro_dungeon_clear all", "ro_heal");
         Assert.False(Me.IsDead(), "the player died before");
-        string log = World.Dev("ro_dungeon_spawn " + which, "/wait 1", "/use Gateway", "/wait 2");
+        string log = World.Dev("ro_dungeon_spawn " + which, "/wait 1", "/walk Gateway", "/wait 2");
         Calm();
         return log;
     }

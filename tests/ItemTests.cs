@@ -163,7 +163,7 @@ public class ItemTests
         GameObject forge = Place("forge");
         try
         {
-            World.Type("/use forge", "/wait 3.5");
+            World.Type("/walk forge", "/use forge", "/wait 3.5");
             Assert.True(InventoryGui.IsVisible());
             Worn("ArmorLeatherChest").m_durability = 1f;
             Worn("HelmetLeather").m_durability = 2f;
@@ -191,7 +191,7 @@ public class ItemTests
         try
         {
             Inventory stock = chest.GetComponent<Container>().GetInventory();
-            World.Type("/use piece_chest_wood", "/drag Stone to chest", "/drag HardAntler to chest", "/drag Resin 5 to chest", "/key Escape");
+            World.Type("/walk piece_chest_wood", "/use piece_chest_wood", "/drag Stone to chest", "/drag HardAntler to chest", "/drag Resin 5 to chest", "/key Escape");
             Assert.Equal(30, stock.CountItems("$item_stone"));
             World.Type("/key LeftAlt+B");
             Assert.True(BuildMaterialsWindow.IsOpen);
@@ -375,7 +375,7 @@ public class ItemTests
         {
             RagnarokJobs.ModConfig.AutoStoreProduce.Value = true;
             RagnarokJobs.ModConfig.AutoCookFromChests.Value = true;
-            World.Type("/key LeftShift", "/use piece_cookingstation");
+            World.Type("/walk piece_cookingstation", "/key LeftShift", "/use piece_cookingstation");
             Assert.True(AutoCookWindow.IsOpen);
             Assert.Contains("No raw food it can cook in chests", World.Type("/screen"));
             World.Type("/click Cancel");

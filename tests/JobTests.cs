@@ -152,7 +152,7 @@ public class JobTests
     [Fact]
     public void JobAltarGivesAFirstJobFromNoviceLevel10()
     {
-        string log = Fresh("ro_setlevel 9", "ro_altar", "/use RO_JobAltar", "/screen", "/click Swordman", "ro_job");
+        string log = Fresh("ro_setlevel 9", "ro_altar", "/walk RO_JobAltar", "/use RO_JobAltar", "/screen", "/click Swordman", "ro_job");
         Assert.Contains("Job Altar spawned. Use it with E.", log);
         Assert.Contains("You are a Novice, Job Lv 9/10.", log);
         Assert.Contains("Reach Novice Job Lv 10 first", log);
@@ -167,7 +167,7 @@ public class JobTests
     public void JobAltarTradesTheJobWeaponAndReplacesItForAnAntler()
     {
         Fresh("ro_setjob swordman", "ro_empty", "ro_altar");
-        string log = World.Dev("/use RO_JobAltar", "/screen", "/click Archer", "/click Replace weapon", "ro_job");
+        string log = World.Dev("/walk RO_JobAltar", "/use RO_JobAltar", "/screen", "/click Archer", "/click Replace weapon", "ro_job");
         Assert.Contains("Bring your Swordman's Sword to trade it in", log);
         Assert.Contains("(Needs 1 Hard antler)", log);
         Assert.Contains("Swordman  Job Lv", log);
@@ -194,7 +194,7 @@ public class JobTests
         Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_dragon"));
         Assert.Contains(Object.FindObjectsOfType<JobAltarInteract>(), a => a.Valkyrie);
 
-        log = World.Dev("/use RO_ValkyrieShrine", "/screen", "/click Advance: Wizard", "ro_job");
+        log = World.Dev("/walk RO_ValkyrieShrine", "/use RO_ValkyrieShrine", "/screen", "/click Advance: Wizard", "ro_job");
         Assert.Contains("Valkyrie Statue", log);
         Assert.Contains("Needs: Reach Mage Job Lv 40 (now 39)", log);
         Assert.Contains("Mage  Job Lv 39", log);

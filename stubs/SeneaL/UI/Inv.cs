@@ -177,7 +177,7 @@ namespace SeneaLUI.Inv
                 RectTransform root = Rect("slot" + _links.Count, _cells);
                 Rect("hit", root).gameObject.AddComponent<UIInputHandler>().m_onLeftClick = _ => LinkClick(cell);
                 cell.Slot = new SlotView { Root = root };
-                cell.Label = Label(root, "");
+                cell.Label = Label(root.Find("hit"), "");
                 _links.Add(cell);
             }
             return _links[index];
