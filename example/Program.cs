@@ -96,8 +96,8 @@ public static class Host
         for (float t = 0; t < seconds; t += FrameTime) Engine.Frame(FrameTime);
     }
 
-    // Use on the nearest object of that name, as the player's Use key does: he turns his crosshair onto it, and it
-    // takes the press only within his interact distance of his eye (to its nearest collider, else to where it is).
+    // Use on the nearest object of that name, as the player's Use key does with his crosshair on it: it reaches only
+    // within his interact distance of his eye (to its nearest collider, else to where it is).
     public static void Use(string name)
     {
         Player player = Player.m_localPlayer;
@@ -107,11 +107,7 @@ public static class Host
         else if (target.GetComponentsInChildren<Collider>().Select(c => Vector3.Distance(c.ClosestPoint(eye), eye))
             .DefaultIfEmpty(Vector3.Distance(target.position, eye)).Min() >= player.m_maxInteractDistance)
             GameHost.Output("Nothing named " + name + " in reach");
-        else
-        {
-            player.SetLookDir(Vector3.Scale(target.position - player.transform.position, new Vector3(1f, 0f, 1f)));
-            player.Interact(target.gameObject, false, false);
-        }
+        else player.Interact(target.gameObject, false, false);
     }
 
     // The nearest object of that name (a placed copy too) that the filter takes.

@@ -24,6 +24,8 @@ public class SkillTests
             if (c != Me && !TrainingDummy.IsDummy(c))
                 ZNetScene.instance.Destroy(c.gameObject);
         Me.transform.SetPositionAndRotation(new Vector3(x, Me.transform.position.y, 0f), Quaternion.identity);
+        // He aims that way too: an earlier test's /walk may have left him looking elsewhere.
+        Me.SetLookDir(Vector3.forward);
         World.Dev("ro_dummy", "/wait 2");
         Me.transform.position += Me.transform.forward * walk;
         return Character.GetAllCharacters().First(TrainingDummy.IsDummy);
