@@ -162,7 +162,7 @@ public class CraftTests
         build("Tanning rack");
         World.Type("/wait 0.1");
         Assert.Equal(3, bench.GetLevel());
-        World.Type("/use piece_workbench", "/click Raincoat", "/click Craft", "/key Escape");
+        World.Type("/walk piece_workbench", "/use piece_workbench", "/click Raincoat", "/click Craft", "/key Escape");
         Assert.Equal(1, Count(Raincoat.Prefab));
     });
 
