@@ -219,7 +219,7 @@ public class Player : Humanoid
         {
             missing = "$msg_missingstation";
         }
-        else if (!m_noPlacementCost && System.Array.Exists(piece.m_resources, req => req.m_resItem && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount))
+        else if (!m_noPlacementCost && !HaveResources(piece.m_resources, 1, 1))
         {
             missing = "$msg_missingrequirement";
         }
@@ -235,11 +235,13 @@ public class Player : Humanoid
         {
             return false;
         }
-        if (m_noPlacementCost)
-        {
-            return true;
-        }
-        foreach (Piece.Requirement req in recipe.m_resources)
+        return m_noPlacementCost || HaveResources(recipe.m_resources, qualityLevel, amount);
+    }
+
+    // Whether he carries each requirement, amount times over, at that quality level.
+    private bool HaveResources(Piece.Requirement[] requirements, int qualityLevel, int amount)
+    {
+        foreach (Piece.Requirement req in requirements)
         {
             if (req.m_resItem && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel) * amount)
             {
