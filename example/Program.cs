@@ -62,6 +62,8 @@ public static class Host
             Wait(float.Parse(line.Substring(6), CultureInfo.InvariantCulture));
         else if (line.StartsWith("/walk "))
             Walk(line.Substring(6).Trim());
+        else if (line.StartsWith("/look "))
+            Look(line.Substring(6).Split(' ', StringSplitOptions.RemoveEmptyEntries));
         else if (line.StartsWith("/use "))
             Use(line.Substring(5).Trim());
         else if (line.StartsWith("/click "))
@@ -89,6 +91,12 @@ public static class Host
             if (keys.Any(Input.GetKey)) Engine.Frame(FrameTime);
             Engine.Hold(keys);
         }
+    }
+
+    // Moves the mouse X right and Y up in one frame, which turns the player's look by as many degrees.
+    public static void Look(string[] moved)
+    {
+        Engine.MoveMouse(float.Parse(moved[0], CultureInfo.InvariantCulture), moved.Length > 1 ? float.Parse(moved[1], CultureInfo.InvariantCulture) : 0f);
     }
 
     public static void Wait(float seconds)

@@ -238,6 +238,8 @@ public class MagicTests : System.IDisposable
         Assert.Equal(dummy, LockOn.Target);
         P.SetLookDir(Vector3.right);
         Assert.Equal(10, Hits(Cast("lightning_bolt", 3f), "li"));
+        // Meanwhile the view has eased back onto the target.
+        Assert.True(Vector3.Angle(P.GetLookDir(), dummy.GetCenterPoint() - GameCamera.instance.transform.position) < 5f);
         World.Type("/key LeftAlt+F");
         Assert.Null(LockOn.Target);
     }

@@ -33,6 +33,7 @@ namespace UnityEngine
         private static HashSet<KeyCode> s_now = new HashSet<KeyCode>();
         private static HashSet<KeyCode> s_prev = new HashSet<KeyCode>();
         private static string s_pendingText = "";
+        private static Vector2 s_pendingMouse, s_mouse;
 
         internal static void Hold(KeyCode[] keys) => s_pending.UnionWith(keys);
 
@@ -44,6 +45,9 @@ namespace UnityEngine
             if (Enum.IsDefined(typeof(KeyCode), key)) s_pending.Add(key);
         }
 
+        // The mouse moved, taken on the next frame.
+        internal static void Move(Vector2 delta) => s_pendingMouse += delta;
+
         // The characters typed this frame (Unity's Input.inputString).
         internal static string inputString { get; private set; } = "";
 
@@ -54,11 +58,14 @@ namespace UnityEngine
             s_pending = new HashSet<KeyCode>();
             inputString = s_pendingText;
             s_pendingText = "";
+            s_mouse = s_pendingMouse;
+            s_pendingMouse = Vector2.zero;
         }
 
         public static bool GetKey(KeyCode key) => s_now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_now.Contains(key) && !s_prev.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !s_now.Contains(key) && s_prev.Contains(key);
+        public static float GetAxis(string axisName) => axisName == "Mouse X" ? s_mouse.x : axisName == "Mouse Y" ? s_mouse.y : 0f;
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);

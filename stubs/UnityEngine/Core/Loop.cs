@@ -410,5 +410,7 @@ namespace StandIn
         public static void Select(Component target) => UnityEngine.UI.Selectable.Select(target as UnityEngine.UI.Selectable);
         // A character typed on the keyboard, taken on the next frame.
         public static void Type(char c) => Input.Type(c);
+        // The mouse moved right and up, taken on the next frame.
+        public static void MoveMouse(float x, float y) => Input.Move(new Vector2(x, y));
     }
 }

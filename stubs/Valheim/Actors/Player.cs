@@ -353,6 +353,8 @@ public class Player : Humanoid
             {
                 SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
             }
+            // As the game's PlayerController does, every frame: the mouse turns the look (nothing while input is off).
+            SetMouseLook(takeInput ? ZInput.GetMouseDelta() : Vector2.zero);
             PlayerAttackInput(dt);
             UpdatePlacement(takeInput, dt);
             AutoPickup(dt);
@@ -516,6 +518,7 @@ public class Player : Humanoid
             return;
         }
         m_lookDir = dir.normalized;
+        m_lookPitch = -Mathf.Atan2(dir.y, new Vector2(dir.x, dir.z).magnitude) * Mathf.Rad2Deg;
         m_lookYaw = Quaternion.LookRotation(new Vector3(dir.x, 0f, dir.z));
         transform.rotation = m_lookYaw;
     }

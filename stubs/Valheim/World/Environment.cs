@@ -253,6 +253,8 @@ public static class ZInput
 
     public static float GetJoyRightStickX() => 0f;
 
+    public static Vector2 GetMouseDelta() => new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y"));
+
     public static bool GetKey(KeyCode key, bool logWarning = true) { Refresh(); return Input.GetKey(key); }
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { Refresh(); return Input.GetKeyDown(key); }
