@@ -87,6 +87,7 @@ public class Player : Humanoid
     private bool m_noPlacementCost;
     private PieceTable m_buildPieces;
     private GameObject m_placementGhost;
+    private static readonly int s_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
     private CraftingStation m_currentStation;
     private bool m_ghostMode;
     private bool m_debugFly;
@@ -878,11 +879,10 @@ public class Player : Humanoid
             root.SetActive(false);
             m_placementGhost = Instantiate(piece.gameObject, root.transform);
         }
-        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
         Vector3 eye = GetEyePoint();
         Vector3 end = eye + m_lookDir * m_maxPlaceDistance;
-        Vector3 point = Physics.Raycast(eye, m_lookDir, out RaycastHit hit, m_maxPlaceDistance, mask) ? hit.point
-            : Physics.Raycast(end, Vector3.down, out hit, 1000f, mask) ? hit.point : new Vector3(end.x, ZoneSystem.instance.GetGroundHeight(end), end.z);
+        Vector3 point = Physics.Raycast(eye, m_lookDir, out RaycastHit hit, m_maxPlaceDistance, s_placeRayMask) ? hit.point
+            : Physics.Raycast(end, Vector3.down, out hit, 1000f, s_placeRayMask) ? hit.point : new Vector3(end.x, ZoneSystem.instance.GetGroundHeight(end), end.z);
         Vector3 toPlayer = Vector3.ProjectOnPlane(transform.position - point, Vector3.up);
         m_placementGhost.transform.position = point;
         m_placementGhost.transform.rotation = toPlayer != Vector3.zero ? Quaternion.LookRotation(toPlayer) : Quaternion.identity;
