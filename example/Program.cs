@@ -185,18 +185,30 @@ public static class Host
             .Concat(Object.FindObjectsOfType<MonoBehaviour>().Where(c => ImageOnly(c) && string.Equals(c.name, label, StringComparison.OrdinalIgnoreCase)))
             .Where(c => c != null && Shown(c));
 
-    // The LABEL whose enclosing row or group (the fewest steps up) also holds a text beginning with ROW.
+    // The LABEL whose enclosing row or group (the fewest steps up) also holds a text beginning with ROW; of those that
+    // tie, the one on that text's line (the nearest to it up or down).
     private static Component InRow(string label, string row)
     {
-        int Steps(Component c)
+        (int, float) Steps(Component c)
         {
             int steps = 0;
             for (Transform t = c.transform.parent; t != null; t = t.parent, steps++)
-                if (t.GetComponentsInChildren<TMP_Text>().Any(x => !x.transform.IsChildOf(c.transform) && Plain(x.text).StartsWith(row, StringComparison.OrdinalIgnoreCase)))
-                    return steps;
-            return int.MaxValue;
+            {
+                TMP_Text[] texts = t.GetComponentsInChildren<TMP_Text>().Where(x => !x.transform.IsChildOf(c.transform) && Plain(x.text).StartsWith(row, StringComparison.OrdinalIgnoreCase)).ToArray();
+                if (texts.Length > 0) return (steps, texts.Min(x => Mathf.Abs(Height(x) - Height(c))));
+            }
+            return (int.MaxValue, 0f);
         }
-        return Labelled(label).Where(c => Steps(c) < int.MaxValue).OrderBy(Steps).FirstOrDefault();
+        return Labelled(label).Where(c => Steps(c).Item1 < int.MaxValue).OrderBy(Steps).FirstOrDefault();
+    }
+
+    // The height of a shown element's middle on the screen.
+    private static float Height(Component c)
+    {
+        if (!(c.transform is RectTransform rect)) return c.transform.position.y;
+        Vector3[] corners = new Vector3[4];
+        rect.GetWorldCorners(corners);
+        return (corners[0].y + corners[1].y) / 2f;
     }
 
     // A button with no text and no name shown on hover: only an image, read by its object's name.

@@ -419,9 +419,9 @@ public class CraftTests
         }
     }
 
-    // A station with a fire under it and a chest behind the player: the chest filled, auto-cook turned on for one
-    // food in the station's window (its switch), then the check; the pieces go again.
-    private static void AutoCook(string piece, string food, System.Action<Inventory> fill, System.Action<GameObject, Inventory> check)
+    // A station with a fire under it and a chest behind the player: the chest filled, the rules clicked and auto-cook
+    // turned on for one food in the station's window (its switch), then the check; the pieces go again.
+    private static void AutoCook(string piece, string food, System.Action<Inventory> fill, System.Action<GameObject, Inventory> check, params string[] rules)
     {
         Fresh("novice");
         GameObject station = Place(piece), fire = Place("fire_pit"), chest = Place("piece_chest_wood", -2f);
@@ -432,6 +432,7 @@ public class CraftTests
             RagnarokJobs.ModConfig.AutoCookFromChests.Value = true;
             fill(stock);
             World.Dev("/wait 1", "/key LeftShift", "/use " + piece);
+            World.Type(rules);
             Engine.Click(Object.FindObjectsOfType<TMPro.TMP_Text>().First(t => t.text == food)
                 .transform.parent.parent.Find("Switch").GetComponent<UnityEngine.UI.Button>());
             World.Type("/click Cancel");
@@ -453,10 +454,26 @@ public class CraftTests
             Assert.Equal(0, stock.CountItems("$item_rawmeat"));
             station.GetComponent<CookingStation>().GetSlot(0, out string cooking, out _, out _, out _);
             Assert.Equal("RawMeat", cooking);
+            Assert.Contains("Auto-cook: <color=#8f8>RawMeat", station.GetComponent<CookingStation>().GetHoverText());
             World.Type("/wait 11");
             Assert.Equal(2, stock.CountItems("$item_cookedmeat"));
             Assert.Equal(0, station.GetComponent<CookingStation>().GetFreeSlot());
         });
+
+    [Fact]
+    public void AutoCookTakesNoRawFoodWhileTheChestsHoldTheStopCount() =>
+        AutoCook("piece_cookingstation", "RawMeat", stock =>
+        {
+            stock.AddItem("RawMeat", 10, 1, 0, 0L, "");
+            stock.AddItem("CookedMeat", 5, 1, 0, 0L, "");
+        }, (station, stock) =>
+        {
+            World.Type("/wait 1");
+            Assert.Equal(10, stock.CountItems("$item_rawmeat"));
+            stock.RemoveItem("$item_cookedmeat", 1);
+            World.Type("/wait 1");
+            Assert.Equal(7, stock.CountItems("$item_rawmeat"));
+        }, "/click Gear in RawMeat", "/click + in Stop");
 
     // The player feeds the smelter through its switches, an ore and a coal at a time; each ore takes 30 s.
     private static void Feed(int ores)

@@ -348,9 +348,9 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string HoverText() => Localization.instance.Localize(m_name);
+    public string HoverText() => m_name;
 
-    public string GetHoverText() => HoverText();
+    public string GetHoverText() => Localization.instance.Localize(HoverText());
 
     public string GetHoverName() => m_name;
 }
