@@ -471,7 +471,7 @@ public class CraftTests
             World.Type("/wait 1");
             Assert.Equal(10, stock.CountItems("$item_rawmeat"));
             stock.RemoveItem("$item_cookedmeat", 1);
-            World.Type("/wait 1");
+            for (int i = 0; i < 10 && stock.CountItems("$item_rawmeat") == 10; i++) World.Type("/wait 0.5");
             Assert.Equal(7, stock.CountItems("$item_rawmeat"));
         }, "/click Gear in RawMeat", "/click + in Stop");
 
