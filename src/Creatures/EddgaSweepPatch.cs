@@ -9,7 +9,7 @@ namespace RagnarokJobs.Creatures;
 public static class EddgaSweepPatch
 {
     public const float Backswing = 0.5f;
-    private static void Postfix(Attack __instance)
+    private static void Prefix(Attack __instance)
     {
         var w = __instance.m_weapon;
         // Only the sweep weapon is changed; a null weapon or drop prefab skips it.
