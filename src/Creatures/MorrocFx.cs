@@ -56,7 +56,7 @@ public static class MorrocFx
         // Close to the camera the particles would cover the whole screen, so
         // nothing is allowed to grow past this size.
         foreach (var renderer in go.GetComponentsInChildren<ParticleSystemRenderer>(true))
-            renderer.maxParticleSize = 8f;
+            renderer.maxParticleSize = 0.5f;
 
         return go;
     }
