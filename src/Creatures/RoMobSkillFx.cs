@@ -117,7 +117,9 @@ public static class RoMobSkillFx
     GameObject sp = new("Splash");
     sp.transform.SetParent(go.transform, false);
     // The splash child starts stopped and cleared, to play only on impact.
-    AddSplash(sp, .6f).Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+    _ = AddSplash(sp, .6f);
+    foreach (ParticleSystem sps in sp.GetComponentsInChildren<ParticleSystem>(true))
+      sps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
     FxBuilder.Register(go);
     return go;
   }
