@@ -24,12 +24,13 @@ public class RoQuakeCracks : MonoBehaviour
         Vector3 center = transform.position;
         var verts = new Vector3[(Cells + 1) * (Cells + 1)];
         var uvs = new Vector2[verts.Length];
+        Quaternion spin = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
         for (int j = 0; j <= Cells; j++) for (int i = 0; i <= Cells; i++)
         {
             float u = i / (float)Cells, v = j / (float)Cells;
             Vector3 w = new Vector3((u * 2f - 1f) * Radius, 0f, (v * 2f - 1f) * Radius);
             // Where no floor is found, the vertex keeps the effect's own height.
-            float ground = SkillAttacks.Floor(center + w, out float height) ? height : center.y;
+            float ground = SkillAttacks.Floor(center + spin * w, out float height) ? height : center.y;
             // Lifted 5 cm so the decal does not clip into the ground.
             w.y = ground - center.y + 0.05f;
             verts[j * (Cells + 1) + i] = w;
@@ -53,7 +54,7 @@ public class RoQuakeCracks : MonoBehaviour
         _decal.SetParent(transform, false);
         // The crack web has fixed branching; spinning each use keeps
         // repeated quakes from looking identical.
-        _decal.rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
+        _decal.rotation = spin;
         _decal.position = center;
         go.AddComponent<MeshFilter>().sharedMesh = _mesh;
         MeshRenderer mr = go.AddComponent<MeshRenderer>();
