@@ -252,6 +252,21 @@ public class CraftTests
     }
 
     [Fact]
+    public void MainHandSlotShowsTheBowDroppedOnIt()
+    {
+        Fresh("archer");
+        Give("Bow");
+        try
+        {
+            Assert.Contains("Slot Main Hand: $item_bow", World.Type("/key Tab", "/drag Bow to Main Hand", "/key Tab", "/wait 0.2", "/screen"));
+        }
+        finally
+        {
+            World.Dev("ro_empty all", "/wait 0.1");
+        }
+    }
+
+    [Fact]
     public void SecondTrinketSlotWearsAnotherKindWithItsEffect()
     {
         Fresh("novice");

@@ -161,7 +161,8 @@ public static class SeneaLBridge
             Place = SlotPlace.Linked,
             Order = 0,
             EquipOnUse = false,
-            Source = p => Parking ? null : p.m_rightItem,
+            Source = p => Parking ? null : (p.m_rightItem ??
+                (p.m_leftItem?.m_shared.m_itemType is ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft or ItemDrop.ItemData.ItemType.Bow ? p.m_leftItem : null)),
             Accepts = MainHandItem,
             Put = (p, item) => p.EquipItem(item, true),
             Take = (p, item) => { p.UnequipItem(item, true); return true; },
@@ -210,8 +211,8 @@ public static class SeneaLBridge
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
             case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.Tool:
-            // Two-handed left-held weapons also count as main-hand items, since the slot's source
-            // only looks at m_rightItem.
+            // Two-handed left-held weapons also count as main-hand items. The slot's source reads
+            // them and bows from m_leftItem, where the game keeps them.
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
                 return true;
         }
