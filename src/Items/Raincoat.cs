@@ -250,12 +250,12 @@ public static class Raincoat
             {
                 // Leftovers from an earlier coat or hood are removed once, never reused.
                 state.Seen = true;
-                // Coat and hood objects sit beside the body model, under the body's parent, which
-                // is where these lookups and the later Finds expect them.
+                // The coat sits beside the body model, under the body's parent, and the hood on
+                // the helmet joint, which is where these lookups and the later Finds expect them.
                 var holder = __instance.m_bodyModel.transform.parent;
                 foreach (var name in new[] { CoatName, HoodName })
                 {
-                    var leftover = holder.Find(name);
+                    var leftover = (name == HoodName ? __instance.m_helmet : holder).Find(name);
                     if (leftover)
                     {
                         // DestroyImmediate removes them at once, so the Find calls later in this
@@ -386,7 +386,7 @@ public static class Raincoat
         {
             // The hood is skipped when the wear model reports that it already covers the head.
             var headgear = want && !(WearModels.Has(Prefab) && WearModels.Load(Prefab)?.OnHead == true);
-            var holder = vis.m_bodyModel.transform.parent;
+            var holder = vis.m_helmet;
             var hood = holder.Find(HoodName);
             if (headgear && !hood)
             {
