@@ -76,10 +76,10 @@ namespace RagnarokJobs.Items
             b.up = (b.BonePos(Neck) - b.BonePos(b.hips)).normalized;           // pelvis -> neck
             b.right = Vector3.ProjectOnPlane(b.BonePos(RightUpLeg) - b.BonePos(LeftUpLeg), b.up).normalized;
             b.fwd = Vector3.ProjectOnPlane(b.BonePos(LeftToeBase) - b.BonePos(LeftFoot), b.up).normalized;
-            // This keeps the frame right-handed, with up × right pointing along fwd. If the hip
-            // line came out reversed, right is flipped so the ellipse and the normals wind
-            // consistently.
-            if (Vector3.Dot(Vector3.Cross(b.up, b.right), b.fwd) < 0) b.right = -b.right;
+            // This keeps the frame left-handed like the engine, with right × up pointing along fwd.
+            // If the hip line came out reversed, right is flipped so the ellipse and the normals
+            // wind consistently.
+            if (Vector3.Dot(Vector3.Cross(b.right, b.up), b.fwd) < 0) b.right = -b.right;
             float shoulders = Vector3.ProjectOnPlane(b.BonePos(LeftArm) - b.BonePos(Right), b.up).magnitude * .5f;
             float pelvis = Vector3.ProjectOnPlane(b.BonePos(LeftUpLeg) - b.BonePos(RightUpLeg), b.up).magnitude * .5f;
             // A shoulder half-span of 0.19 gives s = 1, and 0.228 gives s = 1.2. Every fixed size
@@ -125,7 +125,8 @@ namespace RagnarokJobs.Items
             for (int ri = b.rows.Count - 2; ri >= 0; ri--) b.heights[ri] = b.heights[ri + 1] + Vector3.Distance(b.rows[ri].Centre, b.rows[ri + 1].Centre);
             // Dividing by the top row's length puts the top at 1 and the hem at 0. This assumes
             // the rows are not all at one point.
-            for (int ri = 0; ri < b.rows.Count; ri++) b.heights[ri] /= b.heights[0];
+            float topLength = b.heights[0];
+            for (int ri = 0; ri < b.rows.Count; ri++) b.heights[ri] /= topLength;
             b.legs = (b.hips, LeftUpLeg, RightUpLeg, LeftLeg, RightLeg);
 
             // 41 columns with the back seam at 20/21 left open.
