@@ -220,9 +220,9 @@ public class HiddenView : MonoBehaviour
             return;
 
         bool invisible = hidden && !local;
-        // Renderers are toggled only when the state flips, so this never overrides other code that
-        // turns renderers on or off in between.
-        if (invisible != _invisible)
+        // While invisible, renderers are disabled on every check, catching ones added since, such
+        // as newly equipped gear; they are re-enabled only when the state flips back.
+        if (invisible || invisible != _invisible)
         {
             _invisible = invisible;
             foreach (Renderer renderer in visual.GetComponentsInChildren<Renderer>(true))
