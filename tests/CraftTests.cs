@@ -382,6 +382,30 @@ public class CraftTests
     }
 
     [Fact]
+    public void KeepInventoryKeepsTheAdventurersPackThroughADeath()
+    {
+        Fresh("merchant");
+        Give("Wood", 5);
+        World.Dev("ro_learn adventurers_pack 1", "/wait 1", "ro_cast adventurers_pack");
+        World.Type("/drag Wood to chest", "/key Escape");
+        ZoneSystem.instance.SetGlobalKey(GlobalKeys.KeepInventory);
+        try
+        {
+            Hit(9999f);
+            World.Type("/wait 0.5");
+            Assert.True(Me.IsDead());
+            World.Type("/wait 10");
+            Assert.False(Me.IsDead());
+            Assert.Equal(5, AdventurersPack.Get(Me).CountItems("$item_wood"));
+        }
+        finally
+        {
+            ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.KeepInventory);
+            AdventurersPack.Get(Me).RemoveAll();
+        }
+    }
+
+    [Fact]
     public void MemoMarksStandAtEveryRememberedSpotAndGoWithIt()
     {
         Fresh("acolyte");

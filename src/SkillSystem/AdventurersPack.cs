@@ -122,9 +122,9 @@ namespace RagnarokJobs.SkillSystem {
 			// Locked items are folded back and height set to the full 4 rows so everything goes to
 			// the grave or is cleared together.
 			items.GetAllItems().AddRange(_locked); _locked.Clear(); items.m_height=Width;
-			// With keep-inventory or keep-items world settings the pack is emptied instead of
+			// With keep-inventory or keep-items world settings the pack is kept instead of
 			// dropped.
-			if(ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepInventory)||ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepItems)) { items.RemoveAll(); return; }
+			if(ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepInventory)||ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepItems)) { Resize(p); return; }
 
 			// The tombstone is placed 0.8 units behind the player, apart from the normal one.
 			var grave=UnityEngine.Object.Instantiate(p.m_tombstone,p.GetCenterPoint()-p.transform.forward*0.8f,p.transform.rotation);
