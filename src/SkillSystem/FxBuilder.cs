@@ -50,7 +50,7 @@ namespace RagnarokJobs.SkillSystem
             // A default Quaternion is all zeros, not a valid rotation, so it is replaced by
             // identity.
             if (prefab)
-                UnityEngine.Object.Instantiate(prefab, pos, rot == default(Quaternion) ? Quaternion.identity : rot);
+                UnityEngine.Object.Instantiate(prefab, pos, rot.Equals(default(Quaternion)) ? Quaternion.identity : rot);
         }
 
         /// <summary>
