@@ -100,7 +100,7 @@ namespace RagnarokJobs.SkillSystem
                     // The stored length counts only packed bytes; pos is then forced to packedEnd
                     // so a run that stops early or overruns still leaves the next image correctly
                     // aligned.
-                    int packedEnd = pos + BitConverter.ToUInt16(d, pos); pos += 2;
+                    int packedEnd = pos + 2 + BitConverter.ToUInt16(d, pos); pos += 2;
                     int dst = 0;
                     while (pos < packedEnd && dst < indexed.Length)
                     {
