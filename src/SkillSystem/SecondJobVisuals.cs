@@ -309,8 +309,8 @@ namespace RagnarokJobs.SkillSystem {
                 velocity.orbitalY = new ParticleSystem.MinMaxCurve(3.2f);
                 velocity.radial = new ParticleSystem.MinMaxCurve(-0.4f);
                 velocity.y = new ParticleSystem.MinMaxCurve(-0.6f, 0.6f);
-                velocity.x = new ParticleSystem.MinMaxCurve(0f);
-                velocity.z = new ParticleSystem.MinMaxCurve(0f);
+                velocity.x = new ParticleSystem.MinMaxCurve(0f, 0f);
+                velocity.z = new ParticleSystem.MinMaxCurve(0f, 0f);
                 Alpha(ps, new Color(1f, 1f, 1f), 0.9f, 0.9f, 0f);
             }, Vector3.up * 0.3f);
             FxBuilder.Particles(prefab, "Haze", ps => {
