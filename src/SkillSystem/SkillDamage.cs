@@ -571,9 +571,11 @@ public static class SkillDamage
                     c.AddFrostDamage(hit.m_damage.m_frost, hit.m_variant);
                 }
 
-                if (hit.m_damage.m_poison > 0f && !c.IsDead())
+                // Poison staggers as well, so a hit that Enchant Poison turned to poison keeps its stagger.
+                float staggerDamage = (hit.m_damage.GetTotalStaggerDamage() + hit.m_damage.m_poison) * hit.m_staggerMultiplier;
+                if (staggerDamage > 0f && !c.IsDead())
                 {
-                    c.AddStaggerDamage(hit.m_damage.m_poison * hit.m_staggerMultiplier, hit.m_dir, hit);
+                    c.AddStaggerDamage(staggerDamage, hit.m_dir, hit);
                 }
             }
         }
