@@ -177,7 +177,7 @@ public static class ThiefVisuals
                     new Keyframe(0.5f, 0f), new Keyframe(0.52f, 0.2f), new Keyframe(1f, 0f)));
                 // Z is set explicitly because the velocity module needs all three axes to share
                 // one curve mode.
-                vel.z = new ParticleSystem.MinMaxCurve(0f);
+                vel.z = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 0f)));
                 // Spin back and forth about the exit axis as the pill rises.
                 var rot = ps.rotationOverLifetime;
                 rot.enabled = true; rot.separateAxes = true;
