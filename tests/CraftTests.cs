@@ -252,6 +252,21 @@ public class CraftTests
     }
 
     [Fact]
+    public void MainHandSlotShowsTheBowDroppedOnIt()
+    {
+        Fresh("archer");
+        Give("Bow");
+        try
+        {
+            Assert.Contains("Slot Main Hand: $item_bow", World.Type("/key Tab", "/drag Bow to Main Hand", "/key Tab", "/wait 0.2", "/screen"));
+        }
+        finally
+        {
+            World.Dev("ro_empty all", "/wait 0.1");
+        }
+    }
+
+    [Fact]
     public void SecondTrinketSlotWearsAnotherKindWithItsEffect()
     {
         Fresh("novice");
@@ -364,6 +379,30 @@ public class CraftTests
         World.Type("/wait 10");
         Assert.False(Me.IsDead());
         Assert.Equal(5, Count("Wood"));
+    }
+
+    [Fact]
+    public void KeepInventoryKeepsTheAdventurersPackThroughADeath()
+    {
+        Fresh("merchant");
+        Give("Wood", 5);
+        World.Dev("ro_learn adventurers_pack 1", "/wait 1", "ro_cast adventurers_pack");
+        World.Type("/drag Wood to chest", "/key Escape");
+        ZoneSystem.instance.SetGlobalKey(GlobalKeys.KeepInventory);
+        try
+        {
+            Hit(9999f);
+            World.Type("/wait 0.5");
+            Assert.True(Me.IsDead());
+            World.Type("/wait 10");
+            Assert.False(Me.IsDead());
+            Assert.Equal(5, AdventurersPack.Get(Me).CountItems("$item_wood"));
+        }
+        finally
+        {
+            ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.KeepInventory);
+            AdventurersPack.Get(Me).RemoveAll();
+        }
     }
 
     [Fact]

@@ -56,7 +56,7 @@ public static class MorrocFx
         // Close to the camera the particles would cover the whole screen, so
         // nothing is allowed to grow past this size.
         foreach (var renderer in go.GetComponentsInChildren<ParticleSystemRenderer>(true))
-            renderer.maxParticleSize = 8f;
+            renderer.maxParticleSize = 0.5f;
 
         return go;
     }
@@ -200,9 +200,9 @@ public static class MorrocFx
             var velocity = ps.velocityOverLifetime;
             velocity.enabled = true;
             velocity.space = ParticleSystemSimulationSpace.World;
-            velocity.x = new ParticleSystem.MinMaxCurve(0f);
+            velocity.x = new ParticleSystem.MinMaxCurve(0f, 0f);
             velocity.y = new ParticleSystem.MinMaxCurve(4f, 8f);
-            velocity.z = new ParticleSystem.MinMaxCurve(0f);
+            velocity.z = new ParticleSystem.MinMaxCurve(0f, 0f);
 
             FxBuilder.Grow(ps, 1f, 1.8f);
             FxBuilder.Fade(ps, Violet, Blood, Ink, 0.9f);
