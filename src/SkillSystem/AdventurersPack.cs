@@ -64,7 +64,7 @@ namespace RagnarokJobs.SkillSystem {
 				// Height is raised to the full 4 rows during load so items saved in rows now
 				// locked are kept; the following Resize moves them aside. The flag stops OnChanged
 				// from saving a half-loaded pack.
-				try { _loading=true; _inventory.m_height=Width; _inventory.Load(new ZPackage(data)); }
+				try { _loading=true; _inventory.m_height=MaxRows; _inventory.Load(new ZPackage(data)); }
 				catch(Exception e) { Plugin.Log.LogWarning("Adventurer's Pack: couldn't load ("+e.Message+")"); }
 				finally { _loading=false; }
 			}
@@ -75,7 +75,7 @@ namespace RagnarokJobs.SkillSystem {
 			UpdateName(_owner);
 			// Saved as a full 4-row inventory including locked items, so a level drop never
 			// removes items from the save.
-			var save=new Inventory("",null,Width,4);
+			var save=new Inventory("",null,Width,MaxRows);
 			save.GetAllItems().AddRange(All);
 			var pkg=new ZPackage();
 			save.Save(pkg);
@@ -121,7 +121,7 @@ namespace RagnarokJobs.SkillSystem {
 			var items=Get(p); if(items==null||items.NrOfItems()+_locked.Count==0||ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCorpseRun)) return;
 			// Locked items are folded back and height set to the full 4 rows so everything goes to
 			// the grave or is cleared together.
-			items.GetAllItems().AddRange(_locked); _locked.Clear(); items.m_height=Width;
+			items.GetAllItems().AddRange(_locked); _locked.Clear(); items.m_height=MaxRows;
 			// With keep-inventory or keep-items world settings the pack is kept instead of
 			// dropped.
 			if(ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepInventory)||ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepItems)) { Resize(p); return; }
