@@ -292,7 +292,7 @@ public static class Assassin
             // 3, so the third Envenom ends the buff.
             if (++_reactEnvenoms >= ReactEnvenoms(lv))
                 Buffs.Stop("poison_react");
-            p.StartCoroutine(StrikeBack(p, attacker, SkillDb.EnvenomMultiplier(5), SkillDb.EnvenomPoisonChance(5), "Envenom!"));
+            p.StartCoroutine(StrikeBack(p, attacker, SkillDb.EnvenomMultiplier(ReactEnvenomLevel), SkillDb.EnvenomPoisonChance(ReactEnvenomLevel), "Envenom!"));
         }
         // A short lockout stops one burst of hits from starting several counters in the same
         // moment.
