@@ -610,9 +610,9 @@ public static class Assassin
     public static bool StartDualAttack(Player p, bool secondary, bool doubled = false)
     {
         ItemDrop.ItemData right = p.GetCurrentWeapon();
-        ItemDrop i = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(DualTemplate)?.GetComponent<ItemDrop>() : null;
-        if (i == null || !OneHandedKnife(right)) return false;
-        ItemDrop.ItemData.SharedData s = i.m_itemData.m_shared;
+        ItemDrop template = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(DualTemplate)?.GetComponent<ItemDrop>() : null;
+        if (template == null || !OneHandedKnife(right)) return false;
+        ItemDrop.ItemData.SharedData s = template.m_itemData.m_shared;
         Attack attack = secondary ? s.m_secondaryAttack : s.m_attack;
         // A doubled follow-up costs no stamina; a secondary swing costs three times the normal
         // attack.
