@@ -639,8 +639,7 @@ public static class Assassin
     {
         // The right share grows with right-hand practice; the left knife
         // tops it up.
-        int right = SkillData.EffectiveLevel(p, "righthand_mastery");
-        hit.m_damage.Modify(RightShare(right));
+        hit.m_damage.Modify(RightShare(SkillData.EffectiveLevel(p, "righthand_mastery")));
         ItemDrop.ItemData off = LeftKnife(p);
         if (off == null) return;
         HitData.DamageTypes d = off.GetDamage();
