@@ -383,7 +383,7 @@ public static class Blacksmith
         bool refused = false;
         // The sphere is centred 1 m above the feet and uses a fixed 10 m radius, the same as
         // GreedRadius.
-        foreach (var col in Physics.OverlapSphere(p.transform.position + Vector3.up, 10f,
+        foreach (var col in Physics.OverlapSphere(p.transform.position + Vector3.up, GreedRadius,
                      p.m_autoPickupMask))
         {
             var item = col.attachedRigidbody ? col.attachedRigidbody.GetComponent<ItemDrop>() : null;
