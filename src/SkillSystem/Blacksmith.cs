@@ -336,17 +336,17 @@ public static class Blacksmith
 
     public static void PublishLevels(Player p)
     {
-        ZDO zDO = p.m_nview ? p.m_nview.GetZDO() : null;
+        ZDO zdo = p.m_nview ? p.m_nview.GetZDO() : null;
         // Only the owner of the character's ZDO writes to it, and a missing view or ZDO leaves the
         // published level unchanged.
-        if (zDO == null || !p.m_nview.IsOwner()) return;
+        if (zdo == null || !p.m_nview.IsOwner()) return;
 
         // A player who is not a smith publishes 0, so a smelter never reads a leftover level from
         // a changed job.
         int lv = IsBlacksmith(p) ? SkillData.EffectiveLevel(p, "iron_tempering") : 0;
         // The value is set only when it differs, so calling this every frame causes no network
         // traffic while the level stays the same.
-        if (zDO.GetInt(KeyTempering) != lv) zDO.Set(KeyTempering, lv);
+        if (zdo.GetInt(KeyTempering) != lv) zdo.Set(KeyTempering, lv);
     }
 
     /// <summary>The Iron Tempering level a peer has published on their character's ZDO.</summary>
@@ -360,8 +360,8 @@ public static class Blacksmith
                 ? Player.m_localPlayer.m_nview.GetZDO()?.GetInt(KeyTempering) ?? 0 : 0;
         // An unknown peer or one with no character yields ZDOID.None, which gives a level of 0.
         ZDOID character = ZNet.instance.GetPeer(peer)?.m_characterID ?? ZDOID.None;
-        var zDO = character.IsNone() ? null : ZDOMan.instance.GetZDO(character);
-        return zDO?.GetInt(KeyTempering) ?? 0;
+        var zdo = character.IsNone() ? null : ZDOMan.instance.GetZDO(character);
+        return zdo?.GetInt(KeyTempering) ?? 0;
     }
 
     /// <summary>With Dubious Salesmanship, half the coins, rounded up.</summary>
