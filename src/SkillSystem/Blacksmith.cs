@@ -427,7 +427,6 @@ public static class Blacksmith
 
     public static bool OpenForging(SkillContext c)
     {
-        _ = c.Player;
         ForgingWindow.Open(c.Level);
         return true;
     }
