@@ -250,7 +250,7 @@ public static class BuffMacro
         if (level <= 0) return "not learned";
         if (!def.Implemented) return "coming soon";
         if (!SkillCaster.DevNoCooldown && SkillCaster.CooldownRemaining(def.Id) > 0f) return "on cooldown";
-        if (!SkillAttacks.WeaponOk(def.Weapon, ((Humanoid)p).GetCurrentWeapon())) return "needs " + SkillAttacks.WeaponName(def.Weapon);
+        if (!SkillAttacks.WeaponOk(def.Weapon, p.GetCurrentWeapon())) return "needs " + SkillAttacks.WeaponName(def.Weapon);
         var (kind, buff) = Kinds[def.Id];
         // Buffs for others only are skipped when no ally is aimed at, or the aim is the player.
         if (kind == Kind.OthersOnly && (Locked == null || Locked == p)) return "";
@@ -274,7 +274,7 @@ public static class BuffMacro
         if (skill == "kyrie_eleison") return 0f;
         if (kind == Kind.Self) return Buffs.Remaining(buff);
         // Area buffs and runs with no ally read the player's own timer.
-        var target = kind == Kind.Area || Locked == null ? (Character)p : Locked;
+        var target = kind == Kind.Area || Locked == null ? p : Locked;
         if (target == p)
         {
             var so = AcolyteBuffs.Get(p, buff);
