@@ -89,7 +89,7 @@ namespace RagnarokJobs.SkillSystem
                 Vector3 dir = transform.InverseTransformDirection(neck.position - _hip.position);
                 // Max keeps the divisor positive; the body ends pitched 12 degrees off level.
                 float pitch = Mathf.Atan2(dir.y, Mathf.Max(0.001f, dir.z)) * Mathf.Rad2Deg;
-                _model.RotateAround(_hip.position, transform.right, pitch - 12f);
+                _model.RotateAround(_hip.position, transform.right, pitch - LevelRise);
             }
 
             foreach ((string shape, float share, float lag) in new[] { ("Wing1", 1f, 0f), ("wing2", .5f, .5f), ("wing3", .3f, .9f) })
