@@ -108,10 +108,10 @@ namespace RagnarokJobs.SkillSystem
         Vector3 Next(float dt)
         {
             // A small vertical bob of ±0.15 on top of the ring height.
-            float watch = Mathf.Sin(Time.time * 1.7f) * 0.15f;
+            float bob = Mathf.Sin(Time.time * 1.7f) * 0.15f;
             return _center + new Vector3(
                 Mathf.Cos(_angle) * Radius,
-                Height + watch + _drop,
+                Height + bob + _drop,
                 Mathf.Sin(_angle) * Radius);
         }
     }
