@@ -117,7 +117,7 @@ public static class Forging
         int tier = item.m_dropPrefab ? ItemTier(item.m_dropPrefab.name) : 1;
         // The tier indexes TierMetal after clamping, so an unknown tier below 0 pays Bronze and
         // any tier past the table pays Flametal; a weapon with no drop prefab counts as tier 1.
-        return (TierMetal[Mathf.Clamp(tier, 0, TierMetal.Length - 1)], 3);
+        return (TierMetal[Mathf.Clamp(tier, 0, TierMetal.Length - 1)], PowerCost);
     }
 
     public static string ItemName(string prefab)
