@@ -123,15 +123,15 @@ public static class Forging
     public static string ItemName(string prefab)
     {
         GameObject g = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-        ItemDrop.ItemData shared = g ? g.GetComponent<ItemDrop>()?.m_itemData : null;
-        return shared == null ? prefab : Localization.instance.Localize(shared.m_shared.m_name);
+        ItemDrop.ItemData data = g ? g.GetComponent<ItemDrop>()?.m_itemData : null;
+        return data == null ? prefab : Localization.instance.Localize(data.m_shared.m_name);
     }
 
     static int Have(Player p, string prefab)
     {
         GameObject g = ObjectDB.instance.GetItemPrefab(prefab);
-        ItemDrop.ItemData shared = g ? g.GetComponent<ItemDrop>()?.m_itemData : null;
-        return shared == null ? 0 : p.GetInventory().CountItems(shared.m_shared.m_name);
+        ItemDrop.ItemData data = g ? g.GetComponent<ItemDrop>()?.m_itemData : null;
+        return data == null ? 0 : p.GetInventory().CountItems(data.m_shared.m_name);
     }
 
     public static bool CanPay(Player p, (string prefab, int amount) cost) => Have(p, cost.prefab) >= cost.amount;
@@ -139,8 +139,8 @@ public static class Forging
     static void Pay(Player p, (string prefab, int amount) cost)
     {
         GameObject g = ObjectDB.instance.GetItemPrefab(cost.prefab);
-        ItemDrop.ItemData shared = g ? g.GetComponent<ItemDrop>()?.m_itemData : null;
-        if (shared != null) p.GetInventory().RemoveItem(shared.m_shared.m_name, cost.amount);
+        ItemDrop.ItemData data = g ? g.GetComponent<ItemDrop>()?.m_itemData : null;
+        if (data != null) p.GetInventory().RemoveItem(data.m_shared.m_name, cost.amount);
     }
 
     // Why the slot is barred, or null when the attempt can go on.
