@@ -90,12 +90,12 @@ public static class FreezeVisuals
     public static void Shatter(FrozenShell shell)
     {
         if (!shell) return;
-        Vector3 off = shell.Center;
+        Vector3 center = shell.Center;
         // The burst is sized to the cage, held between 0.4 and 3 so tiny or huge creatures still
         // get a visible but bounded puff.
         float r = Mathf.Clamp(shell.Width * 1.2f, 0.4f, 3f);
-        Puff(_shatter, off, r, 5f);
-        Puff(_breakSound, off, 1f, 3f);
+        Puff(_shatter, center, r, 5f);
+        Puff(_breakSound, center, 1f, 3f);
         shell.Burst();
     }
 
