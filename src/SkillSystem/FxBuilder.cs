@@ -25,7 +25,7 @@ namespace RagnarokJobs.SkillSystem
 
         public static GameObject Create(string name, float lifetime)
         {
-            GameObject go = (GameObject)Jotunn.Managers.PrefabManager.Instance.CreateEmptyPrefab(name, true);
+            GameObject go = Jotunn.Managers.PrefabManager.Instance.CreateEmptyPrefab(name, true);
             // The empty prefab comes with a collider and a cube mesh; they are removed so only the
             // particle children show and hit nothing.
             Object.DestroyImmediate(go.GetComponent<Collider>(), true);
