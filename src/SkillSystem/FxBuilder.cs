@@ -69,9 +69,9 @@ namespace RagnarokJobs.SkillSystem
             var em = ps.emission; em.rateOverTime = 0f;
             var sh = ps.shape; sh.enabled = false;
             setup(ps);
-            var mainM = ps.main;
-            mainM.playOnAwake = true;
-            mainM.loop = false;
+            var main = ps.main;
+            main.playOnAwake = true;
+            main.loop = false;
             return ps;
         }
 
