@@ -175,7 +175,7 @@ namespace RagnarokJobs.SkillSystem
             {
                 // A Trophy-typed item reaches here only when it is not in the tier table; listed
                 // trophies are priced in BaseUnit.
-                case ItemDrop.ItemData.ItemType.Trophy: return coins * GearFactor;
+                case ItemDrop.ItemData.ItemType.Trophy: return coins * TrophyFactor;
                 case ItemDrop.ItemData.ItemType.Fish: return coins * FishFactor;
                 case ItemDrop.ItemData.ItemType.Ammo:
                 case ItemDrop.ItemData.ItemType.AmmoNonEquipable:
