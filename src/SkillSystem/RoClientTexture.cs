@@ -154,11 +154,11 @@ namespace RagnarokJobs.SkillSystem
                     pixels[y * width + x] = new Color32(r, g, b, (byte)(keyed ? 0 : 255));
                 }
             }
-            var dt = new Texture2D(width, rows, TextureFormat.RGBA32, false)
+            var texture = new Texture2D(width, rows, TextureFormat.RGBA32, false)
                 { name = "RO_" + name, wrapMode = TextureWrapMode.Clamp };
-            dt.SetPixels32(pixels);
-            dt.Apply();
-            return dt;
+            texture.SetPixels32(pixels);
+            texture.Apply();
+            return texture;
         }
 
         /// <summary>TGA, true colour (24/32 bpp), raw or run-length encoded; top-down images
@@ -218,11 +218,11 @@ namespace RagnarokJobs.SkillSystem
                     Array.Copy(pixels, row * width, flipped, (height - 1 - row) * width, width);
                 pixels = flipped;
             }
-            var tt = new Texture2D(width, height, TextureFormat.RGBA32, false)
+            var texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
                 { name = "RO_" + name, wrapMode = TextureWrapMode.Clamp };
-            tt.SetPixels32(pixels);
-            tt.Apply();
-            return tt;
+            texture.SetPixels32(pixels);
+            texture.Apply();
+            return texture;
         }
     }
 }
