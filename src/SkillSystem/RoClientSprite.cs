@@ -224,15 +224,15 @@ namespace RagnarokJobs.SkillSystem
 
         private static Animation Compose(string name, List<Image> images, int palettedCount, byte[] act, int action)
         {
-            List<List<Layer>> fx = ParseAct(act, action, out float secs);
+            List<List<Layer>> frames = ParseAct(act, action, out float secs);
 
             // Every frame is drawn on one canvas sized to the extremes over all frames, so the
             // anchor sits at the same pixel in each of them.
             var baked = new List<List<(Image img, int x, int y, Color32 tint)>>();
             int minX = int.MaxValue, minY = int.MaxValue, maxX = int.MinValue, maxY = int.MinValue;
-            foreach (var frame in fx)
+            foreach (var frame in frames)
             {
-                var people = new List<(Image img, int x, int y, Color32 tint)>();
+                var placed = new List<(Image img, int x, int y, Color32 tint)>();
                 foreach (var ly in frame)
                 {
                     // Type 1 layers index into the RGBA block, which follows every paletted image.
@@ -246,9 +246,9 @@ namespace RagnarokJobs.SkillSystem
                     int x = ly.X - t.Width / 2, y = ly.Y - t.Height / 2;
                     minX = Math.Min(minX, x); minY = Math.Min(minY, y);
                     maxX = Math.Max(maxX, x + t.Width); maxY = Math.Max(maxY, y + t.Height);
-                    people.Add((t, x, y, ly.Tint));
+                    placed.Add((t, x, y, ly.Tint));
                 }
-                baked.Add(people);
+                baked.Add(placed);
             }
             // No frame had a drawable layer, so there is no canvas to size and the action counts
             // as not found.
