@@ -71,11 +71,11 @@ namespace RagnarokJobs.SkillSystem
             // Expiry is stored as network-time ticks so every peer compares it against the same
             // clock.
             var until = ZNet.instance.GetTime().Ticks + TimeSpan.FromSeconds(Seconds).Ticks;
-            var u = c.m_nview.GetZDO();
-            u.Set(UntilKey, until);
-            u.Set(LevelKey, lv);
+            var zdo = c.m_nview.GetZDO();
+            zdo.Set(UntilKey, until);
+            zdo.Set(LevelKey, lv);
             // A later successful provoke overwrites the earlier provoker, level and expiry.
-            u.Set(ByKey, provokerId);
+            zdo.Set(ByKey, provokerId);
             c.GetBaseAI()?.Alert();
             FxBuilder.Spawn(ProvokeVisuals.Jester, c.GetTopPoint());
         }
@@ -85,10 +85,10 @@ namespace RagnarokJobs.SkillSystem
         /// <summary>The provoker's level on this instance, 0 if none/expired.</summary>
         public static int Level(Character c)
         {
-            ZDO u = c && c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO() : null;
-            if (u == null || ZNet.instance == null) return 0;
+            ZDO zdo = c && c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO() : null;
+            if (zdo == null || ZNet.instance == null) return 0;
             // Expired entries are left on the ZDO and simply read as level 0.
-            return u.GetLong(UntilKey, 0L) > ZNet.instance.GetTime().Ticks ? u.GetInt(LevelKey, 0) : 0;
+            return zdo.GetLong(UntilKey, 0L) > ZNet.instance.GetTime().Ticks ? zdo.GetInt(LevelKey, 0) : 0;
         }
 
         /// <summary>The live provoker within 50 m, or null.</summary>
