@@ -140,8 +140,7 @@ namespace RagnarokJobs.SkillSystem
         /// (0.6-0.9 s each) and two blue puffs.</summary>
         private static UnityEngine.GameObject BuildJester(string name)
         {
-            const float half = 1.8f;
-            var fx = FxBuilder.Create(name, half);
+            var fx = FxBuilder.Create(name, 1.8f);
             for (var i = 0; i < 2; i++)
             {
                 var echo = i == 1;
