@@ -150,10 +150,10 @@ namespace RagnarokJobs.SkillSystem
         private static Character AimedTarget(SkillContext c)
         {
             // The target is searched within Range (10 m).
-            var c2 = SkillAttacks.AimedEnemy(c.Player, Range, 12f);
-            if (!c2)
+            var target = SkillAttacks.AimedEnemy(c.Player, Range, 12f);
+            if (!target)
                 SkillAttacks.Fail(c.Player, $"No enemy in range ({Range:0} m)");
-            return c2;
+            return target;
         }
 
         #endregion
@@ -182,11 +182,11 @@ namespace RagnarokJobs.SkillSystem
             // example, level 3 gives 5 bolts and the marker "RO_Jupitel_5".
             var hits = Mathf.Clamp(JupitelHits(c.Level), 1, MaxJupitelHits);
             var marker = $"RO_Jupitel_{hits}".GetStableHashCode();
-            var mat = SpellVisuals.JupitelStaff;
-            return mat == null
+            var staff = SpellVisuals.JupitelStaff;
+            return staff == null
                 ? SkillAttacks.Spell(c, "StaffLightning", Wind(Matk(c) * JupitelMatk), 1, 0f,
                     t => { t.HitMarker = marker; t.MaxRange = Range; })
-                : SkillAttacks.Spell(c, mat, Wind(Matk(c) * JupitelMatk), 1, 0f,
+                : SkillAttacks.Spell(c, staff, Wind(Matk(c) * JupitelMatk), 1, 0f,
                     t => { t.HitMarker = marker; t.MaxRange = Range; });
         }
 
@@ -421,11 +421,11 @@ namespace RagnarokJobs.SkillSystem
             if (!NeedStaff(c)) return false;
             if (!HasWater(c.Player))
                 return SkillAttacks.Fail(c.Player, "Water Ball needs water nearby or rain");
-            var mat = SpellVisuals.WaterBallStaff;
+            var staff = SpellVisuals.WaterBallStaff;
             var perBall = Water(Matk(c) * WaterBallMatk);
-            return mat == null
+            return staff == null
                 ? SkillAttacks.Spell(c, "StaffIceShards", perBall, WaterBalls(c.Level), 0.08f)
-                : SkillAttacks.Spell(c, mat, perBall, WaterBalls(c.Level), 0.08f);
+                : SkillAttacks.Spell(c, staff, perBall, WaterBalls(c.Level), 0.08f);
         }
 
         // RO: works "under rain conditions or close to a water source".
