@@ -1009,10 +1009,10 @@ public static class WizardVisuals {
             FxBuilder.Fade(ps, Color.white, Color.white, Color.white, 1f);
         }, Vector3.up * 1f);
         // warm light along the wall
-        var go2 = new GameObject("Light");
-        go2.transform.SetParent(go.transform, false);
-        go2.transform.localPosition = Vector3.up * 1f;
-        var light = go2.AddComponent<Light>();
+        var lightGo = new GameObject("Light");
+        lightGo.transform.SetParent(go.transform, false);
+        lightGo.transform.localPosition = Vector3.up * 1f;
+        var light = lightGo.AddComponent<Light>();
         light.type = LightType.Point;
         light.color = new Color(1f, 0.55f, 0.2f);
         light.range = 7f;
@@ -1026,11 +1026,11 @@ public static class WizardVisuals {
     private static GameObject BuildStoneCurse(string name) {
         var go = FxBuilder.Create(name, 1.2f);
         // three safe lines one after another, shrinking and rising
-        foreach (var (tex, vz) in new[] { (0, 0.2f), (8, 0.8f), (16, 1.4f) })
-            FxBuilder.Flat(FxBuilder.Sprite(go, "SafeLine" + tex, tex, 40,
+        foreach (var (frame, height) in new[] { (0, 0.2f), (8, 0.8f), (16, 1.4f) })
+            FxBuilder.Flat(FxBuilder.Sprite(go, "SafeLine" + frame, frame, 40,
                 Vector2.one * 2.4f, new Color(0.75f, 0.7f, 0.62f),
                 new[] { (0f, 1.2f), (1f, 0.3f) },
-                new[] { (0f, 0f), (0.2f, 0.8f), (1f, 0f) }, vz));
+                new[] { (0f, 0f), (0.2f, 0.8f), (1f, 0f) }, height));
         // stone chips thrown down from above
         Spray(go, "StonePiece", 0f, 0.7f, new Color(0.85f, 0.8f, 0.7f, 1f),
             10, -3f, 0.4f, 1.5f, 0f, 0.9f);
