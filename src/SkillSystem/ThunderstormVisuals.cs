@@ -61,8 +61,8 @@ namespace RagnarokJobs.SkillSystem
 
             // The bolt sprites sit at half the cone height, so their bottom edge meets the ground:
             // 5.28/2 = 2.64.
-            var coneHalf = new Vector2(3.0400002f, 5.28f);
-            var coneMude = new[] {
+            var coneSize = new Vector2(3.0400002f, 5.28f);
+            var coneAlpha = new[] {
                 (0f, 0.6f),
                 (0.15f, 0.25f),
                 (0.3f, 0.6f),
@@ -78,24 +78,24 @@ namespace RagnarokJobs.SkillSystem
                 ("BoltD", 12, 51, -0.40f),
                 ("BoltE", 23, 55,  0.30f),
             };
-            float h = coneHalf.y / 2f;
+            float h = coneSize.y / 2f;
             foreach (var (bolt, first, end, renderZ) in bolts)
             {
                 // The third argument is a frame count, so each bolt plays frames first through
                 // end-1, e.g. BoltA plays 32 frames from 20.
-                var s = FxBuilder.Sprite(go, bolt, first, end - first, coneHalf, Color.white, new[] { (0f, 1f), (1f, 1f) }, coneMude, h, renderZ);
+                var s = FxBuilder.Sprite(go, bolt, first, end - first, coneSize, Color.white, new[] { (0f, 1f), (1f, 1f) }, coneAlpha, h, renderZ);
                 // Vertical billboards stay upright while facing the camera, so the bolts keep
                 // pointing at the ground from any view angle.
                 s.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
             }
 
-            (float top, int i, float zoom)[] labels = { (55f, 11, 2f), (100f, 16, 3f), (144f, 21, 3f), (206f, 25, 3f), (GroundY, 16, 3f), (GroundY, 26, 3f) };
-            foreach (var (top, i, zoom) in labels)
+            (float top, int i, float zoom)[] rings = { (55f, 11, 2f), (100f, 16, 3f), (144f, 21, 3f), (206f, 25, 3f), (GroundY, 16, 3f), (GroundY, 26, 3f) };
+            foreach (var (top, i, zoom) in rings)
             {
                 // Ground-level rings are lifted 0.1 so they do not z-fight with the floor, and
                 // they play 30 frames instead of 15.
-                var z = FxBuilder.Sprite(go, "Rings", i, top >= GroundY ? 30 : 15, Vector2.one * 128f * Px, navy, new[] { (0f, 1f), (1f, zoom) }, new[] { (0f, 0.6f), (1f, 0f) }, Height(top) + (top >= GroundY ? 0.1f : 0f), 0f);
-                FxBuilder.Flat(z);
+                var ring = FxBuilder.Sprite(go, "Rings", i, top >= GroundY ? 30 : 15, Vector2.one * 128f * Px, navy, new[] { (0f, 1f), (1f, zoom) }, new[] { (0f, 0.6f), (1f, 0f) }, Height(top) + (top >= GroundY ? 0.1f : 0f), 0f);
+                FxBuilder.Flat(ring);
             }
 
             FxBuilder.Sprite(go, "Blast", 15, 20, Vector2.one * 256f * Px, new Color(0.25f, 0.45f, 1f),
