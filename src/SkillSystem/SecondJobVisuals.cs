@@ -41,7 +41,7 @@ namespace RagnarokJobs.SkillSystem {
 
         /// <summary>The vanilla prefab under this name when one exists, otherwise a freshly
         /// built effect.</summary>
-        private static GameObject Get(string name, System.Func<string, GameObject> build, (string shader, string file)[] roTextures) {
+        private static GameObject Get(string name, System.Func<string, GameObject> build, (string emitter, string file)[] roTextures) {
             // A prefab that already exists under the name is reused and the builder is skipped, so
             // calling Create again does not register a second copy.
             GameObject prefab = VanillaPrefabs.Existing(name) ?? build(name);
