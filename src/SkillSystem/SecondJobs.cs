@@ -97,9 +97,9 @@ namespace RagnarokJobs.SkillSystem
             if (sbTarget != null) Blink(p, sbTarget);
 
             // Effect on the enemy in front, or ahead of the player when there is none.
-            Character reach = Thief.TargetInFront(p, 3f);
+            Character inFront = Thief.TargetInFront(p, 3f);
             FxBuilder.Spawn(SecondJobVisuals.SonicBlow,
-                reach ? reach.GetCenterPoint() : p.transform.position + p.transform.forward * 1.2f + Vector3.up * 1.1f,
+                inFront ? inFront.GetCenterPoint() : p.transform.position + p.transform.forward * 1.2f + Vector3.up * 1.1f,
                 default(Quaternion));
             p.StartCoroutine(SonicBlowChain(p, weapon, c.Level, tag, stun));
             return true;
