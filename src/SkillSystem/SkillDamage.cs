@@ -449,7 +449,7 @@ public static class SkillDamage
         bool slow = SlowByMarker.TryGetValue(hit.m_statusEffectHash, out var slowEffect);
         bool trapStatus = TrapStatusByMarker.TryGetValue(hit.m_statusEffectHash,
             out var trapStatusEffect);
-        bool drainSecond = DrainByMarker.TryGetValue(hit.m_statusEffectHash, out float drainFraction);
+        bool drain = DrainByMarker.TryGetValue(hit.m_statusEffectHash, out float drainFraction);
         // Cleared before anything else so the base damage code never sees a skill marker, and so a
         // re-entrant Receive on this hit cannot apply the same status effect a second time.
         hit.m_statusEffectHash = 0;
@@ -509,11 +509,11 @@ public static class SkillDamage
         bool monsterHit = c is Player && attacker && !attacker.IsPlayer();
         // Spirit is read before Apply so that a monster's spirit can be rescaled with the Shadow
         // row instead of the Ghost row.
-        float holySpirit = hit.m_damage.m_spirit;
+        float spiritBeforeElement = hit.m_damage.m_spirit;
         hit.m_damage = Apply(hit.m_damage, ElementOf(c), earth, holy);
         if (monsterHit && !holy)
         {
-            hit.m_damage.m_spirit = holySpirit * Multiplier(Element.Shadow, ElementOf(c));
+            hit.m_damage.m_spirit = spiritBeforeElement * Multiplier(Element.Shadow, ElementOf(c));
         }
 
         if (monsterHit)
@@ -591,11 +591,11 @@ public static class SkillDamage
 
         if (poisonDose && effective > 0.1f && !c.IsDead())
         {
-            if (c.m_seman.AddStatusEffect(SEMan.s_statusEffectPoison, true) is SE_Poison checkup)
+            if (c.m_seman.AddStatusEffect(SEMan.s_statusEffectPoison, true) is SE_Poison dot)
             {
                 // The new damage is the remaining damage plus this dose, for example 20 left plus
                 // 15 gives 35, assuming AddDamage keeps the larger of the two.
-                checkup.AddDamage(checkup.m_damageLeft + effective);
+                dot.AddDamage(dot.m_damageLeft + effective);
             }
         }
 
@@ -622,7 +622,7 @@ public static class SkillDamage
 
         // Drain only costs stamina and eitr as a fraction of their maximums; for example 0.25 of
         // 200 stamina is 50. Creatures are not affected.
-        if (drainSecond)
+        if (drain)
         {
             if (c is Player drained && !c.IsDead())
             {
