@@ -601,7 +601,7 @@ public static class SkillDamage
 
         if (stun && !c.IsDead())
         {
-            Stun.TryApply(c, 2.5f, attacker as Player);
+            Stun.TryApply(c, Stun.Seconds, attacker as Player);
         }
 
         if (stone && stoneSeconds > 0f && !c.IsDead())
