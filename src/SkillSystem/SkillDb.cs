@@ -79,7 +79,7 @@ public static class SkillDb
         // BuffMacro defs go into ById only, never into All. TryGet and Get find them, but Skills
         // and ForJob never list them. This runs last, so a macro whose id matches a skill replaces
         // that skill in ById while the skill stays in All.
-        foreach (var mob in BuffMacro.Defs) ById[mob.Id] = mob;
+        foreach (var macro in BuffMacro.Defs) ById[macro.Id] = macro;
     }
 
     private static void Add(SkillDef def)
