@@ -129,8 +129,8 @@ public static class SkillDb
             Describe = lv =>
                 $"Strike with an axe, mace or sword for {SkillSystem.Merchant.MammoniteMultiplier(lv) * 100:0}% damage, paid in coin: " +
                 $"{SkillSystem.Merchant.MammoniteCoins(lv)} coins a hit, and " +
-                $"{SkillSystem.Merchant.MammoniteMultiplier(lv) / 1.6f:0.0}× a basic swing's stamina.",
-            StaminaPerSwing = lv => SkillSystem.Merchant.MammoniteMultiplier(lv) / 1.6f,
+                $"{SkillSystem.Merchant.MammoniteMultiplier(lv) / SkillSystem.Merchant.MammoniteEfficiency:0.0}× a basic swing's stamina.",
+            StaminaPerSwing = lv => SkillSystem.Merchant.MammoniteMultiplier(lv) / SkillSystem.Merchant.MammoniteEfficiency,
             AfterCastDelay = lv => 0.8f, Execute = SkillSystem.Merchant.Mammonite
         });
         Add(new SkillDef
@@ -978,10 +978,10 @@ public static class SkillDb
             Id = "hiding", Job = Job.Thief, Name = "Hiding", Active = true,
             Icon = "eye-slash", Abbrev = "Hi", Prereqs = Needs(("steal", 2)),
             Describe = lv => $"Crouch out of sight for up to {30 * lv} s: creatures can't sense you, and those " +
-                             $"after you lose you and calm down. Drains {2f:0} stamina/s. Attacking or another skill " +
-                             $"reveals you; cast again to come out (free, even during the {3f:0} s cooldown). " +
+                             $"after you lose you and calm down. Drains {SkillSystem.Thief.HidingDrain:0} stamina/s. Attacking or another skill " +
+                             $"reveals you; cast again to come out (free, even during the {SkillSystem.Thief.HidingCooldown:0} s cooldown). " +
                              "An unaware target takes Valheim's sneak-attack bonus.",
-            StaminaCost = lv => 10f, AfterCastDelay = lv => 0.3f, Cooldown = lv => 3f,
+            StaminaCost = lv => 10f, AfterCastDelay = lv => 0.3f, Cooldown = lv => SkillSystem.Thief.HidingCooldown,
             Execute = c =>
             {
                 // Casting while hidden only reveals and returns before PayCosts. That makes coming
@@ -1639,7 +1639,7 @@ public static class SkillDb
             Id = "sonic_blow", Job = Job.Assassin, Name = "Sonic Blow", Active = true,
             Weapon = WeaponReq.Dagger, Icon = "lightning-a", Abbrev = "SB", Prereqs = Needs(("envenom", 5), ("double_attack", 5)),
             Describe = lv => $"8 lightning-fast stabs, {SecondJobs.SonicBlowMultiplier(lv) * 100:0}% each " +
-                             $"({8f * SecondJobs.SonicBlowMultiplier(lv) * 100:0}% in all), " +
+                             $"({SecondJobs.SonicBlowStabs * SecondJobs.SonicBlowMultiplier(lv) * 100:0}% in all), " +
                              $"{SecondJobs.SonicBlowStunChance(lv) * 100:0}% chance to stun. Aim at an enemy up to 8 m away " +
                              "to close in on it at once. Costs 4× a stab's stamina.",
             StaminaPerSwing = lv => 4f,
