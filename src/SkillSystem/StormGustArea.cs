@@ -45,7 +45,7 @@ public class StormGustArea : MonoBehaviour
         float age = Time.time - _start;
         // Pulses fall at 0.3 s, then every 0.45 s: the tenth at 0.3 + 9 × 0.45 = 4.35 s, inside
         // the 4.8 s lifetime. The loop catches up on every pulse due if a frame ran long.
-        while (_pulses < 10 && age >= FirstPulse + _pulses * 0.45f)
+        while (_pulses < SecondJobs.StormGustPulses && age >= FirstPulse + _pulses * SecondJobs.StormGustInterval)
         {
             _pulses++;
             Pulse();
@@ -77,11 +77,11 @@ public class StormGustArea : MonoBehaviour
             d.y = 0f;
             // Reach is 5 m on the ground plane, grown by the foe's radius so large bodies are
             // struck at their edge.
-            if (d.magnitude > 5f + c.GetRadius()) continue;
+            if (d.magnitude > SecondJobs.StormGustRadius + c.GetRadius()) continue;
             ZDOID id = c.GetZDOID();
             _hits.TryGetValue(id, out int seen);
             _hits[id] = ++seen;
-            float freeze = seen == 3 ? zdo.GetFloat(FreezeKey, 0f) : 0f;
+            float freeze = seen == SecondJobs.StormGustFreezeOnHit ? zdo.GetFloat(FreezeKey, 0f) : 0f;
             SkillAttacks.SendHit(caster, c, new HitData.DamageTypes { m_frost = damage }, Skills.SkillType.ElementalMagic, SkillDamage.FreezeMarker(freeze));
         }
     }
