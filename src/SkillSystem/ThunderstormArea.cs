@@ -48,7 +48,7 @@ namespace RagnarokJobs.SkillSystem
             var target = _nview.GetZDO().GetInt(StrikesKey);
             var t = Time.time - _start;
             // Sequential timers catch up if a slow frame batches two due strikes.
-            while (_strikes < target && t >= FirstStrike + _strikes * 0.2f)
+            while (_strikes < target && t >= FirstStrike + _strikes * Thunderstorm.Interval)
             {
                 _strikes++;
                 StrikeOnce();
@@ -82,7 +82,7 @@ namespace RagnarokJobs.SkillSystem
                 var d = c.transform.position - center;
                 if (Mathf.Abs(d.y) > 4f) continue;
                 d.y = 0f;
-                if (d.magnitude > 3f + c.GetRadius()) continue;
+                if (d.magnitude > Thunderstorm.Radius + c.GetRadius()) continue;
 
                 SkillAttacks.SendHit(caster, c,
                     new HitData.DamageTypes { m_lightning = damage }, Skills.SkillType.ElementalMagic, SkillDamage.Marker);
