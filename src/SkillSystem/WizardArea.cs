@@ -154,18 +154,18 @@ namespace RagnarokJobs.SkillSystem
                 case Kind.Vermilion:
                     // A loop rather than an if, so beats that passed during one slow frame all
                     // still fire; there are four beats in all.
-                    while (_ticks < 4 && age >= WizardVisuals.VermilionBeats[_ticks])
+                    while (_ticks < Wizard.VermilionWaves && age >= WizardVisuals.VermilionBeats[_ticks])
                     {
                         _ticks++;
-                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, 5f))
+                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, Wizard.VermilionRadius))
                         {
                             bool slow = UnityEngine.Random.value < Wizard.VermilionSlowChance(level);
                             SkillAttacks.SendHit(caster, enemy, new HitData.DamageTypes { m_lightning = damage },
                                 Skills.SkillType.ElementalMagic,
-                                slow ? SkillDamage.SlowMarker(0.4f, 4f) : SkillDamage.Marker);
+                                slow ? SkillDamage.SlowMarker(Wizard.VermilionSlow, Wizard.VermilionSlowSeconds) : SkillDamage.Marker);
                         }
                     }
-                    if (_ticks >= 4 && age > 5f)
+                    if (_ticks >= Wizard.VermilionWaves && age > 5f)
                     {
                         End();
                     }
@@ -176,7 +176,7 @@ namespace RagnarokJobs.SkillSystem
                     // segment.
                     if (_segmentHits == null)
                     {
-                        _segmentHits = new int[3];
+                        _segmentHits = new int[Wizard.FireWallSegments];
                         for (int s = 0; s < _segmentHits.Length; s++)
                         {
                             _segmentHits[s] = Wizard.FireWallHits(level);
@@ -189,7 +189,7 @@ namespace RagnarokJobs.SkillSystem
                             continue;
                         }
                         // The three segments sit at -1.2, 0 and +1.2 along the wall's right axis.
-                        Vector3 spot = transform.position + transform.right * ((seg - 1f) * 1.2f);
+                        Vector3 spot = transform.position + transform.right * ((seg - 1f) * Wizard.FireWallSpacing);
                         foreach (Character enemy in Wizard.EnemiesNear(caster, spot, 0.72f))
                         {
                             ZDOID id = enemy.GetZDOID();
@@ -223,14 +223,14 @@ namespace RagnarokJobs.SkillSystem
                 case Kind.FirePillar:
                     if (_eruptAt < 0f)
                     {
-                        if (age >= 30f)
+                        if (age >= Wizard.FirePillarSeconds)
                         {
                             End();
                             break;
                         }
                         // The loop only tests whether anyone is in range; the first enemy found
                         // triggers the eruption.
-                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, 1f))
+                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, Wizard.FirePillarTrigger))
                         {
                             _eruptAt = Time.time;
                             FxBuilder.Spawn(WizardVisuals.FirePillarBlast, transform.position,
@@ -246,7 +246,7 @@ namespace RagnarokJobs.SkillSystem
                             && Time.time >= _eruptAt + 0.2f + _ticks * 0.1f)
                         {
                             _ticks++;
-                            foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, 1.5f))
+                            foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, Wizard.FirePillarRadius))
                             {
                                 SkillAttacks.SendHit(caster, enemy,
                                     new HitData.DamageTypes { m_fire = damage },
@@ -268,7 +268,7 @@ namespace RagnarokJobs.SkillSystem
                     while (_ticks < count && age >= 0.2f + _ticks * 0.45f)
                     {
                         _ticks++;
-                        Vector2 offset = UnityEngine.Random.insideUnitCircle * 3.5f;
+                        Vector2 offset = UnityEngine.Random.insideUnitCircle * Wizard.MeteorArea;
                         Vector3 spot = transform.position + new Vector3(offset.x, 0f, offset.y);
                         if (SkillAttacks.Floor(spot, out float ground))
                         {
@@ -288,7 +288,7 @@ namespace RagnarokJobs.SkillSystem
                             continue;
                         }
                         // Only the first wave of an impact may stun.
-                        foreach (Character enemy in Wizard.EnemiesNear(caster, spot, 2.5f))
+                        foreach (Character enemy in Wizard.EnemiesNear(caster, spot, Wizard.MeteorBlast))
                         {
                             SkillAttacks.SendHit(caster, enemy,
                                 new HitData.DamageTypes { m_fire = damage },
@@ -318,7 +318,7 @@ namespace RagnarokJobs.SkillSystem
                     while (_ticks < level && age >= 0.15f + _ticks * 0.2f)
                     {
                         _ticks++;
-                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, 2.5f))
+                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, Wizard.HeavensDriveRadius))
                         {
                             SkillAttacks.SendHit(caster, enemy,
                                 new HitData.DamageTypes { m_blunt = damage }, Skills.SkillType.ElementalMagic,
@@ -338,7 +338,7 @@ namespace RagnarokJobs.SkillSystem
                         && age < Wizard.QuagmireSeconds(level))
                     {
                         _ticks++;
-                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, 2.5f))
+                        foreach (Character enemy in Wizard.EnemiesNear(caster, transform.position, Wizard.QuagmireRadius))
                         {
                             SkillAttacks.SendHit(caster, enemy, new HitData.DamageTypes(),
                                 Skills.SkillType.ElementalMagic,
