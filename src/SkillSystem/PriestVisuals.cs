@@ -477,7 +477,7 @@ namespace RagnarokJobs.SkillSystem
 
         private void Sanctify(Player caster, float heal)
         {
-            float radius = 3f;
+            float radius = Priest.SanctuaryRadius;
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == null || c.IsDead() || c.m_nview == null || !c.m_nview.IsValid())
@@ -502,7 +502,7 @@ namespace RagnarokJobs.SkillSystem
                 }
                 else if (Acolyte.IsUnholy(c) && BaseAI.IsEnemy(caster, c) && heal > 0f)
                 {
-                    Wizard.HitWithPush(caster, c, new HitData.DamageTypes { m_spirit = heal * 0.5f },
+                    Wizard.HitWithPush(caster, c, new HitData.DamageTypes { m_spirit = heal * Priest.SanctuaryUndead },
                         SkillDamage.HolyMarker, transform.position, 30f, Skills.SkillType.BloodMagic);
                 }
             }
@@ -514,7 +514,7 @@ namespace RagnarokJobs.SkillSystem
             // The strike effect plays even when damage is zero, so the circle still shows its
             // pulses.
             if (damage <= 0f) return;
-            float radius = 3.5f;
+            float radius = Priest.MagnusRadius;
             foreach (var c in Wizard.EnemiesNear(caster, transform.position, radius))
             {
                 // Unholy enemies take full damage and all others take half. For example, damage 40
