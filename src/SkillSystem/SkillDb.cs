@@ -607,7 +607,7 @@ public static class SkillDb
                 "it take half that as Holy damage and are pushed out. One at a time.",
             EitrCost = lv => 15f + 3f * lv,
             AfterCastDelay = lv => 2f,
-            Cooldown = lv => 15f,
+            Cooldown = lv => Priest.SanctuaryCooldown,
             Execute = Priest.Sanctuary
         });
         Add(new SkillDef
@@ -671,7 +671,7 @@ public static class SkillDb
                 "0.8 × MATK Holy damage to Undead and Shadow creatures, 0.4 × MATK to anything else. Needs a staff.",
             EitrCost = lv => 40f + 2f * lv,
             AfterCastDelay = lv => 4f,
-            Cooldown = lv => 12f,
+            Cooldown = lv => Priest.MagnusCooldown,
             Execute = Priest.MagnusExorcismus
         });
         Add(new SkillDef
@@ -692,7 +692,7 @@ public static class SkillDb
                 "keeping their items and skills. Cooldown 30 s.",
             EitrCost = lv => 60f,
             AfterCastDelay = lv => 2f,
-            Cooldown = lv => 30f,
+            Cooldown = lv => Priest.ResurrectionCooldown,
             Execute = Priest.Resurrection
         });
     }
