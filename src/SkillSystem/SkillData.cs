@@ -47,7 +47,7 @@ public static class SkillData
         {
             // Macro skills are worth one level to any job except the one whose value is 0, with
             // nothing stored for them.
-            return JobData.GetJob(player) == 0 ? 0 : 1;
+            return JobData.GetJob(player) == Job.Novice ? 0 : 1;
         }
         return Owns(JobData.GetJob(player), def) ? GetLevel(player, def.Job, def.Id) : 0;
     }
@@ -225,7 +225,7 @@ public static class SkillData
             for (int stack = 1; stack <= SkillBar.Stacks; stack++)
             {
                 // Each stack holds 8 slots.
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < SkillBar.Slots; i++)
                 {
                     if (SkillBar.Get(player, stack, i) == def)
                     {
@@ -276,7 +276,7 @@ public static class SkillData
     {
         for (int stack = 1; stack <= SkillBar.Stacks; stack++)
         {
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < SkillBar.Slots; i++)
             {
                 SkillDef def = SkillBar.Get(player, stack, i);
                 if (def != null && GetLevel(player, def.Job, def.Id) <= 0)
