@@ -271,7 +271,7 @@ public static class SkillAttacks
         Job job = JobData.GetJob(p);
         float main;
         if (Acolyte.IsAcolyte(p))
-            main = 0.01f * Mathf.Min(Passives.MagicJobLevel(p), 50);
+            main = 0.01f * Mathf.Min(Passives.MagicJobLevel(p), Priest.MatkLevelCap);
         else if (JobInfo.IsFamily(job, Job.Mage))
             main = 0.006f * JobData.GetJobLevel(p, Job.Mage) + WizardMatkPerLevel * (Passives.MagicJobLevel(p) - JobData.GetJobLevel(p, Job.Mage));
         else
