@@ -406,12 +406,12 @@ namespace RagnarokJobs.SkillSystem {
         _pushSide = 0; _lastPushTime = -10f;
       }
       // the ease toward the target: 1-e^(-10dt), so 100ms has it 63% home
-      float ease = 1f - Mathf.Exp(-10f * Time.deltaTime);
+      float ease = 1f - Mathf.Exp(-Follow * Time.deltaTime);
       _baseYaw = Quaternion.Slerp(_baseYaw, baseRot, ease);
       _basePitch = Mathf.Lerp(_basePitch, basePitch, ease);
       // The cone is 8° plus the target's angular radius, so big or near enemies leave more room to
       // look around.
-      float cone = 8f + Mathf.Rad2Deg * Mathf.Atan2(t.GetRadius(), Mathf.Max(0.5f, to.magnitude));
+      float cone = AimRadius + Mathf.Rad2Deg * Mathf.Atan2(t.GetRadius(), Mathf.Max(0.5f, to.magnitude));
       var prev = _offset;
       _offset = Vector2.ClampMagnitude(prev + mouseLook, cone);
       bool pushed = ZInput.IsGamepadActive()
