@@ -141,7 +141,7 @@ public static class Merchant
                 // CartRevolutionRadius.
                 a.m_attackRange = 0f;
                 a.m_attackOffset = 0f;
-                a.m_attackRayWidth = 4f;
+                a.m_attackRayWidth = CartRevolutionRadius;
                 a.m_attackHeight = 0.6f;
                 a.m_staggerMultiplier = 1.5f;
                 a.m_hitTerrain = false;
