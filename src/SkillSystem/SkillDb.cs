@@ -79,7 +79,7 @@ public static class SkillDb
         // BuffMacro defs go into ById only, never into All. TryGet and Get find them, but Skills
         // and ForJob never list them. This runs last, so a macro whose id matches a skill replaces
         // that skill in ById while the skill stays in All.
-        foreach (var mob in BuffMacro.Defs) ById[mob.Id] = mob;
+        foreach (var macro in BuffMacro.Defs) ById[macro.Id] = macro;
     }
 
     private static void Add(SkillDef def)
@@ -129,8 +129,8 @@ public static class SkillDb
             Describe = lv =>
                 $"Strike with an axe, mace or sword for {SkillSystem.Merchant.MammoniteMultiplier(lv) * 100:0}% damage, paid in coin: " +
                 $"{SkillSystem.Merchant.MammoniteCoins(lv)} coins a hit, and " +
-                $"{SkillSystem.Merchant.MammoniteMultiplier(lv) / 1.6f:0.0}× a basic swing's stamina.",
-            StaminaPerSwing = lv => SkillSystem.Merchant.MammoniteMultiplier(lv) / 1.6f,
+                $"{SkillSystem.Merchant.MammoniteMultiplier(lv) / SkillSystem.Merchant.MammoniteEfficiency:0.0}× a basic swing's stamina.",
+            StaminaPerSwing = lv => SkillSystem.Merchant.MammoniteMultiplier(lv) / SkillSystem.Merchant.MammoniteEfficiency,
             AfterCastDelay = lv => 0.8f, Execute = SkillSystem.Merchant.Mammonite
         });
         Add(new SkillDef
@@ -607,7 +607,7 @@ public static class SkillDb
                 "it take half that as Holy damage and are pushed out. One at a time.",
             EitrCost = lv => 15f + 3f * lv,
             AfterCastDelay = lv => 2f,
-            Cooldown = lv => 15f,
+            Cooldown = lv => Priest.SanctuaryCooldown,
             Execute = Priest.Sanctuary
         });
         Add(new SkillDef
@@ -671,7 +671,7 @@ public static class SkillDb
                 "0.8 × MATK Holy damage to Undead and Shadow creatures, 0.4 × MATK to anything else. Needs a staff.",
             EitrCost = lv => 40f + 2f * lv,
             AfterCastDelay = lv => 4f,
-            Cooldown = lv => 12f,
+            Cooldown = lv => Priest.MagnusCooldown,
             Execute = Priest.MagnusExorcismus
         });
         Add(new SkillDef
@@ -692,7 +692,7 @@ public static class SkillDb
                 "keeping their items and skills. Cooldown 30 s.",
             EitrCost = lv => 60f,
             AfterCastDelay = lv => 2f,
-            Cooldown = lv => 30f,
+            Cooldown = lv => Priest.ResurrectionCooldown,
             Execute = Priest.Resurrection
         });
     }
@@ -978,10 +978,10 @@ public static class SkillDb
             Id = "hiding", Job = Job.Thief, Name = "Hiding", Active = true,
             Icon = "eye-slash", Abbrev = "Hi", Prereqs = Needs(("steal", 2)),
             Describe = lv => $"Crouch out of sight for up to {30 * lv} s: creatures can't sense you, and those " +
-                             $"after you lose you and calm down. Drains {2f:0} stamina/s. Attacking or another skill " +
-                             $"reveals you; cast again to come out (free, even during the {3f:0} s cooldown). " +
+                             $"after you lose you and calm down. Drains {SkillSystem.Thief.HidingDrain:0} stamina/s. Attacking or another skill " +
+                             $"reveals you; cast again to come out (free, even during the {SkillSystem.Thief.HidingCooldown:0} s cooldown). " +
                              "An unaware target takes Valheim's sneak-attack bonus.",
-            StaminaCost = lv => 10f, AfterCastDelay = lv => 0.3f, Cooldown = lv => 3f,
+            StaminaCost = lv => 10f, AfterCastDelay = lv => 0.3f, Cooldown = lv => SkillSystem.Thief.HidingCooldown,
             Execute = c =>
             {
                 // Casting while hidden only reveals and returns before PayCosts. That makes coming
@@ -1639,7 +1639,7 @@ public static class SkillDb
             Id = "sonic_blow", Job = Job.Assassin, Name = "Sonic Blow", Active = true,
             Weapon = WeaponReq.Dagger, Icon = "lightning-a", Abbrev = "SB", Prereqs = Needs(("envenom", 5), ("double_attack", 5)),
             Describe = lv => $"8 lightning-fast stabs, {SecondJobs.SonicBlowMultiplier(lv) * 100:0}% each " +
-                             $"({8f * SecondJobs.SonicBlowMultiplier(lv) * 100:0}% in all), " +
+                             $"({SecondJobs.SonicBlowStabs * SecondJobs.SonicBlowMultiplier(lv) * 100:0}% in all), " +
                              $"{SecondJobs.SonicBlowStunChance(lv) * 100:0}% chance to stun. Aim at an enemy up to 8 m away " +
                              "to close in on it at once. Costs 4× a stab's stamina.",
             StaminaPerSwing = lv => 4f,
