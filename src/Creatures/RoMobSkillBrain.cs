@@ -347,7 +347,7 @@ public static class RoMobHitPatch
     RoMobSkillBrain brain = __instance.m_character ? __instance.m_character.GetComponent<RoMobSkillBrain>() : null;
     if (!brain || hitData == null) return;
     // Damage boosts stack multiplicatively, so the boost plus Water Ball gives 2.5x.
-    if (Time.time < brain.PowerUntil) hitData.m_damage.Modify(1.25f); // Magic Burst
+    if (Time.time < brain.PowerUntil) hitData.m_damage.Modify(RoNpcSkills.MaximizePowerBonus); // Magic Burst
     switch (brain.NextHit)
     {
       case "water": // Water Ball: double damage plus frost
@@ -356,8 +356,8 @@ public static class RoMobHitPatch
         FxBuilder.Spawn(RoMobSkillFx.Splash, hitData.m_point, default);
         break;
       case "fire": // Hell Gate: an explosion on the mark
-        hitData.m_damage.Modify(1.5f);
-        hitData.m_damage.m_fire += 20f;
+        hitData.m_damage.Modify(RoNpcSkills.FireAttackBonus);
+        hitData.m_damage.m_fire += RoNpcSkills.FireAttackFire;
         FxBuilder.Spawn(BoltVisuals.Fire, hitData.m_point, default);
         break;
       case "guided": // Gospel: cannot be blocked or dodged
@@ -365,12 +365,12 @@ public static class RoMobHitPatch
         hitData.m_dodgeable = false;
         break;
       case "Mammonite": // double damage
-        hitData.m_damage.Modify(2f);
+        hitData.m_damage.Modify(RoNpcSkills.MammoniteBonus);
         FxBuilder.Spawn(MerchantVisuals.MammoniteHit, hitData.m_point, default);
         break;
       case "holy": // Holy Cross
-        hitData.m_damage.Modify(1.5f);
-        hitData.m_damage.m_spirit += 20f;
+        hitData.m_damage.Modify(RoNpcSkills.HolyAttackBonus);
+        hitData.m_damage.m_spirit += RoNpcSkills.HolyAttackSpirit;
         FxBuilder.Spawn(AcolyteVisuals.HolyHit, hitData.m_point, default);
         break;
       case "Bash":
@@ -381,7 +381,7 @@ public static class RoMobHitPatch
         break;
       case "breakarmor": // 15% chance to break a worn piece
         // The effect is attached only on the 15% roll, and the pending hit is used up either way.
-        if (UnityEngine.Random.value < 0.15f) hitData.m_statusEffectHash = RoNpcSkills.ArmorBreakHash;
+        if (UnityEngine.Random.value < RoNpcSkills.BreakArmorChance) hitData.m_statusEffectHash = RoNpcSkills.ArmorBreakHash;
         break;
     }
     // Runs on every landed hit, so any armed next-hit effect is used up by the first one.
@@ -398,7 +398,7 @@ public static class RoMobFastPatch
     Character c = __instance.m_character;
     // A mob with no brain falls back to 0, so it is never boosted.
     if (c && c is not Player && UnityEngine.Time.time < (c.GetComponent<RoMobSkillBrain>()?.FastUntil ?? 0f))
-      speed *= 1.5f;
+      speed *= RoNpcSkills.AgilityUpSpeed;
   }
 }
 
