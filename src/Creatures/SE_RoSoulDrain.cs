@@ -13,8 +13,8 @@ namespace RagnarokJobs.Creatures
                 return;
             }
 
-            player.UseStamina(60f);
-            player.UseEitr(60f);
+            player.UseStamina(RoNpcSkills.SoulDrainStamina);
+            player.UseEitr(RoNpcSkills.SoulDrainEitr);
             player.Message(MessageHud.MessageType.TopLeft, "Soul Drain: your stamina and eitr are torn away");
         }
     }

@@ -10,6 +10,6 @@ public class SE_RoStoneCurse : StatusEffect
     {
         base.Setup(character);
         // Only players are turned to stone; other characters get just the base setup.
-        if (character is Player player) Stone.ApplyPlayer(player, 2.5f);
+        if (character is Player player) Stone.ApplyPlayer(player, RoNpcSkills.StoneCurseSeconds);
     }
 }

@@ -32,7 +32,7 @@ namespace RagnarokJobs.Creatures
       base.Setup(character);
       // Only the player's owner drains eitr, so the drain happens once and not on every client.
       if (!(character is Player player) || !player.m_nview || !player.m_nview.IsOwner()) return;
-      player.UseEitr(40f);
+      player.UseEitr(RoNpcSkills.EnergyDrainEitr);
       player.Message(MessageHud.MessageType.TopLeft, "Energy Drain: your eitr is drunk away");
     }
   }
@@ -52,7 +52,7 @@ namespace RagnarokJobs.Creatures
       // Only the owner halves the hit, so it is applied once.
       if (!__instance.m_nview || !__instance.m_nview.IsOwner()) return;
       if (RoNpcSkills.Active(__instance, "ro_assumptio_until"))
-        hit.m_damage.Modify(0.5f);
+        hit.m_damage.Modify(RoNpcSkills.AssumptioTaken);
     }
   }
 
@@ -69,7 +69,7 @@ namespace RagnarokJobs.Creatures
       if (!RoNpcSkills.Active(__instance, "ro_reflect_until")) return;
       Character attacker = hit.GetAttacker();
       if (!attacker || attacker == __instance || attacker.IsDead()) return;
-      float back = hit.GetTotalDamage() * 0.30f;
+      float back = hit.GetTotalDamage() * RoNpcSkills.ReflectShare;
       // Rebounds under half a point are dropped. For example, a 1.5 hit gives 0.45 and nothing
       // comes back.
       if (back < 0.5f) return;
