@@ -57,7 +57,7 @@ public static class Beelzebub
         Drops = new[] { ("RO_FlyLordCrownShard", 0.15f, 1, 1), ("BlackCore", 1f, 3, 3) },
         Visual = typeof(BeelzebubKingVisual),
         Death = typeof(BeelzebubKingDeath),
-        DeathLifetime = 8f, // the robes' collapse
+        DeathLifetime = BeelzebubKingDeath.Lifetime, // the robes' collapse
         Biome = Heightmap.Biome.Mistlands,
         Skills = new RoMobSkill[]
         {
@@ -101,7 +101,7 @@ public static class Beelzebub
         Drops = System.Array.Empty<(string, float, int, int)>(),
         Visual = typeof(BeelzebubFlyVisual),
         Death = typeof(FlyDeath),
-        DeathLifetime = 2f,
+        DeathLifetime = FlyDeath.Lifetime,
         Biome = Heightmap.Biome.Mistlands,
         Skills = new RoMobSkill[]
         {
@@ -152,7 +152,7 @@ public static class Beelzebub
         Drops = System.Array.Empty<(string, float, int, int)>(),
         Visual = typeof(HellFlyVisual),
         Death = typeof(FlyDeath),
-        DeathLifetime = 2f, // their 2s corpse
+        DeathLifetime = FlyDeath.Lifetime, // their 2s corpse
         Biome = Heightmap.Biome.Mistlands,
         Skills = new RoMobSkill[]
         {

@@ -33,7 +33,7 @@ public static class PoisonSpore
 
         Visual = typeof(PoisonSporeVisual),
         Death = typeof(PoisonSporeDeath),
-        DeathLifetime = 3.6f,
+        DeathLifetime = PoisonSporeDeath.Lifetime,
 
         SpawnLike = "Greydwarf",
         Density = () => ModConfig.PoisonSporeDensity,

@@ -32,7 +32,7 @@ public static class Poring
 
         Visual = typeof(PoringVisual),
         Death = typeof(PoringDeath),
-        DeathLifetime = 3.5f,
+        DeathLifetime = PoringDeath.Lifetime,
 
         SpawnLike = "Boar",
         Density = () => ModConfig.PoringDensity,
