@@ -92,7 +92,7 @@ public static class Dracula
         Key = "ro_mvp_dracula",
         Dungeon = true,
         SummonGroup = Enumerable.Repeat(BatName, MaxBats).ToArray(),
-        SummonLevel = 3,
+        SummonLevel = BatLevel,
         SummonOnSpawn = true,
         SummonDelay = 30f,
     };
