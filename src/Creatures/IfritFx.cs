@@ -97,7 +97,7 @@ namespace RagnarokJobs.Creatures {
     /// The Land Protector field with its visual, for 45 seconds.
     static GameObject BuildLandProtector(string name) {
       // The object's 45 s life matches LandProtectorField.Seconds; change both together.
-      var go = FxBuilder.Create(name, 45f);
+      var go = FxBuilder.Create(name, LandProtectorField.Seconds);
       go.AddComponent<LandProtectorField>();
       go.AddComponent<LandProtectorVisual>();
       FxBuilder.Register(go);

@@ -48,7 +48,7 @@ public sealed class LandProtectorVisual : MonoBehaviour
             var vertices = new List<Vector3>();
             var uvs = new List<Vector2>();
             var triangles = new List<int>();
-            const float radius = 6f;
+            const float radius = LandProtectorField.Radius;
             int tiles = Mathf.CeilToInt(radius / Cell);
             for (int row = -tiles; row <= tiles; ++row)
             for (int column = -tiles; column <= tiles; ++column)
@@ -196,7 +196,7 @@ public sealed class LandProtectorVisual : MonoBehaviour
         float age = Time.time - _born;
         // Fades in over 0.35s and fades out over the 0.65s before age 45, so the seals are gone at
         // 45s, peaking at 70% alpha.
-        float opacity = Mathf.SmoothStep(0f, 1f, age / 0.35f) * Mathf.Clamp01((45f - age) / 0.65f) * 0.7f;
+        float opacity = Mathf.SmoothStep(0f, 1f, age / 0.35f) * Mathf.Clamp01((LandProtectorField.Seconds - age) / 0.65f) * 0.7f;
         for (int parity = 0; parity < 2; ++parity)
         {
             Material material = _materials[parity];
