@@ -51,7 +51,7 @@ namespace RagnarokJobs.Dungeons
             new Jotunn.Entities.CustomLocation(prefab, false, new Jotunn.Configs.LocationConfig
             {
               Biome = dungeon.Biome,
-              Quantity = 15,
+              Quantity = RoDungeonBackfill.Quantity,
               Priotized = true,
               ExteriorRadius = 9f,
               InteriorRadius = 48f,
@@ -91,7 +91,7 @@ namespace RagnarokJobs.Dungeons
       if (all == null)
         return 0;
       // Squared so the test can use sqrMagnitude without a square root.
-      const float reach = 170f * 170f;
+      const float reach = RoDungeonState.Reach * RoDungeonState.Reach;
       // Collected into a list first because destroying while enumerating the engine's dictionary
       // would change it mid-loop.
       System.Collections.Generic.List<ZDO> gone = all.Values
