@@ -77,7 +77,7 @@ namespace RagnarokJobs.Creatures {
     }
     float StrongestHit {
       // With a move catalogue, Damage is ignored; an empty catalogue makes Max throw.
-      get { return Attacks == null ? (float)Damage.GetTotalDamage() : Attacks.Max(a => a.Item3.GetTotalDamage()); }
+      get { return Attacks == null ? Damage.GetTotalDamage() : Attacks.Max(a => a.Item3.GetTotalDamage()); }
     }
     public RoMobSkill[] Skills;
     public RoAiMode RoAiMode = RoAiMode.Boss;
