@@ -167,7 +167,7 @@ public static class RoMobSkillFx
   private static GameObject BuildSummon(string name)
   {
     GameObject go = FxBuilder.Create(name, 2.5f);
-    var streams = FxBuilder.Particles(go, "Streak", ps =>
+    _ = FxBuilder.Particles(go, "Streak", ps =>
     {
       var m = ps.main;
       m.startLifetime = new ParticleSystem.MinMaxCurve(.6f, 1.2f);
