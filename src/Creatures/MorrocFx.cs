@@ -141,12 +141,11 @@ public static class MorrocFx
             ("RingDark", 20f, 1f, Violet),
         };
 
-        (string Part, float Size, float Life, Color Colour)[] rings = layers;
         // The ring layers all share one setup and differ only by part name, size, lifetime and
         // colour.
-        for (int i = 0; i < rings.Length; i++)
+        for (int i = 0; i < layers.Length; i++)
         {
-            var (part, size, life, colour) = rings[i];
+            var (part, size, life, colour) = layers[i];
 
             FxBuilder.Particles(go, part, ps =>
             {
