@@ -17,7 +17,7 @@ public class DarkLordBody : RoBulkBody
     /// <summary>
     /// The skull is appended after the shared armour list, so it is always the last part.
     /// </summary>
-    private static readonly (string file, string bone, float x, float y, float z, float rx, float ry, (float r, float g, float b, float rx, float ry) goldPiece)[] AllParts =
+    private static readonly (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] AllParts =
         DarkLordPartsData.Parts
         .Concat(new[] { ("RO_DarkLordSkull", "Head", 0f, 1.7f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)) })
         .ToArray();
@@ -25,7 +25,7 @@ public class DarkLordBody : RoBulkBody
     /// <summary>
     /// Distinct keeps a file that appears on several parts from being listed twice.
     /// </summary>
-    public static readonly string[] Models = AllParts.Select(p => p.file).Distinct().ToArray();
+    public static readonly string[] Models = AllParts.Select(p => p.model).Distinct().ToArray();
 
     // No bone bulk: the frame keeps its own proportions.
     private static readonly System.Collections.Generic.Dictionary<string, (float width, bool clampX)> Build = new();

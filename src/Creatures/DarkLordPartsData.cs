@@ -6,11 +6,11 @@ internal static class DarkLordPartsData
 {
     /// <summary>
     /// Each entry gives a model file and the bone it attaches to, then an offset and rotations,
-    /// then the goldPiece values. Every armour piece here uses zero offsets and the same goldPiece
+    /// then the tail values. Every armour piece here uses zero offsets and the same tail
     /// values.
     /// </summary>
-    internal static readonly (string file, string bone, float x, float y, float z, float rx, float ry,
-        (float r, float g, float b, float rx, float ry) goldPiece)[] Parts =
+    internal static readonly (string model, string bone, float x, float y, float z, float fx, float fy,
+        (float fz, float ux, float uy, float uz, float s) tail)[] Parts =
     {
         ("RO_DarkLordCollar", "Spine2", 0f, 0f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)),
         ("RO_DarkLordChest", "Spine2", 0f, 0f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)),

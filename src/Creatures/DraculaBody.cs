@@ -17,13 +17,13 @@ public class DraculaBody : RoBulkBody
     /// <summary>
     /// The head is appended after the ruff, jabot and claws, so it is the last part.
     /// </summary>
-    private static readonly (string file, string bone, float x, float y, float z, float rx, float ry,
-        (float r, float g, float b, float rx, float ry) goldPiece)[] AllParts =
+    private static readonly (string model, string bone, float x, float y, float z, float fx, float fy,
+        (float fz, float ux, float uy, float uz, float s) tail)[] AllParts =
         DraculaPartsData.Parts
         .Concat(new[] { ("RO_DraculaHead", "Head", 0f, 1.7f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)) })
         .ToArray();
 
-    public static readonly string[] Models = AllParts.Select(p => p.file).Distinct().ToArray();
+    public static readonly string[] Models = AllParts.Select(p => p.model).Distinct().ToArray();
 
     /// <summary>
     /// Each bone gets a width factor below 1 to slim it. The limbs also set clampX, while the

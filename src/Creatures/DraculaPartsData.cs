@@ -8,8 +8,8 @@ internal static class DraculaPartsData
     /// Each claw rides the third, outermost joint of its finger. The bone names must match the rig
     /// or the piece has nothing to attach to.
     /// </summary>
-    internal static readonly (string file, string bone, float x, float y, float z, float rx, float ry,
-        (float r, float g, float b, float rx, float ry) goldPiece)[] Parts =
+    internal static readonly (string model, string bone, float x, float y, float z, float fx, float fy,
+        (float fz, float ux, float uy, float uz, float s) tail)[] Parts =
     {
         ("RO_DraculaRuff", "Spine2", 0f, 0f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)),
         ("RO_DraculaJabot", "Spine2", 0f, 0f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)),

@@ -10,8 +10,8 @@ internal static class EddgaPartsData
     /// Entries with a bone name repeated, such as the four nails per foot, attach several copies of
     /// the same asset to one bone.
     /// </summary>
-    internal static readonly (string Asset, string Bone, float X, float Y, float Z, float Rx, float Ry,
-        (float Sx, float Sy, float Sz, float Rx, float Ry))[] Parts =
+    internal static readonly (string model, string bone, float x, float y, float z, float fx, float fy,
+        (float fz, float ux, float uy, float uz, float s) tail)[] Parts =
     {
         ("RO_EddgaMask", "Head", 0f, 0f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)),
         ("RO_EddgaTail", "Hips", 0f, 0f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)),

@@ -179,8 +179,8 @@ public class MoonlightVisual : RoMobVisual
 
 internal static class MoonlightPartsData
 {
-    internal static readonly (string model, string bone, float sx, float sy, float off, float tuft, float laceHeight,
-        (float body, float across, float north, float pocket, float @long) reach)[] Parts =
+    internal static readonly (string model, string bone, float x, float y, float z, float fx, float fy,
+        (float fz, float ux, float uy, float uz, float s) tail)[] Parts =
     {
         ("RO_MoonlightTails", "Hips", 0F, 0.96F, -0.22F, 0F, 0F, (1, 0, 1, 0, 1)),
         ("RO_MoonlightSlipper", "LeftFoot", -0.103F, 0, -0.15F, 0, 0, (1, 0, 1, 0, 1)),

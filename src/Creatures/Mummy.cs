@@ -62,7 +62,7 @@ public class MummyBody : RoMummyBody
 {
     protected override string Key => "Mummy";
 
-    private static readonly (string model, string bone, float sx, float sy, float off, float tuft, float laceHeight, (float body, float across, float north, float pocket, float @long) reach)[] AllParts =
+    private static readonly (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] AllParts =
     {
         ("RO_MummyHead", "Head", 0F, 1.7F, 0F, 0F, 0F, (1, 0, 1, 0, 1))
     };

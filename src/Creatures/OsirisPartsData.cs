@@ -9,8 +9,8 @@ internal static class OsirisPartsData
     /// the nested tuple are passed as they stand, with 1 and 0 used throughout except the crown's
     /// height of 1.7.
     /// </summary>
-    internal static readonly (string mesh, string from, float x, float y, float z, float cap, float sink,
-        (float sy, float sxz, float sz, float x, float z))[] Parts =
+    internal static readonly (string model, string bone, float x, float y, float z, float fx, float fy,
+        (float fz, float ux, float uy, float uz, float s) tail)[] Parts =
     {
         ("RO_OsirisCrown", "Head", 0f, 1.7f, 0f, 0f, 0f,
             (1f, 0f, 1f, 0f, 1f)),

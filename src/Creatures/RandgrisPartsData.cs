@@ -41,7 +41,7 @@ internal static class RandgrisPartsData
     /// The wings' prefab names must also start the part piece names that the wing lookup in
     /// RandgrisBody searches for.
     /// </summary>
-    internal static readonly (string Prefab, string Bone, float X, float Y, float Z, float Rx, float Rz, (float, float, float, float, float))[] Parts =
+    internal static readonly (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts =
     [
         ("RO_RandgrisHelm", "Head", 0f, 1.7f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)),
 
