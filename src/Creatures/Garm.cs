@@ -119,12 +119,12 @@ public class GarmIceFur : MonoBehaviour
         var clusters = new Dictionary<Transform, List<CombineInstance>>();
         // Each shard entry gives a bone name, a position relative to the body, a surface normal, a
         // size and a yaw around that normal.
-        foreach (var (bone, ltf, y, ltb, ux, uy, uz, size, yaw) in GarmIceFurData.Shards)
+        foreach (var (bone, x, y, z, ux, uy, uz, size, yaw) in GarmIceFurData.Shards)
         {
             // Shards for bones missing from this body are skipped without error.
             if (!bones.TryGetValue(bone, out var tree)) continue;
             if (!clusters.TryGetValue(tree, out var shards)) clusters[tree] = shards = new List<CombineInstance>();
-            var position = self.position + self.rotation * (new Vector3(ltf, y, ltb) * scale);
+            var position = self.position + self.rotation * (new Vector3(x, y, z) * scale);
             var normal = self.rotation * new Vector3(ux, uy, uz);
             var rotation = Quaternion.FromToRotation(Vector3.up, normal) * Quaternion.Euler(0f, yaw, 0f);
             // Each shard's world pose is converted into its bone's local space, so the combined

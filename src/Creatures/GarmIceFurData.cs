@@ -9,7 +9,7 @@ internal static class GarmIceFurData
     /// z with front positive), the unit surface normal it stands along, its size and its yaw
     /// around that normal in degrees.
     /// </summary>
-    internal static readonly (string bone, float ltf, float y, float ltb, float ux, float uy, float uz, float size, float yaw)[] Shards =
+    internal static readonly (string bone, float x, float y, float z, float ux, float uy, float uz, float size, float yaw)[] Shards =
     {
         ("Head", 0f, 0.95f, 0.75f, 0f, 1f, 0f, 0.12f, 0f),
         ("Head", -0.08f, 0.9f, 0.7f, -0.6f, 0.8f, 0f, 0.1f, 30f),
