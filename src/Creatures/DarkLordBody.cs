@@ -11,7 +11,7 @@ public class DarkLordBody : RoBulkBody
     /// clamped.
     /// </summary>
     protected override string Key => "DarkLord";
-    protected override System.Collections.Generic.Dictionary<string, (float factor, bool side)> Bulk => Build;
+    protected override System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => AllParts;
 
     /// <summary>
@@ -28,7 +28,7 @@ public class DarkLordBody : RoBulkBody
     public static readonly string[] Models = AllParts.Select(p => p.model).Distinct().ToArray();
 
     // No bone bulk: the frame keeps its own proportions.
-    private static readonly System.Collections.Generic.Dictionary<string, (float width, bool clampX)> Build = new();
+    private static readonly System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Build = new();
 }
 
 /// The clone: the same body, with the materials of its RO_DarkLordPiece renderers recoloured

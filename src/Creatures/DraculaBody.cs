@@ -11,7 +11,7 @@ public class DraculaBody : RoBulkBody
     /// its bones.
     /// </summary>
     protected override string Key => "Dracula";
-    protected override System.Collections.Generic.Dictionary<string, (float factor, bool side)> Bulk => Build;
+    protected override System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => AllParts;
 
     /// <summary>
@@ -26,10 +26,10 @@ public class DraculaBody : RoBulkBody
     public static readonly string[] Models = AllParts.Select(p => p.model).Distinct().ToArray();
 
     /// <summary>
-    /// Each bone gets a width factor below 1 to slim it. The limbs also set clampX, while the
+    /// Each bone gets a width factor below 1 to slim it. The limbs also set tapered, while the
     /// trunk, neck and shoulders do not.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, (float width, bool clampX)> Build = new()
+    private static readonly System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Build = new()
     {
         {"Hips", (0.9f, false)},
         {"Spine", (0.84f, false)},

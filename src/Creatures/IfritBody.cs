@@ -22,7 +22,7 @@ public class IfritBody : RoBulkBody
     public static readonly string[] Models = IfritPartsData.Parts.Select(p => p.Item1).Distinct().ToArray();
 
     // -- the whole-body bulk --
-    private static readonly Dictionary<string, (float yaw, bool sway)> Build = new()
+    private static readonly Dictionary<string, (float factor, bool tapered)> Build = new()
     {
         ["Hips"] = (1.1f, false), ["Spine"] = (1.2f, false),
         ["Spine1"] = (1.6f, false), ["Spine2"] = (1.8f, false), ["Neck"] = (1.8f, false),

@@ -81,7 +81,7 @@ public class JakkBody : RoBulkBody
     /// All factors are below 1, so Jakk's body is thinner than the template's; compare Ifrit's,
     /// which are above 1.
     /// </summary>
-    private static readonly Dictionary<string, (float yaw, bool sway)> Build = new()
+    private static readonly Dictionary<string, (float factor, bool tapered)> Build = new()
     {
         ["Hips"] = (0.8f, false), ["Spine"] = (0.74f, false),
         ["Spine1"] = (0.72f, false), ["Spine2"] = (0.72f, false), ["Neck"] = (0.75f, false),

@@ -20,11 +20,11 @@ public class RandgrisBody : RoBulkBody
     /// <summary>
     /// Randgris adds no bulk to any bone, so the base class gets an empty map.
     /// </summary>
-    private static readonly Dictionary<string, (float Weight, bool Armor)> None = new();
+    private static readonly Dictionary<string, (float factor, bool tapered)> None = new();
 
     protected override string Key => "Randgris";
 
-    protected override Dictionary<string, (float factor, bool side)> Bulk => None;
+    protected override Dictionary<string, (float factor, bool tapered)> Bulk => None;
     protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts
         => RandgrisPartsData.Parts;
 

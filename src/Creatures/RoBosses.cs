@@ -15,7 +15,7 @@ namespace RagnarokJobs.Creatures
 
     // Bone -> (width factor, tapered) for the body mesh; a tapered segment
     // eases from the full factor in its middle toward its ends.
-    protected abstract Dictionary<string, (float factor, bool side)> Bulk { get; }
+    protected abstract Dictionary<string, (float factor, bool tapered)> Bulk { get; }
 
     // The armour pieces: model, bone, position, forward and up in the body
     // frame, and scale.
@@ -183,12 +183,12 @@ namespace RagnarokJobs.Creatures
       // Each bone's segment - its rest position and its child's - and the
       // factor; a tapered segment peaks at the full factor in its middle and
       // keeps 0.55 of it at the ends (0.55 + 0.45*sin).
-      var segs = new (Vector3 bottom, Vector3 top, float factor, bool side)?[mesh.bindposes.Length];
+      var segs = new (Vector3 bottom, Vector3 top, float factor, bool tapered)?[mesh.bindposes.Length];
       // A bone counts only if it is in the bulk table and its child in the fixed chain is on the
       // skeleton. Child is indexed without a check, so every bulk key must be one of its keys.
       foreach (var pair in index)
         if (Bulk.TryGetValue(pair.Key, out var entry) && index.TryGetValue(Child[pair.Key], out int childIndex))
-          segs[pair.Value] = (rest(pair.Value), rest(childIndex), entry.factor, entry.side);
+          segs[pair.Value] = (rest(pair.Value), rest(childIndex), entry.factor, entry.tapered);
 
       // The side spreads: the segment each is measured along, and whether it
       // follows that bone's own taper.
@@ -226,7 +226,7 @@ namespace RagnarokJobs.Creatures
           float t = Vector3.Dot(v - seg.bottom, axis) / axis.sqrMagnitude;
           Vector3 point = seg.bottom + axis * Mathf.Clamp01(t);
           // Worked example: factor 1.5 tapered gives 1.275 at the ends and 1.5 at the middle.
-          float factor = seg.side ? 1 + (seg.factor - 1) * (0.55f + 0.45f * Mathf.Sin(Mathf.PI * Mathf.Clamp01(t))) : seg.factor;
+          float factor = seg.tapered ? 1 + (seg.factor - 1) * (0.55f + 0.45f * Mathf.Sin(Mathf.PI * Mathf.Clamp01(t))) : seg.factor;
           // The offset from the segment grows by factor minus one, scaled by the weight, so a
           // factor of 1 leaves the vertex in place.
           move += weight * (v - point) * (factor - 1);
@@ -243,7 +243,7 @@ namespace RagnarokJobs.Creatures
           float depth = Vector3.Dot(v - point, right);
           float length = 1f;
           if (seg.chained && segs[bone].HasValue)
-            length = segs[bone].Value.side ? 1 + (segs[bone].Value.factor - 1)
+            length = segs[bone].Value.tapered ? 1 + (segs[bone].Value.factor - 1)
               * (0.55f + 0.45f * Mathf.Sin(Mathf.PI * Mathf.Clamp01(along))) : segs[bone].Value.factor;
           move += right * (weight * depth * length * (seg.factor - 1));
         }
@@ -271,14 +271,14 @@ namespace RagnarokJobs.Creatures
     /// <summary>
     /// The bulk table's keys must all appear in the base class's Child chain.
     /// </summary>
-    protected override Dictionary<string, (float factor, bool side)> Bulk => Build;
+    protected override Dictionary<string, (float factor, bool tapered)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z,
       float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => EddgaPartsData.Parts;
 
     // Every model the armour pieces use, once each.
     public static readonly string[] Models = EddgaPartsData.Parts.Select(p => p.Item1).Distinct().ToArray();
 
-    private static readonly Dictionary<string, (float factor, bool side)> Build = new()
+    private static readonly Dictionary<string, (float factor, bool tapered)> Build = new()
     {
       { "Hips", (1.12f, false) }, { "Spine", (1.12f, false) },
       { "Spine1", (1.30f, false) }, { "Spine2", (1.40f, false) }, { "Neck", (1.5f, false) },
@@ -296,14 +296,14 @@ namespace RagnarokJobs.Creatures
   {
     protected override string Key => "OrcLord";
 
-    protected override Dictionary<string, (float factor, bool side)> Bulk => Build;
+    protected override Dictionary<string, (float factor, bool tapered)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z,
       float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => OrcLordPartsData.Parts;
 
     // Every model the armour pieces use, once each.
     public static readonly string[] Models = OrcLordPartsData.Parts.Select(p => p.Item1).Distinct().ToArray();
 
-    private static readonly Dictionary<string, (float factor, bool side)> Build = new()
+    private static readonly Dictionary<string, (float factor, bool tapered)> Build = new()
     {
       { "Hips", (1.30f, false) }, { "Spine", (1.50f, false) },
       { "Spine1", (1.55f, false) }, { "Spine2", (1.55f, false) },
