@@ -73,8 +73,8 @@ namespace RagnarokJobs.Creatures
 
       // The right axis is the frame's first column normalised; with no frame it is zero, which
       // turns the side spread off while the bulk still runs.
-      body.sharedMesh = Bulk_(source, index, i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero),
-                              ok ? ((Vector3)fromBody.GetColumn(0)).normalized : Vector3.zero);
+      body.sharedMesh = BulkMesh(source, index, i => bind[i].inverse.MultiplyPoint3x4(Vector3.zero),
+                                 ok ? ((Vector3)fromBody.GetColumn(0)).normalized : Vector3.zero);
       // Without a frame the pieces could not be placed, but the body keeps its bulk.
       if (!ok) return;
       PlacePieces(bones, bind, index, fromBody, Parts, Piece);
@@ -166,7 +166,7 @@ namespace RagnarokJobs.Creatures
     // The bulk: each vertex is pushed away from its bones' segments by the
     // weighted factor, plus an optional sideways spread along the body's
     // right axis.
-    private Mesh Bulk_(Mesh mesh, Dictionary<string, int> index,
+    private Mesh BulkMesh(Mesh mesh, Dictionary<string, int> index,
       System.Func<int, Vector3> rest, Vector3 right)
     {
       // The cache is keyed by source mesh and boss key; a destroyed clone fails the truth test and
