@@ -142,46 +142,46 @@ namespace RagnarokJobs.Creatures
             var bind = mesh.bindposes;
             // Bone position in mesh space at bind time.
             Vector3 Rest(int o) => bind[o].inverse.MultiplyPoint3x4(Vector3.zero);
-            var segs = new (Vector3 head, Vector3 tail, float weight, bool join)?[bind.Length];
+            var segs = new (Vector3 head, Vector3 tail, float factor, bool tapered)?[bind.Length];
             foreach (var pair in index)
                 if (pair.Value < bind.Length && Bulk.TryGetValue(pair.Key, out var seg)
                     && index.TryGetValue(seg.Item1, out var next) && next < bind.Length)
                     segs[pair.Value] = (Rest(pair.Value), Rest(next), seg.Item2, seg.Item3);
 
-            var bones = mesh.vertices;
+            var vertices = mesh.vertices;
             var weights = mesh.boneWeights;
-            var source = new Vector3[bones.Length];
-            for (var i = 0; i < bones.Length; i++)
+            var bulked = new Vector3[vertices.Length];
+            for (var i = 0; i < vertices.Length; i++)
             {
-                var v = bones[i];
+                var v = vertices[i];
                 var w = weights[i];
                 var move = Vector3.zero;
                 void Push(int bone, float weight)
                 {
                     if (weight <= 0 || bone < 0 || bone >= segs.Length || !segs[bone].HasValue)
                         return;
-                    var (head, tail, factor, join) = segs[bone].Value;
+                    var (head, tail, factor, tapered) = segs[bone].Value;
                     var axis = tail - head;
                     var t = Mathf.Clamp01(Vector3.Dot(v - head, axis) / axis.sqrMagnitude);
 
                     // Tapered example: a scale of 1.6 gives q = 1.33 at the joints and 1.6
                     // mid-segment. A fully weighted vertex 0.1 from the axis moves out 0.1 * (1.6
                     // - 1) = 0.06.
-                    var q = join ? 1f + (factor - 1f) * (0.55f + 0.45f * Mathf.Sin(Mathf.PI * t)) : factor;
+                    var q = tapered ? 1f + (factor - 1f) * (0.55f + 0.45f * Mathf.Sin(Mathf.PI * t)) : factor;
                     move += weight * (v - (head + axis * t)) * (q - 1f);
                 }
                 Push(w.boneIndex0, w.weight0);
                 Push(w.boneIndex1, w.weight1);
                 Push(w.boneIndex2, w.weight2);
                 Push(w.boneIndex3, w.weight3);
-                source[i] = v + move;
+                bulked[i] = v + move;
             }
 
             // This works on a copy, so the source mesh stays untouched and serves as the cache
             // key.
             var body = UnityEngine.Object.Instantiate(mesh);
             body.name = mesh.name + "_SatanMorroc";
-            body.vertices = source;
+            body.vertices = bulked;
             body.RecalculateNormals();
             body.RecalculateBounds();
             return Bulked[mesh] = body;
