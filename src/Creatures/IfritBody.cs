@@ -78,7 +78,7 @@ public class IfritBody : RoBulkBody
                      .FirstOrDefault(r => r.name == "body");
         if (mr == null || mr.sharedMesh == null) return;
         Transform[] bones = mr.bones;
-        Transform Bone(string i) => bones.FirstOrDefault(b => b != null && b.name == i);
+        Transform Bone(string boneName) => bones.FirstOrDefault(b => b != null && b.name == boneName);
         Matrix4x4[] pose = mr.sharedMesh.bindposes;
 
         _visual = transform.Find("Visual");
@@ -156,11 +156,11 @@ public class IfritBody : RoBulkBody
             // The hip centre is taken before either leg moves, so both legs get the same pivot.
             Vector3 hip = (_upL.position + _upR.position) * 0.5f;
             // Example: at 2 m/s the tilt is 12 degrees; from about 3.7 m/s it stays at 22.
-            float fade = Mathf.Min(TrailMax, _speed * Trail);
+            float tilt = Mathf.Min(TrailMax, _speed * Trail);
             // Sway is ±4 degrees with a period of about 4.8 seconds.
-            float phase = Mathf.Sin(Time.time * 1.3f + _seed) * Sway;
+            float sway = Mathf.Sin(Time.time * 1.3f + _seed) * Sway;
             Quaternion turn = Quaternion.AngleAxis(
-                fade, transform.right) * Quaternion.AngleAxis(phase, transform.forward);
+                tilt, transform.right) * Quaternion.AngleAxis(sway, transform.forward);
             foreach (Transform t in new[] { _upL, _upR })
             {
                 t.position = hip;
