@@ -186,12 +186,12 @@ namespace RagnarokJobs.Creatures
             GameObject death = RoHumanoid.Has(def) ? RoHumanoid.BuildRagdoll(def)
                 : RoReskin.Has(def) ? RoReskin.BuildRagdoll(def, template) ?? VanillaPrefabs.Existing(def.DeathName) ?? BuildDeath(def)
                 : VanillaPrefabs.Existing(def.DeathName) ?? BuildDeath(def);
-            var delays = def.Attacks != null
+            var attacks = def.Attacks != null
                 ? def.Attacks.Select(a => VanillaPrefabs.Existing(a.effect) ?? BuildAttack(a.effect, def, a.damage, template, a.item)).ToArray()
                 : new[] { VanillaPrefabs.Existing(def.AttackName) ?? BuildAttack(def.AttackName, def, def.Damage, template, null) };
             // A single missing attack drops the whole mob, since its default items would otherwise
             // be incomplete.
-            if (delays.Any(a => !a))
+            if (attacks.Any(a => !a))
             {
                 Plugin.Log.LogWarning("The " + def.Template + "'s attack not found: no " + def.Name);
                 return;
@@ -199,10 +199,10 @@ namespace RagnarokJobs.Creatures
 
             // These animation names let the trigger patch route template attacks to the model even
             // when they do not contain "attack".
-            def.AttackTriggers = new HashSet<string>(delays.Select(a => a.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation).Where(t => !string.IsNullOrEmpty(t)));
+            def.AttackTriggers = new HashSet<string>(attacks.Select(a => a.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation).Where(t => !string.IsNullOrEmpty(t)));
             // An existing prefab of that name is reused, so running this twice does not clone the
             // mob again.
-            def.Built = VanillaPrefabs.Existing(def.Prefab) ?? Build(def, template, delays, death);
+            def.Built = VanillaPrefabs.Existing(def.Prefab) ?? Build(def, template, attacks, death);
             if (def.Built)
             {
                 Plugin.Log.LogInfo(def.Name + " ready");
