@@ -281,8 +281,7 @@ namespace RagnarokJobs.Creatures
             }
 
             var attack = PrefabManager.Instance.CreateClonedPrefab(name, source);
-            var item2 = attack.GetComponent<ItemDrop>();
-            var shared = item2.m_itemData.m_shared;
+            var shared = attack.GetComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = def.Name + " attack";
             shared.m_damages = damage;
             // Damage is fixed per definition and does not rise with level.
