@@ -72,7 +72,6 @@ public class DarkIllusionBody : DarkLordBody
         var tint = (greenFamily ? Wine : blueFamily ? Crimson : Gold) * (greenFamily || blueFamily ? v / 0.45f : v / 0.8f);
         // Multiplying the colour also scaled alpha, so the source's alpha is put back.
         tint.a = c.a;
-        var to = Recoloured[from] = new UnityEngine.Material(from) { name = from.name + "_illusion", color = tint };
-        return to;
+        return Recoloured[from] = new UnityEngine.Material(from) { name = from.name + "_illusion", color = tint };
     }
 }
