@@ -80,10 +80,10 @@ public class RoAiBrain : MonoBehaviour
         var mode = Mode;
         // An Angry mob keeps taking the nearest foe each second until it has been hit once; after
         // that it stays on whoever hurt it.
-        var rude = (mode & RoAiMode.Angry) != 0 && !_hit;
+        var angry = (mode & RoAiMode.Angry) != 0 && !_hit;
         var wandering = (mode & RoAiMode.RandomTarget) != 0 && Time.time >= _random;
         // Keeps a live target unless an Angry or RandomTarget mode asks for a new one.
-        if (cur && !cur.IsDead() && !rude && !wandering) return;
+        if (cur && !cur.IsDead() && !angry && !wandering) return;
 
         Player near = null;
         var closest = Range;
