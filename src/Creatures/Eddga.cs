@@ -90,20 +90,20 @@ public class EddgaVisual : RoMobVisual
 
     protected override void Pose(float dt)
     {
-        var g = transform.lossyScale.x;
+        var scale = transform.lossyScale.x;
         // The hit moment depends on which attack started: 0.45 into the sweep, 0.75 into the
         // slower smash.
         if (Crossed(AttackT, dt, _sweep ? SweepHit : SmashHit))
         {
             // The sweep counter alternates the crescent's roll: even sweeps lean 70 degrees, odd
             // sweeps -70, so consecutive sweeps mirror each other.
-            if (_sweep) EddgaFx.Crescent(transform, (_sweeps++ & 1) == 0 ? 70f : -70f, g * SweepHit);
-            else if (GameCamera.instance) GameCamera.instance.AddShake(transform.position + transform.forward * Stride * g, 18f, 1.4f, false);
+            if (_sweep) EddgaFx.Crescent(transform, (_sweeps++ & 1) == 0 ? 70f : -70f, scale * SweepHit);
+            else if (GameCamera.instance) GameCamera.instance.AddShake(transform.position + transform.forward * Stride * scale, 18f, 1.4f, false);
         }
         // Stride is scaled by the model's world scale, so at scale 2.5 a stride is 3.0 and the
         // counter is primed to half of that, 1.5.
-        if (Speed < 0.4f) { _walked = Stride * g * 0.5f; return; }
-        if ((_walked += Speed * dt) < Stride * g) return;
+        if (Speed < 0.4f) { _walked = Stride * scale * 0.5f; return; }
+        if ((_walked += Speed * dt) < Stride * scale) return;
         _walked = 0f;
         Play("move", 0.5f);
     }
