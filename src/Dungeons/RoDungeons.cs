@@ -334,12 +334,12 @@ public class RoDungeonState : MonoBehaviour
 		{
 			return null;
 		}
-		double cave = Math.Max(0, RoMvps.Remaining(mvp));
+		double cooldown = Math.Max(0, RoMvps.Remaining(mvp));
 		if (zdo.GetInt(MvpDoneKey, 0) == zdo.GetInt(FillKey, 0) + 1)
 		{
 			// After a kill he returns only once both his own cooldown and the refill are over,
 			// whichever is later.
-			double next = Math.Max(cave, UntilRefill(zdo));
+			double next = Math.Max(cooldown, UntilRefill(zdo));
 			return next <= 0
 				? mvp.Mob.Name + " slain · back after the refill"
 				: mvp.Mob.Name + " slain · back in " + RoMvps.Duration(next);
@@ -348,9 +348,9 @@ public class RoDungeonState : MonoBehaviour
 		{
 			return null;
 		}
-		if (cave > 0)
+		if (cooldown > 0)
 		{
-			return mvp.Mob.Name + " rests · back in " + RoMvps.Duration(cave);
+			return mvp.Mob.Name + " rests · back in " + RoMvps.Duration(cooldown);
 		}
 		if (RoMvps.OutAt(mvp, out Vector3 at)
 			&& Flat(at - transform.position).sqrMagnitude > Reach * Reach)
