@@ -14,7 +14,7 @@ internal static class DungeonDefs
     {
         Location = "RO_Dungeon_PayonCave", Name = "Payon Cave", Music = "payon_dun",
         Biome = Heightmap.Biome.BlackForest, Warp = new UnityEngine.Color(0.30980393f, 0.8784314f, 0.47843137f),
-        Levels = PayonCaveData.Levels, // three spawning tours + Pasana's den, design §8.4
+        Levels = PayonCaveData.Levels, // three spawning tours + Pasana's den
         Textures = [("RO_PayonCave_Floor.png", "RO_PayonCave_Rock.png"),
                     ("RO_PayonCave_Floor.png", "RO_PayonCave_Rock.png")],
         Mobs = [new LevelMobs { Main = RoDungeonMobs.Skeleton1 }, // Skeleton (lvl 1)
@@ -58,7 +58,7 @@ internal static class DungeonDefs
         Biome = Heightmap.Biome.Mountain, Warp = new UnityEngine.Color(0.8862745f, 0.95686275f, 1f),
         MaxDistance = 6000f, MaxTerrainDelta = 6f, LightReach = 0.65f, LightGlow = 0.6f, // the Behemoth raid stage
         RandomRotation = false, // only part of the island fits in the Geffen basin
-        Levels = GeffenData.Levels, // three tours + Dracula's den, design §10
+        Levels = GeffenData.Levels, // three tours + Dracula's den
         Textures = [("RO_Geffen_CaveFloor.png", "RO_Geffen_CaveRock.png"),
                     ("RO_Geffen_CryptFloor.png", "RO_Geffen_CryptRock.png")],
         Mobs = [new LevelMobs { Main = RoDungeonMobs.GefBat, Alt = RoDungeonMobs.GefUlv, AltShare = 0.4f }, // Vadon + Aligator
@@ -78,7 +78,7 @@ internal static class DungeonDefs
         Location = "RO_Dungeon_Pyramid", Name = "Pyramid", Music = "pyramid_dun",
         Biome = Heightmap.Biome.Plains, Warp = new UnityEngine.Color(1f, 0.74509805f, 0.22745098f),
         MaxDistance = 7000f, LightReach = 0.75f, LightGlow = 0.7f, RandomRotation = false,
-        Levels = PyramidData.Levels, // the Geffen recipe on Pyramid's Beetle pool (design §11 ν7)
+        Levels = PyramidData.Levels, // the Geffen recipe on Pyramid's Beetle pool
         Textures = [("RO_Pyramid_Floor.png", "RO_Pyramid_Wall.png"),
                     ("RO_Pyramid_Floor.png", "RO_Pyramid_Wall.png")],
         Mobs = [new LevelMobs { Main = RoDungeonMobs.PyrMummy, Alt = RoDungeonMobs.PyrSquito, AltShare = 0.3f }, // Goblin
@@ -99,7 +99,7 @@ internal static class DungeonDefs
         Biome = Heightmap.Biome.Mistlands, Warp = new UnityEngine.Color(0.6901961f, 0.42352942f, 1f),
         MaxDistance = 9000f, MaxTerrainDelta = 6f, LightReach = 0.75f, LightGlow = 0.7f,
         RandomRotation = false, // the pierced diamond seats the whole island body-N
-        Levels = AbbeyData.Levels, // the Geffen recipe on Abbey's mixed Deathworm pools (design §12 ρ7)
+        Levels = AbbeyData.Levels, // the Geffen recipe on Abbey's mixed Deathworm pools
         Textures = [("RO_Abbey_Floor.png", "RO_Abbey_Wall.png"),
                     ("RO_Abbey_Floor.png", "RO_Abbey_Wall.png")],
         Mobs = [new LevelMobs { Main = RoDungeonMobs.AbSeeker, Alt = RoDungeonMobs.AbTick, AltShare = 0.3f }, // Deathworm
@@ -121,7 +121,7 @@ internal static class DungeonDefs
         Biome = Heightmap.Biome.AshLands, Warp = new UnityEngine.Color(1f, 0.2901961f, 0.16470589f),
         MaxDistance = 11500f, MaxTerrainDelta = 6f, LightReach = 0.75f, LightGlow = 0.7f,
         RandomRotation = false, // no body reads ugly from every angle — seat it deliberately
-        Levels = ThorData.Levels, // freeze-protected toolset + floor-config carves (design §13 υ1)
+        Levels = ThorData.Levels, // freeze-protected toolset + floor-config carves
         Textures = [("RO_Thor_Floor.png", "RO_Thor_Rock.png"),
                     ("RO_Thor_Floor.png", "RO_Thor_Magma.png")],
         Mobs = [new LevelMobs { Main = RoDungeonMobs.ThWarrior, Alt = RoDungeonMobs.ThArcher, AltShare = 0.3f, Alt2 = RoDungeonMobs.ThBlob, Alt2Share = 0.25f }, // Warrior+Archer+Blob
@@ -143,7 +143,7 @@ internal static class DungeonDefs
         Biome = Heightmap.Biome.DeepNorth, Warp = new UnityEngine.Color(0.24705882f, 0.9411765f, 0.8784314f),
         MaxDistance = 11500f, MaxTerrainDelta = 6f, LightReach = 0.75f, LightGlow = 0.7f,
         RandomRotation = false, // no body reads ugly from every angle — seat it deliberately
-        Levels = OdinData.Levels, // Randgris den + floor-config carves (design §13 ζRG3)
+        Levels = OdinData.Levels, // Randgris den + floor-config carves
         Textures = [("RO_Odin_Floor.png", "RO_Odin_Rock.png"),
                     ("RO_Odin_Floor.png", "RO_Odin_Rock.png")],
         Mobs = [new LevelMobs { Main = RoDungeonMobs.OdSkeggiold, Alt = RoDungeonMobs.OdValkyrie, AltShare = 0.3f }, // Skeggiold2 + White Lady
