@@ -146,7 +146,7 @@ public static class RoOrcFx
     /// </summary>
     private static Texture2D CrackTexture()
     {
-        const int size = 256, cells = 9;
+        const int size = 256, fissures = 9;
         // Maps a coordinate in [-1, 1] to a pixel index, clamped to the texture.
         static int Px(float cd) => Mathf.Clamp((int)((cd + 1f) * 0.5f * size), 0, size - 1);
         // A fixed seed gives the same crack pattern every run.
@@ -173,8 +173,8 @@ public static class RoOrcFx
         }
 
         // Nine fissures about 40° apart, each angle jittered.
-        for (int i = 0; i < cells; i++)
-            Fissure(Vector2.zero, i / (float)cells * Mathf.PI * 2f + ((float)rng.NextDouble() - 0.5f) * 0.4f,
+        for (int i = 0; i < fissures; i++)
+            Fissure(Vector2.zero, i / (float)fissures * Mathf.PI * 2f + ((float)rng.NextDouble() - 0.5f) * 0.4f,
                 0.7f + (float)rng.NextDouble() * 0.3f, 0.07f, 1);
 
         var texture = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = "RO_QuakeCrack" };
