@@ -327,7 +327,7 @@ namespace RagnarokJobs.Creatures
             Flutter(_wingR, ref _wingVelR, dt, -1, dim);
         }
 
-        void Flutter(Transform wing, ref Vector3 v, float dt, float side, float sink)
+        void Flutter(Transform wing, ref Vector3 v, float dt, float side, float scale)
         {
             if (!wing)
                 return;
@@ -346,7 +346,7 @@ namespace RagnarokJobs.Creatures
             // side.
             wing.localRotation = Quaternion.Euler(0, 0,
                 side * (20 * Mathf.Sin(_t * 9) - 70 * Mathf.Clamp01(_t / 1.5f)));
-            wing.localScale = Vector3.one * sink;
+            wing.localScale = Vector3.one * scale;
         }
     }
 }
