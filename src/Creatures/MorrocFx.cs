@@ -29,7 +29,7 @@ public static class MorrocFx
     }
 
     // The client textures applied to the parts of these effects.
-    static readonly (string Server, string Local)[] Textures =
+    static readonly (string Emitter, string File)[] Textures =
     [
         ("FireFall", "fire_fall_b.bmp"),
         ("FireSmoke", "fire_smoke_b.bmp"),

@@ -133,7 +133,7 @@ public static class Osiris
 /// </summary>
 public class OsirisBody : RoMummyBody
 {
-    private static readonly (string Id, string Part)[] AuraTextures =
+    private static readonly (string Emitter, string File)[] AuraTextures =
     [
         ("Mist", "smoke2.bmp"),
     ];
