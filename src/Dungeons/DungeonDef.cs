@@ -24,7 +24,7 @@ namespace RagnarokJobs.Dungeons
         public string Environment => OpenSky ? "Clear" : "Crypt";
 
         public LevelDef[] Levels;
-        public (string Original, string Replacement)[] Textures;
+        public (string Floor, string Wall)[] Textures;
         public LevelMobs[] Mobs;
         public string Coin;
         public Func<RoMvpDef> Mvp;
