@@ -141,7 +141,7 @@ namespace RagnarokJobs.Creatures
             }
             var bind = mesh.bindposes;
             // Bone position in mesh space at bind time.
-            Vector3 Rest(int o) => bind[o].inverse.MultiplyPoint3x4(Vector3.zero);
+            Vector3 Rest(int bone) => bind[bone].inverse.MultiplyPoint3x4(Vector3.zero);
             var segs = new (Vector3 head, Vector3 tail, float factor, bool tapered)?[bind.Length];
             foreach (var pair in index)
                 if (pair.Value < bind.Length && Bulk.TryGetValue(pair.Key, out var seg)

@@ -148,7 +148,7 @@ public static class RoOrcFx
     {
         const int size = 256, fissures = 9;
         // Maps a coordinate in [-1, 1] to a pixel index, clamped to the texture.
-        static int Px(float cd) => Mathf.Clamp((int)((cd + 1f) * 0.5f * size), 0, size - 1);
+        static int Px(float coordinate) => Mathf.Clamp((int)((coordinate + 1f) * 0.5f * size), 0, size - 1);
         // A fixed seed gives the same crack pattern every run.
         var rng = new System.Random(1190);
         var segs = new List<(Vector2 A, Vector2 B, float Width)>();
