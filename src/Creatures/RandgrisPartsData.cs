@@ -50,7 +50,7 @@ internal static class RandgrisPartsData
     ];
 
     // each wing turns to its own side
-    internal static readonly (string Bone, float Axis)[] Wings =
+    internal static readonly (string Model, float Axis)[] Wings =
         [("RO_RandgrisWingL", -1f), ("RO_RandgrisWingR", 1f)];
 
     // the angle each leg bone is held at
