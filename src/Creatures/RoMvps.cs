@@ -294,7 +294,7 @@ namespace RagnarokJobs.Creatures
         private static void OnDungeonNote(long sender, Vector3 gate, string text)
         {
             var p = Player.m_localPlayer;
-            if (!p || p.transform.position.y < 4000f || Utils.DistanceXZ(p.transform.position, gate) > 170f)
+            if (!p || p.transform.position.y < 4000f || Utils.DistanceXZ(p.transform.position, gate) > RoDungeonState.Reach)
                 return;
             Refuse(text);
         }
