@@ -11,13 +11,13 @@ public class DarkLordBody : RoBulkBody
     /// clamped.
     /// </summary>
     protected override string Key => "DarkLord";
-    protected override System.Collections.Generic.Dictionary<string, (float factor, bool side)> Bulk => Build;
+    protected override System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => AllParts;
 
     /// <summary>
     /// The skull is appended after the shared armour list, so it is always the last part.
     /// </summary>
-    private static readonly (string file, string bone, float x, float y, float z, float rx, float ry, (float r, float g, float b, float rx, float ry) goldPiece)[] AllParts =
+    private static readonly (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] AllParts =
         DarkLordPartsData.Parts
         .Concat(new[] { ("RO_DarkLordSkull", "Head", 0f, 1.7f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)) })
         .ToArray();
@@ -25,10 +25,10 @@ public class DarkLordBody : RoBulkBody
     /// <summary>
     /// Distinct keeps a file that appears on several parts from being listed twice.
     /// </summary>
-    public static readonly string[] Models = AllParts.Select(p => p.file).Distinct().ToArray();
+    public static readonly string[] Models = AllParts.Select(p => p.model).Distinct().ToArray();
 
     // No bone bulk: the frame keeps its own proportions.
-    private static readonly System.Collections.Generic.Dictionary<string, (float width, bool clampX)> Build = new();
+    private static readonly System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Build = new();
 }
 
 /// The clone: the same body, with the materials of its RO_DarkLordPiece renderers recoloured
@@ -72,7 +72,6 @@ public class DarkIllusionBody : DarkLordBody
         var tint = (greenFamily ? Wine : blueFamily ? Crimson : Gold) * (greenFamily || blueFamily ? v / 0.45f : v / 0.8f);
         // Multiplying the colour also scaled alpha, so the source's alpha is put back.
         tint.a = c.a;
-        var to = Recoloured[from] = new UnityEngine.Material(from) { name = from.name + "_illusion", color = tint };
-        return to;
+        return Recoloured[from] = new UnityEngine.Material(from) { name = from.name + "_illusion", color = tint };
     }
 }

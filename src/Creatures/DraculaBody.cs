@@ -11,25 +11,25 @@ public class DraculaBody : RoBulkBody
     /// its bones.
     /// </summary>
     protected override string Key => "Dracula";
-    protected override System.Collections.Generic.Dictionary<string, (float factor, bool side)> Bulk => Build;
+    protected override System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Bulk => Build;
     protected override (string model, string bone, float x, float y, float z, float fx, float fy, (float fz, float ux, float uy, float uz, float s) tail)[] Parts => AllParts;
 
     /// <summary>
     /// The head is appended after the ruff, jabot and claws, so it is the last part.
     /// </summary>
-    private static readonly (string file, string bone, float x, float y, float z, float rx, float ry,
-        (float r, float g, float b, float rx, float ry) goldPiece)[] AllParts =
+    private static readonly (string model, string bone, float x, float y, float z, float fx, float fy,
+        (float fz, float ux, float uy, float uz, float s) tail)[] AllParts =
         DraculaPartsData.Parts
         .Concat(new[] { ("RO_DraculaHead", "Head", 0f, 1.7f, 0f, 0f, 0f, (1f, 0f, 1f, 0f, 1f)) })
         .ToArray();
 
-    public static readonly string[] Models = AllParts.Select(p => p.file).Distinct().ToArray();
+    public static readonly string[] Models = AllParts.Select(p => p.model).Distinct().ToArray();
 
     /// <summary>
-    /// Each bone gets a width factor below 1 to slim it. The limbs also set clampX, while the
+    /// Each bone gets a width factor below 1 to slim it. The limbs also set tapered, while the
     /// trunk, neck and shoulders do not.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, (float width, bool clampX)> Build = new()
+    private static readonly System.Collections.Generic.Dictionary<string, (float factor, bool tapered)> Build = new()
     {
         {"Hips", (0.9f, false)},
         {"Spine", (0.84f, false)},

@@ -29,7 +29,7 @@ public static class MorrocFx
     }
 
     // The client textures applied to the parts of these effects.
-    static readonly (string Server, string Local)[] Textures =
+    static readonly (string Emitter, string File)[] Textures =
     [
         ("FireFall", "fire_fall_b.bmp"),
         ("FireSmoke", "fire_smoke_b.bmp"),
@@ -141,12 +141,11 @@ public static class MorrocFx
             ("RingDark", 20f, 1f, Violet),
         };
 
-        (string Part, float Size, float Life, Color Colour)[] rings = layers;
         // The ring layers all share one setup and differ only by part name, size, lifetime and
         // colour.
-        for (int i = 0; i < rings.Length; i++)
+        for (int i = 0; i < layers.Length; i++)
         {
-            var (part, size, life, colour) = rings[i];
+            var (part, size, life, colour) = layers[i];
 
             FxBuilder.Particles(go, part, ps =>
             {
