@@ -144,14 +144,14 @@ namespace RagnarokJobs.Items
 
             // This is passed as the plain sword to CopyInfusion, so only what each infused sword
             // adds over it is copied.
-            ItemDrop naught = ObjectDB.instance.GetItemPrefab("SwordNiedhogg")?.GetComponent<ItemDrop>();
+            ItemDrop plainSword = ObjectDB.instance.GetItemPrefab("SwordNiedhogg")?.GetComponent<ItemDrop>();
 
-            foreach (Infusion custom in Infusions)
+            foreach (Infusion infusion in Infusions)
             {
-                CustomItem custom2 = new CustomItem(Prefab + custom.Suffix, Template, new ItemConfig
+                CustomItem infusedItem = new CustomItem(Prefab + infusion.Suffix, Template, new ItemConfig
                 {
-                    Name = custom.Name + " Twinknives of Naught",
-                    Description = "The Twinknives of Naught, infused with a gem like " + custom.Name.ToLowerInvariant() + " Nidhögg.",
+                    Name = infusion.Name + " Twinknives of Naught",
+                    Description = "The Twinknives of Naught, infused with a gem like " + infusion.Name.ToLowerInvariant() + " Nidhögg.",
                     CraftingStation = Station,
                     MinStationLevel = 4,
                     // The plain blade must already be forged
@@ -159,24 +159,24 @@ namespace RagnarokJobs.Items
                     {
                         new RequirementConfig(Prefab, 1, 0, recover: false),
                         new RequirementConfig("FlametalNew", 6, 6),
-                        new RequirementConfig(custom.Gem, 1, 1, recover: false),
+                        new RequirementConfig(infusion.Gem, 1, 1, recover: false),
                     },
                 });
-                Setup(custom2);
+                Setup(infusedItem);
 
-                ItemDrop plain = ObjectDB.instance.GetItemPrefab(custom.Vanilla)?.GetComponent<ItemDrop>();
+                ItemDrop infusedSword = ObjectDB.instance.GetItemPrefab(infusion.Vanilla)?.GetComponent<ItemDrop>();
                 // If either sword is missing, the item is still added, but it has only the plain
                 // stats.
-                if (plain && naught)
+                if (infusedSword && plainSword)
                 {
-                    CopyInfusion(custom2.ItemDrop.m_itemData.m_shared, naught.m_itemData.m_shared, plain.m_itemData.m_shared);
+                    CopyInfusion(infusedItem.ItemDrop.m_itemData.m_shared, plainSword.m_itemData.m_shared, infusedSword.m_itemData.m_shared);
                 }
                 else
                 {
-                    Plugin.Log.LogWarning(custom2.ItemPrefab.name + ": " + custom.Vanilla + " not found, no infusion effect");
+                    Plugin.Log.LogWarning(infusedItem.ItemPrefab.name + ": " + infusion.Vanilla + " not found, no infusion effect");
                 }
 
-                ItemManager.Instance.AddItem(custom2);
+                ItemManager.Instance.AddItem(infusedItem);
             }
         }
 
