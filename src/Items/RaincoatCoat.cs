@@ -174,7 +174,7 @@ namespace RagnarokJobs.Items
         // Bone weights for one ring vertex: plain rings blend Upper toward
         // Lower; leg rings split the leg share between thigh and shin of the
         // side the vertex lies on, the rest stays on the hips.
-        private static BoneWeight Weight(Ring r, float side, float seam, (int Hips, int LeftUpLeg, int RightUpLeg, int LeftLeg, int RightLeg) b)
+        private static BoneWeight Weight(Ring r, float side, float seam, (int Hips, int LeftUpLeg, int RightUpLeg, int LeftLeg, int RightLeg) legs)
         {
             // On slit rings the seam columns ignore their angle and take the seam's side. The two
             // edges of the open back therefore follow opposite legs.
@@ -185,11 +185,11 @@ namespace RagnarokJobs.Items
             // o maps side from -1..1 to the right leg's share in 0..1. For Leg .95 and Shin .35,
             // the hips keep .05, the thighs share .6175 and the shins share .3325, each split o :
             // 1 - o.
-            float o = .5f + .5f * side, shin = r.Leg * (1 - r.Shin), fin = r.Leg * r.Shin;
-            var soleW = new BoneWeight { boneIndex0 = b.Hips, weight0 = 1 - r.Leg };
-            var mine = new BoneWeight { boneIndex0 = b.RightUpLeg, weight0 = shin * o, boneIndex1 = b.RightLeg, weight1 = fin * o };
-            var andOth = new BoneWeight { boneIndex0 = b.LeftUpLeg, weight0 = shin * (1 - o), boneIndex1 = b.LeftLeg, weight1 = fin * (1 - o) };
-            return Sum(soleW, mine, andOth);
+            float o = .5f + .5f * side, thigh = r.Leg * (1 - r.Shin), shin = r.Leg * r.Shin;
+            var hipsWeight = new BoneWeight { boneIndex0 = legs.Hips, weight0 = 1 - r.Leg };
+            var rightWeight = new BoneWeight { boneIndex0 = legs.RightUpLeg, weight0 = thigh * o, boneIndex1 = legs.RightLeg, weight1 = shin * o };
+            var leftWeight = new BoneWeight { boneIndex0 = legs.LeftUpLeg, weight0 = thigh * (1 - o), boneIndex1 = legs.LeftLeg, weight1 = shin * (1 - o) };
+            return Sum(hipsWeight, rightWeight, leftWeight);
         }
 
         // Bone weights added up per bone, the four strongest kept and renormalised.
