@@ -57,7 +57,7 @@ namespace RagnarokJobs.Items
         private static Parts Build(SkinnedMeshRenderer body)
         {
             BoneWeight On(int bone) => new BoneWeight { boneIndex0 = bone, weight0 = 1 };
-            BoneWeight On2(int kv, int li, float tb) => new BoneWeight { boneIndex0 = kv, weight0 = 1 - tb, boneIndex1 = li, weight1 = tb };
+            BoneWeight On2(int bone, int toward, float share) => new BoneWeight { boneIndex0 = bone, weight0 = 1 - share, boneIndex1 = toward, weight1 = share };
 
             var b = new Fit();
             b.bones = body.bones;
@@ -67,7 +67,7 @@ namespace RagnarokJobs.Items
             if (b.bind == null || b.bind.Length != b.bones.Length) throw new Exception("no bind poses");
             b.hips = b.Bone("Hips");
             int Spine = b.Bone("Spine"), Spine1 = b.Bone("Spine1"), Spine2 = b.Bone("Spine2"), Neck = b.Bone("Neck");
-            int LeftArm = b.Bone("LeftArm"), Right = b.Bone("RightArm"), LeftUpLeg = b.Bone("LeftUpLeg"), RightUpLeg = b.Bone("RightUpLeg");
+            int LeftArm = b.Bone("LeftArm"), RightArm = b.Bone("RightArm"), LeftUpLeg = b.Bone("LeftUpLeg"), RightUpLeg = b.Bone("RightUpLeg");
             int LeftLeg = b.Bone("LeftLeg"), RightLeg = b.Bone("RightLeg"), LeftFoot = b.Bone("LeftFoot"), LeftToeBase = b.Bone("LeftToeBase");
 
             // Directions and size come from the wearer's own bind pose: the
@@ -80,7 +80,7 @@ namespace RagnarokJobs.Items
             // If the hip line came out reversed, right is flipped so the ellipse and the normals
             // wind consistently.
             if (Vector3.Dot(Vector3.Cross(b.right, b.up), b.fwd) < 0) b.right = -b.right;
-            float shoulders = Vector3.ProjectOnPlane(b.BonePos(LeftArm) - b.BonePos(Right), b.up).magnitude * .5f;
+            float shoulders = Vector3.ProjectOnPlane(b.BonePos(LeftArm) - b.BonePos(RightArm), b.up).magnitude * .5f;
             float pelvis = Vector3.ProjectOnPlane(b.BonePos(LeftUpLeg) - b.BonePos(RightUpLeg), b.up).magnitude * .5f;
             // A shoulder half-span of 0.19 gives s = 1, and 0.228 gives s = 1.2. Every fixed size
             // below is multiplied by s.
