@@ -80,7 +80,7 @@ public static class Staffs
     /// Each vanilla rod maps to its Magic Attack table, the Eitr cost of one staff shot, its
     /// element, and an element bonus. The bonus is not scaled by quality.
     /// </summary>
-    private static readonly Dictionary<string, (Stats stats, float shotEitr, Element element, float quality)> Vanilla = new()
+    private static readonly Dictionary<string, (Stats stats, float shotEitr, Element element, float bonus)> Vanilla = new()
     {
         { "StaffFireball", (new Stats(95, 120), 16, Element.Fire, 0.10f) },
         { "StaffIceShards", (new Stats(90, 120), 16, Element.Water, 0.10f) },
@@ -123,7 +123,7 @@ public static class Staffs
         {
             ElementByHash = new Dictionary<int, (Element, float)>();
             foreach (var kv in Vanilla)
-                ElementByHash[kv.Key.GetStableHashCode()] = (kv.Value.element, kv.Value.quality);
+                ElementByHash[kv.Key.GetStableHashCode()] = (kv.Value.element, kv.Value.bonus);
         }
         // A zero hash means there is no drop prefab, so it is treated as "not a vanilla rod"
         // rather than looked up.
