@@ -263,12 +263,12 @@ public static class LootMarks
             _nextScan = Time.time + ScanEvery;
             // Kept so Destroy can remove the pins from the same map.
             _map = __instance;
-            int you = (int)Minimap.PinType.None;
-            if (__instance.m_visibleIconTypes != null && you < __instance.m_visibleIconTypes.Length)
+            int noneType = (int)Minimap.PinType.None;
+            if (__instance.m_visibleIconTypes != null && noneType < __instance.m_visibleIconTypes.Length)
             {
                 // Loot pins use PinType.None, so that type's visible flag is forced on or the map
                 // would hide them.
-                __instance.m_visibleIconTypes[you] = true;
+                __instance.m_visibleIconTypes[noneType] = true;
             }
             Scan(__instance);
         }
