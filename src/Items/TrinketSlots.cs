@@ -273,11 +273,11 @@ namespace RagnarokJobs.Items
         {
             if (!__instance.m_isPlayer || __instance.m_isArmorStand || !__instance.m_nview) return;
             ZDO zdo = __instance.m_nview.GetZDO();
-            int item = zdo != null && TrinketSlots.On ? zdo.GetInt(TrinketSlots.ZdoKey, 0) : 0;
+            int hash = zdo != null && TrinketSlots.On ? zdo.GetInt(TrinketSlots.ZdoKey, 0) : 0;
             Worn worn = State.GetOrCreateValue(__instance);
             // Nothing is rebuilt while the published hash is unchanged. The first call starts from
             // hash 0, so an empty slot attaches nothing.
-            if (worn.Hash == item) return;
+            if (worn.Hash == hash) return;
             if (worn.Instances != null)
             {
                 foreach (GameObject inst in worn.Instances)
@@ -290,8 +290,8 @@ namespace RagnarokJobs.Items
                     }
                 worn.Instances = null;
             }
-            worn.Hash = item;
-            if (item != 0) worn.Instances = __instance.AttachArmor(item, -1, 0);
+            worn.Hash = hash;
+            if (hash != 0) worn.Instances = __instance.AttachArmor(hash, -1, 0);
         }
     }
 }
