@@ -45,11 +45,11 @@ namespace RagnarokJobs.Items
             string want_feet = __instance.m_currentLegItemHash == MoonlightFlowerItems.SlippersHash
                 ? Slippers + female : null;
             // The second trinket slot is read from the synced ZDO.
-            ZDO seat = __instance.m_nview ? __instance.m_nview.GetZDO() : null;
+            ZDO zdo = __instance.m_nview ? __instance.m_nview.GetZDO() : null;
             // The arm wear shows for the ankh in either trinket slot, and the armoured sleeve
             // variant is used whenever the chest slot holds anything.
             string want_arm = __instance.m_currentTrinketItemHash == AnkhHash
-                || seat != null && seat.GetInt("RO_Trinket2", 0) == AnkhHash
+                || zdo != null && zdo.GetInt("RO_Trinket2", 0) == AnkhHash
                 ? Ankh + (__instance.m_currentChestItemHash != 0 ? Sleeve : "") + female : null;
             Sync(__instance, want_feet, ref worn.Feet, ref worn.FeetModel);
             Sync(__instance, want_arm, ref worn.Arm, ref worn.ArmModel);
