@@ -316,9 +316,9 @@ namespace RagnarokJobs.Items
             outer.transform.localRotation = body.transform.localRotation;
             outer.transform.localScale = body.transform.localScale;
             // The inner shell casts no shadow.
-            var shadow = Skinned("inside", outer.transform, body, wear.Inner, bones, materials);
+            var inner = Skinned("inside", outer.transform, body, wear.Inner, bones, materials);
             // Only the inner shell loses shadow casting; the outer shell casts the wear's shadow.
-            shadow.GetComponent<SkinnedMeshRenderer>().shadowCastingMode
+            inner.GetComponent<SkinnedMeshRenderer>().shadowCastingMode
                 = UnityEngine.Rendering.ShadowCastingMode.Off;
             // The skinned shells come down only once the simulated copy is running, so a body that
             // cannot simulate keeps its wear.
@@ -335,12 +335,12 @@ namespace RagnarokJobs.Items
         {
             var holder = new GameObject(name) { layer = body.gameObject.layer };
             holder.transform.SetParent(parent, false);
-            var sub = holder.AddComponent<SkinnedMeshRenderer>();
-            sub.sharedMesh = mesh;
-            sub.bones = bones;
-            sub.rootBone = body.rootBone;
-            sub.sharedMaterials = materials;
-            sub.updateWhenOffscreen = true;
+            var skin = holder.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = mesh;
+            skin.bones = bones;
+            skin.rootBone = body.rootBone;
+            skin.sharedMaterials = materials;
+            skin.updateWhenOffscreen = true;
             return holder;
         }
     }
