@@ -81,10 +81,10 @@ public static class DarkLordItems
         JobWeapons.SetIcon(item2);
         EddgaItems.ShowModel(item2.ItemPrefab, Ring);
         // The template's skinned attach point would dress the wearer in the template's own model
-        var cape = item2.ItemPrefab.transform.Find("attach_skin");
-        if (cape)
+        var attach = item2.ItemPrefab.transform.Find("attach_skin");
+        if (attach)
         {
-            Object.DestroyImmediate(cape.gameObject);
+            Object.DestroyImmediate(attach.gameObject);
         }
         ItemManager.Instance.AddItem(item2);
     }
