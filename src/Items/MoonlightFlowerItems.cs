@@ -108,12 +108,12 @@ public static class MoonlightFlowerItems
         // Without an armor material the trousers don't re-texture the player's body.
         shared.m_armorMaterial = null;
         // The template's skinned attach goes: the slippers get their own model.
-        var stages = item.ItemPrefab.transform.Find("attach_skin");
-        if (stages)
+        var attach = item.ItemPrefab.transform.Find("attach_skin");
+        if (attach)
         {
             // DestroyImmediate, because this runs on a prefab, where a deferred Destroy wouldn't
             // take effect before it is copied.
-            Object.DestroyImmediate(stages.gameObject);
+            Object.DestroyImmediate(attach.gameObject);
         }
         EddgaItems.ShowModel(item.ItemPrefab, SlipperModel);
         Jotunn.Managers.ItemManager.Instance.AddItem(item);
