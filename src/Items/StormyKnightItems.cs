@@ -64,9 +64,9 @@ public static class StormyKnightItems
         if (!VanillaPrefabs.Existing(Helm) && PrefabManager.Instance.GetPrefab("HelmetIron"))
         {
             var helmPrefab = new CustomItem(Helm, "HelmetIron", new ItemConfig { Name = "Stormy Knight's Helm" });
-            var helms = helmPrefab.ItemDrop.m_itemData.m_shared;
-            helms.m_useDurability = false;
-            helms.m_teleportable = true;
+            var helmData = helmPrefab.ItemDrop.m_itemData.m_shared;
+            helmData.m_useDurability = false;
+            helmData.m_teleportable = true;
             DrakeItems.ShowHat(helmPrefab.ItemPrefab, Helm, true);
             ItemManager.Instance.AddItem(helmPrefab);
         }
@@ -74,9 +74,9 @@ public static class StormyKnightItems
         if (!VanillaPrefabs.Existing(Shield) && PrefabManager.Instance.GetPrefab(ShieldTemplate))
         {
             var shieldPrefab = new CustomItem(Shield, ShieldTemplate, new ItemConfig { Name = "Stormy Knight's Shield" });
-            var sshs = shieldPrefab.ItemDrop.m_itemData.m_shared;
-            sshs.m_useDurability = false;
-            sshs.m_teleportable = true;
+            var shieldData = shieldPrefab.ItemDrop.m_itemData.m_shared;
+            shieldData.m_useDurability = false;
+            shieldData.m_teleportable = true;
             WeaponModels.Apply(shieldPrefab.ItemPrefab);
             ItemManager.Instance.AddItem(shieldPrefab);
         }
