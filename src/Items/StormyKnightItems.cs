@@ -134,7 +134,7 @@ public static class StormyKnightItems
 
         // Gust damage is half of the wearer's Magic Attack, but never less than 40. For example,
         // 120 Magic Attack gives 60 frost.
-        var round = Mathf.Max(GustFrost, SkillAttacks.Matk(p) * GustMatkShare);
+        var frost = Mathf.Max(GustFrost, SkillAttacks.Matk(p) * GustMatkShare);
         if (SecondJobVisuals.StormGust) FxBuilder.Spawn(SecondJobVisuals.StormGust, p.transform.position);
         DamageText.instance.ShowText(DamageText.TextType.Bonus, p.GetTopPoint() + Vector3.up * 0.3f,
             "Windstorm", false);
@@ -147,11 +147,11 @@ public static class StormyKnightItems
             // The wearer and dead characters are skipped, and so is anything that is not hostile
             // to the wearer.
             if (!victim || victim == p || victim.IsDead() || !BaseAI.IsEnemy(p, victim)) continue;
-            SkillAttacks.SendHit(p, victim, new HitData.DamageTypes { m_frost = round }, Skills.SkillType.ElementalMagic,
+            SkillAttacks.SendHit(p, victim, new HitData.DamageTypes { m_frost = frost }, Skills.SkillType.ElementalMagic,
                 SkillDamage.FreezeMarker(FreezeSeconds));
             hurt++;
         }
-        Plugin.Log.LogInfo($"Windstorm Talisman: Storm Gust of {round:0} frost on {hurt} enemies");
+        Plugin.Log.LogInfo($"Windstorm Talisman: Storm Gust of {frost:0} frost on {hurt} enemies");
     }
 }
 
