@@ -74,10 +74,10 @@ public static class EddgaItems
 
     private static string BearSkin()
     {
-        var bear = PrefabManager.Instance.GetPrefab("Bjorn")?.GetComponent<CharacterDrop>()?.m_drops;
+        var drops = PrefabManager.Instance.GetPrefab("Bjorn")?.GetComponent<CharacterDrop>()?.m_drops;
         // The hide is found among Bjorn's drops by name; if none is found, "BjornHide" is used and
         // a warning is logged.
-        var hide = bear?.Find(d => d.m_prefab && d.m_prefab.name.Contains("Hide"))?.m_prefab.name;
+        var hide = drops?.Find(d => d.m_prefab && d.m_prefab.name.Contains("Hide"))?.m_prefab.name;
         if (hide == null) Plugin.Log.LogWarning("Bjorn's hide not found among its drops: Eddga's Pipe asks for BjornHide");
         return hide ?? "BjornHide";
     }
