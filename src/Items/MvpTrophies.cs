@@ -264,22 +264,22 @@ public static class MvpTrophies
             return null;
         }
 
-        var mip = new Mesh { name = smr.sharedMesh.name + "_head" };
+        var headMesh = new Mesh { name = smr.sharedMesh.name + "_head" };
         // 16-bit indices stop at 65535, so larger meshes need 32-bit ones.
         if (outVerts.Count > 65000)
         {
-            mip.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            headMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
         }
-        mip.SetVertices(outVerts);
-        mip.SetNormals(outNormals);
-        mip.SetUVs(0, outUvs);
-        mip.subMeshCount = outTris.Count;
+        headMesh.SetVertices(outVerts);
+        headMesh.SetNormals(outNormals);
+        headMesh.SetUVs(0, outUvs);
+        headMesh.subMeshCount = outTris.Count;
         for (int sm = 0; sm < outTris.Count; sm++)
         {
-            mip.SetTriangles(outTris[sm], sm);
+            headMesh.SetTriangles(outTris[sm], sm);
         }
-        mip.RecalculateBounds();
-        return mip;
+        headMesh.RecalculateBounds();
+        return headMesh;
     }
 
     /// <summary>Combines the pieces into one mesh and puts it in place of the trophy's attach children, scaled to the trophy's size,
