@@ -115,13 +115,13 @@ namespace RagnarokJobs.Items
             hips.transform.SetParent(prefab.transform, false);
             hips.SetActive(false);
 
-            var add = new GameObject("Belt");
-            add.transform.SetParent(hips.transform, false);
+            var worn = new GameObject("Belt");
+            worn.transform.SetParent(hips.transform, false);
             // Shares the mesh and materials rather than copying them; this assumes the shown model
             // has both a MeshFilter and a MeshRenderer.
-            add.AddComponent<MeshFilter>().sharedMesh = belt.GetComponent<MeshFilter>().sharedMesh;
-            add.AddComponent<MeshRenderer>().sharedMaterials = belt.GetComponent<MeshRenderer>().sharedMaterials;
-            add.AddComponent<WornBelt>();
+            worn.AddComponent<MeshFilter>().sharedMesh = belt.GetComponent<MeshFilter>().sharedMesh;
+            worn.AddComponent<MeshRenderer>().sharedMaterials = belt.GetComponent<MeshRenderer>().sharedMaterials;
+            worn.AddComponent<WornBelt>();
         }
 
         /// <summary>Whether the player wears the belt in a trinket slot.</summary>
