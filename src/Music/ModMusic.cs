@@ -308,10 +308,10 @@ public class ModMusic : MonoBehaviour
 
         // Range widens from 20 to 30 m once the theme is on, so it only ends after the player
         // moves 10 m past its start.
-        var half = _mvpNear ? MvpFar : MvpNear;
+        var range = _mvpNear ? MvpFar : MvpNear;
         var near = false;
         foreach (var c in Character.GetAllCharacters())
-            if (c && !c.IsDead() && Vector3.Distance(c.transform.position, player.transform.position) <= half &&
+            if (c && !c.IsDead() && Vector3.Distance(c.transform.position, player.transform.position) <= range &&
                 RoMvps.Of(c) != null)
             {
                 near = true;
