@@ -138,20 +138,20 @@ namespace RagnarokJobs.Items
 
             // For example, a 100-damage hit gives 15 per bolt. With a staff and a matk of 80, 80
             // times 0.25 gives 20, and the larger value wins. Nine bolts of 20 then total 180.
-            float element = hit.GetTotalDamage() * BoltShareOfHit;
+            float perBolt = hit.GetTotalDamage() * BoltShareOfHit;
             if (Staffs.IsStaff(p.GetCurrentWeapon()))
-                element = Mathf.Max(element, SkillAttacks.Matk(p) * BoltShareOfMatk);
+                perBolt = Mathf.Max(perBolt, SkillAttacks.Matk(p) * BoltShareOfMatk);
             // A zero-damage hit with no staff would only produce empty bolts, so it is dropped.
-            if (element <= 0f) return;
+            if (perBolt <= 0f) return;
 
             // the bolts land a beat after the swing that set them off; block the wave's own chain
             _busyUntil = Time.time + 1.35f + 0.2f;
 
             // Three elements times BoltsEach gives nine bolts.
-            Plugin.Log.LogInfo($"Ring of Flamelord: {BoltsEach * 3} bolts of {element:0.#} on {target.m_name}");
+            Plugin.Log.LogInfo($"Ring of Flamelord: {BoltsEach * 3} bolts of {perBolt:0.#} on {target.m_name}");
             DamageText.instance.ShowText(DamageText.TextType.Bonus,
                 p.GetTopPoint() + Vector3.up * 0.3f, "Flamelord");
-            p.StartCoroutine(Shower(p, target, element));
+            p.StartCoroutine(Shower(p, target, perBolt));
         }
 
         static IEnumerator Shower(Player p, Character target, float each)
