@@ -204,7 +204,7 @@ namespace RagnarokJobs.Items
             bool upward = (System.BitConverter.ToInt32(b, at) & 1) != 0; at += 4;
             // The header is 36 bytes: magic, vertex count, flags, origin and per-axis step size.
             Vector3 origin = new Vector3(System.BitConverter.ToSingle(b, at), System.BitConverter.ToSingle(b, at + 4), System.BitConverter.ToSingle(b, at + 8)); at += 12;
-            Vector3 range = new Vector3(System.BitConverter.ToSingle(b, at), System.BitConverter.ToSingle(b, at + 4), System.BitConverter.ToSingle(b, at + 8)); at += 12;
+            Vector3 step = new Vector3(System.BitConverter.ToSingle(b, at), System.BitConverter.ToSingle(b, at + 4), System.BitConverter.ToSingle(b, at + 8)); at += 12;
 
             Model m = new Model();
             m.Positions = new Vector3[count];
@@ -225,7 +225,7 @@ namespace RagnarokJobs.Items
                 }
             }
             for (int i = 0; i < count; i++)
-                m.Positions[i] = new Vector3(origin.x + quantised[0][i] * range.x, origin.y + quantised[1][i] * range.y, origin.z + quantised[2][i] * range.z);
+                m.Positions[i] = new Vector3(origin.x + quantised[0][i] * step.x, origin.y + quantised[1][i] * step.y, origin.z + quantised[2][i] * step.z);
 
             // With the upward flag set, no normal or uv block follows in the data. Every uv stays
             // (0,0), and the submesh table starts right after the positions.
