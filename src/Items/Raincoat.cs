@@ -332,7 +332,7 @@ public static class Raincoat
                     // the lining.
                     var lining = Skinned(vis, outer.transform, "inside", parts.Inner);
                     // The lining never throws a shadow.
-                    ((Renderer)lining.GetComponent<SkinnedMeshRenderer>()).shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    lining.GetComponent<SkinnedMeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     vis.UpdateLodgroup();
                 }
             }
