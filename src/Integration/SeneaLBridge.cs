@@ -79,7 +79,6 @@ public static class SeneaLBridge
     /// trinket out of the first slot when it sits there.</summary>
     private static void AddTrinketSlot()
     {
-        const string owner = Owner;
         var slot = new SlotDef("trinket2")
         {
             Title = "Trinket 2",
@@ -106,7 +105,7 @@ public static class SeneaLBridge
         slot.Take = (p, item) => { p.UnequipItem(item, true); return true; };
 
         _trinket2 = slot;
-        CustomSlots.Add(owner, slot);
+        CustomSlots.Add(Owner, slot);
     }
 
     /// <summary>The trinket slot belongs to the wallet when Sneal Inv runs it.</summary>
