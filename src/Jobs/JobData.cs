@@ -170,8 +170,8 @@ namespace RagnarokJobs.Jobs
             if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.defeated_dragon))
                 unmet.Add("Defeat Moder");
             int level = GetJobLevel(player, job);
-            if (level < 40)
-                unmet.Add(string.Format("Reach {0} Job Lv {1} (now {2})", job, 40, level));
+            if (level < JobInfo.AdvanceLevel)
+                unmet.Add(string.Format("Reach {0} Job Lv {1} (now {2})", job, JobInfo.AdvanceLevel, level));
 
             return unmet.Count == 0 ? null : "Needs: " + string.Join(" · ", unmet);
         }
