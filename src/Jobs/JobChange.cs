@@ -118,12 +118,12 @@ namespace RagnarokJobs.Jobs
             if (JobData.GetJobLevel(player, job) >= job.MaxLevel()) return null;
 
             if (!job.IsSecondJob())
-                return string.Format("Reach {0} Job Lv {1} first", job, 50);
+                return string.Format("Reach {0} Job Lv {1} first", job, JobInfo.FirstJobMaxLevel);
 
             Job first = JobInfo.FirstJobOf(job);
             // A 2nd job also opens once its 1st job reaches level 50; the message offers both
             // ways, though a mastered 2nd job already returned above.
-            if (JobData.GetJobLevel(player, first) < 50)
+            if (JobData.GetJobLevel(player, first) < JobInfo.FirstJobMaxLevel)
             {
                 return string.Format("Reach {0} Job Lv {1} (or {2} Lv {1}) first", first.ToString(), 50, job.ToString());
             }
