@@ -45,7 +45,7 @@ namespace RagnarokJobs.Jobs
         /// Each level multiplies the previous cost by the rate of the first growth band whose limit
         /// it is within, then by any one-time step for that exact level.
         /// </summary>
-        private static long[] Curve(float first, (int from, float rate)[] growth, (int level, float rate)[] steps)
+        private static long[] Curve(float first, (int upTo, float rate)[] growth, (int level, float rate)[] steps)
         {
             var table = new long[50];
             float exp = first;
@@ -54,11 +54,11 @@ namespace RagnarokJobs.Jobs
                 // Level 1 costs exactly the starting value.
                 if (level > 1)
                 {
-                    foreach (var (from, rate) in growth)
+                    foreach (var (upTo, rate) in growth)
                     {
                         // Bands must be listed in rising order; past the last band the cost stops
                         // growing except through steps.
-                        if (level <= from) { exp *= rate; break; }
+                        if (level <= upTo) { exp *= rate; break; }
                     }
 
                     foreach (var (at, rate) in steps)
