@@ -93,15 +93,15 @@ public static class RandgrisItems {
 
         // The equip status effect carries only the armour bonus; the mark itself is applied from
         // OnHit.
-        var mark = ScriptableObject.CreateInstance<SE_Stats>();
-        mark.name = Brooch;
-        mark.m_name = "Valkyrja's Brooch";
-        mark.m_tooltip = $"+{Armor:0} armour. Your physical hit leaves the enemy {MarkName} for "
+        var effect = ScriptableObject.CreateInstance<SE_Stats>();
+        effect.name = Brooch;
+        effect.m_name = "Valkyrja's Brooch";
+        effect.m_tooltip = $"+{Armor:0} armour. Your physical hit leaves the enemy {MarkName} for "
                          + $"{MarkSeconds:0} s: it takes " + $"{MarkDamage:P0} more damage from "
                          + $"everyone. Once every {MarkCooldown:0} s.";
-        mark.m_icon = ModIcons.Item(Brooch);
-        mark.m_addArmor = Armor;
-        ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(mark, false));
+        effect.m_icon = ModIcons.Item(Brooch);
+        effect.m_addArmor = Armor;
+        ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, false));
 
         var config = new ItemConfig {
             Name = "Valkyrja's Brooch",
@@ -125,7 +125,7 @@ public static class RandgrisItems {
         // Runs before the equip effect is set, so whatever Neutralise clears cannot wipe the
         // brooch's own effect.
         IfritItems.Neutralise(broochShared);
-        broochShared.m_equipStatusEffect = mark;
+        broochShared.m_equipStatusEffect = effect;
         JobWeapons.SetIcon(item);
         EddgaItems.ShowModel(item.ItemPrefab, Brooch);
         // The trinket donor may lack an attach_skin child, hence the null check.
