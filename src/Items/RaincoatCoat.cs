@@ -57,7 +57,7 @@ namespace RagnarokJobs.Items
         private static Parts Build(SkinnedMeshRenderer body)
         {
             BoneWeight On(int bone) => new BoneWeight { boneIndex0 = bone, weight0 = 1 };
-            BoneWeight On2(int kv, int li, float tb) => new BoneWeight { boneIndex0 = kv, weight0 = 1 - tb, boneIndex1 = li, weight1 = tb };
+            BoneWeight On2(int bone, int toward, float share) => new BoneWeight { boneIndex0 = bone, weight0 = 1 - share, boneIndex1 = toward, weight1 = share };
 
             var b = new Fit();
             b.bones = body.bones;
@@ -67,7 +67,7 @@ namespace RagnarokJobs.Items
             if (b.bind == null || b.bind.Length != b.bones.Length) throw new Exception("no bind poses");
             b.hips = b.Bone("Hips");
             int Spine = b.Bone("Spine"), Spine1 = b.Bone("Spine1"), Spine2 = b.Bone("Spine2"), Neck = b.Bone("Neck");
-            int LeftArm = b.Bone("LeftArm"), Right = b.Bone("RightArm"), LeftUpLeg = b.Bone("LeftUpLeg"), RightUpLeg = b.Bone("RightUpLeg");
+            int LeftArm = b.Bone("LeftArm"), RightArm = b.Bone("RightArm"), LeftUpLeg = b.Bone("LeftUpLeg"), RightUpLeg = b.Bone("RightUpLeg");
             int LeftLeg = b.Bone("LeftLeg"), RightLeg = b.Bone("RightLeg"), LeftFoot = b.Bone("LeftFoot"), LeftToeBase = b.Bone("LeftToeBase");
 
             // Directions and size come from the wearer's own bind pose: the
@@ -80,7 +80,7 @@ namespace RagnarokJobs.Items
             // If the hip line came out reversed, right is flipped so the ellipse and the normals
             // wind consistently.
             if (Vector3.Dot(Vector3.Cross(b.right, b.up), b.fwd) < 0) b.right = -b.right;
-            float shoulders = Vector3.ProjectOnPlane(b.BonePos(LeftArm) - b.BonePos(Right), b.up).magnitude * .5f;
+            float shoulders = Vector3.ProjectOnPlane(b.BonePos(LeftArm) - b.BonePos(RightArm), b.up).magnitude * .5f;
             float pelvis = Vector3.ProjectOnPlane(b.BonePos(LeftUpLeg) - b.BonePos(RightUpLeg), b.up).magnitude * .5f;
             // A shoulder half-span of 0.19 gives s = 1, and 0.228 gives s = 1.2. Every fixed size
             // below is multiplied by s.
@@ -174,7 +174,7 @@ namespace RagnarokJobs.Items
         // Bone weights for one ring vertex: plain rings blend Upper toward
         // Lower; leg rings split the leg share between thigh and shin of the
         // side the vertex lies on, the rest stays on the hips.
-        private static BoneWeight Weight(Ring r, float side, float seam, (int Hips, int LeftUpLeg, int RightUpLeg, int LeftLeg, int RightLeg) b)
+        private static BoneWeight Weight(Ring r, float side, float seam, (int Hips, int LeftUpLeg, int RightUpLeg, int LeftLeg, int RightLeg) legs)
         {
             // On slit rings the seam columns ignore their angle and take the seam's side. The two
             // edges of the open back therefore follow opposite legs.
@@ -185,11 +185,11 @@ namespace RagnarokJobs.Items
             // o maps side from -1..1 to the right leg's share in 0..1. For Leg .95 and Shin .35,
             // the hips keep .05, the thighs share .6175 and the shins share .3325, each split o :
             // 1 - o.
-            float o = .5f + .5f * side, shin = r.Leg * (1 - r.Shin), fin = r.Leg * r.Shin;
-            var soleW = new BoneWeight { boneIndex0 = b.Hips, weight0 = 1 - r.Leg };
-            var mine = new BoneWeight { boneIndex0 = b.RightUpLeg, weight0 = shin * o, boneIndex1 = b.RightLeg, weight1 = fin * o };
-            var andOth = new BoneWeight { boneIndex0 = b.LeftUpLeg, weight0 = shin * (1 - o), boneIndex1 = b.LeftLeg, weight1 = fin * (1 - o) };
-            return Sum(soleW, mine, andOth);
+            float o = .5f + .5f * side, thigh = r.Leg * (1 - r.Shin), shin = r.Leg * r.Shin;
+            var hipsWeight = new BoneWeight { boneIndex0 = legs.Hips, weight0 = 1 - r.Leg };
+            var rightWeight = new BoneWeight { boneIndex0 = legs.RightUpLeg, weight0 = thigh * o, boneIndex1 = legs.RightLeg, weight1 = shin * o };
+            var leftWeight = new BoneWeight { boneIndex0 = legs.LeftUpLeg, weight0 = thigh * (1 - o), boneIndex1 = legs.LeftLeg, weight1 = shin * (1 - o) };
+            return Sum(hipsWeight, rightWeight, leftWeight);
         }
 
         // Bone weights added up per bone, the four strongest kept and renormalised.

@@ -64,9 +64,9 @@ public static class StormyKnightItems
         if (!VanillaPrefabs.Existing(Helm) && PrefabManager.Instance.GetPrefab("HelmetIron"))
         {
             var helmPrefab = new CustomItem(Helm, "HelmetIron", new ItemConfig { Name = "Stormy Knight's Helm" });
-            var helms = helmPrefab.ItemDrop.m_itemData.m_shared;
-            helms.m_useDurability = false;
-            helms.m_teleportable = true;
+            var helmData = helmPrefab.ItemDrop.m_itemData.m_shared;
+            helmData.m_useDurability = false;
+            helmData.m_teleportable = true;
             DrakeItems.ShowHat(helmPrefab.ItemPrefab, Helm, true);
             ItemManager.Instance.AddItem(helmPrefab);
         }
@@ -74,9 +74,9 @@ public static class StormyKnightItems
         if (!VanillaPrefabs.Existing(Shield) && PrefabManager.Instance.GetPrefab(ShieldTemplate))
         {
             var shieldPrefab = new CustomItem(Shield, ShieldTemplate, new ItemConfig { Name = "Stormy Knight's Shield" });
-            var sshs = shieldPrefab.ItemDrop.m_itemData.m_shared;
-            sshs.m_useDurability = false;
-            sshs.m_teleportable = true;
+            var shieldData = shieldPrefab.ItemDrop.m_itemData.m_shared;
+            shieldData.m_useDurability = false;
+            shieldData.m_teleportable = true;
             WeaponModels.Apply(shieldPrefab.ItemPrefab);
             ItemManager.Instance.AddItem(shieldPrefab);
         }
@@ -134,7 +134,7 @@ public static class StormyKnightItems
 
         // Gust damage is half of the wearer's Magic Attack, but never less than 40. For example,
         // 120 Magic Attack gives 60 frost.
-        var round = Mathf.Max(GustFrost, SkillAttacks.Matk(p) * GustMatkShare);
+        var frost = Mathf.Max(GustFrost, SkillAttacks.Matk(p) * GustMatkShare);
         if (SecondJobVisuals.StormGust) FxBuilder.Spawn(SecondJobVisuals.StormGust, p.transform.position);
         DamageText.instance.ShowText(DamageText.TextType.Bonus, p.GetTopPoint() + Vector3.up * 0.3f,
             "Windstorm", false);
@@ -147,11 +147,11 @@ public static class StormyKnightItems
             // The wearer and dead characters are skipped, and so is anything that is not hostile
             // to the wearer.
             if (!victim || victim == p || victim.IsDead() || !BaseAI.IsEnemy(p, victim)) continue;
-            SkillAttacks.SendHit(p, victim, new HitData.DamageTypes { m_frost = round }, Skills.SkillType.ElementalMagic,
+            SkillAttacks.SendHit(p, victim, new HitData.DamageTypes { m_frost = frost }, Skills.SkillType.ElementalMagic,
                 SkillDamage.FreezeMarker(FreezeSeconds));
             hurt++;
         }
-        Plugin.Log.LogInfo($"Windstorm Talisman: Storm Gust of {round:0} frost on {hurt} enemies");
+        Plugin.Log.LogInfo($"Windstorm Talisman: Storm Gust of {frost:0} frost on {hurt} enemies");
     }
 }
 
