@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace RagnarokJobs.Ui
 {
-    // World-space panel floating above a combat training dummy (issue #28), showing its live damage
+    // World-space panel floating above a combat training dummy, showing its live damage
     // statistics. It is NOT reparented: the screen position is recomputed from the camera every frame —
     // the emote-balloon technique — so the panel tracks the dummy exactly.
     public class DummyBoard : MonoBehaviour

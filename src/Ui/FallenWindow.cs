@@ -9,7 +9,7 @@ using static RagnarokJobs.Ui.UiFactory;
 
 namespace RagnarokJobs.Ui
 {
-    // "You have fallen" choice (issue #25): wait a limited time for a nearby Priest's Resurrection, or
+    // "You have fallen" choice: wait a limited time for a nearby Priest's Resurrection, or
     // return to bed. The window drives itself (ticks while fallen) and closes once no longer fallen.
     public class FallenWindow : MonoBehaviour
     {
