@@ -55,7 +55,7 @@ namespace RagnarokJobs.Ui
                 return sb.ToString();
             }
             Line(sb, "Skill points", $"{SkillData.AvailablePoints(p, job)} free");
-            Muted1(sb, "Job bonus: " + JobBonusText(p, job));
+            MutedLine(sb, "Job bonus: " + JobBonusText(p, job));
             return sb.ToString();
         }
 
@@ -71,7 +71,7 @@ namespace RagnarokJobs.Ui
                 .Where(j => j != Job.Novice && JobInheritance.Mastered(p, j)).ToList();
             if (carried.Count == 0)
             {
-                Muted1(sb, $"Take a job to Job Lv {50} and its bonuses stay with you in every job.");
+                MutedLine(sb, $"Take a job to Job Lv {50} and its bonuses stay with you in every job.");
                 return sb.ToString();
             }
             foreach (Job j in carried)
@@ -81,7 +81,7 @@ namespace RagnarokJobs.Ui
                     ? $"{j} <color={Muted}>(now)</color>" : j.ToString(),
                     text ?? $"<color={Muted}>no level bonus yet</color>");
             }
-            Muted1(sb, "Mastered jobs (Job Lv 50) keep these in every job. Skills aren't inherited.");
+            MutedLine(sb, "Mastered jobs (Job Lv 50) keep these in every job. Skills aren't inherited.");
             return sb.ToString();
         }
 
@@ -239,7 +239,7 @@ namespace RagnarokJobs.Ui
                 : $"<color={Muted}>none (no food)</color>");
             float hpRecover = Passives.HpRecoveryHeal(p);
             if (hpRecover > 0f)
-                Muted1(sb, $"Increase HP Recovery +{hpRecover:0.#} every 10 s standing still (×2 sitting)");
+                MutedLine(sb, $"Increase HP Recovery +{hpRecover:0.#} every 10 s standing still (×2 sitting)");
 
             Line(sb, "Stamina", $"{((Humanoid)p).GetStamina():0} / {((Character)p).GetMaxStamina():0}");
             float staminaMult = 1f;
@@ -253,7 +253,7 @@ namespace RagnarokJobs.Ui
             Line(sb, "Eitr", $"{((Humanoid)p).GetEitr():0} / {maxEitr:0}");
             float eitrBase = Passives.BaseEitr(p); // a staff/job, not food — shown apart
             if (eitrBase > 0f)
-                Muted1(sb, $"staff and job level +{eitrBase:0}, food +{eitr - eitrBase:0}");
+                MutedLine(sb, $"staff and job level +{eitrBase:0}, food +{eitr - eitrBase:0}");
             if (maxEitr > 0f)
             {
                 float eitrMult = 1f;
@@ -264,9 +264,9 @@ namespace RagnarokJobs.Ui
                 Line(sb, "Eitr regen", $"{p.m_eiterRegen * eitrMult:0.#}–{2f * p.m_eiterRegen * eitrMult:0.#} /s" + Percent(eitrMult));
                 float zeal = Passives.EitrRegenBonus(p);
                 if (zeal > 0f)
-                    Muted1(sb, $"Increase SP Recovery +{zeal * 100f:0}%");
+                    MutedLine(sb, $"Increase SP Recovery +{zeal * 100f:0}%");
             }
-            Muted1(sb, $"Regen is faster the emptier the bar; none while attacking.");
+            MutedLine(sb, $"Regen is faster the emptier the bar; none while attacking.");
 
             Line(sb, "Carry weight", $"{((Humanoid)p).GetInventory().GetTotalWeight():0} / {p.GetMaxCarryWeight():0}");
 
@@ -283,7 +283,7 @@ namespace RagnarokJobs.Ui
             var weapon = ((Humanoid)p).GetCurrentWeapon();
             if (weapon == null)
             {
-                Muted1(sb, "No weapon");
+                MutedLine(sb, "No weapon");
                 return sb.ToString();
             }
 
@@ -322,7 +322,7 @@ namespace RagnarokJobs.Ui
                 // The right knife's damage is scaled by its share before the per-type lines and
                 // the total are written, so every right-hand figure below is already reduced.
                 dt.Modify(rightShare);
-                Muted1(sb, $"Right knife hit ({rightShare * 100f:0}%, Righthand Mastery):");
+                MutedLine(sb, $"Right knife hit ({rightShare * 100f:0}%, Righthand Mastery):");
             }
             foreach (var type in DamageTypes)
             {
@@ -390,7 +390,7 @@ namespace RagnarokJobs.Ui
             if (secondary != null && !string.IsNullOrEmpty(secondary.m_attackAnimation) && secondary.m_damageMultiplier != 1f)
                 Line(sb, "Power attack", $"×{secondary.m_damageMultiplier:0.#}, {secondary.m_attackStamina:0} stamina");
             if (d.m_backstabBonus > 1f) Line(sb, "Backstab", $"×{d.m_backstabBonus:0.#}");
-            Muted1(sb, "Range = your skill (40% at 0 → 100% at 100, ±15%).");
+            MutedLine(sb, "Range = your skill (40% at 0 → 100% at 100, ±15%).");
             return sb.ToString();
         }
 
@@ -427,7 +427,7 @@ namespace RagnarokJobs.Ui
             // gets 40%.
             float factor = 0.4f + 0.6f * ((Character)p).GetSkillFactor(magic);
             int jobLv = Passives.MagicJobLevel(p);
-            Muted1(sb, $"staff {stats.Matk:0} × {school} {factor:0.00} × job {1f + SkillAttacks.MatkGrowth(p) + JobInheritance.Matk(p):0.00}");
+            MutedLine(sb, $"staff {stats.Matk:0} × {school} {factor:0.00} × job {1f + SkillAttacks.MatkGrowth(p) + JobInheritance.Matk(p):0.00}");
             Line(sb, school, $"{((Character)p).GetSkillLevel(magic):0}");
             float carried = JobInheritance.Eitr(p);
             if (mage || acolyte)
@@ -436,7 +436,7 @@ namespace RagnarokJobs.Ui
             else if (carried > 0f)
                 Line(sb, "Staff eitr", $"+{stats.Eitr:0} (+{carried:0} mastered jobs)");
             else
-                Muted1(sb, $"Spells and the staff's eitr need the Mage, Wizard or Acolyte job.");
+                MutedLine(sb, $"Spells and the staff's eitr need the Mage, Wizard or Acolyte job.");
             return sb.ToString();
         }
 
@@ -478,7 +478,7 @@ namespace RagnarokJobs.Ui
             }
             // Only types whose modifier is not Normal are listed, and this line takes their place
             // when there are none.
-            if (!any) Muted1(sb, "No resistances or weaknesses.");
+            if (!any) MutedLine(sb, "No resistances or weaknesses.");
             return sb.ToString();
         }
 
@@ -508,7 +508,7 @@ namespace RagnarokJobs.Ui
                 Line(sb, Localize(se.m_name), t > 0f ? $"{t:0} s" : "");
             }
             // The fallback line appears only when no passive, buff or effect wrote anything.
-            if (sb.Length == 0) Muted1(sb, "No passives learned, no effects.");
+            if (sb.Length == 0) MutedLine(sb, "No passives learned, no effects.");
             return sb.ToString();
         }
 
@@ -519,7 +519,7 @@ namespace RagnarokJobs.Ui
             sb.Append(label).Append("<pos=46%><color=").Append(Value).Append('>').Append(value).Append("</color>\n");
         }
 
-        private static void Muted1(StringBuilder sb, string text)
+        private static void MutedLine(StringBuilder sb, string text)
         {
             sb.Append("<size=85%><color=").Append(Muted).Append('>').Append(text).Append("</color></size>\n");
         }
