@@ -231,33 +231,33 @@ namespace RagnarokJobs.Ui
             var sb = new StringBuilder();
             p.GetTotalFoodValue(out float hp, out float stamina, out float eitr);
 
-            Line(sb, "Health", $"{((Character)p).GetHealth():0} / {((Character)p).GetMaxHealth():0}");
+            Line(sb, "Health", $"{p.GetHealth():0} / {p.GetMaxHealth():0}");
             float regen = p.GetFoods().Sum(f => f.m_item.m_shared.m_foodRegen);
             float mult = 1f;
-            ((Character)p).m_seman.ModifyHealthRegen(ref mult);
+            p.m_seman.ModifyHealthRegen(ref mult);
             Line(sb, "Health regen", regen > 0f ? $"{regen * mult:0.#} every 10 s" + Percent(mult)
                 : $"<color={Muted}>none (no food)</color>");
             float hpRecover = Passives.HpRecoveryHeal(p);
             if (hpRecover > 0f)
                 MutedLine(sb, $"Increase HP Recovery +{hpRecover:0.#} every 10 s standing still (×2 sitting)");
 
-            Line(sb, "Stamina", $"{((Humanoid)p).GetStamina():0} / {((Character)p).GetMaxStamina():0}");
+            Line(sb, "Stamina", $"{p.GetStamina():0} / {p.GetMaxStamina():0}");
             float staminaMult = 1f;
-            ((Character)p).m_seman.ModifyStaminaRegen(ref staminaMult);
+            p.m_seman.ModifyStaminaRegen(ref staminaMult);
             float staminaRegen = p.m_staminaRegen * staminaMult * Game.m_staminaRegenRate;
             // The range runs from the base rate up to the base rate times one plus the regen time
             // multiplier.
             Line(sb, "Stamina regen", $"{staminaRegen:0.#}–{staminaRegen * (1f + p.m_staminaRegenTimeMultiplier):0.#} /s" + Percent(staminaMult));
 
-            float maxEitr = ((Character)p).GetMaxEitr();
-            Line(sb, "Eitr", $"{((Humanoid)p).GetEitr():0} / {maxEitr:0}");
+            float maxEitr = p.GetMaxEitr();
+            Line(sb, "Eitr", $"{p.GetEitr():0} / {maxEitr:0}");
             float eitrBase = Passives.BaseEitr(p); // a staff/job, not food — shown apart
             if (eitrBase > 0f)
                 MutedLine(sb, $"staff and job level +{eitrBase:0}, food +{eitr - eitrBase:0}");
             if (maxEitr > 0f)
             {
                 float eitrMult = 1f;
-                ((Character)p).m_seman.ModifyEitrRegen(ref eitrMult);
+                p.m_seman.ModifyEitrRegen(ref eitrMult);
                 // The equipment eitr modifier is added to the status multiplier rather than
                 // multiplied with it.
                 eitrMult += p.GetEquipmentEitrRegenModifier();
@@ -268,9 +268,9 @@ namespace RagnarokJobs.Ui
             }
             MutedLine(sb, $"Regen is faster the emptier the bar; none while attacking.");
 
-            Line(sb, "Carry weight", $"{((Humanoid)p).GetInventory().GetTotalWeight():0} / {p.GetMaxCarryWeight():0}");
+            Line(sb, "Carry weight", $"{p.GetInventory().GetTotalWeight():0} / {p.GetMaxCarryWeight():0}");
 
-            float move = ((Character)p).GetEquipmentMovementModifier();
+            float move = p.GetEquipmentMovementModifier();
             // A movement modifier of -0.1 shows as "90% (-10%)"; a zero modifier shows plain 100%
             // with no sign.
             Line(sb, "Move speed", move == 0f ? "100%" : $"{100f * (1f + move):0}%" + Signed(move));
@@ -280,7 +280,7 @@ namespace RagnarokJobs.Ui
         public static string Attack(Player p)
         {
             var sb = new StringBuilder();
-            var weapon = ((Humanoid)p).GetCurrentWeapon();
+            var weapon = p.GetCurrentWeapon();
             if (weapon == null)
             {
                 MutedLine(sb, "No weapon");
@@ -295,14 +295,14 @@ namespace RagnarokJobs.Ui
                 + (left != null ? " + " + Localize(left.m_shared.m_name)
                     + (left.m_quality > 1 ? $" <color={Muted}>★{left.m_quality}</color>" : "") : ""));
             if (skill != Skills.SkillType.None)
-                Line(sb, "Skill", $"{Localize("$skill_" + skill.ToString().ToLowerInvariant())} {((Character)p).GetSkillLevel(skill):0}");
+                Line(sb, "Skill", $"{Localize("$skill_" + skill.ToString().ToLowerInvariant())} {p.GetSkillLevel(skill):0}");
             var dt = weapon.GetDamage();
-            var ammo = SkillAttacks.IsBow(weapon) ? ((Humanoid)p).GetAmmoItem() : null;
+            var ammo = SkillAttacks.IsBow(weapon) ? p.GetAmmoItem() : null;
             // A shot's damage is this bow plus the arrow's.
             if (ammo != null) dt.Add(ammo.GetDamage());
             float mult = Passives.WeaponDamageMultiplier(p, weapon);
             dt.Modify(mult);
-            ((Character)p).GetSkills().GetRandomSkillRange(out float auto, out float max, skill);
+            p.GetSkills().GetRandomSkillRange(out float auto, out float max, skill);
 
             // A staff without its own strike shows its spell shot instead of
             // the weapon's damage.
@@ -358,7 +358,7 @@ namespace RagnarokJobs.Ui
             {
                 Line(sb, "Draw", $"{attack.m_drawDurationMin:0.#} s, {attack.m_drawStaminaDrain:0.#} stamina/s");
                 // Worked example: a 2 s minimum draw falls to 0.4 s at full skill factor.
-                float drawAt100 = Mathf.Lerp(attack.m_drawDurationMin, attack.m_drawDurationMin * 0.2f, ((Character)p).GetSkillFactor(skill));
+                float drawAt100 = Mathf.Lerp(attack.m_drawDurationMin, attack.m_drawDurationMin * 0.2f, p.GetSkillFactor(skill));
                 Line(sb, "Full draw", $"{drawAt100:0.0#} s <color={Muted}>(Bows skill)</color>");
                 float concentration = Passives.ConcentrationDrawShare(p);
                 if (concentration < 1f)
@@ -414,7 +414,7 @@ namespace RagnarokJobs.Ui
                     : $"<color={Bad}>0: hold a staff to cast</color>");
                 if (acolyte)
                 {
-                    float eitr = Acolyte.WeaponEitr(((Humanoid)p).GetCurrentWeapon());
+                    float eitr = Acolyte.WeaponEitr(p.GetCurrentWeapon());
                     Line(sb, "Weapon eitr", eitr > 0f
                         ? $"+{eitr:0} (+{Passives.MagicJobLevel(p)} job Lv)"
                         : $"<color={Bad}>0: hold a staff or mace to cast</color>");
@@ -425,10 +425,10 @@ namespace RagnarokJobs.Ui
             Line(sb, "MATK", $"{SkillAttacks.Matk(p, stats):0.#}");
             // The skill factor maps 0 to 0.4 and full skill to 1.0, so an unskilled caster still
             // gets 40%.
-            float factor = 0.4f + 0.6f * ((Character)p).GetSkillFactor(magic);
+            float factor = 0.4f + 0.6f * p.GetSkillFactor(magic);
             int jobLv = Passives.MagicJobLevel(p);
             MutedLine(sb, $"staff {stats.Matk:0} × {school} {factor:0.00} × job {1f + SkillAttacks.MatkGrowth(p) + JobInheritance.Matk(p):0.00}");
-            Line(sb, school, $"{((Character)p).GetSkillLevel(magic):0}");
+            Line(sb, school, $"{p.GetSkillLevel(magic):0}");
             float carried = JobInheritance.Eitr(p);
             if (mage || acolyte)
                 Line(sb, "Staff eitr", $"+{stats.Eitr:0} (+{jobLv} job Lv"
@@ -450,12 +450,12 @@ namespace RagnarokJobs.Ui
             string bonus = (armourBonus > 0f ? $"Endure +{armourBonus:0}" : "")
                 + (armourBonus > 0f && jobArmour > 0f ? ", " : "")
                 + (jobArmour > 0f ? $"Swordman +{jobArmour:0.#}" : "");
-            Line(sb, "Armor", $"{((Character)p).GetBodyArmor():0}" + (bonus != "" ? $" <color={Good}>({bonus})</color>" : ""));
+            Line(sb, "Armor", $"{p.GetBodyArmor():0}" + (bonus != "" ? $" <color={Good}>({bonus})</color>" : ""));
 
-            var blocker = ((Humanoid)p).GetCurrentBlocker();
+            var blocker = p.GetCurrentBlocker();
             if (blocker != null)
             {
-                float block = blocker.GetBlockPower(((Character)p).GetSkillFactor(Skills.SkillType.Blocking)); // no armour bonus
+                float block = blocker.GetBlockPower(p.GetSkillFactor(Skills.SkillType.Blocking)); // no armour bonus
                 Line(sb, "Block", $"{block:0} <color={Muted}>({Localize(blocker.m_shared.m_name)})</color>");
                 if (blocker.m_shared.m_timedBlockBonus > 1f)
                     Line(sb, "Parry", $"×{blocker.m_shared.m_timedBlockBonus:0.#}");
@@ -465,7 +465,7 @@ namespace RagnarokJobs.Ui
                     ? $"<color={Good}>immune (Endure {Buffs.Remaining("endure"):0} s)</color>"
                     : $"<color=#8FD47A>immune (Eddga's Pipe)</color>");
 
-            var mods = ((Character)p).GetDamageModifiers();
+            var mods = p.GetDamageModifiers();
             bool any = false;
             foreach (var type in DamageTypes)
             {
