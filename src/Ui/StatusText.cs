@@ -51,7 +51,7 @@ namespace RagnarokJobs.Ui
             if (job == Job.Novice)
             {
                 Line(sb, "Job change",
-                    JobData.CanChangeJob(p) ? $"<color={Good}>ready: Job Altar</color>" : $"at Job Lv {10}");
+                    JobData.CanChangeJob(p) ? $"<color={Good}>ready: Job Altar</color>" : $"at Job Lv {JobInfo.NoviceMaxLevel}");
                 return sb.ToString();
             }
             Line(sb, "Skill points", $"{SkillData.AvailablePoints(p, job)} free");
@@ -71,7 +71,7 @@ namespace RagnarokJobs.Ui
                 .Where(j => j != Job.Novice && JobInheritance.Mastered(p, j)).ToList();
             if (carried.Count == 0)
             {
-                MutedLine(sb, $"Take a job to Job Lv {50} and its bonuses stay with you in every job.");
+                MutedLine(sb, $"Take a job to Job Lv {JobInfo.FirstJobMaxLevel} and its bonuses stay with you in every job.");
                 return sb.ToString();
             }
             foreach (Job j in carried)
@@ -94,7 +94,7 @@ namespace RagnarokJobs.Ui
                 Job second = JobInfo.SecondJobOf(j);
                 return JobInheritance.Mastered(p, second)
                     ? $"<color={Muted}>with {second}</color>"
-                    : $"<color={Muted}>passes on once {second} is Lv {50}</color>";
+                    : $"<color={Muted}>passes on once {second} is Lv {JobInfo.SecondJobMaxLevel}</color>";
             }
             Job first = JobInfo.FirstJobOf(j);
             // A mastered second job always passes on its full share, so the bonus is fixed at 1.
@@ -136,7 +136,7 @@ namespace RagnarokJobs.Ui
                 : level >= c.Max ? $"<color={Value}>Mastered</color>"
                 : $"<color={Muted}>Kept</color>";
             if (!started)
-                c.ExpText = $"<color={Muted}>{(second ? $"From {JobInfo.FirstJobOf(j)} Lv {40}, after Moder (Valkyrie)" : $"From Novice Lv {10} at Freya's Job Altar")}</color>";
+                c.ExpText = $"<color={Muted}>{(second ? $"From {JobInfo.FirstJobOf(j)} Lv {JobInfo.AdvanceLevel}, after Moder (Valkyrie)" : $"From Novice Lv {JobInfo.NoviceMaxLevel} at Freya's Job Altar")}</color>";
             else if (level >= c.Max)
             {
                 c.Exp = 1f;
@@ -160,7 +160,7 @@ namespace RagnarokJobs.Ui
             var lines = new System.Collections.Generic.List<string>();
             if (j == Job.Novice)
             {
-                lines.Add($"Lv {10}: change job at the Job Altar");
+                lines.Add($"Lv {JobInfo.NoviceMaxLevel}: change job at the Job Altar");
                 lines.Add("(after Eikthyr). No skill points.");
             }
             else if (!started)
@@ -192,11 +192,11 @@ namespace RagnarokJobs.Ui
             // The dragon key is read only when the zone system exists; without it the job shows as
             // still waiting on Moder.
             bool moder = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.defeated_dragon);
-            if (lv >= 40 && moder)
+            if (lv >= JobInfo.AdvanceLevel && moder)
                 return $"<color={Good}>can advance</color>";
-            if (lv >= 40)
+            if (lv >= JobInfo.AdvanceLevel)
                 return "advance after Moder";
-            return $"advance at Lv {40}";
+            return $"advance at Lv {JobInfo.AdvanceLevel}";
         }
 
         /// <summary>
@@ -310,8 +310,8 @@ namespace RagnarokJobs.Ui
             {
                 float matk = SkillAttacks.Matk(p);
                 // Worked example: MATK 50 gives a shot of 20 and a splash of 10.
-                Line(sb, "Staff shot", $"{matk * 0.4f:0} Neutral <color={Muted}>({0.4f:0.#} × MATK {matk:0})</color>");
-                Line(sb, "  Splash", $"{matk * 0.4f * 0.5f:0} <color={Muted}>(within {2.5f:0.#} m)</color>");
+                Line(sb, "Staff shot", $"{matk * Staffs.ShotMatk:0} Neutral <color={Muted}>({Staffs.ShotMatk:0.#} × MATK {matk:0})</color>");
+                Line(sb, "  Splash", $"{matk * Staffs.ShotMatk * Staffs.SplashShare:0} <color={Muted}>(within {Staffs.SplashRadius:0.#} m)</color>");
                 return sb.ToString();
             }
 
@@ -601,12 +601,12 @@ namespace RagnarokJobs.Ui
             float s = Mathf.Clamp01(lv / (float)JobInfo.MaxLevel(j));
             switch (j)
             {
-                case Job.Swordman: return $"armour +{10f * s:0.#}, health +{35f * s:0}";
-                case Job.Archer: return $"bow +{0.1f * s * 100f:0.#}%, stamina +{20f * s:0}, health +{10f * s:0}";
-                case Job.Thief: return $"attack speed +{0.1f * s * 100f:0.#}%, evade +{0.05f * s * 100f:0.#}%, health +{10f * s:0}";
-                case Job.Merchant: return $"axe/mace +{0.1f * s * 100f:0.#}%, carry +{100f * s:0}, health +{20f * s:0}";
-                case Job.Mage: return $"MATK +{0.006f * lv * 100f:0.#}%, eitr +{lv} (staff)";
-                case Job.Acolyte: return $"MATK +{0.01f * lv * 100f:0.#}% (staff), eitr +{lv} (staff or mace), heal +{0.1f * s * 100f:0.#}%, health +{10f * s:0}";
+                case Job.Swordman: return $"armour +{JobBonuses.SwordmanArmor * s:0.#}, health +{JobBonuses.SwordmanHealth * s:0}";
+                case Job.Archer: return $"bow +{JobBonuses.ArcherBowDamage * s * 100f:0.#}%, stamina +{JobBonuses.ArcherStamina * s:0}, health +{JobBonuses.ArcherHealth * s:0}";
+                case Job.Thief: return $"attack speed +{JobBonuses.ThiefSpeed * s * 100f:0.#}%, evade +{JobBonuses.ThiefEvade * s * 100f:0.#}%, health +{JobBonuses.ThiefHealth * s:0}";
+                case Job.Merchant: return $"axe/mace +{JobBonuses.MerchantDamage * s * 100f:0.#}%, carry +{JobBonuses.MerchantCarry * s:0}, health +{JobBonuses.MerchantHealth * s:0}";
+                case Job.Mage: return $"MATK +{JobBonuses.MageMatkPerLevel * lv * 100f:0.#}%, eitr +{lv} (staff)";
+                case Job.Acolyte: return $"MATK +{0.01f * lv * 100f:0.#}% (staff), eitr +{lv} (staff or mace), heal +{JobBonuses.AcolyteHeal * s * 100f:0.#}%, health +{JobBonuses.AcolyteHealth * s:0}";
                 default: return "";
             }
         }
@@ -617,11 +617,11 @@ namespace RagnarokJobs.Ui
             switch (j)
             {
                 case Job.Knight: return $"melee +{0.15f * b * 100f:0.#}%, health +{50f * b:0}";
-                case Job.Hunter: return $"bow +{0.15f * b * 100f:0.#}%, stamina +{40f * b:0}, health +{10f * b:0}";
-                case Job.Assassin: return $"knife +{0.1f * b * 100f:0.#}%, attack speed +{0.2f * b * 100f:0.#}%, evade +{0.05f * b * 100f:0.#}%, health +{20f * b:0}";
-                case Job.Blacksmith: return $"axe/mace +{0.15f * b * 100f:0.#}%, carry +{100f * b:0}, health +{25f * b:0}";
-                case Job.Wizard: return $"MATK +{0.2f * b * 100f:0.#}% (and +{0.4f:0.#}% per Wizard Lv), health +{10f * b:0}";
-                case Job.Priest: return $"heal +{0.15f * b * 100f:0.#}%, eitr +{50f * b:0}, health +{20f * b:0}";
+                case Job.Hunter: return $"bow +{0.15f * b * 100f:0.#}%, stamina +{40f * b:0}, health +{JobBonuses.HunterHealth * b:0}";
+                case Job.Assassin: return $"knife +{0.1f * b * 100f:0.#}%, attack speed +{0.2f * b * 100f:0.#}%, evade +{0.05f * b * 100f:0.#}%, health +{JobBonuses.AssassinHealth * b:0}";
+                case Job.Blacksmith: return $"axe/mace +{0.15f * b * 100f:0.#}%, carry +{100f * b:0}, health +{JobBonuses.BlacksmithHealth * b:0}";
+                case Job.Wizard: return $"MATK +{JobBonuses.WizardMatk * b * 100f:0.#}% (and +{0.4f:0.#}% per Wizard Lv), health +{JobBonuses.WizardHealth * b:0}";
+                case Job.Priest: return $"heal +{0.15f * b * 100f:0.#}%, eitr +{50f * b:0}, health +{JobBonuses.PriestHealth * b:0}";
                 default: return "";
             }
         }
