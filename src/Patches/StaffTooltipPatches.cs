@@ -37,8 +37,8 @@ public static class StaffTooltipPatch
         if (!Staffs.OwnAttack(item))
         {
             // The shot is 0.4 × MATK, with 50% of that hitting enemies within 2.5 m.
-            extra += $"\n<color=#C9A0FF>Shot: <color=orange>{0.4f:0.#} × MATK</color> Neutral, " +
-                     $"{0.5f:P0} to enemies within {2.5f:0.#} m, " +
+            extra += $"\n<color=#C9A0FF>Shot: <color=orange>{Staffs.ShotMatk:0.#} × MATK</color> Neutral, " +
+                     $"{Staffs.SplashShare:P0} to enemies within {Staffs.SplashRadius:0.#} m, " +
                      $"<color=orange>{Staffs.ShotEitr(item):0}</color> eitr</color>";
             if (Staffs.IsForeignStaff(item))
                 extra += " <color=#999999>(replaces its own attack)</color>";
