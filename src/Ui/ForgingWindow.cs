@@ -301,11 +301,11 @@ public class ForgingWindow : MonoBehaviour
         {
             (string material, int count) = Forging.ElementMaterial(e);
             string blocker = Forging.ElementBlocker(p, item, e);
-            RectTransform for_button = UiFactory.Place(UiFactory.Rect($"{e}Button", _detail), new Vector2(0f, 1f), new Vector2(x, -66f), new Vector2(buttonWidth, 52f));
+            RectTransform buttonRect = UiFactory.Place(UiFactory.Rect($"{e}Button", _detail), new Vector2(0f, 1f), new Vector2(x, -66f), new Vector2(buttonWidth, 52f));
             string caption = $"{e}\n<size=12>{count} {Forging.ItemName(material)}</size>";
             // The button is only highlighted while the element slot is empty and nothing blocks
             // it; interactability below depends on the blocker alone.
-            Button button = UiFactory.Button(for_button, caption, 15f, () => ForgeElement(e), element == Forging.Element.None && blocker == null);
+            Button button = UiFactory.Button(buttonRect, caption, 15f, () => ForgeElement(e), element == Forging.Element.None && blocker == null);
             button.interactable = blocker == null;
             x += buttonWidth + 8f;
         }
