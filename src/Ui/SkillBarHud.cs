@@ -241,15 +241,15 @@ public class SkillBarHud : MonoBehaviour
             _itemHintText = UiFactory.Text(_itemHint, "Text", 13f, TextAlignmentOptions.TopLeft, UiFactory.MutedColor, false);
             _itemHintText.textWrappingMode = TextWrappingModes.NoWrap;
         }
-        var first2 = _hotkeyBar.m_elements.Count > 0 ? _hotkeyBar.m_elements[0].m_go : null;
+        var firstCell = _hotkeyBar.m_elements.Count > 0 ? _hotkeyBar.m_elements[0].m_go : null;
         // Hidden on a gamepad, when hints are off, or when the hotbar has no elements or is
         // inactive.
-        bool onBar = show && !pad && first2 && _hotkeyBar.gameObject.activeInHierarchy;
+        bool onBar = show && !pad && firstCell && _hotkeyBar.gameObject.activeInHierarchy;
         _itemHint.gameObject.SetActive(onBar);
         if (!onBar) return;
 
         var corners = new Vector3[4];
-        ((RectTransform)first2.transform).GetWorldCorners(corners);
+        ((RectTransform)firstCell.transform).GetWorldCorners(corners);
         // Corner 0 is bottom-left; with a top-left pivot, the hint sits just below the first
         // hotbar slot.
         _itemHint.position = corners[0];
