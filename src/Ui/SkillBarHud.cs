@@ -140,10 +140,10 @@ public class SkillBarHud : MonoBehaviour
 
         float acd = SkillCaster.AcdFraction;
         var weapon = p.GetCurrentWeapon();
-        int shown = pad ? 4 : 8;
+        int shown = pad ? SkillBar.PadSlots : Slots;
         // On a gamepad, PadHalf picks which four of the eight skill slots the four face buttons
         // show: 0 gives 1–4, 1 gives 5–8.
-        int baseSlot = pad ? SkillBar.PadHalf * 4 : 0;
+        int baseSlot = pad ? SkillBar.PadHalf * SkillBar.PadSlots : 0;
         for (int i = 0; i < shown; i++)
         {
             var slot = _slots[i];
@@ -182,7 +182,7 @@ public class SkillBarHud : MonoBehaviour
         // is assumed at first.
         if (pad == _padKeys) return;
         _padKeys = pad;
-        int shown = pad ? 4 : 8;
+        int shown = pad ? SkillBar.PadSlots : Slots;
         // Centres the visible slots: with 4 shown the offset is (8 − 4) × 60 / 2 = 120 pixels.
         float origin = (Slots - shown) * (SlotSize + Gap) / 2f;
         for (int i = 0; i < Slots; i++)
@@ -215,9 +215,9 @@ public class SkillBarHud : MonoBehaviour
         _hint.gameObject.SetActive(show);
         if (show && pad)
         {
-            int first = SkillBar.PadHalf * 4 + 1;
+            int first = SkillBar.PadHalf * SkillBar.PadSlots + 1;
             // Shows the visible range, e.g. PadHalf 1 gives "5-8".
-            _hint.SetText($"<color={accent}>Skills {SkillBar.Roman(stack)} {first}-{first + 4 - 1}</color>   " +
+            _hint.SetText($"<color={accent}>Skills {SkillBar.Roman(stack)} {first}-{first + SkillBar.PadSlots - 1}</color>   " +
                 $"LT + Y/X/B/A: cast   <color={accent}>LT + D-pad</color>: page   LT + RB: dodge   LB + D-pad: zoom   LB + Y: skills");
         }
         else if (show)
