@@ -179,7 +179,7 @@ namespace RagnarokJobs.Ui
 
             // Type to narrow: pieces are found by name ("wal" is walls), then taken as usual.
             var searchRect = UiFactory.Place(UiFactory.Rect("Search", panel), new Vector2(0f, 1f), new Vector2(Pad, -66f), new Vector2(320f, 34f));
-            var searchRect2 = UiFactory.Image(searchRect, UiFactory.SlotColor);
+            var searchImage = UiFactory.Image(searchRect, UiFactory.SlotColor);
             var searchArea = UiFactory.Stretch(UiFactory.Rect("Area", searchRect), 6f);
             searchArea.gameObject.AddComponent<RectMask2D>();
             var searchText = UiFactory.Text(searchArea,
@@ -192,7 +192,7 @@ namespace RagnarokJobs.Ui
             // The input field is added after its text, placeholder and viewport exist, and is
             // wired to them below.
             _search = searchRect.gameObject.AddComponent<TMP_InputField>();
-            _search.targetGraphic = searchRect2;
+            _search.targetGraphic = searchImage;
             _search.textViewport = searchArea;
             _search.textComponent = searchText;
             _search.placeholder = searchHolder;
