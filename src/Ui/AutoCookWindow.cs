@@ -93,15 +93,15 @@ namespace RagnarokJobs.Ui
             // when it sets _ornament[i] and _ornament[i + 2].
             for (int i = 0; i < 4; i++)
             {
-                var brass = i >= 2;
-                var bar = UiFactory.Place(UiFactory.Rect(brass ? "Diamond" : "Rule", _panel),
-                    new Vector2(0.5f, 1f), new Vector2(0f, TitleMid), brass ? new Vector2(7f, 7f) : new Vector2(100f, 1f));
+                var diamond = i >= 2;
+                var bar = UiFactory.Place(UiFactory.Rect(diamond ? "Diamond" : "Rule", _panel),
+                    new Vector2(0.5f, 1f), new Vector2(0f, TitleMid), diamond ? new Vector2(7f, 7f) : new Vector2(100f, 1f));
                 // A centre pivot lets Refresh place each piece by its middle and turns the diamond
                 // about its own centre.
                 bar.pivot = new Vector2(0.5f, 0.5f);
-                UiFactory.Image(bar, brass ? UiFactory.AccentColor : new Color(UiFactory.AccentColor.r, UiFactory.AccentColor.g, UiFactory.AccentColor.b, 0.45f));
+                UiFactory.Image(bar, diamond ? UiFactory.AccentColor : new Color(UiFactory.AccentColor.r, UiFactory.AccentColor.g, UiFactory.AccentColor.b, 0.45f));
 
-                if (brass)
+                if (diamond)
                 {
                     // A 7 × 7 square turned 45° is drawn as a diamond.
                     bar.localRotation = Quaternion.Euler(0f, 0f, 45f);
