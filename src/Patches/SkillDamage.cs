@@ -96,17 +96,17 @@ public static class MagnumFirePatch
         {
             return;
         }
-        var tinder = hit.Clone();
-        tinder.m_damage = new HitData.DamageTypes { m_fire = fire };
-        tinder.m_pushForce = 0f;
-        tinder.m_staggerMultiplier = 1f;
+        var fireHit = hit.Clone();
+        fireHit.m_damage = new HitData.DamageTypes { m_fire = fire };
+        fireHit.m_pushForce = 0f;
+        fireHit.m_staggerMultiplier = 1f;
         // The skill marker makes the fire hit a skill hit, so it goes through SkillDamage.Receive
         // and not Valheim's RPC.
-        tinder.m_statusEffectHash = SkillDamage.Marker;
+        fireHit.m_statusEffectHash = SkillDamage.Marker;
         _sending = true;
         try
         {
-            __instance.Damage(tinder);
+            __instance.Damage(fireHit);
         }
         finally
         {
