@@ -55,11 +55,11 @@ public static class SummoningStaffPatch
         if (!go) return false;
 
         // the spawn ability doesn't always sit on the root
-        var stander = go.GetComponentInChildren<SpawnAbility>(true);
+        var spawner = go.GetComponentInChildren<SpawnAbility>(true);
         // A spawn list counts only if at least one entry carries a Character; props, effects and
         // null entries don't.
-        if (stander && stander.m_spawnPrefab != null
-            && System.Array.Exists(stander.m_spawnPrefab, (GameObject s) => s && s.GetComponent<Character>()))
+        if (spawner && spawner.m_spawnPrefab != null
+            && System.Array.Exists(spawner.m_spawnPrefab, (GameObject s) => s && s.GetComponent<Character>()))
             return true;
 
         var projectile = go.GetComponent<Projectile>();
