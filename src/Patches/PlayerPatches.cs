@@ -343,13 +343,13 @@ public static class SkillAnimSpeedPatch
         // bonuses below.
         if (agi > 0f) speed = (speed > 0f ? speed : 1f) * (1f + agi);
         // Adrenaline Rush, only for the weapons it applies to
-        var panic = (tag == null || tag.AnimSpeed > 0f) && Blacksmith.RushWeapon(attack.m_weapon)
+        var rush = (tag == null || tag.AnimSpeed > 0f) && Blacksmith.RushWeapon(attack.m_weapon)
             ? Blacksmith.AdrenalineSpeed(AcolyteBuffs.Level(player, "adrenaline_rush")) : 0f;
         var forged = tag == null || tag.AnimSpeed > 0f ? Forging.PowerOf(attack.m_weapon, Forging.Power.Aspd) : 0f;
         var passives = Passives.AttackSpeed(player, attack.m_weapon, tag != null);
         var osiris = tag == null || tag.AnimSpeed > 0f ? Items.OsirisItems.AttackSpeed(player) : 0f;
         // Summed bonuses multiply together; for example, 0.1 + 0.15 on a base of 1.2 gives 1.5.
-        if (panic + forged + passives + osiris > 0f) speed = (speed > 0f ? speed : 1f) * (1f + panic + forged + passives + osiris);
+        if (rush + forged + passives + osiris > 0f) speed = (speed > 0f ? speed : 1f) * (1f + rush + forged + passives + osiris);
         // A speed of 0 leaves the animator untouched.
         if (speed > 0f) __instance.m_animator.speed = speed;
     }
