@@ -155,7 +155,7 @@ namespace RagnarokJobs.Commands
 
         internal static void Clear()
         {
-            int cleared = 0, raid = 0;
+            int cleared = 0, mvps = 0;
             // Destroying while iterating would change the live character list, so a snapshot is
             // taken first.
             foreach (Character c in Character.GetAllCharacters().ToList())
@@ -167,10 +167,10 @@ namespace RagnarokJobs.Commands
                 c.m_nview.ClaimOwnership();
                 ZNetScene.instance.Destroy(c.gameObject);
                 // MVPs and minions are counted separately, even when they are also dummies.
-                if (mvpPart) raid++; else cleared++;
+                if (mvpPart) mvps++; else cleared++;
             }
 
-            Console.instance.Print($"Removed {cleared} dummies" + (raid > 0 ? $" and {raid} MVP(s) and minions" : ""));
+            Console.instance.Print($"Removed {cleared} dummies" + (mvps > 0 ? $" and {mvps} MVP(s) and minions" : ""));
         }
 
         // The four tanks ro_dummy_live spawns for combat testing.
