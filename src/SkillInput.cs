@@ -48,8 +48,7 @@ namespace RagnarokJobs
             // off and Alt held they cast from the shown stack; with skill mode on and Alt not held
             // they cast from Mode; with both or neither, they return and leave the digits to the
             // game's hotbar.
-            var min = SkillBar.AltHeld;
-            if (SkillBar.InSkillMode == min) return;
+            if (SkillBar.InSkillMode == SkillBar.AltHeld) return;
             var stack = SkillBar.InSkillMode ? SkillBar.Mode : SkillBar.ShownStack;
             // This covers eight slots, from Hotbar1 through Hotbar8.
             for (var slot = 0; slot < 8; slot++)
