@@ -22,7 +22,7 @@ public static class RoDefencePatch
         System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
     {
         var applyArmor = AccessTools.Method(typeof(HitData), nameof(HitData.ApplyArmor), [typeof(float)]);
-        var half = AccessTools.Method(typeof(RoDefencePatch), nameof(Armour));
+        var armour = AccessTools.Method(typeof(RoDefencePatch), nameof(Armour));
         var code = new System.Collections.Generic.List<CodeInstruction>(instructions);
         // Only the first ApplyArmor call in RPC_Damage is replaced.
         int at = code.FindIndex(c => c.Calls(applyArmor));
@@ -34,7 +34,7 @@ public static class RoDefencePatch
         // The instance call becomes a static call; the HitData and armour already on the stack
         // become Armour's two arguments.
         code[at].opcode = OpCodes.Call;
-        code[at].operand = half;
+        code[at].operand = armour;
         return code;
     }
 
