@@ -292,10 +292,10 @@ public class HiddenView : MonoBehaviour
         // (Pickable_MountainCaveCrystal).
         if (!_base)
         {
-            GameObject pedestal = ZNetScene.instance
+            GameObject crystal = ZNetScene.instance
                 ? ZNetScene.instance.GetPrefab("Pickable_MountainCaveCrystal")
                 : null;
-            MeshRenderer mesh = pedestal ? pedestal.GetComponentInChildren<MeshRenderer>(true) : null;
+            MeshRenderer mesh = crystal ? crystal.GetComponentInChildren<MeshRenderer>(true) : null;
             _base = mesh ? mesh.sharedMaterial : null;
             if (!_base)
                 return null;
