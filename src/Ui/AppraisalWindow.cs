@@ -53,9 +53,9 @@ namespace RagnarokJobs.Ui
             Windows.CloseAll();
             if (_instance == null)
             {
-                var scene = new GameObject("RagnarokJobs_AppraisalWindow");
-                DontDestroyOnLoad(scene);
-                _instance = scene.AddComponent<AppraisalWindow>();
+                var go = new GameObject("RagnarokJobs_AppraisalWindow");
+                DontDestroyOnLoad(go);
+                _instance = go.AddComponent<AppraisalWindow>();
                 _instance.Build();
             }
             _instance._level = level;
