@@ -388,11 +388,11 @@ public class WeaponCommand : Jotunn.Entities.ConsoleCommand
             bool ammo = drop.m_itemData.m_shared.m_itemType == global::ItemDrop.ItemData.ItemType.Ammo;
 
             // Ammo is always quality 1. Quality only matters for the weapons.
-            int q2 = ammo ? 1 : Mathf.Min(wanted, drop.m_itemData.m_shared.m_maxQuality);
+            int quality = ammo ? 1 : Mathf.Min(wanted, drop.m_itemData.m_shared.m_maxQuality);
 
             // The last arguments come after the crafter fields. AddItem returns null when the
             // stack does not fit.
-            var got = p.GetInventory().AddItem(name, ammo ? Arrows : 1, q2, 0, 0L, "", true, false);
+            var got = p.GetInventory().AddItem(name, ammo ? Arrows : 1, quality, 0, 0L, "", true, false);
 
             if (got == null)
 
@@ -418,7 +418,7 @@ public class WeaponCommand : Jotunn.Entities.ConsoleCommand
 
             string label = Localization.instance.Localize(got.m_shared.m_name);
 
-            given.Add(ammo ? $"{label} x{Arrows}" : $"{label} q{q2}");
+            given.Add(ammo ? $"{label} x{Arrows}" : $"{label} q{quality}");
 
         }
 
