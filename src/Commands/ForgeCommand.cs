@@ -23,10 +23,10 @@ public class ForgeCommand : ConsoleCommand
         if (p == null) { Console.instance.Print("Load into a world first."); return; }
         // With no arguments the command falls back to "info", and a missing second argument
         // becomes an empty string.
-        string a0 = args.Length > 0 ? args[0].ToLowerInvariant() : "info";
+        string sub = args.Length > 0 ? args[0].ToLowerInvariant() : "info";
         string arg = args.Length > 1 ? args[1].ToLowerInvariant() : "";
 
-        switch (a0)
+        switch (sub)
         {
             case "info": Info(p); return;
             case "luck":
@@ -57,7 +57,7 @@ public class ForgeCommand : ConsoleCommand
 
         // Only reached for subcommands the first switch did not handle, and only with a weapon in
         // hand.
-        switch (a0)
+        switch (sub)
         {
             case "element":
                 if (arg == "none") weapon.m_customData.Remove("RO_ForgeElem");
