@@ -198,7 +198,7 @@ namespace RagnarokJobs.Patches
         {
             // The guard blocks the write-back while FromGame is assigning the config value.
             if (_copying || ModConfig.CameraShake == null) return;
-            PlatformPrefs.SetInt(Pref, (bool)ModConfig.CameraShake.Value ? 1 : 0);
+            PlatformPrefs.SetInt(Pref, ModConfig.CameraShake.Value ? 1 : 0);
             PlatformPrefs.Save();
             if (GameCamera.instance) GameCamera.instance.ApplySettings();
         }
