@@ -65,24 +65,24 @@ public class DungeonClearCommand : ConsoleCommand
         // count.
         var hashes = new HashSet<int>(DungeonDefs.All.Select(d => d.Location.GetStableHashCode()));
         Vector2 me = Flat(player.transform.position);
-        List<ZDO> cores = objects.Values
+        List<ZDO> gates = objects.Values
             .Where(z => hashes.Contains(z.GetInt(ZDOVars.s_location)) && (all || Vector2.Distance(Flat(z.GetPosition()), me) <= range))
             .ToList();
-        if (cores.Count == 0)
+        if (gates.Count == 0)
         {
             Console.instance.Print(all ? "No dungeons in the world" : $"No dungeon within {range:0} m");
             return;
         }
 
         // Players and their tombstones are never destroyed, even inside a dungeon.
-        int placedRootHash = "Player".GetStableHashCode();
+        int playerHash = "Player".GetStableHashCode();
         int tombstoneHash = "Player_tombstone".GetStableHashCode();
-        var doomed = new HashSet<ZDO>(cores);
+        var doomed = new HashSet<ZDO>(gates);
         // Flat distance, so height differences between gate and contents don't matter
-        var centres = cores.Select(p => Flat(p.GetPosition())).ToList();
+        var centres = gates.Select(p => Flat(p.GetPosition())).ToList();
         foreach (ZDO z in objects.Values)
         {
-            if (doomed.Contains(z) || z.GetPrefab() == placedRootHash || z.GetPrefab() == tombstoneHash)
+            if (doomed.Contains(z) || z.GetPrefab() == playerHash || z.GetPrefab() == tombstoneHash)
             {
                 continue; // already doomed, a player or a tombstone
             }
@@ -107,7 +107,7 @@ public class DungeonClearCommand : ConsoleCommand
             ZDOMan.instance.DestroyZDO(z);
         }
         // Example: 2 gates and 50 doomed objects report 2 dungeons and 48 objects.
-        Console.instance.Print($"Cleared {cores.Count} dungeon(s) and {doomed.Count - cores.Count} objects in or from them");
+        Console.instance.Print($"Cleared {gates.Count} dungeon(s) and {doomed.Count - gates.Count} objects in or from them");
     }
 
     private static Vector2 Flat(Vector3 v) => new Vector2(v.x, v.z);
