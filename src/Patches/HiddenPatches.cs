@@ -198,7 +198,7 @@ public class HiddenView : MonoBehaviour
     private readonly Dictionary<Renderer, Material[]> _originals = new();
     private Player _player;
     private bool _invisible;
-    private bool _ward;
+    private bool _ghosted;
     private float _nextCheck;
 
     private void Awake()
@@ -229,20 +229,20 @@ public class HiddenView : MonoBehaviour
                 renderer.enabled = !invisible;
         }
 
-        bool ward = hidden && local;
+        bool ghosted = hidden && local;
         // MakeGhost runs on every check while hidden, picking up renderers added since, such as
         // newly equipped gear; ones already swapped are skipped.
-        if (ward)
+        if (ghosted)
             MakeGhost(visual);
-        else if (_ward)
+        else if (_ghosted)
             Restore();
-        _ward = ward;
+        _ghosted = ghosted;
     }
 
     private void OnDestroy()
     {
         // Puts the real materials back if the object goes away while still ghosted.
-        if (_ward)
+        if (_ghosted)
             Restore();
     }
 
