@@ -404,12 +404,12 @@ public class SkillWindow : MonoBehaviour
         var level = SkillData.GetLevel(p, def.Job, def.Id);
         var dim = def.Implemented ? UiFactory.TextColor : UiFactory.MutedColor;
 
-        var totemIcon = UiFactory.Place(UiFactory.Rect("Icon", row), new Vector2(0, 0.5f),
+        var iconRect = UiFactory.Place(UiFactory.Rect("Icon", row), new Vector2(0, 0.5f),
             new Vector2(8, 0), new Vector2(HeaderHeight, HeaderHeight));
-        var icon = totemIcon.gameObject.AddComponent<Image>();
+        var icon = iconRect.gameObject.AddComponent<Image>();
         icon.preserveAspect = true;
         icon.raycastTarget = false;
-        var abbrev = UiFactory.Text(totemIcon, "Abbrev", 14, TextAlignmentOptions.Center, dim, true);
+        var abbrev = UiFactory.Text(iconRect, "Abbrev", 14, TextAlignmentOptions.Center, dim, true);
         UiFactory.SetIcon(icon, abbrev, def, level > 0 ? UiFactory.AccentColor : dim);
 
         var name = UiFactory.Place(UiFactory.Rect("Name", row), new Vector2(0, 0.5f),
