@@ -51,11 +51,11 @@ namespace RagnarokJobs.Ui
             if (job == Job.Novice)
             {
                 Line(sb, "Job change",
-                    JobData.CanChangeJob(p) ? $"<color={Good}>ready: Job Altar</color>" : $"at Job Lv {10}");
+                    JobData.CanChangeJob(p) ? $"<color={Good}>ready: Job Altar</color>" : $"at Job Lv {JobInfo.NoviceMaxLevel}");
                 return sb.ToString();
             }
             Line(sb, "Skill points", $"{SkillData.AvailablePoints(p, job)} free");
-            Muted1(sb, "Job bonus: " + JobBonusText(p, job));
+            MutedLine(sb, "Job bonus: " + JobBonusText(p, job));
             return sb.ToString();
         }
 
@@ -71,7 +71,7 @@ namespace RagnarokJobs.Ui
                 .Where(j => j != Job.Novice && JobInheritance.Mastered(p, j)).ToList();
             if (carried.Count == 0)
             {
-                Muted1(sb, $"Take a job to Job Lv {50} and its bonuses stay with you in every job.");
+                MutedLine(sb, $"Take a job to Job Lv {JobInfo.FirstJobMaxLevel} and its bonuses stay with you in every job.");
                 return sb.ToString();
             }
             foreach (Job j in carried)
@@ -81,7 +81,7 @@ namespace RagnarokJobs.Ui
                     ? $"{j} <color={Muted}>(now)</color>" : j.ToString(),
                     text ?? $"<color={Muted}>no level bonus yet</color>");
             }
-            Muted1(sb, "Mastered jobs (Job Lv 50) keep these in every job. Skills aren't inherited.");
+            MutedLine(sb, "Mastered jobs (Job Lv 50) keep these in every job. Skills aren't inherited.");
             return sb.ToString();
         }
 
@@ -94,7 +94,7 @@ namespace RagnarokJobs.Ui
                 Job second = JobInfo.SecondJobOf(j);
                 return JobInheritance.Mastered(p, second)
                     ? $"<color={Muted}>with {second}</color>"
-                    : $"<color={Muted}>passes on once {second} is Lv {50}</color>";
+                    : $"<color={Muted}>passes on once {second} is Lv {JobInfo.SecondJobMaxLevel}</color>";
             }
             Job first = JobInfo.FirstJobOf(j);
             // A mastered second job always passes on its full share, so the bonus is fixed at 1.
@@ -136,7 +136,7 @@ namespace RagnarokJobs.Ui
                 : level >= c.Max ? $"<color={Value}>Mastered</color>"
                 : $"<color={Muted}>Kept</color>";
             if (!started)
-                c.ExpText = $"<color={Muted}>{(second ? $"From {JobInfo.FirstJobOf(j)} Lv {40}, after Moder (Valkyrie)" : $"From Novice Lv {10} at Freya's Job Altar")}</color>";
+                c.ExpText = $"<color={Muted}>{(second ? $"From {JobInfo.FirstJobOf(j)} Lv {JobInfo.AdvanceLevel}, after Moder (Valkyrie)" : $"From Novice Lv {JobInfo.NoviceMaxLevel} at Freya's Job Altar")}</color>";
             else if (level >= c.Max)
             {
                 c.Exp = 1f;
@@ -160,7 +160,7 @@ namespace RagnarokJobs.Ui
             var lines = new System.Collections.Generic.List<string>();
             if (j == Job.Novice)
             {
-                lines.Add($"Lv {10}: change job at the Job Altar");
+                lines.Add($"Lv {JobInfo.NoviceMaxLevel}: change job at the Job Altar");
                 lines.Add("(after Eikthyr). No skill points.");
             }
             else if (!started)
@@ -192,11 +192,11 @@ namespace RagnarokJobs.Ui
             // The dragon key is read only when the zone system exists; without it the job shows as
             // still waiting on Moder.
             bool moder = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.defeated_dragon);
-            if (lv >= 40 && moder)
+            if (lv >= JobInfo.AdvanceLevel && moder)
                 return $"<color={Good}>can advance</color>";
-            if (lv >= 40)
+            if (lv >= JobInfo.AdvanceLevel)
                 return "advance after Moder";
-            return $"advance at Lv {40}";
+            return $"advance at Lv {JobInfo.AdvanceLevel}";
         }
 
         /// <summary>
@@ -231,46 +231,46 @@ namespace RagnarokJobs.Ui
             var sb = new StringBuilder();
             p.GetTotalFoodValue(out float hp, out float stamina, out float eitr);
 
-            Line(sb, "Health", $"{((Character)p).GetHealth():0} / {((Character)p).GetMaxHealth():0}");
+            Line(sb, "Health", $"{p.GetHealth():0} / {p.GetMaxHealth():0}");
             float regen = p.GetFoods().Sum(f => f.m_item.m_shared.m_foodRegen);
             float mult = 1f;
-            ((Character)p).m_seman.ModifyHealthRegen(ref mult);
+            p.m_seman.ModifyHealthRegen(ref mult);
             Line(sb, "Health regen", regen > 0f ? $"{regen * mult:0.#} every 10 s" + Percent(mult)
                 : $"<color={Muted}>none (no food)</color>");
             float hpRecover = Passives.HpRecoveryHeal(p);
             if (hpRecover > 0f)
-                Muted1(sb, $"Increase HP Recovery +{hpRecover:0.#} every 10 s standing still (×2 sitting)");
+                MutedLine(sb, $"Increase HP Recovery +{hpRecover:0.#} every 10 s standing still (×2 sitting)");
 
-            Line(sb, "Stamina", $"{((Humanoid)p).GetStamina():0} / {((Character)p).GetMaxStamina():0}");
+            Line(sb, "Stamina", $"{p.GetStamina():0} / {p.GetMaxStamina():0}");
             float staminaMult = 1f;
-            ((Character)p).m_seman.ModifyStaminaRegen(ref staminaMult);
+            p.m_seman.ModifyStaminaRegen(ref staminaMult);
             float staminaRegen = p.m_staminaRegen * staminaMult * Game.m_staminaRegenRate;
             // The range runs from the base rate up to the base rate times one plus the regen time
             // multiplier.
             Line(sb, "Stamina regen", $"{staminaRegen:0.#}–{staminaRegen * (1f + p.m_staminaRegenTimeMultiplier):0.#} /s" + Percent(staminaMult));
 
-            float maxEitr = ((Character)p).GetMaxEitr();
-            Line(sb, "Eitr", $"{((Humanoid)p).GetEitr():0} / {maxEitr:0}");
+            float maxEitr = p.GetMaxEitr();
+            Line(sb, "Eitr", $"{p.GetEitr():0} / {maxEitr:0}");
             float eitrBase = Passives.BaseEitr(p); // a staff/job, not food — shown apart
             if (eitrBase > 0f)
-                Muted1(sb, $"staff and job level +{eitrBase:0}, food +{eitr - eitrBase:0}");
+                MutedLine(sb, $"staff and job level +{eitrBase:0}, food +{eitr - eitrBase:0}");
             if (maxEitr > 0f)
             {
                 float eitrMult = 1f;
-                ((Character)p).m_seman.ModifyEitrRegen(ref eitrMult);
+                p.m_seman.ModifyEitrRegen(ref eitrMult);
                 // The equipment eitr modifier is added to the status multiplier rather than
                 // multiplied with it.
                 eitrMult += p.GetEquipmentEitrRegenModifier();
                 Line(sb, "Eitr regen", $"{p.m_eiterRegen * eitrMult:0.#}–{2f * p.m_eiterRegen * eitrMult:0.#} /s" + Percent(eitrMult));
                 float zeal = Passives.EitrRegenBonus(p);
                 if (zeal > 0f)
-                    Muted1(sb, $"Increase SP Recovery +{zeal * 100f:0}%");
+                    MutedLine(sb, $"Increase SP Recovery +{zeal * 100f:0}%");
             }
-            Muted1(sb, $"Regen is faster the emptier the bar; none while attacking.");
+            MutedLine(sb, $"Regen is faster the emptier the bar; none while attacking.");
 
-            Line(sb, "Carry weight", $"{((Humanoid)p).GetInventory().GetTotalWeight():0} / {p.GetMaxCarryWeight():0}");
+            Line(sb, "Carry weight", $"{p.GetInventory().GetTotalWeight():0} / {p.GetMaxCarryWeight():0}");
 
-            float move = ((Character)p).GetEquipmentMovementModifier();
+            float move = p.GetEquipmentMovementModifier();
             // A movement modifier of -0.1 shows as "90% (-10%)"; a zero modifier shows plain 100%
             // with no sign.
             Line(sb, "Move speed", move == 0f ? "100%" : $"{100f * (1f + move):0}%" + Signed(move));
@@ -280,10 +280,10 @@ namespace RagnarokJobs.Ui
         public static string Attack(Player p)
         {
             var sb = new StringBuilder();
-            var weapon = ((Humanoid)p).GetCurrentWeapon();
+            var weapon = p.GetCurrentWeapon();
             if (weapon == null)
             {
-                Muted1(sb, "No weapon");
+                MutedLine(sb, "No weapon");
                 return sb.ToString();
             }
 
@@ -295,14 +295,14 @@ namespace RagnarokJobs.Ui
                 + (left != null ? " + " + Localize(left.m_shared.m_name)
                     + (left.m_quality > 1 ? $" <color={Muted}>★{left.m_quality}</color>" : "") : ""));
             if (skill != Skills.SkillType.None)
-                Line(sb, "Skill", $"{Localize("$skill_" + skill.ToString().ToLowerInvariant())} {((Character)p).GetSkillLevel(skill):0}");
+                Line(sb, "Skill", $"{Localize("$skill_" + skill.ToString().ToLowerInvariant())} {p.GetSkillLevel(skill):0}");
             var dt = weapon.GetDamage();
-            var ammo = SkillAttacks.IsBow(weapon) ? ((Humanoid)p).GetAmmoItem() : null;
+            var ammo = SkillAttacks.IsBow(weapon) ? p.GetAmmoItem() : null;
             // A shot's damage is this bow plus the arrow's.
             if (ammo != null) dt.Add(ammo.GetDamage());
             float mult = Passives.WeaponDamageMultiplier(p, weapon);
             dt.Modify(mult);
-            ((Character)p).GetSkills().GetRandomSkillRange(out float auto, out float max, skill);
+            p.GetSkills().GetRandomSkillRange(out float auto, out float max, skill);
 
             // A staff without its own strike shows its spell shot instead of
             // the weapon's damage.
@@ -310,8 +310,8 @@ namespace RagnarokJobs.Ui
             {
                 float matk = SkillAttacks.Matk(p);
                 // Worked example: MATK 50 gives a shot of 20 and a splash of 10.
-                Line(sb, "Staff shot", $"{matk * 0.4f:0} Neutral <color={Muted}>({0.4f:0.#} × MATK {matk:0})</color>");
-                Line(sb, "  Splash", $"{matk * 0.4f * 0.5f:0} <color={Muted}>(within {2.5f:0.#} m)</color>");
+                Line(sb, "Staff shot", $"{matk * Staffs.ShotMatk:0} Neutral <color={Muted}>({Staffs.ShotMatk:0.#} × MATK {matk:0})</color>");
+                Line(sb, "  Splash", $"{matk * Staffs.ShotMatk * Staffs.SplashShare:0} <color={Muted}>(within {Staffs.SplashRadius:0.#} m)</color>");
                 return sb.ToString();
             }
 
@@ -322,7 +322,7 @@ namespace RagnarokJobs.Ui
                 // The right knife's damage is scaled by its share before the per-type lines and
                 // the total are written, so every right-hand figure below is already reduced.
                 dt.Modify(rightShare);
-                Muted1(sb, $"Right knife hit ({rightShare * 100f:0}%, Righthand Mastery):");
+                MutedLine(sb, $"Right knife hit ({rightShare * 100f:0}%, Righthand Mastery):");
             }
             foreach (var type in DamageTypes)
             {
@@ -358,7 +358,7 @@ namespace RagnarokJobs.Ui
             {
                 Line(sb, "Draw", $"{attack.m_drawDurationMin:0.#} s, {attack.m_drawStaminaDrain:0.#} stamina/s");
                 // Worked example: a 2 s minimum draw falls to 0.4 s at full skill factor.
-                float drawAt100 = Mathf.Lerp(attack.m_drawDurationMin, attack.m_drawDurationMin * 0.2f, ((Character)p).GetSkillFactor(skill));
+                float drawAt100 = Mathf.Lerp(attack.m_drawDurationMin, attack.m_drawDurationMin * 0.2f, p.GetSkillFactor(skill));
                 Line(sb, "Full draw", $"{drawAt100:0.0#} s <color={Muted}>(Bows skill)</color>");
                 float concentration = Passives.ConcentrationDrawShare(p);
                 if (concentration < 1f)
@@ -390,7 +390,7 @@ namespace RagnarokJobs.Ui
             if (secondary != null && !string.IsNullOrEmpty(secondary.m_attackAnimation) && secondary.m_damageMultiplier != 1f)
                 Line(sb, "Power attack", $"×{secondary.m_damageMultiplier:0.#}, {secondary.m_attackStamina:0} stamina");
             if (d.m_backstabBonus > 1f) Line(sb, "Backstab", $"×{d.m_backstabBonus:0.#}");
-            Muted1(sb, "Range = your skill (40% at 0 → 100% at 100, ±15%).");
+            MutedLine(sb, "Range = your skill (40% at 0 → 100% at 100, ±15%).");
             return sb.ToString();
         }
 
@@ -414,7 +414,7 @@ namespace RagnarokJobs.Ui
                     : $"<color={Bad}>0: hold a staff to cast</color>");
                 if (acolyte)
                 {
-                    float eitr = Acolyte.WeaponEitr(((Humanoid)p).GetCurrentWeapon());
+                    float eitr = Acolyte.WeaponEitr(p.GetCurrentWeapon());
                     Line(sb, "Weapon eitr", eitr > 0f
                         ? $"+{eitr:0} (+{Passives.MagicJobLevel(p)} job Lv)"
                         : $"<color={Bad}>0: hold a staff or mace to cast</color>");
@@ -425,10 +425,10 @@ namespace RagnarokJobs.Ui
             Line(sb, "MATK", $"{SkillAttacks.Matk(p, stats):0.#}");
             // The skill factor maps 0 to 0.4 and full skill to 1.0, so an unskilled caster still
             // gets 40%.
-            float factor = 0.4f + 0.6f * ((Character)p).GetSkillFactor(magic);
+            float factor = 0.4f + 0.6f * p.GetSkillFactor(magic);
             int jobLv = Passives.MagicJobLevel(p);
-            Muted1(sb, $"staff {stats.Matk:0} × {school} {factor:0.00} × job {1f + SkillAttacks.MatkGrowth(p) + JobInheritance.Matk(p):0.00}");
-            Line(sb, school, $"{((Character)p).GetSkillLevel(magic):0}");
+            MutedLine(sb, $"staff {stats.Matk:0} × {school} {factor:0.00} × job {1f + SkillAttacks.MatkGrowth(p) + JobInheritance.Matk(p):0.00}");
+            Line(sb, school, $"{p.GetSkillLevel(magic):0}");
             float carried = JobInheritance.Eitr(p);
             if (mage || acolyte)
                 Line(sb, "Staff eitr", $"+{stats.Eitr:0} (+{jobLv} job Lv"
@@ -436,7 +436,7 @@ namespace RagnarokJobs.Ui
             else if (carried > 0f)
                 Line(sb, "Staff eitr", $"+{stats.Eitr:0} (+{carried:0} mastered jobs)");
             else
-                Muted1(sb, $"Spells and the staff's eitr need the Mage, Wizard or Acolyte job.");
+                MutedLine(sb, $"Spells and the staff's eitr need the Mage, Wizard or Acolyte job.");
             return sb.ToString();
         }
 
@@ -450,12 +450,12 @@ namespace RagnarokJobs.Ui
             string bonus = (armourBonus > 0f ? $"Endure +{armourBonus:0}" : "")
                 + (armourBonus > 0f && jobArmour > 0f ? ", " : "")
                 + (jobArmour > 0f ? $"Swordman +{jobArmour:0.#}" : "");
-            Line(sb, "Armor", $"{((Character)p).GetBodyArmor():0}" + (bonus != "" ? $" <color={Good}>({bonus})</color>" : ""));
+            Line(sb, "Armor", $"{p.GetBodyArmor():0}" + (bonus != "" ? $" <color={Good}>({bonus})</color>" : ""));
 
-            var blocker = ((Humanoid)p).GetCurrentBlocker();
+            var blocker = p.GetCurrentBlocker();
             if (blocker != null)
             {
-                float block = blocker.GetBlockPower(((Character)p).GetSkillFactor(Skills.SkillType.Blocking)); // no armour bonus
+                float block = blocker.GetBlockPower(p.GetSkillFactor(Skills.SkillType.Blocking)); // no armour bonus
                 Line(sb, "Block", $"{block:0} <color={Muted}>({Localize(blocker.m_shared.m_name)})</color>");
                 if (blocker.m_shared.m_timedBlockBonus > 1f)
                     Line(sb, "Parry", $"×{blocker.m_shared.m_timedBlockBonus:0.#}");
@@ -465,7 +465,7 @@ namespace RagnarokJobs.Ui
                     ? $"<color={Good}>immune (Endure {Buffs.Remaining("endure"):0} s)</color>"
                     : $"<color=#8FD47A>immune (Eddga's Pipe)</color>");
 
-            var mods = ((Character)p).GetDamageModifiers();
+            var mods = p.GetDamageModifiers();
             bool any = false;
             foreach (var type in DamageTypes)
             {
@@ -478,7 +478,7 @@ namespace RagnarokJobs.Ui
             }
             // Only types whose modifier is not Normal are listed, and this line takes their place
             // when there are none.
-            if (!any) Muted1(sb, "No resistances or weaknesses.");
+            if (!any) MutedLine(sb, "No resistances or weaknesses.");
             return sb.ToString();
         }
 
@@ -508,7 +508,7 @@ namespace RagnarokJobs.Ui
                 Line(sb, Localize(se.m_name), t > 0f ? $"{t:0} s" : "");
             }
             // The fallback line appears only when no passive, buff or effect wrote anything.
-            if (sb.Length == 0) Muted1(sb, "No passives learned, no effects.");
+            if (sb.Length == 0) MutedLine(sb, "No passives learned, no effects.");
             return sb.ToString();
         }
 
@@ -519,7 +519,7 @@ namespace RagnarokJobs.Ui
             sb.Append(label).Append("<pos=46%><color=").Append(Value).Append('>').Append(value).Append("</color>\n");
         }
 
-        private static void Muted1(StringBuilder sb, string text)
+        private static void MutedLine(StringBuilder sb, string text)
         {
             sb.Append("<size=85%><color=").Append(Muted).Append('>').Append(text).Append("</color></size>\n");
         }
@@ -601,12 +601,12 @@ namespace RagnarokJobs.Ui
             float s = Mathf.Clamp01(lv / (float)JobInfo.MaxLevel(j));
             switch (j)
             {
-                case Job.Swordman: return $"armour +{10f * s:0.#}, health +{35f * s:0}";
-                case Job.Archer: return $"bow +{0.1f * s * 100f:0.#}%, stamina +{20f * s:0}, health +{10f * s:0}";
-                case Job.Thief: return $"attack speed +{0.1f * s * 100f:0.#}%, evade +{0.05f * s * 100f:0.#}%, health +{10f * s:0}";
-                case Job.Merchant: return $"axe/mace +{0.1f * s * 100f:0.#}%, carry +{100f * s:0}, health +{20f * s:0}";
-                case Job.Mage: return $"MATK +{0.006f * lv * 100f:0.#}%, eitr +{lv} (staff)";
-                case Job.Acolyte: return $"MATK +{0.01f * lv * 100f:0.#}% (staff), eitr +{lv} (staff or mace), heal +{0.1f * s * 100f:0.#}%, health +{10f * s:0}";
+                case Job.Swordman: return $"armour +{JobBonuses.SwordmanArmor * s:0.#}, health +{JobBonuses.SwordmanHealth * s:0}";
+                case Job.Archer: return $"bow +{JobBonuses.ArcherBowDamage * s * 100f:0.#}%, stamina +{JobBonuses.ArcherStamina * s:0}, health +{JobBonuses.ArcherHealth * s:0}";
+                case Job.Thief: return $"attack speed +{JobBonuses.ThiefSpeed * s * 100f:0.#}%, evade +{JobBonuses.ThiefEvade * s * 100f:0.#}%, health +{JobBonuses.ThiefHealth * s:0}";
+                case Job.Merchant: return $"axe/mace +{JobBonuses.MerchantDamage * s * 100f:0.#}%, carry +{JobBonuses.MerchantCarry * s:0}, health +{JobBonuses.MerchantHealth * s:0}";
+                case Job.Mage: return $"MATK +{JobBonuses.MageMatkPerLevel * lv * 100f:0.#}%, eitr +{lv} (staff)";
+                case Job.Acolyte: return $"MATK +{0.01f * lv * 100f:0.#}% (staff), eitr +{lv} (staff or mace), heal +{JobBonuses.AcolyteHeal * s * 100f:0.#}%, health +{JobBonuses.AcolyteHealth * s:0}";
                 default: return "";
             }
         }
@@ -617,11 +617,11 @@ namespace RagnarokJobs.Ui
             switch (j)
             {
                 case Job.Knight: return $"melee +{0.15f * b * 100f:0.#}%, health +{50f * b:0}";
-                case Job.Hunter: return $"bow +{0.15f * b * 100f:0.#}%, stamina +{40f * b:0}, health +{10f * b:0}";
-                case Job.Assassin: return $"knife +{0.1f * b * 100f:0.#}%, attack speed +{0.2f * b * 100f:0.#}%, evade +{0.05f * b * 100f:0.#}%, health +{20f * b:0}";
-                case Job.Blacksmith: return $"axe/mace +{0.15f * b * 100f:0.#}%, carry +{100f * b:0}, health +{25f * b:0}";
-                case Job.Wizard: return $"MATK +{0.2f * b * 100f:0.#}% (and +{0.4f:0.#}% per Wizard Lv), health +{10f * b:0}";
-                case Job.Priest: return $"heal +{0.15f * b * 100f:0.#}%, eitr +{50f * b:0}, health +{20f * b:0}";
+                case Job.Hunter: return $"bow +{0.15f * b * 100f:0.#}%, stamina +{40f * b:0}, health +{JobBonuses.HunterHealth * b:0}";
+                case Job.Assassin: return $"knife +{0.1f * b * 100f:0.#}%, attack speed +{0.2f * b * 100f:0.#}%, evade +{0.05f * b * 100f:0.#}%, health +{JobBonuses.AssassinHealth * b:0}";
+                case Job.Blacksmith: return $"axe/mace +{0.15f * b * 100f:0.#}%, carry +{100f * b:0}, health +{JobBonuses.BlacksmithHealth * b:0}";
+                case Job.Wizard: return $"MATK +{JobBonuses.WizardMatk * b * 100f:0.#}% (and +{0.4f:0.#}% per Wizard Lv), health +{JobBonuses.WizardHealth * b:0}";
+                case Job.Priest: return $"heal +{0.15f * b * 100f:0.#}%, eitr +{50f * b:0}, health +{JobBonuses.PriestHealth * b:0}";
                 default: return "";
             }
         }
