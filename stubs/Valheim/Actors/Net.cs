@@ -95,7 +95,7 @@ public class ZDO
     public Vector2i GetSector()
     {
         Vector3 p = GetPosition();
-        return new Vector2i(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
+        return new Vector2i(Mathf.FloorToInt((p.x + ZoneSystem.c_ZoneSize / 2f) / ZoneSystem.c_ZoneSize), Mathf.FloorToInt((p.z + ZoneSystem.c_ZoneSize / 2f) / ZoneSystem.c_ZoneSize));
     }
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
