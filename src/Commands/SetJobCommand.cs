@@ -20,8 +20,8 @@ public class SetJobCommand : ConsoleCommand
             Console.instance.Print("Usage: ro_setjob <novice|swordman|archer|mage|thief|acolyte|merchant|knight|hunter|wizard|assassin|priest|blacksmith>");
             return;
         }
-        // For a first job, SetAdvanced is given IsSecondJob of that job before the change; second
-        // jobs skip this call.
+        // IsFirstJob holds for every job but the Novice: a second job marks its line advanced before
+        // the change, a first job clears the mark.
         if (JobInfo.IsFirstJob(job)) JobData.SetAdvanced(p, job, JobInfo.IsSecondJob(job));
         // anyMissing: true is passed to JobChange.Change.
         JobChange.Change(p, job, anyMissing: true);

@@ -639,9 +639,9 @@ public static class Assassin
     {
         // The right share grows with right-hand practice; the left knife
         // tops it up.
-        hit.m_damage.Modify(RightShare(SkillData.EffectiveLevel(p, "righthand_mastery")));
         ItemDrop.ItemData off = LeftKnife(p);
         if (off == null) return;
+        hit.m_damage.Modify(RightShare(SkillData.EffectiveLevel(p, "righthand_mastery")));
         HitData.DamageTypes d = off.GetDamage();
         d.m_chop = d.m_pickaxe = 0f;
         d.Modify(attack.m_damageMultiplier * LeftShare(SkillData.EffectiveLevel(p, "lefthand_mastery"))
